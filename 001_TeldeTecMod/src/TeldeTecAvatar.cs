@@ -1,0 +1,31 @@
+using TeldeTec.Avatars;
+
+namespace TeldeTec.Mod;
+
+internal sealed record TeldeTecAvatar(
+    long ModId,
+    string Barcode,
+    string Title,
+    string ModName,
+    string Author,
+    string Description,
+    string ThumbnailUrl)
+{
+    /// <summary>
+    /// Catalogued avatars are always listed as previewable and whitelisted, with no download
+    /// progress and no error.
+    /// </summary>
+    public AvatarEntry ToEntry() => new(
+        ModId,
+        Barcode,
+        Title,
+        ModName,
+        Author,
+        Description,
+        ThumbnailUrl,
+        PreviewAvailable: true,
+        IsWhitelisted: true,
+        AvatarDownloadState.Whitelisted,
+        DownloadPercent: 0,
+        ErrorMessage: null);
+}

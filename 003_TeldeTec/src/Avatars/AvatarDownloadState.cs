@@ -1,0 +1,15 @@
+namespace TeldeTec.Avatars;
+
+/// <summary>
+/// None is zero, the default for an unset download state.
+/// </summary>
+public enum AvatarDownloadState
+{
+    None,
+    Queued,
+    Downloading,
+    Installing,
+    Installed,
+    Failed,
+    Cancelled
+}
