@@ -250,8 +250,8 @@ internal sealed class TeldeTecForearmProjection : IDisposable
     {
         CinematicProjectionPhase.Charging => TeldeTecProjectionState.Charging,
         CinematicProjectionPhase.RingExpansion => TeldeTecProjectionState.RingExpansion,
-        CinematicProjectionPhase.SideAvatars => TeldeTecProjectionState.SideAvatarAssembly,
-        CinematicProjectionPhase.CenterAvatar => TeldeTecProjectionState.CenterAvatarAssembly,
+        CinematicProjectionPhase.SideAvatarAssembly => TeldeTecProjectionState.SideAvatarAssembly,
+        CinematicProjectionPhase.CenterAvatarAssembly => TeldeTecProjectionState.CenterAvatarAssembly,
         _ => TeldeTecProjectionState.Stable
     };
 

@@ -504,7 +504,7 @@ public sealed class TeldeTecService : IDisposable
             // Caller-given folders take priority over the recorded ones. Every folder must sit
             // inside the Mods directory: ValidateInstalledPath throws for any other, which fails
             // the whole queue call.
-            var directories = (localDirectories ?? installed?.InstalledDirectories ?? Array.Empty<string>())
+            var directories = (localDirectories ?? (IEnumerable<string>?)installed?.InstalledDirectories ?? Array.Empty<string>())
                 .Where(path => !string.IsNullOrWhiteSpace(path))
                 .Select(ValidateInstalledPath)
                 .Where(Directory.Exists)

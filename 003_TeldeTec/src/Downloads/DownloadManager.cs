@@ -272,7 +272,7 @@ public sealed class DownloadManager : IDisposable
                 InstalledDirectories = directories,
                 Sharing = sharing
             };
-            job.Update(DownloadState.Completed, 1, record: record);
+            job.Update(DownloadState.Completed, 1, result: record);
             Notify(job);
         }
         finally

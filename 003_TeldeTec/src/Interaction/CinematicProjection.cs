@@ -8,7 +8,7 @@ public static class CinematicProjectionTimeline
         // Reduced motion skips straight to the finished state with every channel at 1.
         if (reducedMotion) return new(CinematicProjectionPhase.Stable, 1, 1, 1, 1, 1);
         var value = Math.Max(0, elapsed);
-        var phase = value < ChargeEnd ? CinematicProjectionPhase.Charge : value < RingEnd ? CinematicProjectionPhase.Rings : value < SideEnd ? CinematicProjectionPhase.SideAvatars : value < CenterEnd ? CinematicProjectionPhase.Ignition : CinematicProjectionPhase.Stable;
+        var phase = value < ChargeEnd ? CinematicProjectionPhase.Charging : value < RingEnd ? CinematicProjectionPhase.RingExpansion : value < SideEnd ? CinematicProjectionPhase.SideAvatarAssembly : value < CenterEnd ? CinematicProjectionPhase.CenterAvatarAssembly : CinematicProjectionPhase.Stable;
         // Each channel ramps over its own window, e.g. rings run from 0.0825 s to 0.35 s and the
         // center avatar from 0.35 s to 0.55 s, so channels overlap rather than run strictly in
         // phase order.

@@ -26,9 +26,9 @@ public static class HologramCarouselPresentation
         return value < 0 ? value + count : value;
     }
     /// <summary>
-    /// Only the selected slot is interactive; side slots get the Supporting material and refuse
+    /// Only the selected slot is interactive; side slots get the BlueHologram material and refuse
     /// input.
     /// </summary>
     private static HologramCarouselSlot Slot(HologramCarouselRole role, int index, string identity, float offset, float scale, bool interactive)
-        => new(role, index, identity, offset, scale, interactive ? HologramAvatarMaterialMode.Interactive : HologramAvatarMaterialMode.Supporting, interactive);
+        => new(role, index, identity, offset, scale, interactive ? HologramAvatarMaterialMode.FullColor : HologramAvatarMaterialMode.BlueHologram, interactive);
 }

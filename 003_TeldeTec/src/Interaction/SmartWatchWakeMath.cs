@@ -2,16 +2,6 @@ using System;
 
 namespace TeldeTec.Interaction;
 
-public enum SmartWatchState
-{
-    Sleeping,
-    GazeWaking,
-    Awake,
-    Pressed,
-    MenuOpen,
-    Projecting,
-}
-
 /// <summary>Small sequential state function.</summary>
 public static class SmartWatchWakeMath
 {
