@@ -1,0 +1,70 @@
+// Stand-in for the Unity engine's IL2CPP interop layer: the arrays, lists and delegates the code indexes, enumerates and converts.
+using System.Collections;
+using Il2CppInterop.Runtime.InteropTypes;
+
+namespace Il2CppInterop.Runtime.InteropTypes.Arrays
+{
+    public abstract class Il2CppArrayBase<T> : Il2CppObjectBase, IEnumerable<T>
+    {
+        private readonly T[] _items;
+        protected Il2CppArrayBase(T[] items) => _items = items;
+        public int Length => _items.Length;
+        public int Count => _items.Length;
+        public T this[int index] { get => _items[index]; set => _items[index] = value; }
+        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
+        public static implicit operator T[](Il2CppArrayBase<T> array) => array is null ? null : (T[])array._items.Clone();
+    }
+
+    public sealed class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : struct
+    {
+        public Il2CppStructArray(long size) : base(new T[size]) { }
+        public Il2CppStructArray(T[] items) : base((T[])items.Clone()) { }
+        public static implicit operator Il2CppStructArray<T>(T[] items) => items is null ? null : new(items);
+    }
+
+    public sealed class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
+    {
+        public Il2CppReferenceArray(long size) : base(new T[size]) { }
+        public Il2CppReferenceArray(T[] items) : base((T[])items.Clone()) { }
+        public static implicit operator Il2CppReferenceArray<T>(T[] items) => items is null ? null : new(items);
+    }
+}
+
+namespace Il2CppSystem
+{
+    public sealed class Action<T> : Object
+    {
+        private readonly System.Action<T> _target;
+        private Action(System.Action<T> target) => _target = target;
+        public void Invoke(T value) => _target(value);
+        public static implicit operator Action<T>(System.Action<T> target) => target is null ? null : new(target);
+    }
+}
+
+namespace Il2CppSystem.Collections.Generic
+{
+    public class List<T> : Object, IEnumerable<T>
+    {
+        private readonly System.Collections.Generic.List<T> _items = new();
+        public int Count => _items.Count;
+        public T this[int index] { get => _items[index]; set => _items[index] = value; }
+        public void Add(T item) => _items.Add(item);
+        public bool Remove(T item) => _items.Remove(item);
+        public bool Contains(T item) => _items.Contains(item);
+        public void Clear() => _items.Clear();
+        public System.Collections.Generic.IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
+    }
+}
+
+// Namespaces the code names in usings without taking a type from them.
+namespace Il2CppInterop.Runtime
+{
+    internal static class Namespace { }
+}
+
+namespace Il2CppInterop.Runtime.Injection
+{
+    internal static class Namespace { }
+}

@@ -1,0 +1,56 @@
+// Stand-in for the Unity engine: TextMesh Pro text components that keep their text, font, colour, size and layout settings.
+namespace Il2CppTMPro
+{
+    [Flags]
+    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
+
+    public enum FontWeight { Thin = 100, Light = 300, Regular = 400, Medium = 500, SemiBold = 600, Bold = 700, Heavy = 800, Black = 900 }
+
+    public enum TextAlignmentOptions
+    {
+        TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516,
+        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100
+    }
+
+    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
+
+    public class TMP_FontAsset : UnityEngine.ScriptableObject
+    {
+    }
+
+    public static class TMP_Settings
+    {
+        private static TMP_FontAsset _default;
+        // The package's stock font asset, loaded on first use.
+        public static TMP_FontAsset defaultFontAsset => _default ? _default : _default = new TMP_FontAsset { name = "LiberationSans SDF", hideFlags = UnityEngine.HideFlags.DontUnloadUnusedAsset };
+    }
+
+    public abstract class TMP_Text : UnityEngine.UI.MaskableGraphic
+    {
+        private string _text = string.Empty;
+        public string text { get => _text; set => _text = value ?? string.Empty; }
+        public TMP_FontAsset font { get; set; }
+        public float fontSize { get; set; } = 36f;
+        public float fontSizeMin { get; set; }
+        public float fontSizeMax { get; set; } = 72f;
+        public bool enableAutoSizing { get; set; }
+        public FontStyles fontStyle { get; set; }
+        public FontWeight fontWeight { get; set; } = FontWeight.Regular;
+        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+        public bool enableWordWrapping { get; set; } = true;
+        public TextOverflowModes overflowMode { get; set; }
+        public float characterSpacing { get; set; }
+        public float outlineWidth { get; set; }
+        public UnityEngine.Color32 outlineColor { get; set; }
+    }
+
+    public sealed class TextMeshProUGUI : TMP_Text
+    {
+    }
+}
+
+// The mono build's namespace: the code names it in usings but takes its types from the IL2CPP one.
+namespace TMPro
+{
+    internal static class Namespace { }
+}
