@@ -84,8 +84,9 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object target)
         {
+            // As in Unity, only root objects are kept.
             var go = target as GameObject ?? (target as Component)?.gameObject;
-            if (IsAlive(go)) go.transform.root.gameObject.SceneHandle = SceneManagement.SceneManager.DontDestroyScene;
+            if (IsAlive(go) && go.transform.parent is null) go.SceneHandle = SceneManagement.SceneManager.DontDestroyScene;
         }
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
