@@ -63,7 +63,6 @@ namespace UnityEngine
             if (IsAlive(o) && !PendingDestroy.Contains(o)) PendingDestroy.Add(o);
         }
         public static void Destroy(Object o, float delay) => Destroy(o);
-        public static void DestroyImmediate(Object o) { if (IsAlive(o)) o.DestroyNow(); }
 
         internal static void FlushDestroyed()
         {

@@ -17,7 +17,6 @@ namespace UnityEngine
 
     public class Rigidbody : Component
     {
-        public bool isKinematic { get; set; }
     }
 
     public abstract class Collider : Component
@@ -150,7 +149,6 @@ namespace UnityEngine
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
-        public static bool queriesHitTriggers { get; set; } = true;
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -174,7 +172,8 @@ namespace UnityEngine
             var hits = new List<RaycastHit>();
             var dir = direction.normalized;
             if (dir.sqrMagnitude == 0) return hits;
-            var triggers = q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers;
+            // Unity's global setting lets queries hit triggers by default.
+            var triggers = q != QueryTriggerInteraction.Ignore;
             foreach (var c in Object.LiveOfType<Collider>())
             {
                 if (!c.enabled || c.gameObject is not { activeInHierarchy: true } go || (layerMask & (1 << go.layer)) == 0) continue;

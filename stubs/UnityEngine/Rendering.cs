@@ -64,11 +64,8 @@ namespace UnityEngine
         internal readonly Dictionary<string, object> Values = new();
         public void SetColor(string name, Color value) => Values[name] = value;
         public void SetColor(int id, Color value) => Values[Shader.PropertyName(id)] = value;
-        public void SetFloat(string name, float value) => Values[name] = value;
         public void SetTexture(string name, Texture value) => Values[name] = value;
-        public Color GetColor(string name) => Values.TryGetValue(name, out var v) && v is Color c ? c : default;
         public void Clear() => Values.Clear();
-        public bool isEmpty => Values.Count == 0;
     }
 
     public class Material : Object
@@ -87,14 +84,8 @@ namespace UnityEngine
         public bool HasProperty(string name) => shader is not null && Array.IndexOf(shader.Properties, name) >= 0;
         public void SetColor(string name, Color value) => _values[name] = value;
         public void SetColor(int id, Color value) => SetColor(Shader.PropertyName(id), value);
-        public Color GetColor(string name) => _values.TryGetValue(name, out var v) && v is Color c ? c : Color.white;
-        public void SetFloat(string name, float value) => _values[name] = value;
-        public float GetFloat(string name) => _values.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetInt(string name, int value) => _values[name] = (float)value;
+        public void SetInt(string name, int value) => _values[name] = value;
         public void SetTexture(string name, Texture value) => _values[name] = value;
-        public Texture GetTexture(string name) => _values.TryGetValue(name, out var v) ? v as Texture : null;
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
     }
 
     public class Mesh : Object
@@ -148,7 +139,6 @@ namespace UnityEngine
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public int sortingOrder { get; set; }
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
 
         public Material sharedMaterial
         {
@@ -211,7 +201,6 @@ namespace UnityEngine
         private Vector3[] _positions = new Vector3[2];
         public int positionCount { get => _positions.Length; set => Array.Resize(ref _positions, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 position) => _positions[index] = position;
-        public Vector3 GetPosition(int index) => _positions[index];
         public bool useWorldSpace { get; set; } = true;
         public float widthMultiplier { get; set; } = 1f;
         public Color startColor { get; set; } = Color.white;
@@ -245,7 +234,6 @@ namespace UnityEngine
         private static Texture2D _white;
         private Color32[] _pixels;
         public TextureFormat format { get; }
-        public bool isReadable => _pixels is not null;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
@@ -279,8 +267,6 @@ namespace UnityEngine
             if (colors.Length != p.Length) throw new ArgumentException("The pixel array does not match the texture size.");
             Array.Copy(colors, p, p.Length);
         }
-        public Color32[] GetPixels32() => (Color32[])Readable.Clone();
-        public Color GetPixel(int x, int y) => Readable[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
 
         public void LoadRawTextureData(byte[] data)
         {
@@ -365,38 +351,29 @@ namespace UnityEngine
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
         public int antiAliasing { get; set; } = 1;
-        public bool IsCreated() => _created;
-        private bool _created;
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             this.width = width; this.height = height; this.depth = depth; this.format = format;
         }
-        public bool Create() => _created = true;
-        public void Release() => _created = false;
+        // There is no GPU: creating and releasing the texture have nothing to allocate.
+        public bool Create() => true;
+        public void Release() { }
     }
 
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-        public Vector4 border { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
+            Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, default);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
             if (texture is null) throw new ArgumentNullException(nameof(texture));
             if (rect.xMin < 0 || rect.yMin < 0 || rect.xMax > texture.width || rect.yMax > texture.height)
                 throw new ArgumentException("The sprite rect lies outside the texture.");
-            return new Sprite
-            {
-                texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                pixelsPerUnit = pixelsPerUnit, border = border
-            };
+            return new Sprite { texture = texture, rect = rect };
         }
     }
 
@@ -405,7 +382,6 @@ namespace UnityEngine
         public static Camera main => LiveOfType<Camera>().FirstOrDefault(c => c.isActiveAndEnabled && c.gameObject.CompareTag("MainCamera"));
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float fieldOfView { get; set; } = 60f;
         public float aspect { get; set; } = 1f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
@@ -418,9 +394,8 @@ namespace UnityEngine
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
         public RenderTexture targetTexture { get; set; }
-        public int renderCount { get; private set; }
-        // Nothing is drawn; the count lets the host see that a render was asked for.
-        public void Render() => renderCount++;
+        // Nothing is drawn.
+        public void Render() { }
     }
 
     public enum HumanBodyBones

@@ -42,7 +42,6 @@ namespace UnityEngine
     {
         private static readonly string[] BuiltIn = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
         public static int NameToLayer(string name) => Array.IndexOf(BuiltIn, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < BuiltIn.Length ? BuiltIn[layer] ?? string.Empty : string.Empty;
     }
 
     public class YieldInstruction { }
@@ -170,8 +169,6 @@ namespace UnityEngine.SceneManagement
         internal int Handle;
         public string name { get; internal set; }
         public int buildIndex { get; internal set; }
-        public bool isLoaded => Handle != 0;
-        public bool IsValid() => Handle != 0;
     }
 
     public static class SceneManager

@@ -12,7 +12,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Quaternion localRotation { get => _localRotation; set => _localRotation = value.normalized; }
         public Vector3 localScale { get => _localScale; set => _localScale = value; }
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t._parent is not null) t = t._parent; return t; } }
@@ -32,9 +31,9 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => _parent is null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
 
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 up => rotation * Vector3.up;
+        public Vector3 right => rotation * Vector3.right;
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -47,7 +46,6 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
-        public void SetLocalPositionAndRotation(Vector3 position, Quaternion rotation) { _localPosition = position; localRotation = rotation; }
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -60,12 +58,6 @@ namespace UnityEngine
             return Divide(Quaternion.Inverse(_localRotation) * (p - _localPosition), _localScale);
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v)
-        {
-            var local = _localRotation * Vector3.Scale(_localScale, v);
-            return _parent is null ? local : _parent.TransformVector(local);
-        }
         public Vector3 InverseTransformVector(Vector3 v)
         {
             if (_parent is not null) v = _parent.InverseTransformVector(v);
@@ -82,15 +74,6 @@ namespace UnityEngine
             var direction = worldPosition - position;
             if (direction.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(direction, worldUp);
         }
-
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-        public void Rotate(Vector3 eulers, Space relativeTo)
-        {
-            var q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self) localRotation = _localRotation * q;
-            else rotation = q * rotation;
-        }
-        public void Rotate(Vector3 axis, float angle) => localRotation = _localRotation * Quaternion.AngleAxis(angle, axis);
 
         public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
@@ -156,20 +139,15 @@ namespace UnityEngine
             return false;
         }
 
-        public int GetSiblingIndex() => _parent?.Children.IndexOf(this) ?? 0;
-        public void SetSiblingIndex(int index)
+        public void SetAsLastSibling()
         {
             if (_parent is null) return;
             _parent.Children.Remove(this);
-            _parent.Children.Insert(Math.Clamp(index, 0, _parent.Children.Count), this);
+            _parent.Children.Add(this);
         }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public System.Collections.IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
     }
-
-    public enum Space { World, Self }
 
     public sealed class RectTransform : Transform
     {
@@ -212,7 +190,7 @@ namespace UnityEngine
             if (parent is not RectTransform p) return Vector2.zero;
             var pr = p.rect;
             // Unity places the reference at the anchors, shifted by this rect's pivot when anchors are stretched.
-            float ax = Mathf.LerpUnclamped(_anchorMin.x, _anchorMax.x, _pivot.x), ay = Mathf.LerpUnclamped(_anchorMin.y, _anchorMax.y, _pivot.y);
+            float ax = _anchorMin.x + (_anchorMax.x - _anchorMin.x) * _pivot.x, ay = _anchorMin.y + (_anchorMax.y - _anchorMin.y) * _pivot.y;
             return new(pr.x + ax * pr.width, pr.y + ay * pr.height);
         }
 
