@@ -113,20 +113,11 @@ namespace UnityEngine
             return copy;
         }
 
-        public static T[] FindObjectsOfType<T>() where T : Object => LiveOfType<T>().Where(IsActiveObject).ToArray();
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-
         internal static IEnumerable<T> LiveOfType<T>()
         {
             lock (Live) return Live.OfType<T>().Where(o => IsAlive(o as Object)).ToArray();
         }
 
-        private static bool IsActiveObject(Object o) => o switch
-        {
-            GameObject go => go.activeInHierarchy,
-            Component c => c.gameObject != null && c.gameObject.activeInHierarchy,
-            _ => true
-        };
     }
 
     public sealed class GameObject : Object
@@ -144,17 +135,12 @@ namespace UnityEngine
             t.Attach(this);
             Components.Add(t);
         }
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var type in components) AddComponent(type);
-        }
 
         public Transform transform => (Transform)Components[0];
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string value) => tag == value;
-        public SceneManagement.Scene scene => SceneManagement.SceneManager.SceneOf(transform.root.gameObject.SceneHandle);
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && !Destroyed && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
 
@@ -301,7 +287,6 @@ namespace UnityEngine
         public bool CompareTag(string value) => _gameObject.CompareTag(value);
         public override string name { get => _gameObject?.name ?? base.name; set { if (_gameObject is null) base.name = value; else _gameObject.name = value; } }
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-        public T[] GetComponents<T>() => _gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => _gameObject.GetComponentsInChildren<T>(false);

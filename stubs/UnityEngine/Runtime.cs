@@ -182,7 +182,6 @@ namespace UnityEngine.SceneManagement
         };
 
         public static Scene GetActiveScene() => Scenes[ActiveHandle];
-        internal static Scene SceneOf(int handle) => Scenes.TryGetValue(handle, out var s) ? s : default;
 
         // A single-mode load: the objects of the old scene go, those kept by DontDestroyOnLoad stay.
         internal static void Load(string name, int buildIndex)
