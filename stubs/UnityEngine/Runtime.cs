@@ -42,7 +42,6 @@ namespace UnityEngine
     {
         private static readonly string[] BuiltIn = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
         public static int NameToLayer(string name) => Array.IndexOf(BuiltIn, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < BuiltIn.Length ? BuiltIn[layer] ?? string.Empty : string.Empty;
     }
 
     public class YieldInstruction { }
@@ -170,8 +169,6 @@ namespace UnityEngine.SceneManagement
         internal int Handle;
         public string name { get; internal set; }
         public int buildIndex { get; internal set; }
-        public bool isLoaded => Handle != 0;
-        public bool IsValid() => Handle != 0;
     }
 
     public static class SceneManager
@@ -185,7 +182,6 @@ namespace UnityEngine.SceneManagement
         };
 
         public static Scene GetActiveScene() => Scenes[ActiveHandle];
-        internal static Scene SceneOf(int handle) => Scenes.TryGetValue(handle, out var s) ? s : default;
 
         // A single-mode load: the objects of the old scene go, those kept by DontDestroyOnLoad stay.
         internal static void Load(string name, int buildIndex)
