@@ -91,7 +91,7 @@ namespace Il2CppSLZ.Marrow
             Vector3 from = Vector3.ProjectOnPlane(head.forward, Vector3.up), to = Vector3.ProjectOnPlane(forward, Vector3.up);
             if (from.sqrMagnitude > 0.0001f && to.sqrMagnitude > 0.0001f)
             {
-                Quaternion turn = Quaternion.FromToRotation(from, to);
+                Quaternion turn = Quaternion.LookRotation(to) * Quaternion.Inverse(Quaternion.LookRotation(from));
                 Vector3 pivot = head.position;
                 transform.SetPositionAndRotation(pivot + turn * (transform.position - pivot), turn * transform.rotation);
             }
