@@ -2,7 +2,6 @@
 // asset load makes from its manifest data: an avatar body (a humanoid bone tree with its Animator
 // map, the art bone references and a skinned box mesh sized to the avatar's height), a
 // spawnable item with a grip, and the crate's preview mesh.
-using Il2CppSLZ.Marrow.Interaction;
 using Il2CppSLZ.Marrow.Warehouse;
 using UnityEngine;
 

@@ -1,10 +1,9 @@
-// Stand-in for the game's player rig (Il2CppSLZ.Marrow, .Interaction, .Utilities,
+// Stand-in for the game's player rig (Il2CppSLZ.Marrow, .Utilities,
 // Il2CppSLZ.Bonelab, Il2CppSLZ.VRMK): the rig with its head, controllers and hands that the host
 // poses, the worn avatar whose bones follow that pose, grabbing, controller trigger, grip and
 // haptics, swapping the avatar by crate barcode, and the pop-up menu that shows the preferences
 // panel.
 using Il2CppSLZ.Bonelab;
-using Il2CppSLZ.Marrow.Interaction;
 using Il2CppSLZ.Marrow.Utilities;
 using Il2CppSLZ.Marrow.Warehouse;
 using Il2CppSLZ.VRMK;
@@ -193,6 +192,8 @@ namespace Il2CppSLZ.Marrow
         public void Haptic_Tap() => Taps++;
     }
 
+    public class Grip : MonoBehaviour { }
+
     public class Hand : MonoBehaviour
     {
         public Handedness handedness;
@@ -222,11 +223,6 @@ namespace Il2CppSLZ.Marrow
             AttachedObject = null;
         }
     }
-}
-
-namespace Il2CppSLZ.Marrow.Interaction
-{
-    public class Grip : MonoBehaviour { }
 }
 
 namespace Il2CppSLZ.Marrow.Utilities
@@ -361,5 +357,6 @@ namespace Il2CppSLZ.Bonelab
 // Namespaces the mod names in usings without taking a type from them.
 namespace Il2CppSLZ.Marrow.Audio { internal static class Namespace { } }
 namespace Il2CppSLZ.Marrow.Authentication { internal static class Namespace { } }
+namespace Il2CppSLZ.Marrow.Interaction { internal static class Namespace { } }
 namespace Il2CppSLZ.Marrow.Input { internal static class Namespace { } }
 namespace Il2CppSLZ.Marrow.PuppetMasta { internal static class Namespace { } }
