@@ -26,6 +26,7 @@ namespace BoneLib.BoneMenu
 
         public string Name { get; set; }
         public Color Color { get; set; }
+        public Texture2D Logo { get; set; }
         public int MaxElements { get; }
         public Page Parent { get; }
         public List<Element> Elements { get; } = new();
