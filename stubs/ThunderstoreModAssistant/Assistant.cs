@@ -1,0 +1,64 @@
+// Stands in for the mod-manager mod that lists code mods from a package index and installs them:
+// the host lists the code mods, each with a local package file; installing copies the file into
+// the code-mods folder and records the installed version beside it.
+namespace ThunderstoreModAssistant
+{
+    public sealed class CodeModInfo
+    {
+        public string name;
+        public string author;
+        public string version;
+        public string packageFile;
+
+        public CodeModInfo(string name, string author, string version, string packageFile)
+        {
+            this.name = name;
+            this.author = author;
+            this.version = version;
+            this.packageFile = packageFile;
+        }
+
+        internal string InstalledPath => Path.Combine(ThunderstoreParser.ModsDirectory ?? string.Empty, name + ".dll");
+
+        public bool IsInstalled() => ThunderstoreParser.ModsDirectory != null && File.Exists(InstalledPath);
+
+        public bool HasUpdate() =>
+            IsInstalled()
+            && Version.TryParse(version, out var listed)
+            && (!Version.TryParse(ReadInstalledVersion(), out var installed) || installed < listed);
+
+        internal string ReadInstalledVersion() =>
+            File.Exists(InstalledPath + ".version") ? File.ReadAllText(InstalledPath + ".version").Trim() : null;
+    }
+
+    public static class ThunderstoreParser
+    {
+        // The folder the loader reads code mods from; the host sets it.
+        public static string ModsDirectory { get; set; }
+        public static Dictionary<string, CodeModInfo> codeMods = new(StringComparer.OrdinalIgnoreCase);
+    }
+}
+
+namespace ThunderstoreModAssistant.Install
+{
+    public static class InstallManager
+    {
+        public static void InstallMod(CodeModInfo info, bool overwrite)
+        {
+            ArgumentNullException.ThrowIfNull(info);
+            if (ThunderstoreParser.ModsDirectory == null)
+                throw new InvalidOperationException("No code-mods folder is set.");
+            if (info.IsInstalled() && !overwrite && !info.HasUpdate())
+            {
+                Console.WriteLine($"[Thunderstore] {info.name} {info.ReadInstalledVersion()} is already installed");
+                return;
+            }
+            if (!File.Exists(info.packageFile))
+                throw new FileNotFoundException($"The package for {info.name} is missing.", info.packageFile);
+            Directory.CreateDirectory(ThunderstoreParser.ModsDirectory);
+            File.Copy(info.packageFile, info.InstalledPath, true);
+            File.WriteAllText(info.InstalledPath + ".version", info.version ?? string.Empty);
+            Console.WriteLine($"[Thunderstore] installed {info.name} {info.version} by {info.author}; it loads on the next start");
+        }
+    }
+}
