@@ -114,6 +114,29 @@ public sealed class TeldeTecService : IDisposable
         return plan.OrderedMods.Select(mod => Install(mod, cancellationToken)).ToArray();
     }
 
+    /// <summary>
+    /// Answers from a cached page younger than CacheMinutes; when the catalogue cannot be reached,
+    /// an older cached page of the same search is the offline fallback.
+    /// </summary>
+    public async Task<ModIoPage<ModIoMod>> SearchAsync(ModSearchRequest request, CancellationToken cancellationToken = default)
+    {
+        var key = JsonSerializer.Serialize(request) + "|" + _options.TargetPlatform;
+        var cached = await _cache.ReadAsync(key, TimeSpan.FromMinutes(_options.CacheMinutes), cancellationToken).ConfigureAwait(false);
+        if (cached is not null) return cached;
+        try
+        {
+            var page = await _client.SearchAsync(request, cancellationToken).ConfigureAwait(false);
+            await _cache.WriteAsync(key, page, cancellationToken).ConfigureAwait(false);
+            return page;
+        }
+        catch (Exception) when (!cancellationToken.IsCancellationRequested)
+        {
+            var offline = await _cache.ReadAsync(key, TimeSpan.MaxValue, cancellationToken).ConfigureAwait(false);
+            if (offline is null) throw;
+            return offline;
+        }
+    }
+
     public bool CancelDownload(Guid jobId)
     {
         return _downloads.Cancel(jobId);
