@@ -39,15 +39,16 @@ public sealed class ServiceJobTests : IDisposable
     [Fact]
     public async Task Search_asks_the_catalogue_for_this_device_then_answers_from_the_cache()
     {
-        var page = await _h.Service.SearchAsync(new ModSearchRequest("robot"));
+        var page = await _h.Service.SearchAsync(new ModSearchRequest("robot", "Avatar"));
 
         Assert.Equal(["Robot Pack"], page.Data.Select(mod => mod.Name));
         Assert.Equal(7, page.Data[0].Modfile!.Id);
         var request = Assert.Single(_h.Catalogue.Requests);
         Assert.Equal("android", request.Platform);
         Assert.Equal("/v1/mods", request.Uri.AbsolutePath);
+        Assert.Contains("tag=Avatar", request.Uri.Query);
 
-        await _h.Service.SearchAsync(new ModSearchRequest("robot"));
+        await _h.Service.SearchAsync(new ModSearchRequest("robot", "Avatar"));
         Assert.Single(_h.Catalogue.Requests);
     }
 

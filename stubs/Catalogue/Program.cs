@@ -30,7 +30,7 @@ builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, p
 var app = builder.Build();
 var v1 = app.MapGroup("/v1");
 
-v1.MapGet("/mods", (HttpRequest request, string? q, string? creator, string? sort, int? offset, int? limit) =>
+v1.MapGet("/mods", (HttpRequest request, string? q, string? tag, string? creator, string? sort, int? offset, int? limit) =>
 {
     int skip = offset ?? 0, take = limit ?? 100;
     if (skip < 0 || take is < 1 or > 100) return Error(400, "offset must be 0 or more and limit 1-100.");
@@ -41,6 +41,7 @@ v1.MapGet("/mods", (HttpRequest request, string? q, string? creator, string? sor
     var author = (creator ?? string.Empty).Trim('*', ' ');
     var found = mods.Where(mod => terms.All(term => new[] { "name", "name_id", "summary" }
             .Any(field => ((string?)mod[field] ?? string.Empty).Contains(term, StringComparison.OrdinalIgnoreCase))))
+        .Where(mod => string.IsNullOrWhiteSpace(tag) || mod["tags"]!.AsArray().Any(t => string.Equals((string?)t!["name"], tag, StringComparison.OrdinalIgnoreCase)))
         .Where(mod => author.Length == 0 || new[] { "username", "display_name_portal" }
             .Any(field => ((string?)mod["submitted_by"]![field] ?? string.Empty).Contains(author, StringComparison.OrdinalIgnoreCase)));
     var sorted = (order.StartsWith('-') ? found.OrderByDescending(key) : found.OrderBy(key)).ThenBy(mod => Num(mod, "id")).ToList();

@@ -40,6 +40,7 @@ public sealed class ModIoClient : IModIoClient, IDisposable
         var hostedQuery = new Dictionary<string, string?>
         {
             ["q"] = string.IsNullOrWhiteSpace(request.Query) ? null : request.Query.Trim(),
+            ["tag"] = string.IsNullOrWhiteSpace(request.Tag) ? null : request.Tag.Trim(),
             ["creator"] = string.IsNullOrWhiteSpace(request.Creator) ? null : request.Creator.Trim(),
             ["sort"] = SortValue(request.Sort),
             ["offset"] = request.Offset.ToString(),
