@@ -62,7 +62,6 @@ namespace UnityEngine
         {
             if (IsAlive(o) && !PendingDestroy.Contains(o)) PendingDestroy.Add(o);
         }
-        public static void Destroy(Object o, float delay) => Destroy(o);
 
         internal static void FlushDestroyed()
         {
@@ -88,36 +87,10 @@ namespace UnityEngine
             if (IsAlive(go) && go.transform.parent is null) go.SceneHandle = SceneManagement.SceneManager.DontDestroyScene;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            Object copy;
-            if (original is Component c)
-            {
-                var go = (GameObject)c.gameObject.CloneObject(null);
-                copy = go.Components[c.gameObject.Components.IndexOf(c)];
-            }
-            else copy = original.CloneObject(null);
-            var root = (copy as GameObject) ?? (copy as Component)?.gameObject;
-            if (root is not null) { root.name = original.name + "(Clone)"; root.transform.SetParent(parent, false); }
-            return (T)copy;
-        }
-
-        // Non-GameObject objects are copied member by member; game objects copy their whole hierarchy.
-        internal virtual Object CloneObject(GameObject owner)
-        {
-            var copy = (Object)MemberwiseClone();
-            copy.Destroyed = false;
-            copy._id = Interlocked.Increment(ref _nextId);
-            lock (Live) Live.Add(copy);
-            return copy;
-        }
-
         internal static IEnumerable<T> LiveOfType<T>()
         {
             lock (Live) return Live.OfType<T>().Where(o => IsAlive(o as Object)).ToArray();
         }
-
     }
 
     public sealed class GameObject : Object
@@ -150,13 +123,13 @@ namespace UnityEngine
             Behaviour.WithActivation(this, () => _activeSelf = value);
         }
 
-        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-        public Component AddComponent(Type type)
+        public T AddComponent<T>() where T : Component
         {
-            if (type == typeof(Transform)) return transform;
+            var type = typeof(T);
+            if (type == typeof(Transform)) return (T)(Component)transform;
             if (type == typeof(RectTransform) || UI.Graphic.NeedsRect(type)) EnsureRectTransform();
-            if (type == typeof(RectTransform)) return transform;
-            var component = (Component)Activator.CreateInstance(type, true);
+            if (type == typeof(RectTransform)) return (T)(Component)transform;
+            var component = (T)Activator.CreateInstance(type, true);
             component.Attach(this);
             Components.Add(component);
             (component as Behaviour)?.OnAdded();
@@ -171,11 +144,10 @@ namespace UnityEngine
             rect.Attach(this);
             rect.TakeOver(old);
             Components[0] = rect;
-            old.Destroyed = true;
+            old.MarkDestroyed();
         }
 
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault(c => IsAlive(c as Object));
-        public Component GetComponent(Type type) => Components.FirstOrDefault(c => IsAlive(c) && type.IsInstanceOfType(c));
         public T[] GetComponents<T>() => Components.OfType<T>().Where(c => IsAlive(c as Object)).ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -256,24 +228,6 @@ namespace UnityEngine
             }
             MarkDestroyed();
         }
-
-        internal override Object CloneObject(GameObject owner)
-        {
-            var copy = new GameObject(name) { layer = layer, hideFlags = hideFlags, _activeSelf = false };
-            if (transform is RectTransform) copy.EnsureRectTransform();
-            transform.CopyPoseTo(copy.transform);
-            foreach (var c in Components.Skip(1))
-            {
-                var cc = (Component)c.CloneObject(copy);
-                cc.Attach(copy);
-                copy.Components.Add(cc);
-            }
-            foreach (var child in transform.Children)
-                ((GameObject)child.gameObject.CloneObject(null)).transform.SetParent(copy.transform, false);
-            foreach (var b in copy.Components.OfType<Behaviour>()) b.ResetLifecycle();
-            if (_activeSelf) copy.SetActive(true);
-            return copy;
-        }
     }
 
     public class Component : Object
@@ -324,7 +278,6 @@ namespace UnityEngine
 
         internal virtual void OnAdded() => Sync();
         internal void BeforeRemoved() { if (Enabled) { Enabled = false; Notify(MonoBehaviour.Magic.OnDisable); } }
-        internal void ResetLifecycle() { Awoken = Started = Enabled = false; }
 
         // Brings Awake/OnEnable/OnDisable in line with the current active state, as Unity does.
         internal void Sync()
