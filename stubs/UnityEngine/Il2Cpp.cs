@@ -1,15 +1,13 @@
-// Stand-in for the Unity engine's IL2CPP interop layer: the arrays, lists and delegates the code indexes, enumerates and converts.
+// Stand-in for the Unity engine's IL2CPP interop layer: the arrays and delegates the code indexes, enumerates and converts.
 using System.Collections;
-using Il2CppInterop.Runtime.InteropTypes;
 
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 {
-    public abstract class Il2CppArrayBase<T> : Il2CppObjectBase, IEnumerable<T>
+    public abstract class Il2CppArrayBase<T> : IEnumerable<T>
     {
         private readonly T[] _items;
         protected Il2CppArrayBase(T[] items) => _items = items;
         public int Length => _items.Length;
-        public int Count => _items.Length;
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
@@ -23,7 +21,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public static implicit operator Il2CppStructArray<T>(T[] items) => items is null ? null : new(items);
     }
 
-    public sealed class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
+    public sealed class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : class
     {
         public Il2CppReferenceArray(long size) : base(new T[size]) { }
         public Il2CppReferenceArray(T[] items) : base((T[])items.Clone()) { }
@@ -33,28 +31,12 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 
 namespace Il2CppSystem
 {
-    public sealed class Action<T> : Object
+    public sealed class Action<T>
     {
         private readonly System.Action<T> _target;
         private Action(System.Action<T> target) => _target = target;
         public void Invoke(T value) => _target(value);
         public static implicit operator Action<T>(System.Action<T> target) => target is null ? null : new(target);
-    }
-}
-
-namespace Il2CppSystem.Collections.Generic
-{
-    public class List<T> : Object, IEnumerable<T>
-    {
-        private readonly System.Collections.Generic.List<T> _items = new();
-        public int Count => _items.Count;
-        public T this[int index] { get => _items[index]; set => _items[index] = value; }
-        public void Add(T item) => _items.Add(item);
-        public bool Remove(T item) => _items.Remove(item);
-        public bool Contains(T item) => _items.Contains(item);
-        public void Clear() => _items.Clear();
-        public System.Collections.Generic.IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
 }
 

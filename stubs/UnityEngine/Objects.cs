@@ -1,22 +1,5 @@
 // Stand-in for the Unity engine: objects, game objects, components and behaviours, with Unity's destroyed-equals-null rule.
 using System.Reflection;
-using Il2CppInterop.Runtime.InteropTypes;
-
-namespace Il2CppInterop.Runtime.InteropTypes
-{
-    public abstract class Il2CppObjectBase
-    {
-        public T TryCast<T>() where T : class => this as T;
-        public T Cast<T>() where T : class => this as T ?? throw new InvalidCastException($"{GetType().FullName} is not {typeof(T).FullName}");
-    }
-}
-
-namespace Il2CppSystem
-{
-    public class Object : Il2CppObjectBase
-    {
-    }
-}
 
 namespace UnityEngine
 {
@@ -29,7 +12,7 @@ namespace UnityEngine
 
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
-    public class Object : Il2CppSystem.Object
+    public class Object
     {
         private static int _nextId;
         internal static readonly HashSet<Object> Live = new();
