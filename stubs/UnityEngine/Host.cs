@@ -5,30 +5,27 @@ namespace UnityEngine
     {
         public static string PersistentDataPath { set => Application.persistentDataPath = value; }
 
-        // Start of a frame: advance the clocks, run Update on active behaviours, resume coroutines.
+        // Start of a frame: objects destroyed last frame go, the clocks advance, coroutines resume.
         public static void Frame(float deltaTime)
         {
             Object.FlushDestroyed();
-            Time.deltaTime = Time.unscaledDeltaTime = deltaTime;
-            Time.time += deltaTime;
+            Time.unscaledDeltaTime = deltaTime;
             Time.unscaledTimeAsDouble += deltaTime;
             Time.frameCount++;
-            MonoBehaviour.RunUpdate(MonoBehaviour.Magic.Update);
-            Coroutine.Step(false);
+            Coroutine.Step();
         }
 
-        // After the host's update calls: LateUpdate on active behaviours.
-        public static void LateFrame() => MonoBehaviour.RunUpdate(MonoBehaviour.Magic.LateUpdate);
+        // End of the update loop: objects destroyed during it go.
+        public static void LateFrame() => Object.FlushDestroyed();
 
-        // Right before the (absent) render: objects destroyed this frame go, then the before-render callbacks and end-of-frame waits run.
+        // Right before the (absent) render: objects destroyed so far go, then the before-render callbacks run.
         public static void RaiseBeforeRender()
         {
             Object.FlushDestroyed();
             Application.RaiseBeforeRender();
-            Coroutine.Step(true);
         }
 
-        public static Coroutine StartCoroutine(System.Collections.IEnumerator routine) => Coroutine.Start(routine, null);
+        public static Coroutine StartCoroutine(System.Collections.IEnumerator routine) => Coroutine.Start(routine);
         public static void StopCoroutine(Coroutine routine) => Coroutine.Stop(routine);
 
         public static void LoadScene(string name, int buildIndex)

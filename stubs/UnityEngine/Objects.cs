@@ -1,6 +1,4 @@
 // Stand-in for the Unity engine: objects, game objects, components and behaviours, with Unity's destroyed-equals-null rule.
-using System.Reflection;
-
 namespace UnityEngine
 {
     [Flags]
@@ -26,7 +24,6 @@ namespace UnityEngine
         public virtual string name { get => _name; set => _name = value ?? string.Empty; }
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => _id;
-        public override string ToString() => $"{name} ({GetType().Name})";
 
         internal static bool IsAlive(Object o) => o is not null && !o.Destroyed;
         public static implicit operator bool(Object o) => IsAlive(o);
@@ -82,7 +79,6 @@ namespace UnityEngine
         internal int SceneHandle;
         private bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -93,18 +89,13 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string value) => tag == value;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && !Destroyed && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
 
-        public void SetActive(bool value)
-        {
-            if (value == _activeSelf) return;
-            Behaviour.WithActivation(this, () => _activeSelf = value);
-        }
+        public void SetActive(bool value) => _activeSelf = value;
 
         public T AddComponent<T>() where T : Component
         {
@@ -115,7 +106,6 @@ namespace UnityEngine
             var component = (T)Activator.CreateInstance(type, true);
             component.Attach(this);
             Components.Add(component);
-            (component as Behaviour)?.OnAdded();
             return component;
         }
 
@@ -132,9 +122,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault(c => IsAlive(c as Object));
         public T[] GetComponents<T>() => Components.OfType<T>().Where(c => IsAlive(c as Object)).ToArray();
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var result = new List<T>();
@@ -201,14 +189,9 @@ namespace UnityEngine
         internal override void DestroyNow()
         {
             if (Destroyed) return;
-            Behaviour.WithActivation(this, () => _activeSelf = false);
             foreach (var child in transform.Children.ToArray()) child.gameObject.DestroyNow();
             transform.Detach();
-            foreach (var c in Components.ToArray())
-            {
-                if (c is MonoBehaviour { Awoken: true } b) b.Call(MonoBehaviour.Magic.OnDestroy);
-                c.MarkDestroyed();
-            }
+            foreach (var c in Components) c.MarkDestroyed();
             MarkDestroyed();
         }
     }
@@ -216,27 +199,18 @@ namespace UnityEngine
     public class Component : Object
     {
         private GameObject _gameObject;
-        internal virtual void Attach(GameObject owner) => _gameObject = owner;
+        internal void Attach(GameObject owner) => _gameObject = owner;
 
         public GameObject gameObject => _gameObject;
         public Transform transform => _gameObject?.transform;
-        public string tag { get => _gameObject.tag; set => _gameObject.tag = value; }
-        public bool CompareTag(string value) => _gameObject.CompareTag(value);
         public override string name { get => _gameObject?.name ?? base.name; set { if (_gameObject is null) base.name = value; else _gameObject.name = value; } }
         public T GetComponent<T>() => _gameObject.GetComponent<T>();
-        public T GetComponentInChildren<T>() => _gameObject.GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => _gameObject.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>() => _gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _gameObject.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => _gameObject.GetComponentInParent<T>(includeInactive);
 
         internal override void DestroyNow()
         {
-            if (Destroyed) return;
-            if (this is Transform) return;
-            if (this is Behaviour b) b.BeforeRemoved();
-            if (this is MonoBehaviour { Awoken: true } m) m.Call(MonoBehaviour.Magic.OnDestroy);
+            if (Destroyed || this is Transform) return;
             _gameObject?.Components.Remove(this);
             MarkDestroyed();
         }
@@ -244,91 +218,17 @@ namespace UnityEngine
 
     public class Behaviour : Component
     {
-        private bool _enabled = true;
-        internal bool Awoken, Started, Enabled;
-
-        public bool enabled
-        {
-            get => _enabled;
-            set
-            {
-                if (_enabled == value) return;
-                _enabled = value;
-                Sync();
-            }
-        }
-        public bool isActiveAndEnabled => _enabled && gameObject != null && gameObject.activeInHierarchy;
-
-        internal virtual void OnAdded() => Sync();
-        internal void BeforeRemoved() { if (Enabled) { Enabled = false; Notify(MonoBehaviour.Magic.OnDisable); } }
-
-        // Brings Awake/OnEnable/OnDisable in line with the current active state, as Unity does.
-        internal void Sync()
-        {
-            if (Destroyed || gameObject is null) return;
-            bool active = gameObject.activeInHierarchy;
-            if (active && !Awoken) { Awoken = true; Notify(MonoBehaviour.Magic.Awake); }
-            bool now = active && _enabled;
-            if (now == Enabled) return;
-            Enabled = now;
-            Notify(now ? MonoBehaviour.Magic.OnEnable : MonoBehaviour.Magic.OnDisable);
-        }
-
-        private void Notify(MonoBehaviour.Magic m) => (this as MonoBehaviour)?.Call(m);
-
-        internal static void WithActivation(GameObject root, Action change)
-        {
-            change();
-            foreach (var b in root.GetComponentsInChildren<Behaviour>(true)) b.Sync();
-        }
+        public bool enabled { get; set; } = true;
+        public bool isActiveAndEnabled => enabled && gameObject != null && gameObject.activeInHierarchy;
     }
 
+    // No behaviour in the code defines Unity's message methods, so none are called.
     public class MonoBehaviour : Behaviour
     {
-        internal enum Magic { Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy }
-        private static readonly Dictionary<Type, MethodInfo[]> MagicCache = new();
-
-        public Coroutine StartCoroutine(System.Collections.IEnumerator routine) => Coroutine.Start(routine, this);
-        public void StopCoroutine(Coroutine routine) => Coroutine.Stop(routine);
-
-        internal void Call(Magic m)
-        {
-            var method = MagicMethods(GetType())[(int)m];
-            if (method is null) return;
-            try { method.Invoke(this, null); }
-            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-        }
-
-        internal bool Has(Magic m) => MagicMethods(GetType())[(int)m] is not null;
-
-        private static MethodInfo[] MagicMethods(Type type)
-        {
-            lock (MagicCache)
-            {
-                if (MagicCache.TryGetValue(type, out var found)) return found;
-                var names = Enum.GetNames<Magic>();
-                var methods = new MethodInfo[names.Length];
-                for (var t = type; t is not null && t != typeof(MonoBehaviour); t = t.BaseType)
-                    for (var i = 0; i < names.Length; i++)
-                        methods[i] ??= t.GetMethod(names[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, Type.EmptyTypes);
-                return MagicCache[type] = methods;
-            }
-        }
-
-        internal static void RunUpdate(Magic m)
-        {
-            foreach (var b in LiveOfType<MonoBehaviour>())
-            {
-                if (!IsAlive(b) || !b.isActiveAndEnabled) continue;
-                if (!b.Started) { b.Started = true; b.Call(Magic.Start); }
-                if (IsAlive(b) && b.isActiveAndEnabled) b.Call(m);
-            }
-        }
     }
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)Activator.CreateInstance(typeof(T), true);
     }
 
     public static class Resources

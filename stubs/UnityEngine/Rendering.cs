@@ -75,15 +75,9 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
 
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? string.Empty; }
-        public Material(Material source)
-        {
-            shader = source.shader; name = source.name; renderQueue = source.renderQueue;
-            foreach (var pair in source._values) _values[pair.Key] = pair.Value;
-        }
 
         public bool HasProperty(string name) => shader is not null && Array.IndexOf(shader.Properties, name) >= 0;
         public void SetColor(string name, Color value) => _values[name] = value;
-        public void SetColor(int id, Color value) => SetColor(Shader.PropertyName(id), value);
         public void SetInt(string name, int value) => _values[name] = value;
         public void SetTexture(string name, Texture value) => _values[name] = value;
     }
@@ -138,7 +132,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
 
         public Material sharedMaterial
         {
@@ -235,7 +228,6 @@ namespace UnityEngine
         private Color32[] _pixels;
         public TextureFormat format { get; }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
             this.width = width; this.height = height; this.format = format;
@@ -247,7 +239,7 @@ namespace UnityEngine
             get
             {
                 if (_white) return _white;
-                _white = new Texture2D(4, 4) { name = "UnityWhite", hideFlags = HideFlags.DontUnloadUnusedAsset };
+                _white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityWhite", hideFlags = HideFlags.DontUnloadUnusedAsset };
                 Array.Fill(_white._pixels, new Color32(255, 255, 255, 255));
                 _white._pixels = null;
                 return _white;
@@ -347,14 +339,13 @@ namespace UnityEngine
     public sealed class RenderTexture : Texture
     {
         public int depth { get; }
-        public RenderTextureFormat format { get; }
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
         public int antiAliasing { get; set; } = 1;
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
-            this.width = width; this.height = height; this.depth = depth; this.format = format;
+            this.width = width; this.height = height;
         }
         // There is no GPU: creating and releasing the texture have nothing to allocate.
         public bool Create() => true;

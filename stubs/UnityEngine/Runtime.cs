@@ -10,16 +10,15 @@ namespace UnityEngine
 {
     public static class Time
     {
-        public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
-        public static float unscaledTime => (float)unscaledTimeAsDouble;
         public static double unscaledTimeAsDouble { get; internal set; }
+        public static float unscaledTime => (float)unscaledTimeAsDouble;
         public static float unscaledDeltaTime { get; internal set; }
+        // The host's clock stands in for the wall clock, so a replayed run sees the same times.
         public static float realtimeSinceStartup => (float)unscaledTimeAsDouble;
         public static int frameCount { get; internal set; }
     }
 
-    public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, Android = 11 }
+    public enum RuntimePlatform { Android = 11 }
 
     public static class Application
     {
@@ -30,132 +29,57 @@ namespace UnityEngine
         internal static void RaiseBeforeRender() => onBeforeRender?.Invoke();
     }
 
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("[Error] " + message);
-        public static void LogException(Exception exception) => Console.Error.WriteLine("[Exception] " + exception);
-    }
-
     public static class LayerMask
     {
         private static readonly string[] BuiltIn = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
         public static int NameToLayer(string name) => Array.IndexOf(BuiltIn, name);
     }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float Seconds;
-        public WaitForSeconds(float seconds) => Seconds = seconds;
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-    public abstract class CustomYieldInstruction : System.Collections.IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private readonly float _seconds;
-        private double _until = -1;
-        public WaitForSecondsRealtime(float seconds) => _seconds = seconds;
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (_until < 0) _until = Time.unscaledTimeAsDouble + _seconds;
-                return Time.unscaledTimeAsDouble < _until;
-            }
-        }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) => _predicate = predicate;
-        public override bool keepWaiting => !_predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) => _predicate = predicate;
-        public override bool keepWaiting => _predicate();
-    }
-
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         private static readonly List<Coroutine> Running = new();
         private readonly Stack<System.Collections.IEnumerator> _stack = new();
-        private readonly MonoBehaviour _owner;
         private object _wait;
-        private float _resumeAt;
-        internal bool Done;
-
-        private Coroutine(System.Collections.IEnumerator routine, MonoBehaviour owner)
-        {
-            _stack.Push(routine);
-            _owner = owner;
-        }
+        private bool _done;
 
         // Like Unity, a new coroutine runs at once up to its first yield.
-        internal static Coroutine Start(System.Collections.IEnumerator routine, MonoBehaviour owner)
+        internal static Coroutine Start(System.Collections.IEnumerator routine)
         {
-            if (routine is null) throw new ArgumentNullException(nameof(routine));
-            var c = new Coroutine(routine, owner);
+            ArgumentNullException.ThrowIfNull(routine);
+            var c = new Coroutine();
+            c._stack.Push(routine);
             lock (Running) Running.Add(c);
             c.Advance();
             return c;
         }
 
-        internal static void Stop(Coroutine c) { if (c is not null) c.Done = true; }
+        internal static void Stop(Coroutine c) { if (c is not null) c._done = true; }
 
-        internal static void Step(bool endOfFrame)
+        // Once a frame: every routine resumes unless it waits for another coroutine still running.
+        internal static void Step()
         {
             Coroutine[] snapshot;
-            lock (Running) { Running.RemoveAll(c => c.Done); snapshot = Running.ToArray(); }
+            lock (Running) { Running.RemoveAll(c => c._done); snapshot = Running.ToArray(); }
             foreach (var c in snapshot)
-            {
-                if (c.Done) continue;
-                if (c._owner is not null && !c._owner.isActiveAndEnabled) { c.Done = true; continue; }
-                if (c.Ready(endOfFrame)) c.Advance();
-            }
+                if (!c._done && c._wait is not Coroutine { _done: false }) c.Advance();
         }
-
-        private bool Ready(bool endOfFrame) => _wait switch
-        {
-            WaitForEndOfFrame => endOfFrame,
-            _ when endOfFrame => false,
-            WaitForSeconds => Time.time >= _resumeAt,
-            Coroutine other => other.Done,
-            _ => true
-        };
 
         private void Advance()
         {
-            while (!Done)
+            while (!_done)
             {
                 var top = _stack.Peek();
                 bool moved;
                 try { moved = top.MoveNext(); }
-                catch (Exception e) { Debug.LogException(e); Done = true; return; }
+                catch (Exception e) { Console.Error.WriteLine("Coroutine failed: " + e); _done = true; return; }
                 if (!moved)
                 {
                     _stack.Pop();
-                    if (_stack.Count == 0) Done = true;
+                    if (_stack.Count == 0) _done = true;
                     continue;
                 }
                 _wait = top.Current;
                 if (_wait is System.Collections.IEnumerator nested) { _stack.Push(nested); continue; }
-                if (_wait is WaitForSeconds w) _resumeAt = Time.time + w.Seconds;
                 return;
             }
         }

@@ -28,22 +28,12 @@ namespace UnityEngine
             get => _parent is null ? _localRotation : _parent.rotation * _localRotation;
             set => _localRotation = (_parent is null ? value : Quaternion.Inverse(_parent.rotation) * value).normalized;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 lossyScale => _parent is null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
 
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
         public Vector3 right => rotation * Vector3.right;
-
-        public Matrix4x4 localToWorldMatrix
-        {
-            get
-            {
-                var local = Matrix4x4.TRS(_localPosition, _localRotation, _localScale);
-                return _parent is null ? local : _parent.localToWorldMatrix * local;
-            }
-        }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
 
@@ -67,14 +57,6 @@ namespace UnityEngine
         private static Vector3 Divide(Vector3 v, Vector3 s) =>
             new(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
 
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            var direction = worldPosition - position;
-            if (direction.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(direction, worldUp);
-        }
-
         public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -84,13 +66,10 @@ namespace UnityEngine
             Vector3 p = position, s = lossyScale;
             Quaternion r = rotation;
             var scene = root.gameObject.SceneHandle;
-            Behaviour.WithActivation(gameObject, () =>
-            {
-                _parent?.Children.Remove(this);
-                _parent = newParent;
-                newParent?.Children.Add(this);
-                if (newParent is null) gameObject.SceneHandle = scene;
-            });
+            _parent?.Children.Remove(this);
+            _parent = newParent;
+            newParent?.Children.Add(this);
+            if (newParent is null) gameObject.SceneHandle = scene;
             if (!worldPositionStays) return;
             position = p;
             rotation = r;
@@ -162,7 +141,7 @@ namespace UnityEngine
         // The pivot's offset from the anchor reference point, which sits between the anchors in the parent rect.
         public Vector2 anchoredPosition
         {
-            get => (Vector2)localPosition - AnchorReference();
+            get => new Vector2(localPosition.x, localPosition.y) - AnchorReference();
             set { var r = AnchorReference(); localPosition = new Vector3(r.x + value.x, r.y + value.y, localPosition.z); }
         }
 
