@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine: vectors, quaternions, matrices, colours, bounds, rects and Mathf with real maths.
+// Stand-in for the Unity engine: vectors, quaternions, colours, bounds, rects, planes and Mathf with real maths.
 namespace UnityEngine
 {
     public struct Vector2
@@ -41,17 +41,13 @@ namespace UnityEngine
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) { t = Mathf.Clamp01(t); return a + (b - a) * t; }
         public static Vector3 Scale(Vector3 a, Vector3 b) => new(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static Vector3 Project(Vector3 v, Vector3 n) { var d = Dot(n, n); return d < 1e-15f ? zero : n * (Dot(v, n) / d); }
-        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
-        public static Vector3 Min(Vector3 a, Vector3 b) => new(MathF.Min(a.x, b.x), MathF.Min(a.y, b.y), MathF.Min(a.z, b.z));
-        public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
+        public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) { var d = Dot(n, n); return d < 1e-15f ? v : v - n * (Dot(v, n) / d); }
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => new(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
-        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
     public struct Vector4
@@ -80,7 +76,7 @@ namespace UnityEngine
             return v + q.w * t + Vector3.Cross(u, t);
         }
 
-        public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
+        private static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
         public Quaternion normalized
         {
@@ -145,7 +141,7 @@ namespace UnityEngine
             return FromBasis(r, u, f);
         }
 
-        internal static Quaternion FromBasis(Vector3 r, Vector3 u, Vector3 f)
+        private static Quaternion FromBasis(Vector3 r, Vector3 u, Vector3 f)
         {
             // Rotation matrix columns are r, u, f.
             float m00 = r.x, m01 = u.x, m02 = f.x, m10 = r.y, m11 = u.y, m12 = f.y, m20 = r.z, m21 = u.z, m22 = f.z;
@@ -174,10 +170,9 @@ namespace UnityEngine
             return q.normalized;
         }
 
-
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-        public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
+        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
         {
+            t = Mathf.Clamp01(t);
             a = a.normalized; b = b.normalized;
             var d = Dot(a, b);
             if (d < 0) { b = new(-b.x, -b.y, -b.z, -b.w); d = -d; }
@@ -188,9 +183,6 @@ namespace UnityEngine
             var sb = MathF.Sin(t * theta) / MathF.Sin(theta);
             return new(a.x * sa + b.x * sb, a.y * sa + b.y * sb, a.z * sa + b.z * sb, a.w * sa + b.w * sb);
         }
-
-
-
     }
 
     public struct Color
@@ -224,18 +216,20 @@ namespace UnityEngine
         public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
-        public void SetMinMax(Vector3 min, Vector3 max) { extents = (max - min) * 0.5f; center = min + extents; }
-        public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
+        public void Encapsulate(Vector3 p)
+        {
+            Vector3 lo = min, hi = max;
+            lo = new(MathF.Min(lo.x, p.x), MathF.Min(lo.y, p.y), MathF.Min(lo.z, p.z));
+            hi = new(MathF.Max(hi.x, p.x), MathF.Max(hi.y, p.y), MathF.Max(hi.z, p.z));
+            extents = (hi - lo) * 0.5f;
+            center = lo + extents;
+        }
     }
 
     public struct Rect
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
-        public float xMin => x;
-        public float yMin => y;
-        public float xMax => x + width;
-        public float yMax => y + height;
     }
 
     public struct Plane
@@ -268,7 +262,7 @@ namespace UnityEngine
         public static float Clamp01(float v) => v < 0 ? 0 : v > 1 ? 1 : v;
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
-        public static float DeltaAngle(float current, float target)
+        private static float DeltaAngle(float current, float target)
         {
             var d = Repeat(target - current, 360f);
             return d > 180f ? d - 360f : d;
@@ -284,11 +278,8 @@ namespace UnityEngine
         }
     }
 
+    // Named by an alias in the code; none of its members is called.
     public static class Random
     {
-        private static readonly System.Random Source = new();
-        public static float value => (float)Source.NextDouble();
-        public static float Range(float min, float max) => min + (float)Source.NextDouble() * (max - min);
-        public static int Range(int min, int max) => max <= min ? min : Source.Next(min, max);
     }
 }

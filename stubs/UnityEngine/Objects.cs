@@ -149,25 +149,6 @@ namespace UnityEngine
             return default;
         }
 
-        public static GameObject Find(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return null;
-            var path = name.TrimStart('/');
-            var first = path.Split('/')[0];
-            var rest = path.Length > first.Length ? path[(first.Length + 1)..] : null;
-            foreach (var go in LiveOfType<GameObject>())
-            {
-                if (!go.activeInHierarchy) continue;
-                if (rest is null && go.name == name) return go;
-                if (rest is not null && go.transform.parent is null && go.name == first)
-                {
-                    var found = go.transform.Find(rest);
-                    if (found is not null && found.gameObject.activeInHierarchy) return found.gameObject;
-                }
-            }
-            return null;
-        }
-
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());

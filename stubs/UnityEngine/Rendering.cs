@@ -277,8 +277,6 @@ namespace UnityEngine
             }
         }
 
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             _ = Readable;
@@ -297,8 +295,7 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        public static bool LoadImage(this Texture2D tex, byte[] data) => tex.LoadEncoded(data, false);
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => tex.LoadEncoded(data, markNonReadable);
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable = false) => tex.LoadEncoded(data, markNonReadable);
     }
 
     internal static class ImageHeader
@@ -362,7 +359,7 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
             if (texture is null) throw new ArgumentNullException(nameof(texture));
-            if (rect.xMin < 0 || rect.yMin < 0 || rect.xMax > texture.width || rect.yMax > texture.height)
+            if (rect.x < 0 || rect.y < 0 || rect.x + rect.width > texture.width || rect.y + rect.height > texture.height)
                 throw new ArgumentException("The sprite rect lies outside the texture.");
             return new Sprite { texture = texture, rect = rect };
         }

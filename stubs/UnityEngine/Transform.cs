@@ -57,7 +57,6 @@ namespace UnityEngine
         private static Vector3 Divide(Vector3 v, Vector3 s) =>
             new(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             if (ReferenceEquals(newParent, _parent)) return;
@@ -99,17 +98,6 @@ namespace UnityEngine
             other._localPosition = _localPosition;
             other._localRotation = _localRotation;
             other._localScale = _localScale;
-        }
-
-        public Transform Find(string path)
-        {
-            var t = this;
-            foreach (var part in path.Split('/'))
-            {
-                t = t.Children.FirstOrDefault(c => c.name == part);
-                if (t is null) return null;
-            }
-            return t;
         }
 
         public bool IsChildOf(Transform parent)
