@@ -85,7 +85,7 @@ namespace UnityEngine
     public class Mesh : Object
     {
         private Vector3[] _vertices = Array.Empty<Vector3>();
-        public Bounds bounds { get; set; }
+        public Bounds bounds { get; private set; }
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set { _vertices = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); RecalculateBounds(); } }
         public int[] triangles { get; set; } = Array.Empty<int>();
         public Color[] colors { get; set; } = Array.Empty<Color>();
