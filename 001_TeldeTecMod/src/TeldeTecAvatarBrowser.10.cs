@@ -6,7 +6,6 @@ using System.Numerics;
 using System.Threading.Tasks;
 using TeldeTec.Interaction;
 using TeldeTec.Models;
-using TeldeTec.Services;
 using BoneLib;
 using Il2CppSLZ.Marrow;
 using Il2CppTMPro;

@@ -1,6 +1,5 @@
 using TeldeTec.Interaction;
 using TeldeTec.Models;
-using TeldeTec.Mod.Networking;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -104,7 +103,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
 
     private void MovePortalLevel(int direction)
     {
-        if (_portalPlacementStage != PortalPlacementStage.Idle || _activePortal is not null)
+        if (_portalPlacementStage != PortalPlacementStage.None || _activePortal is not null)
         {
             return;
         }
@@ -450,7 +449,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
 
     private void TickPortals()
     {
-        if (_portalPlacementStage != PortalPlacementStage.Idle)
+        if (_portalPlacementStage != PortalPlacementStage.None)
         {
             TickPortalPlacement();
         }

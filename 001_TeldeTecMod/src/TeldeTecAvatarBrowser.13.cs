@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
 using TeldeTec.Interaction;
-using TeldeTec.Presentation;
 using Il2CppSLZ.Marrow.Audio;
 using Il2CppSLZ.Marrow.SceneStreaming;
 using Il2CppSLZ.Marrow.Warehouse;

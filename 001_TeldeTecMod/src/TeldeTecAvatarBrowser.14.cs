@@ -1,6 +1,4 @@
-using TeldeTec.Core;
 using TeldeTec.Downloads;
-using TeldeTec.Fusion;
 using TeldeTec.Interaction;
 using BoneLib.BoneMenu;
 using LabFusion;
@@ -153,7 +151,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         // The minimap capture camera is switched off whenever the minimap is hidden, so it does
         // not keep rendering in the background.
         if (_miniMapPage?.activeSelf == true) TickMiniMap(); else if (_miniMapCaptureCamera?.enabled == true) _miniMapCaptureCamera.enabled = false;
-        if (_portalPlacementStage != PortalPlacementStage.Inactive || _activePortal != null) TickPortals();
+        if (_portalPlacementStage != PortalPlacementStage.None || _activePortal != null) TickPortals();
         if (_pendingPortalLevelModId != 0L) TickPortalLevelDownload();
         if (_notificationsPage?.activeSelf == true) RefreshNotificationCenter();
     }

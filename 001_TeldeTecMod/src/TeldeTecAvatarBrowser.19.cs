@@ -15,7 +15,6 @@ using Il2CppSLZ.Marrow.Utilities;
 using Il2CppSLZ.Marrow.Warehouse;
 using Il2CppTMPro;
 using BoneLib.Marrow;
-using RuntimePlayMode = TeldeTec.Mod.TeldeTecRuntime.PlayMode;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -66,8 +65,6 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         WorldEntrance,
         FusionServerEntrance
     }
-
-    private sealed partial record LoadedCodeModSnapshot;
 
     private enum CodeModCatalogMode
     {

@@ -449,31 +449,6 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
         RefreshVisiblePage();
     }
 
-    public void OpenKeyboard()
-    {
-        if (_root == null || _hub == null || _browser == null || _keyboardPage == null)
-        {
-            return;
-        }
-
-        _hub.SetActive(false);
-        _browser.SetActive(false);
-        _hologramCarousel?.SetVisible(false);
-        // The previous view is saved so that leaving the keyboard can return to the page that
-        // opened it.
-        _viewStateBeforeKeyboard = _viewState;
-        _viewState = AvatarBrowserViewState.Keyboard;
-        _keyboard.Load(_query);
-        RefreshKeyboard();
-        _keyboardPage.SetActive(true);
-        StartHologramProjection();
-        // Touches that are already in contact must lift first, so the finger that opened the
-        // keyboard can't press a key at once.
-        RequireInputRearm(releaseActiveFlicks: true);
-        _hubControlsReadyAt = Time.unscaledTime +
-            (_preferences.ReducedMotion ? 0f : OpeningSettleSeconds);
-    }
-
     public void Select(string identity)
     {
         AvatarEntry entry = _entries.FirstOrDefault(item => string.Equals(

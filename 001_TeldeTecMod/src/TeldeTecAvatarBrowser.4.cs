@@ -5,7 +5,6 @@ using TeldeTec.Avatars;
 using TeldeTec.Downloads;
 using TeldeTec.Models;
 using TeldeTec.Interaction;
-using TeldeTec.Monetization;
 using TeldeTec.Persistence;
 using Il2CppInterop.Runtime;
 using Il2CppSLZ.Marrow;

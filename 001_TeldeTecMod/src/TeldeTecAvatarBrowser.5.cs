@@ -10,7 +10,6 @@ using TeldeTec.Configuration;
 using TeldeTec.Downloads;
 using TeldeTec.Models;
 using TeldeTec.Persistence;
-using TeldeTec.SDK.ModIoModNetworker;
 using BoneLib.BoneMenu;
 using Il2CppSLZ.Marrow.Warehouse;
 using MelonLoader;
@@ -19,11 +18,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using TeldeTec.Interaction;
-using InteractionAvatarEntry = TeldeTec.Interaction.AvatarEntry;
-using InteractionAvatarPage = TeldeTec.Interaction.AvatarPage;
-using InteractionAvatarSort = TeldeTec.Interaction.AvatarSort;
 using InteractionAvatarBrowserViewState = TeldeTec.Interaction.AvatarBrowserViewState;
-using BrowserUiColors = TeldeTec.Interaction.AvatarBrowserUiColors;
 
 namespace TeldeTec.Mod;
 

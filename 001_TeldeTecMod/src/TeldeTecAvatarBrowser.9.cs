@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TeldeTec.Permissions;
 using MelonLoader;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Interaction;
@@ -17,11 +16,6 @@ using Il2CppTMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using TeldeTec.Interaction;
-using TeldeTec.Mod.Assets;
-using TeldeTec.Managers;
-using TeldeTec.MonkeyMap.Models;
-using TeldeTec.MonkeyMap.Portal;
-using TeldeTec.MonkeyMap.Search;
 namespace TeldeTec.Mod
 {
     internal sealed partial class TeldeTecAvatarBrowser : IDisposable

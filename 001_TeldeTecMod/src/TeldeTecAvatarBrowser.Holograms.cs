@@ -2,9 +2,7 @@
 
 using System;
 using System.Linq;
-using TeldeTec.Core;
 using TeldeTec.Interaction;
-using TeldeTec.ModIo;
 using BoneLib;
 using Il2CppTMPro;
 using MelonLoader;

@@ -221,7 +221,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     /// Portal placement starts explicitly as Closed, so no placement pointer or stage is active
     /// until one is begun.
     /// </summary>
-    private PortalPlacementStage _portalPlacementStage = PortalPlacementStage.Closed;
+    private PortalPlacementStage _portalPlacementStage = PortalPlacementStage.None;
     private PortalEndpoint? _pendingPortalEntrance;
     private PortalLinkState _activePortal;
     private bool _activePortalLocallyCreated;
