@@ -420,7 +420,7 @@ internal static class FusionPortalBridge
             exactLobby,
             NetworkInfo.HasLayer,
             NetworkInfo.HasServer);
-        if (action == FusionServerSwitchAction.Complete)
+        if (action == FusionServerSwitchAction.Completed)
         {
             _pendingServerSwitchCode = string.Empty;
             _pendingServerSwitchLoginLogged = false;
@@ -434,7 +434,7 @@ internal static class FusionPortalBridge
             _pendingServerSwitchLoginLogged = false;
             return;
         }
-        if (action == FusionServerSwitchAction.RestoreLayer)
+        if (action == FusionServerSwitchAction.RestoreNetworkLayer)
         {
             try
             {
@@ -442,7 +442,7 @@ internal static class FusionPortalBridge
                 if (layer != null)
                 {
                     NetworkLayerManager.LogIn(layer);
-                    // RestoreLayer may be returned on many ticks. The message is logged once per
+                    // RestoreNetworkLayer may be returned on many ticks. The message is logged once per
                     // switch, while login is retried each time.
                     if (!_pendingServerSwitchLoginLogged)
                     {
@@ -459,10 +459,10 @@ internal static class FusionPortalBridge
             return;
         }
 
-        // Any action other than RestoreLayer resets the log flag, so a later layer loss is
+        // Any action other than RestoreNetworkLayer resets the log flag, so a later layer loss is
         // reported again.
         _pendingServerSwitchLoginLogged = false;
-        if (action == FusionServerSwitchAction.LeaveCurrent)
+        if (action == FusionServerSwitchAction.Disconnect)
         {
             try
             {
@@ -476,7 +476,7 @@ internal static class FusionPortalBridge
             return;
         }
 
-        if (action == FusionServerSwitchAction.JoinOnce)
+        if (action == FusionServerSwitchAction.JoinDestination)
         {
             try
             {

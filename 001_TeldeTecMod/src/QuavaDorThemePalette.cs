@@ -9,17 +9,17 @@ internal static class QuavaDorThemePalette
     {
         return theme switch
         {
-            QuavaDorTheme.Stealth => new Color(0.68f, 0.72f, 0.76f, 1f),
-            QuavaDorTheme.Red => new Color(1f, 0.24f, 0.31f, 1f),
-            QuavaDorTheme.Green => new Color(0.24f, 0.94f, 0.55f, 1f),
-            QuavaDorTheme.Purple => new Color(0.68f, 0.42f, 1f, 1f),
-            QuavaDorTheme.YellowOrange => new Color(1f, 0.66f, 0.18f, 1f),
+            QuavaDorTheme.Graphite => new Color(0.68f, 0.72f, 0.76f, 1f),
+            QuavaDorTheme.Crimson => new Color(1f, 0.24f, 0.31f, 1f),
+            QuavaDorTheme.Emerald => new Color(0.24f, 0.94f, 0.55f, 1f),
+            QuavaDorTheme.Violet => new Color(0.68f, 0.42f, 1f, 1f),
+            QuavaDorTheme.Amber => new Color(1f, 0.66f, 0.18f, 1f),
             _ => new Color(0.20f, 0.90f, 1f, 1f)
         };
     }
 
     /// <summary>
-    /// Darker tint of the accent, with blue kept most; example: Red's accent gives (0.24, 0.067,
+    /// Darker tint of the accent, with blue kept most; example: Crimson's accent gives (0.24, 0.067,
     /// 0.093).
     /// </summary>
     public static Color Dim(QuavaDorTheme theme)

@@ -415,9 +415,9 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         }
         if (_activePortal != null)
         {
-            _portalStatus.text = _activePortal.Kind == PortalLinkKind.Local
+            _portalStatus.text = _activePortal.Kind == PortalLinkKind.LocalPair
                 ? "Local link open  •  walk through either side"
-                : _activePortal.Kind == PortalLinkKind.FusionServer
+                : _activePortal.Kind == PortalLinkKind.FusionServerGate
                     ? "Join portal open  •  " + _activePortal.DestinationTitle
                     : "World Gate open  •  " + _activePortal.DestinationTitle;
             _portalStatus.color = Green;

@@ -466,7 +466,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             _hasPreviousPortalHead = true;
             return;
         }
-        if (_activePortal.Kind == PortalLinkKind.BonelabWork &&
+        if (_activePortal.Kind == PortalLinkKind.LocalPair &&
             _activePortal.Exit is { } exit)
         {
             if (_portalEntranceGuard.TryCross(
@@ -486,7 +486,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                 TeleportThrough(exit, _activePortal.Entrance);
             }
         }
-        else if (_activePortal.Kind == PortalLinkKind.WorldTravel &&
+        else if (_activePortal.Kind == PortalLinkKind.WorldGate &&
             _portalEntranceGuard.TryCross(
                 _activePortal.Entrance,
                 _activePortal.Diameter,
@@ -496,7 +496,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         {
             BeginWorldTravel();
         }
-        else if (_activePortal.Kind == PortalLinkKind.FusionServer &&
+        else if (_activePortal.Kind == PortalLinkKind.FusionServerGate &&
                  _portalEntranceGuard.TryCross(
                      _activePortal.Entrance,
                      _activePortal.Diameter,

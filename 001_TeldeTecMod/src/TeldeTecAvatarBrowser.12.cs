@@ -37,11 +37,11 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         // The entrance is checked as well as the stage because a canceled placement clears it.
         // World and server portals have one endpoint, so their exit is null.
         if (_portalPlacementStage == PortalPlacementStage.LocalExit && _pendingPortalEntrance.HasValue)
-            _activePortal = new PortalLinkState(generation, PortalLinkKind.Local, scene, _pendingPortalEntrance.Value, endpoint, string.Empty, string.Empty, "Local Link", diameter);
+            _activePortal = new PortalLinkState(generation, PortalLinkKind.LocalPair, scene, _pendingPortalEntrance.Value, endpoint, string.Empty, string.Empty, "Local Link", diameter);
         else if (_portalPlacementStage == PortalPlacementStage.WorldEntrance && SelectedPortalLevel() is PortalDestinationEntry level)
-            _activePortal = new PortalLinkState(generation, PortalLinkKind.World, scene, endpoint, null, level.LevelBarcode, string.Empty, level.Name, diameter);
+            _activePortal = new PortalLinkState(generation, PortalLinkKind.WorldGate, scene, endpoint, null, level.LevelBarcode, string.Empty, level.Name, diameter);
         else if (_portalPlacementStage == PortalPlacementStage.FusionServerEntrance && SelectedFusionServer() is FusionServerEntry server)
-            _activePortal = new PortalLinkState(generation, PortalLinkKind.FusionServer, scene, endpoint, null, string.Empty, string.Empty, server.Name, diameter)
+            _activePortal = new PortalLinkState(generation, PortalLinkKind.FusionServerGate, scene, endpoint, null, string.Empty, string.Empty, server.Name, diameter)
             { DestinationServerCode = server.Code, DestinationServerLobbyId = server.LobbyId };
         else return;
 
@@ -60,9 +60,9 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         _hasPreviousPortalHead = false;
         // Server join portals stay local. Each player switches lobbies on their own, so only local
         // links and world gates are shared.
-        if (_activePortal.Kind != PortalLinkKind.FusionServer) BroadcastPortalState(_activePortal);
-        _log.Msg(_activePortal.Kind == PortalLinkKind.Local ? "QuavaDor two-way Local Link opened." : _activePortal.Kind == PortalLinkKind.FusionServer ? "QuavaDor Fusion server join portal opened." : "QuavaDor World Gate opened and is ready for host entry.");
-        if (_activePortal.Kind == PortalLinkKind.FusionServer && _fusionServerStatus != null)
+        if (_activePortal.Kind != PortalLinkKind.FusionServerGate) BroadcastPortalState(_activePortal);
+        _log.Msg(_activePortal.Kind == PortalLinkKind.LocalPair ? "QuavaDor two-way Local Link opened." : _activePortal.Kind == PortalLinkKind.FusionServerGate ? "QuavaDor Fusion server join portal opened." : "QuavaDor World Gate opened and is ready for host entry.");
+        if (_activePortal.Kind == PortalLinkKind.FusionServerGate && _fusionServerStatus != null)
         {
             _fusionServerStatus.text = "Join portal open  •  walk through it to switch lobbies";
             _fusionServerStatus.color = Green;
@@ -90,7 +90,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
 
     private void BeginWorldTravel()
     {
-        if (_activePortal == null || _activePortal.Kind != PortalLinkKind.World) return;
+        if (_activePortal == null || _activePortal.Kind != PortalLinkKind.WorldGate) return;
         _portalVisual?.BeginCollapse();
         // This is read before the portal is removed. A host is not treated as leaving, since the
         // level load is meant to carry the lobby along.
@@ -107,7 +107,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
 
     private void BeginFusionServerJoin()
     {
-        if (_activePortal == null || _activePortal.Kind != PortalLinkKind.FusionServer) return;
+        if (_activePortal == null || _activePortal.Kind != PortalLinkKind.FusionServerGate) return;
         // The code and lobby id are captured before RemovePortal nulls the portal state.
         string code = _activePortal.DestinationServerCode;
         ulong lobbyId = _activePortal.DestinationServerLobbyId;
@@ -154,7 +154,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         // local link.
         if (_activePortal == null) return;
 
-        if (broadcast && _activePortal.Kind != PortalLinkKind.FusionServer)
+        if (broadcast && _activePortal.Kind != PortalLinkKind.FusionServerGate)
             BroadcastPortalRemoval(++_portalGeneration);
         if (hideImmediately) _portalVisual?.Hide();
         else _portalVisual?.BeginCollapse();

@@ -96,11 +96,11 @@ internal sealed partial class TeldeTecAvatarBrowser
         var oldTheme = _preferences.HologramTheme;
         _preferences.HologramTheme = oldTheme switch
         {
-            QuavaDorTheme.Cyan => QuavaDorTheme.Arkham,
-            QuavaDorTheme.Arkham => QuavaDorTheme.Cortana,
-            QuavaDorTheme.Cortana => QuavaDorTheme.Bone,
-            QuavaDorTheme.Bone => QuavaDorTheme.HalfLife,
-            QuavaDorTheme.HalfLife => QuavaDorTheme.Custom,
+            QuavaDorTheme.Cyan => QuavaDorTheme.Graphite,
+            QuavaDorTheme.Graphite => QuavaDorTheme.Crimson,
+            QuavaDorTheme.Crimson => QuavaDorTheme.Emerald,
+            QuavaDorTheme.Emerald => QuavaDorTheme.Violet,
+            QuavaDorTheme.Violet => QuavaDorTheme.Amber,
             _ => QuavaDorTheme.Cyan,
         };
         // Must run after the new theme is stored but before saving, and must receive the old
@@ -172,7 +172,7 @@ internal sealed partial class TeldeTecAvatarBrowser
         if (_wristText != null) _wristText.text = "Wrist: " + (_preferences.UseLeftWrist ? "Left" : "Right");
         if (_scaleText != null) _scaleText.text = $"UI scale: {_preferences.WatchScale:0.0}x";
         if (_motionText != null) _motionText.text = "Reduced motion: " + (_preferences.ReducedMotion ? "On" : "Off");
-        if (_themeText != null) _themeText.text = "Theme: " + (_preferences.HologramTheme == QuavaDorTheme.Arkham
+        if (_themeText != null) _themeText.text = "Theme: " + (_preferences.HologramTheme == QuavaDorTheme.Graphite
             ? "Graphite / Arkham"
             : _preferences.HologramTheme.ToString());
         if (_clockText != null) _clockText.text = "Clock: " + (_preferences.Use24HourClock ? "24 hour" : "12 hour");
