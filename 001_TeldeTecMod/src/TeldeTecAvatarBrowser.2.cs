@@ -125,12 +125,13 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
     /// one.
     /// </summary>
     private HologramDashboardProgress _closeVisualStart = new(
-        HologramProjectionPhase.Disabled,
+        HologramProjectionPhase.Stable,
         1f,
         1f,
         1f,
         1f,
-        1f);
+        1f,
+        true);
     private string _compassSceneKey = "unknown-scene";
     private int _lastCompassDegree = -1;
     private int _spawnableManifestCount = -1;
@@ -293,7 +294,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
     {
         // Closing is idempotent. A second Close while the fade is running, or after it has
         // finished, must not restart the fade or raise Closed again.
-        if (_lifecycle is HologramDashboardLifecycle.Closed or HologramDashboardLifecycle.Closing)
+        if (_lifecycle is HologramDashboardLifecycle.Hidden or HologramDashboardLifecycle.Closing)
         {
             return;
         }
@@ -365,7 +366,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
         _loadedPreviewBarcode = string.Empty;
         _previewReady = false;
         _previewInteractionReady = false;
-        _lifecycle = HologramDashboardLifecycle.Closed;
+        _lifecycle = HologramDashboardLifecycle.Hidden;
         // Closed is raised only when a close was started through BeginClose, and only once.
         // Calling FinalizeClose directly just hides everything.
         if (!_closeNotificationPending)

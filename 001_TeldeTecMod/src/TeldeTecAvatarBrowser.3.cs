@@ -43,10 +43,10 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     }
     /// <summary>
     /// Opening starts with the canvas alpha at .02 so UpdateHologramProjection can fade it in. When
-    /// hologram effects are off, the lifecycle is forced straight to Ready and the projection is
+    /// hologram effects are off, the lifecycle is forced straight to Stable and the projection is
     /// hidden at once, so no opening animation ever runs.
     /// </summary>
-    private void StartHologramProjection(){UpdatePresentationMode();_lifecycleStartedAt=Time.unscaledTime;_lifecycle=_preferences.ReducedMotion?HologramDashboardLifecycle.Ready:HologramDashboardLifecycle.Opening;_closeNotificationPending=false;if(!_preferences.HologramEffects){if(_canvasGroup!=null)_canvasGroup.alpha=1f;_hologramProjection?.Hide(immediate:true);_lifecycle=HologramDashboardLifecycle.Ready;UpdateLifecycleVisuals();return;}if(_canvasGroup!=null)_canvasGroup.alpha=_preferences.ReducedMotion?1f:.02f;_hologramProjection?.Show();UpdateLifecycleVisuals();}
+    private void StartHologramProjection(){UpdatePresentationMode();_lifecycleStartedAt=Time.unscaledTime;_lifecycle=_preferences.ReducedMotion?HologramDashboardLifecycle.Stable:HologramDashboardLifecycle.Opening;_closeNotificationPending=false;if(!_preferences.HologramEffects){if(_canvasGroup!=null)_canvasGroup.alpha=1f;_hologramProjection?.Hide(immediate:true);_lifecycle=HologramDashboardLifecycle.Stable;UpdateLifecycleVisuals();return;}if(_canvasGroup!=null)_canvasGroup.alpha=_preferences.ReducedMotion?1f:.02f;_hologramProjection?.Show();UpdateLifecycleVisuals();}
     private void UpdateHologramProjection(bool finalPoseOnly=false){
  if(_hologramProjection==null)return;
  Transform dashboard=_browser?.activeSelf==true?_browser.transform:(_hub?.activeSelf==true?_hub.transform:null);
@@ -74,10 +74,10 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
  // timeline Stage of .5 gives .3.
  var p=_lifecycle==HologramDashboardLifecycle.Closing?HologramDashboardTimeline.Closing(Time.unscaledTime-_lifecycleStartedAt,_preferences.ReducedMotion) with{Rays=HologramDashboardTimeline.Closing(Time.unscaledTime-_lifecycleStartedAt,_preferences.ReducedMotion).Rays*_closeVisualStart.Rays,Stage=HologramDashboardTimeline.Closing(Time.unscaledTime-_lifecycleStartedAt,_preferences.ReducedMotion).Stage*_closeVisualStart.Stage,Wings=HologramDashboardTimeline.Closing(Time.unscaledTime-_lifecycleStartedAt,_preferences.ReducedMotion).Wings*_closeVisualStart.Wings,Avatars=HologramDashboardTimeline.Closing(Time.unscaledTime-_lifecycleStartedAt,_preferences.ReducedMotion).Avatars*_closeVisualStart.Avatars,Labels=HologramDashboardTimeline.Closing(Time.unscaledTime-_lifecycleStartedAt,_preferences.ReducedMotion).Labels*_closeVisualStart.Labels}:
                   _lifecycle==HologramDashboardLifecycle.Opening?HologramDashboardTimeline.Opening(Time.unscaledTime-_lifecycleStartedAt,_preferences.ReducedMotion):
-                  new HologramDashboardProgress(HologramProjectionPhase.Hold,1f,1f,1f,1f,1f,_lifecycle==HologramDashboardLifecycle.Ready);
- // Opening becomes Ready only once the timeline reports ControlsReady. Until then the Hold
- // progress below reports ControlsReady as false for any lifecycle other than Ready.
- if(_lifecycle==HologramDashboardLifecycle.Opening&&p.ControlsReady)_lifecycle=HologramDashboardLifecycle.Ready;
+                  new HologramDashboardProgress(HologramProjectionPhase.Stable,1f,1f,1f,1f,1f,_lifecycle==HologramDashboardLifecycle.Stable);
+ // Opening becomes Stable only once the timeline reports ControlsReady. Until then the Stable
+ // progress below reports ControlsReady as false for any lifecycle other than Stable.
+ if(_lifecycle==HologramDashboardLifecycle.Opening&&p.ControlsReady)_lifecycle=HologramDashboardLifecycle.Stable;
  // The lower bound of .015 keeps the page a thin visible line at Stage 0 rather than a zero scale.
  var wipe=Mathf.Lerp(.015f,1f,p.Stage);
  var page=ActiveVisualPage();
@@ -105,7 +105,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     private HologramDashboardProgress CurrentVisibleProgress()=>
     _lifecycle==HologramDashboardLifecycle.Opening
         ? HologramDashboardTimeline.Opening(Time.unscaledTime-_lifecycleStartedAt,_preferences.ReducedMotion)
-        : new HologramDashboardProgress(HologramProjectionPhase.Hold,1f,1f,1f,1f,1f,_lifecycle==HologramDashboardLifecycle.Ready);
+        : new HologramDashboardProgress(HologramProjectionPhase.Stable,1f,1f,1f,1f,1f,_lifecycle==HologramDashboardLifecycle.Stable);
     /// <summary>
     /// The order of these checks decides which page is animated when more than one is active. Wrist
     /// OS pages win first, then the compass.

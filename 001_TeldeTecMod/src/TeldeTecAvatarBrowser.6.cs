@@ -469,7 +469,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     {
         // For a short time after the hub opens, presses are ignored so the touch that opened it
         // cannot trigger a button.
-        if (_lifecycle != HologramDashboardLifecycle.Visible
+        if (_lifecycle != HologramDashboardLifecycle.Stable
             || (_viewState == AvatarBrowserViewState.Hub
                 && Time.unscaledTime < _hubControlsReadyAt)) return;
         // The loop runs backwards so RemoveAt does not skip entries.

@@ -389,7 +389,7 @@ internal sealed partial class TeldeTecAvatarBrowser
         _previewReturning = false;
         // After a reset the dashboard is always Closed, so a rebuilt UI never resumes a
         // half-finished open or close.
-        _lifecycle = HologramDashboardLifecycle.Closed;
+        _lifecycle = HologramDashboardLifecycle.Hidden;
         _closeNotificationPending = false;
         // A sharing registration that is still pending must not outlive the UI it was started
         // from.

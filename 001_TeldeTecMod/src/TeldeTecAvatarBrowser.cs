@@ -170,10 +170,10 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     private bool _sharingRefreshRequested;
     private float _hubControlsReadyAt;
     /// <summary>
-    /// The lifecycle starts explicitly as Closed, so a new browser begins with the dashboard shut,
+    /// The lifecycle starts explicitly as Hidden, so a new browser begins with the dashboard shut,
     /// before any open or close step has run.
     /// </summary>
-    private HologramDashboardLifecycle _lifecycle = HologramDashboardLifecycle.Closed;
+    private HologramDashboardLifecycle _lifecycle = HologramDashboardLifecycle.Hidden;
     private float _lifecycleStartedAt;
     private bool _closeNotificationPending;
     private float _compassSmoothedHeading;
