@@ -74,7 +74,7 @@ internal sealed class TeldeTecWristWatch : IDisposable
                 // A partially loaded rig should not be treated as a fatal runtime condition. Hide safely and let the next
                 // Melon update reattach without any bright square plane or console-only recovery.
                 if(_root!=null)_root.SetActive(false);
-                _state=SmartWatchState.NoHand;
+                _state=SmartWatchState.TrackingGrace;
                 return;
             }
             // Switching wrists or getting a new hand transform rebuilds the watch on the new hand.
@@ -122,10 +122,10 @@ internal sealed class TeldeTecWristWatch : IDisposable
         var status=job.State switch
         {
             DownloadState.Ready=>(WatchStatusTone.Success,"DOWNLOAD READY"),
-            DownloadState.Failed=>(WatchStatusTone.Error,"DOWNLOAD FAILED"),
-            DownloadState.Canceled=>(WatchStatusTone.Neutral,"CANCELLED"),
-            DownloadState.Installing=>(WatchStatusTone.Progress,$"INSTALL {Mathf.RoundToInt(_downloadProgress*100f)}%"),
-            _=>(WatchStatusTone.Progress,$"DOWNLOAD {Mathf.RoundToInt(_downloadProgress*100f)}%")
+            DownloadState.Failed=>(WatchStatusTone.Failure,"DOWNLOAD FAILED"),
+            DownloadState.Canceled=>(WatchStatusTone.Normal,"CANCELLED"),
+            DownloadState.Installing=>(WatchStatusTone.Downloading,$"INSTALL {Mathf.RoundToInt(_downloadProgress*100f)}%"),
+            _=>(WatchStatusTone.Downloading,$"DOWNLOAD {Mathf.RoundToInt(_downloadProgress*100f)}%")
         };
         _tone=status.Item1;_status=status.Item2;
     }
@@ -133,7 +133,7 @@ internal sealed class TeldeTecWristWatch : IDisposable
     /// <summary>
     /// Error wins over success when both flags are set.
     /// </summary>
-    public void SetStatus(string status,bool error=false,bool success=false){_status=CompactStatus(status);_tone=error?WatchStatusTone.Error:success?WatchStatusTone.Success:WatchStatusTone.Neutral;}
+    public void SetStatus(string status,bool error=false,bool success=false){_status=CompactStatus(status);_tone=error?WatchStatusTone.Failure:success?WatchStatusTone.Success:WatchStatusTone.Normal;}
     public void Recenter(){Detach();_surfaceAnchors.Invalidate();_fingertips.Invalidate();}
     public void Dispose()=>Detach();
 
@@ -247,15 +247,15 @@ internal sealed class TeldeTecWristWatch : IDisposable
     {
         // The ring is the sole guide. It intensifies from empty to full over the configured one-second observation
         // window and then holds a full, steady state without elapsed/total seconds or a separate countdown glyph.
-        var awake=_state!=SmartWatchState.Dormant && _state!=SmartWatchState.Observing;
+        var awake=_state!=SmartWatchState.Sleeping && _state!=SmartWatchState.GazeWaking;
         // DwellSeconds is always 1, so the division never sees zero.
         var observation=Mathf.Clamp01(_observedFor/DwellSeconds);
-        // Awake states hold a full ring; only Observing shows partial progress, and Dormant shows
+        // Awake states hold a full ring; only GazeWaking shows partial progress, and Sleeping shows
         // none.
-        var progress=awake?1:_state==SmartWatchState.Observing?observation:0;
+        var progress=awake?1:_state==SmartWatchState.GazeWaking?observation:0;
         // A touch is an explicit active state. The wake latch necessarily retains observation progress,
         // but it must not overpower the essential pressed glow with a static full-ring intensity.
-        if(_state==SmartWatchState.Toggling)progress=.58f;
+        if(_state==SmartWatchState.Pressed)progress=.58f;
         SetAwakeVisuals(awake||progress>0,progress);
         // The clock Text runs once per displayed second, not on every watch-follow frame.
         var now=DateTime.Now;
@@ -282,7 +282,7 @@ internal sealed class TeldeTecWristWatch : IDisposable
         }
         if(_statusText!=null)
         {
-            _statusText.text=_tone==WatchStatusTone.Progress?$"{_status}  {Mathf.RoundToInt(_downloadProgress*100)}%":_status;
+            _statusText.text=_tone==WatchStatusTone.Downloading?$"{_status}  {Mathf.RoundToInt(_downloadProgress*100)}%":_status;
             _statusText.color=ToneColor();
         }
         if(_face!=null)_face.transform.localPosition=new Vector3(0,.005f+(_state==SmartWatchState.Pressed?-.0014f:0),0);
@@ -378,7 +378,7 @@ internal sealed class TeldeTecWristWatch : IDisposable
         var rect=text.rectTransform;rect.pivot=rect.anchorMax=rect.anchorMin=new Vector2(.5f,.5f);rect.anchoredPosition=center;rect.sizeDelta=size;
         return text;
     }
-    private Color ToneColor()=>_tone switch{WatchStatusTone.Progress=>Amber,WatchStatusTone.Success=>Green,WatchStatusTone.Error=>Red,_=>Cyan};
+    private Color ToneColor()=>_tone switch{WatchStatusTone.Downloading=>Amber,WatchStatusTone.Success=>Green,WatchStatusTone.Failure=>Red,_=>Cyan};
     private void SetColor(Renderer renderer,Color color)
     {
         // Renderer.material can allocate an unreturned per-renderer material the game
@@ -397,7 +397,7 @@ internal sealed class TeldeTecWristWatch : IDisposable
     private static string CompactStatus(string? value){if(string.IsNullOrWhiteSpace(value))return"READY";value=value!.Trim().ToUpperInvariant();return value.Length<=24?value:value[..24];}
     private void ResetInteraction()
     {
-        _state=SmartWatchState.Dormant;_observedFor=0;_awakeUntil=0;_pressedUntil=0;_projectingUntil=0;_touchLatched=false;
+        _state=SmartWatchState.Sleeping;_observedFor=0;_awakeUntil=0;_pressedUntil=0;_projectingUntil=0;_touchLatched=false;
     }
     private void Detach()
     {
