@@ -12,7 +12,7 @@ internal sealed record TeldeTecAvatar(
     string ThumbnailUrl)
 {
     /// <summary>
-    /// Catalogued avatars are always listed as previewable and whitelisted, with no download
+    /// Catalogued avatars are always listed as installed and compatible, with no download
     /// progress and no error.
     /// </summary>
     public AvatarEntry ToEntry() => new(
@@ -23,9 +23,9 @@ internal sealed record TeldeTecAvatar(
         Author,
         Description,
         ThumbnailUrl,
-        PreviewAvailable: true,
-        IsWhitelisted: true,
-        AvatarDownloadState.Whitelisted,
-        DownloadPercent: 0,
-        ErrorMessage: null);
+        Installed: true,
+        Compatible: true,
+        AvatarDownloadState.Installed,
+        DownloadProgress: 0,
+        Status: null);
 }

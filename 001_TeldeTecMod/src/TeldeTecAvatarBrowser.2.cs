@@ -477,7 +477,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
         {
             _log.Warning($"QuavaDor download failed: {Readable(job.Error ?? "Unknown download failure.")}");
         }
-        else if (job.State == DownloadState.Installed)
+        else if (job.State == DownloadState.Completed)
         {
             _log.Msg("QuavaDor download and safe installation completed.");
         }
@@ -489,14 +489,14 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
 
         // Only terminal states release the starting guard. While a download is queued or in
         // progress, the mod id stays in _startingDownloads.
-        if (job.State is DownloadState.Installed or DownloadState.Failed or DownloadState.Cancelled)
+        if (job.State is DownloadState.Completed or DownloadState.Failed or DownloadState.Cancelled)
         {
             _startingDownloads.Remove(job.Mod.Id);
         }
 
         // A finished install only marks the focus as downloaded. The pack is selected later, in
         // OnAvatarsChanged, once the runtime reports the pack's avatar crates.
-        if (job.State == DownloadState.Installed && _installedFocus.Active && _installedFocus.ModId == job.Mod.Id)
+        if (job.State == DownloadState.Completed && _installedFocus.Active && _installedFocus.ModId == job.Mod.Id)
         {
             _installedFocus.MarkDownloaded(job.Mod.Id, Time.unscaledTime, job.Result?.InstalledDirectories);
             _log.Msg("Downloaded root pack completed; waiting for its runtime avatar crates.");
@@ -515,7 +515,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
             _viewState = job.State switch
             {
                 DownloadState.Failed => AvatarBrowserViewState.DownloadError,
-                DownloadState.Installed => AvatarBrowserViewState.DownloadComplete,
+                DownloadState.Completed => AvatarBrowserViewState.DownloadComplete,
                 DownloadState.Cancelled => AvatarBrowserViewState.DownloadCancelled,
                 _ => AvatarBrowserViewState.DownloadProgress,
             };

@@ -44,7 +44,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             AvatarDownloadState.Queued => "QUEUED",
             AvatarDownloadState.Downloading => $"DOWNLOADING   {percent}%",
             AvatarDownloadState.Installing => $"INSTALLING   {percent}%",
-            AvatarDownloadState.Preparing => "100%   PREPARING PREVIEW",
+            AvatarDownloadState.PreparingInstall => "100%   PREPARING PREVIEW",
             AvatarDownloadState.Failed => $"FAILED   {percent}%",
             AvatarDownloadState.Cancelled => $"CANCELLED   {percent}%",
             _ => _startingDownloads.Contains(entry.ModId) ? "PREPARING DOWNLOAD" : $"{percent}%"

@@ -47,17 +47,17 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     {
         switch (state)
         {
-            case Downloads.DownloadState.Pending: case Downloads.DownloadState.Queued: return AvatarDownloadState.Queued;
+            case Downloads.DownloadState.Resolving: case Downloads.DownloadState.Queued: return AvatarDownloadState.Queued;
             case Downloads.DownloadState.Downloading: case Downloads.DownloadState.Verifying: return AvatarDownloadState.Downloading;
 
             case Downloads.DownloadState.Installing: return AvatarDownloadState.Installing;
             // A finished install still maps to PreparingInstall, since the pack has yet to be
             // loaded before the avatar counts as available.
-            case Downloads.DownloadState.Installed: return AvatarDownloadState.PreparingInstall;
+            case Downloads.DownloadState.Completed: return AvatarDownloadState.PreparingInstall;
             case Downloads.DownloadState.Failed: return AvatarDownloadState.Failed;
             case Downloads.DownloadState.Cancelled: return AvatarDownloadState.Cancelled;
-            // Unknown states fall back to Available.
-            default: return AvatarDownloadState.Available;
+            // Unknown states fall back to None.
+            default: return AvatarDownloadState.None;
         }
     }
 

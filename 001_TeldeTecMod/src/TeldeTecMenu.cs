@@ -532,7 +532,7 @@ internal sealed class TeldeTecMenu : IDisposable
         RebuildDownloads();
         // The installed page is rebuilt only when a job reaches Installed, not on every progress
         // tick.
-        if (job.State == DownloadState.Installed) RebuildInstalled();
+        if (job.State == DownloadState.Completed) RebuildInstalled();
     }
 
     public void OnInstalledChanged()
@@ -709,15 +709,15 @@ internal sealed class TeldeTecMenu : IDisposable
             var job = _jobs[id];
             // Progress is treated as a 0–1 fraction. Example: 0.376 shows as 38%.
             var progress = (int)Math.Round(job.Progress * 100);
-            var color = job.State == DownloadState.Installed ? TeldeTecTheme.Green
+            var color = job.State == DownloadState.Completed ? TeldeTecTheme.Green
                 : job.State == DownloadState.Failed ? TeldeTecTheme.Danger
                 : job.State == DownloadState.Cancelled ? TeldeTecTheme.Muted : TeldeTecTheme.Cyan;
-            var hex = job.State == DownloadState.Installed ? TeldeTecTheme.GoodHex
+            var hex = job.State == DownloadState.Completed ? TeldeTecTheme.GoodHex
                 : job.State == DownloadState.Failed ? TeldeTecTheme.BadHex
                 : job.State == DownloadState.Cancelled ? TeldeTecTheme.BodyHex : TeldeTecTheme.AccentHex;
             _downloads.CreateFunction("<color=#" + hex + ">●</color>  <b>" + TeldeTecTheme.Escape(Truncate(job.Mod.Name, 26)) + "</b>   <color=#" + TeldeTecTheme.BodyHex + ">" + job.State + " · " + progress + "%</color>", color, () => { });
             _downloads.CreateFunction(TeldeTecTheme.ProgressBar(job.Progress) + "   <color=#A7BDCC>" + progress + "%</color>", color, () => { });
-            if (job.State is not (DownloadState.Installed or DownloadState.Failed or DownloadState.Cancelled))
+            if (job.State is not (DownloadState.Completed or DownloadState.Failed or DownloadState.Cancelled))
             {
                 // The id is copied so the cancel lambda does not capture the loop variable.
                 var jobId = job.Id;

@@ -121,9 +121,9 @@ internal sealed class TeldeTecWristWatch : IDisposable
         _downloadProgress=Mathf.Clamp01((float)job.Progress);
         var status=job.State switch
         {
-            DownloadState.Ready=>(WatchStatusTone.Success,"DOWNLOAD READY"),
+            DownloadState.Completed=>(WatchStatusTone.Success,"DOWNLOAD READY"),
             DownloadState.Failed=>(WatchStatusTone.Failure,"DOWNLOAD FAILED"),
-            DownloadState.Canceled=>(WatchStatusTone.Normal,"CANCELLED"),
+            DownloadState.Cancelled=>(WatchStatusTone.Normal,"CANCELLED"),
             DownloadState.Installing=>(WatchStatusTone.Downloading,$"INSTALL {Mathf.RoundToInt(_downloadProgress*100f)}%"),
             _=>(WatchStatusTone.Downloading,$"DOWNLOAD {Mathf.RoundToInt(_downloadProgress*100f)}%")
         };

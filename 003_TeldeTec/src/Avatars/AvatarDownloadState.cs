@@ -9,6 +9,7 @@ public enum AvatarDownloadState
     Queued,
     Downloading,
     Installing,
+    PreparingInstall,
     Installed,
     Failed,
     Cancelled
