@@ -5,6 +5,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using TeldeTec.Configuration;
 using TeldeTec.Downloads;
 using TeldeTec.Persistence;
 using BoneLib;
@@ -236,17 +237,17 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                 }
                 _portalOnlineMods.Clear();
                 _portalLevels.Clear();
-                foreach (var mod in page.Items)
+                foreach (var mod in page.Data)
                 {
                     _portalOnlineMods[mod.Id] = mod;
                     // An online result the player already has reuses its installed entry, so it
                     // shows as installed and opens a portal instead of downloading again.
                     var installed = _installedPortalLevels.FirstOrDefault(level => level.ModId == mod.Id);
                     _portalLevels.Add(installed ?? new PortalDestinationEntry(
-                        mod.Id, string.Empty, mod.Name, "mod.io BONELAB level", mod.SubmittedBy,
-                        mod.LogoThumbnailUrl ?? string.Empty, mod.Downloads, false,
-                        mod.Platform is not ModPlatform.Android and not ModPlatform.Quest,
-                        mod.Platform is not ModPlatform.Windows and not ModPlatform.SteamDeck and not ModPlatform.Mac));
+                        mod.Id, string.Empty, mod.Name, "mod.io BONELAB level", mod.Author.DisplayName,
+                        mod.Logo.Thumbnail ?? string.Empty, mod.Stats.DownloadsTotal, false,
+                        mod.Modfile is { } pc && ModIoFileResolver.IsCompatible(pc, new TeldeTecOptions { CompatiblePlatforms = TeldeTecPlatformProfile.Pcvr.CompatibleModIoPlatforms }),
+                        mod.Modfile is { } quest && ModIoFileResolver.IsCompatible(quest, new TeldeTecOptions { CompatiblePlatforms = TeldeTecPlatformProfile.Quest.CompatibleModIoPlatforms })));
                 }
                 _portalLevelIndex = 0;
                 RefreshPortalLevelPage();

@@ -473,11 +473,11 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         _query = string.Empty;
         _downloadsOnly = false;
         _selectedPackId = null;
-        _scope = AvatarBrowseScope.AllDownloaded;
+        _scope = AvatarBrowseScope.AllInstalled;
         // The pre-search scope is set equal to the new scope so that clearing a search returns to
         // "all downloaded".
         _scopeBeforeSearch = _scope;
-        _viewState = AvatarBrowserViewState.Downloaded;
+        _viewState = AvatarBrowserViewState.Library;
         _selectedIdentity = string.Empty;
         RememberScope();
         ShowAllAvatars();

@@ -430,7 +430,7 @@ namespace TeldeTec.Mod
         }
         private void ShowMiniMapPage()
         {
-            ShowWristOsPage(_miniMapPage, AvatarBrowserViewState.WristMap);
+            ShowWristOsPage(_miniMapPage, AvatarBrowserViewState.MiniMap);
             // All the map timers are reset to zero so the first frame after opening refreshes
             // peers and redraws the overlay right away.
             _nextMiniMapPeerRefresh = 0f;
@@ -453,7 +453,7 @@ namespace TeldeTec.Mod
         }
         private void ShowSpawnablesPage()
         {
-            ShowWristOsPage(_spawnablesPage, AvatarBrowserViewState.Spawn);
+            ShowWristOsPage(_spawnablesPage, AvatarBrowserViewState.Spawnables);
             RefreshSpawnables(true);
             _log.Msg("QuavaDorOS Spawnables app opened.");
         }

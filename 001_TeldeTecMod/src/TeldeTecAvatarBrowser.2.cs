@@ -116,8 +116,8 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
     /// refreshes.
     /// </summary>
     private int _lastProgressPercent = -1;
-    private AvatarBrowserViewState _viewState = AvatarBrowserViewState.ScopePage;
-    private AvatarBrowserViewState _viewStateBeforeKeyboard = AvatarBrowserViewState.ScopePage;
+    private AvatarBrowserViewState _viewState = AvatarBrowserViewState.Library;
+    private AvatarBrowserViewState _viewStateBeforeKeyboard = AvatarBrowserViewState.Library;
     private string _sharingRetryBarcode = string.Empty;
     private string _carouselIdentity = string.Empty;
     /// <summary>
@@ -208,7 +208,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
         _hub.SetActive(true);
         _browser.SetActive(false);
         _hologramCarousel?.SetVisible(false);
-        _viewState = AvatarBrowserViewState.ModHub;
+        _viewState = AvatarBrowserViewState.Hub;
         _osRouter.ShowHome();
         _promptDismissal.Reset();
         RefreshEntries();
@@ -250,7 +250,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
             _preferences.LastAvatarBrowseScope);
         // The scope is remembered before any search, so clearing a search can restore it.
         _scopeBeforeSearch = _scope;
-        _viewState = AvatarBrowserViewState.ScopePage;
+        _viewState = AvatarBrowserViewState.Library;
         RememberScope();
         RefreshEntries();
         ShowScopePage();
@@ -413,12 +413,12 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
         // local results while the new search runs.
         _onlineEntries = System.Array.Empty<AvatarEntry>();
         _viewState = _query.Length == 0
-            ? AvatarBrowserViewState.ScopePage
-            : AvatarBrowserViewState.AvatarResults;
+            ? AvatarBrowserViewState.Library
+            : AvatarBrowserViewState.SearchResults;
         // Only the query length is logged, never the text the player typed.
         _log.Msg($"Avatar search submitted ({_query.Length} characters). Query text is not logged.");
         RefreshEntries();
-        // An empty query returns to the scope page. A non-empty one forces the Local scope and
+        // An empty query returns to the scope page. A non-empty one forces the AllInstalled scope and
         // clears the pack filter, then refreshes a second time so the results use that scope.
         if (_query.Length == 0)
         {
@@ -426,7 +426,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
         }
         else
         {
-            _scope = AvatarBrowseScope.Local;
+            _scope = AvatarBrowseScope.AllInstalled;
             _selectedPackId = null;
             RefreshEntries();
             ShowDetailPage();
@@ -514,10 +514,10 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
         {
             _viewState = job.State switch
             {
-                DownloadState.Failed => AvatarBrowserViewState.DownloadError,
-                DownloadState.Completed => AvatarBrowserViewState.DownloadComplete,
-                DownloadState.Cancelled => AvatarBrowserViewState.DownloadCancelled,
-                _ => AvatarBrowserViewState.DownloadProgress,
+                DownloadState.Failed => AvatarBrowserViewState.Error,
+                DownloadState.Completed => AvatarBrowserViewState.PreparingPreview,
+                DownloadState.Cancelled => AvatarBrowserViewState.Result,
+                _ => AvatarBrowserViewState.Downloading,
             };
             RefreshVisiblePage();
         }

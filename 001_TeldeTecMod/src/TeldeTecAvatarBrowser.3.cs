@@ -162,7 +162,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         if (_launcher != null) _launcher.SetActive(false);
         if (_hub != null) _hub.SetActive(true);
         if (_browser != null) _browser.SetActive(false);
-        _viewState = AvatarBrowserViewState.Menu;
+        _viewState = AvatarBrowserViewState.Hub;
         StartHologramProjection();
         // Hub input is held for .55 s while the projection opens, and is not held at all with
         // reduced motion.
@@ -264,7 +264,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     {
         if (_browser == null || _packOptionsPage == null || Selected() == null) return;
         // This remembers whether a later delete should return to the creator pack list.
-        _deleteReturnToPackPage = _scope == AvatarBrowseScope.CreatorPacks && _selectedPackId.HasValue;
+        _deleteReturnToPackPage = _scope == AvatarBrowseScope.Groups && _selectedPackId.HasValue;
         _packPage?.SetActive(false); _detailPage?.SetActive(false);
         _optionsPage?.SetActive(false); _keyboardPage?.SetActive(false); _deletePage?.SetActive(false);
         _downloadsPage?.SetActive(false);_compassPage?.SetActive(false);

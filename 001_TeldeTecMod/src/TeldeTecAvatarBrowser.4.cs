@@ -163,12 +163,12 @@ internal sealed partial class TeldeTecAvatarBrowser
         {
             _startingViewText.text = "Starting view: " + _preferences.AvatarBrowserStartupMode switch
             {
-                BrowserStartupMode.Remember => "Remember last",
+                BrowserStartupMode.RememberLast => "Remember last",
                 BrowserStartupMode.Groups => "Groups",
                 _ => "All avatars",
             };
         }
-        if (_sortText != null) _sortText.text = "Library order: " + (_packSort == AvatarPackSort.Recent ? "Recent" : _packSort.ToString());
+        if (_sortText != null) _sortText.text = "Library order: " + (_packSort == AvatarPackSort.RecentlyUsed ? "Recent" : _packSort.ToString());
         if (_wristText != null) _wristText.text = "Wrist: " + (_preferences.UseLeftWrist ? "Left" : "Right");
         if (_scaleText != null) _scaleText.text = $"UI scale: {_preferences.WatchScale:0.0}x";
         if (_motionText != null) _motionText.text = "Reduced motion: " + (_preferences.ReducedMotion ? "On" : "Off");
@@ -283,7 +283,7 @@ internal sealed partial class TeldeTecAvatarBrowser
         if (_scopeText != null)
             _scopeText.text = _query.Length > 0
                 ? (_downloadsOnly ? "ALL RESULTS" : "DOWNLOADS")
-                : (_scope == AvatarBrowseScope.AllAvatars ? "ALL AVATARS" : "GROUPS");
+                : (_scope == AvatarBrowseScope.AllInstalled ? "ALL AVATARS" : "GROUPS");
         if (_positionText != null) _positionText.text = _cursor.PositionText;
 
         var selected = Selected();
@@ -315,7 +315,7 @@ internal sealed partial class TeldeTecAvatarBrowser
             _centralArtwork.texture = _placeholderTexture;
         }
         if (_selectedName != null)
-            _selectedName.text = _viewState == AvatarBrowserViewState.OnlineLoading
+            _selectedName.text = _viewState == AvatarBrowserViewState.Searching
                 ? "Searching..."
                 : _downloadsOnly ? "No downloads found" : "No avatars found";
         if (_creatorText != null) _creatorText.text = string.Empty;
@@ -324,7 +324,7 @@ internal sealed partial class TeldeTecAvatarBrowser
         if (_actionButton != null) _actionButton.Root.SetActive(false);
         if (_trashButton != null) _trashButton.Root.SetActive(false);
         ResetTrashConfirmation();
-        SetStatus(_viewState == AvatarBrowserViewState.OnlineLoading
+        SetStatus(_viewState == AvatarBrowserViewState.Searching
             ? "Searching BONELAB mod.io..."
             : _downloadsOnly ? "No downloadable matches" : "Try another search", Cyan);
         SetProgressVisible(false);
@@ -497,7 +497,7 @@ internal sealed partial class TeldeTecAvatarBrowser
             return;
         }
         _startingDownloads.Add(entry.ModId);
-        _viewState = AvatarBrowserViewState.DownloadPreparing;
+        _viewState = AvatarBrowserViewState.Downloading;
         SetStatus("", Cyan);
         ConfigureProgress(entry);
         _ = StartDownloadAsync(mod);

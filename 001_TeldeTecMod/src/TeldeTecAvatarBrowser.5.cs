@@ -216,7 +216,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         // UpdateTimeout reports true once, when the focus window for an installed pack ends
         // without an equip-ready crate.
         if (!_installedFocus.UpdateTimeout(Time.unscaledTime)) return;
-        _viewState = InteractionAvatarBrowserViewState.InstalledPackTimedOut;
+        _viewState = InteractionAvatarBrowserViewState.Error;
         RefreshEntries();
         RefreshFocusedResult();
         SetStatus("Installed pack was not loaded. Touch RESCAN.", Red);
@@ -296,39 +296,33 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         {
             var page = await _service
                 .SearchAsync(new ModSearchRequest(
-                    query: query,
-                    tag: "Avatar",
-                    portal: null,
-                    sort: ModSort.MostSubscribers,
-                    pageIndex: 0))
+                    Query: query,
+                    Tag: "Avatar",
+                    Sort: ModSort.MostDownloaded,
+                    Offset: 0))
                 .ConfigureAwait(false);
             _mainThread.Enqueue(() =>
             {
-                // Results from an older search, a changed query, or after leaving the online view
-                // are dropped so they cannot overwrite newer ones.
+                // Results from an older search, a changed query, or after leaving the search (which
+                // clears the query) are dropped so they cannot overwrite newer ones.
                 if (generation != _searchGeneration ||
-                    query != _lastExecutedQuery ||
-                    _viewState != InteractionAvatarBrowserViewState.OnlineResult)
+                    query != _query)
                     return;
-                CacheOnlineResults(page.Items);
-                _onlineResults.Clear();
-                _resultIndex = 0;
-                _onlineResults.AddRange(page.Items);
-                RefreshFocusedResult();
+                foreach (var mod in page.Data) _onlineMods[mod.Id] = mod;
+                _onlineEntries = page.Data
+                    .Select(mod => AvatarEntry.FromOnline(mod, _runtime.IsModInstalled(mod.Id))).ToArray();
+                Refresh();
             });
         }
         catch (Exception exception)
         {
             _mainThread.Enqueue(() =>
             {
-                // Same staleness check as the success path, so an old failure cannot clear newer
-                // results.
+                // Same staleness check as the success path, so an old failure cannot report over
+                // newer results.
                 if (generation != _searchGeneration ||
-                    query != _lastExecutedQuery ||
-                    _viewState != InteractionAvatarBrowserViewState.OnlineResult)
+                    query != _query)
                     return;
-                _onlineResults.Clear();
-                _resultIndex = 0;
                 SetStatus(Readable(exception.Message), Red);
             });
         }
@@ -711,7 +705,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         // live state.
         _previewRoutes[avatar.Barcode] = new AvatarPreviewRouteMetadata(
             visualSource, heightSource, interactionReady);
-        _viewState = InteractionAvatarBrowserViewState.ReadyToEquip;
+        _viewState = InteractionAvatarBrowserViewState.Result;
         SetProgressVisible(false);
         // State is always finished, but labels and status are only changed if this avatar is still
         // the selected one.

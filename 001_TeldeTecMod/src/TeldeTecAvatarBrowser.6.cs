@@ -442,7 +442,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
 
     private void UpdatePushPromptVisibility()
     {
-        if (_viewState != AvatarBrowserViewState.Collapsed
+        if (_viewState != AvatarBrowserViewState.PushPrompt
             || _launcher == null
             || !_launcher.activeSelf
             || Player.Head == null)

@@ -52,7 +52,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             ShowHub();
             return;
         }
-        if (_viewStateBeforeKeyboard == AvatarBrowserViewState.Detail)
+        if (_viewStateBeforeKeyboard == AvatarBrowserViewState.Result)
         {
             ShowDetailPage();
             return;
@@ -78,7 +78,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         }
         catch (Exception ex)
         {
-            _viewState = AvatarBrowserViewState.Readout;
+            _viewState = AvatarBrowserViewState.Error;
             SetStatus("Could not change avatar. Try again.", Red);
             _log.Error($"Avatar paging failed: {ex}");
         }

@@ -134,7 +134,7 @@ internal sealed partial class TeldeTecAvatarBrowser
         // Search mode holds either while a query exists or while the view state is still in an
         // online search, so clearing the text alone does not leave search.
         return _query.Length > 0
-            || _viewState is AvatarBrowserViewState.SearchingOnline or AvatarBrowserViewState.SearchResults;
+            || _viewState is AvatarBrowserViewState.Searching or AvatarBrowserViewState.SearchResults;
     }
 
     private void HandlePackSearch()
@@ -163,7 +163,7 @@ internal sealed partial class TeldeTecAvatarBrowser
             _downloadsOnly = false;
             _onlineEntries = Array.Empty<AvatarEntry>();
             _selectedPackId = null;
-            _viewState = AvatarBrowserViewState.Browse;
+            _viewState = AvatarBrowserViewState.Library;
             RefreshEntries();
             ShowPackPage();
             return;
@@ -183,7 +183,7 @@ internal sealed partial class TeldeTecAvatarBrowser
             // started, not the scope the search itself used.
             _scope = _scopeBeforeSearch;
             _selectedPackId = null;
-            _viewState = AvatarBrowserViewState.Browse;
+            _viewState = AvatarBrowserViewState.Library;
             RefreshEntries();
             ShowScopePage();
             return;
@@ -213,7 +213,7 @@ internal sealed partial class TeldeTecAvatarBrowser
 
     private void ShowAllAvatars()
     {
-        _scope = AvatarBrowseScope.AllAvatars;
+        _scope = AvatarBrowseScope.AllInstalled;
         _selectedPackId = null;
         RememberScope();
         RefreshEntries();
@@ -235,7 +235,7 @@ internal sealed partial class TeldeTecAvatarBrowser
 
     private void ToggleBrowseScope()
     {
-        if (_scope == AvatarBrowseScope.AllAvatars)
+        if (_scope == AvatarBrowseScope.AllInstalled)
         {
             ShowGroups();
             return;
@@ -322,11 +322,11 @@ internal sealed partial class TeldeTecAvatarBrowser
         HideWristOsAppPages(null);
         UpdatePresentationMode();
 
-        // A non-empty query keeps the SearchingOnline state so an online search still running is
+        // A non-empty query keeps the Searching state so an online search still running is
         // not reported as finished results.
         if (_query.Length == 0)
-            _viewState = AvatarBrowserViewState.AvatarDetail;
-        else if (_viewState != AvatarBrowserViewState.SearchingOnline)
+            _viewState = AvatarBrowserViewState.Result;
+        else if (_viewState != AvatarBrowserViewState.Searching)
             _viewState = AvatarBrowserViewState.SearchResults;
 
         RefreshFocusedResult();
@@ -424,7 +424,7 @@ internal sealed partial class TeldeTecAvatarBrowser
             string status;
             if (searchMode && _query.Length == 0)
                 status = "Touch the search field, type, and submit to search automatically";
-            else if (_viewState == AvatarBrowserViewState.SearchingOnline && _query.Length > 0)
+            else if (_viewState == AvatarBrowserViewState.Searching && _query.Length > 0)
                 status = "Searching BONELAB mod.io...";
             else if (_packs.Count != 0)
                 status = $"{_packs.Count} pack{(_packs.Count == 1 ? string.Empty : "s")}  -  touch a row to open";
@@ -550,12 +550,12 @@ internal sealed partial class TeldeTecAvatarBrowser
 
     private void CyclePackSort()
     {
-        // The cycle is Name, Creator, Newest, then back to Name; any other value also restarts at
-        // Name.
+        // The cycle is Name, Creator, RecentlyUsed, then back to Name; any other value also
+        // restarts at Name.
         var next = _packSort switch
         {
             AvatarPackSort.Name => AvatarPackSort.Creator,
-            AvatarPackSort.Creator => AvatarPackSort.Newest,
+            AvatarPackSort.Creator => AvatarPackSort.RecentlyUsed,
             _ => AvatarPackSort.Name
         };
         // SetPackSort shows the pack page, so the options page is reopened right after to keep the
@@ -566,12 +566,12 @@ internal sealed partial class TeldeTecAvatarBrowser
 
     private void CycleStartingView()
     {
-        // The cycle is AllAvatars, Groups, Hub; any other value falls back to AllAvatars.
+        // The cycle is AllInstalled, Groups, RememberLast; any other value falls back to AllInstalled.
         _preferences.AvatarBrowserStartupMode = _preferences.AvatarBrowserStartupMode switch
         {
-            BrowserStartupMode.AllAvatars => BrowserStartupMode.Groups,
-            BrowserStartupMode.Groups => BrowserStartupMode.Hub,
-            _ => BrowserStartupMode.AllAvatars
+            BrowserStartupMode.AllInstalled => BrowserStartupMode.Groups,
+            BrowserStartupMode.Groups => BrowserStartupMode.RememberLast,
+            _ => BrowserStartupMode.AllInstalled
         };
         RefreshOptionLabels();
         SavePreferences();
