@@ -101,7 +101,7 @@ namespace TeldeTec.Mod
         private static MiniMapPeerRole ResolveRole(PlayerID playerId)
         {
             if (playerId.IsHost)
-                return MiniMapPeerRole.Host;
+                return MiniMapPeerRole.Owner;
 
             try
             {

@@ -24,7 +24,7 @@ namespace TeldeTec.Mod
         /// fails this check. A whitespace-only Error counts as no error.
         /// </summary>
         public bool Valid => Root != null
-            && VisualSource != AvatarPreviewVisualSource.None
+            && VisualSource != AvatarPreviewVisualSource.Unavailable
             && string.IsNullOrWhiteSpace(Error);
 
         /// <summary>

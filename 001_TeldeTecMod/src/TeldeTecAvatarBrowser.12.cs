@@ -371,7 +371,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         CreateButton(_hub.transform, parent, "FUSION", new Vector3(0f, 0.023f, 0.008f),
             new Vector3(0.078f,0.028f,0.014f), new Color(.15f,.38f,.72f,1), () => OpenOsApp(WristOsAppId.Fusion), 8.5f);
         CreateButton(_hub.transform, parent, "MOD APPS", new Vector3(0.087f, 0.023f, 0.008f),
-            new Vector3(0.078f,0.028f,0.014f), new Color(.1f,.43f,.55f,1), () => OpenOsApp(WristOsAppId.ModApps), 8f);
+            new Vector3(0.078f,0.028f,0.014f), new Color(.1f,.43f,.55f,1), () => OpenOsApp(WristOsAppId.CodeMods), 8f);
         CreateButton(_hub.transform, parent, "MINI MAP", new Vector3(-0.087f, -0.015f, 0.008f),
             new Vector3(0.078f,0.028f,0.014f), new Color(.05f,.35f,.28f,1), () => OpenOsApp(WristOsAppId.MiniMap), 8f);
         CreateButton(_hub.transform, parent, "COMPASS", new Vector3(0f, -0.015f, 0.008f),
@@ -443,7 +443,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         if (_osRouter.Apps.Count > 0) return;
         _osRouter.Register(new RuntimeWristOsApp(WristOsAppId.Avatars, "Avatars", OpenAvatarsFromOs));
         _osRouter.Register(new RuntimeWristOsApp(WristOsAppId.Fusion, "Fusion", ShowFusionHomePage));
-        _osRouter.Register(new RuntimeWristOsApp(WristOsAppId.ModApps, "Mod Apps", ShowCodeModsPage));
+        _osRouter.Register(new RuntimeWristOsApp(WristOsAppId.CodeMods, "Mod Apps", ShowCodeModsPage));
         _osRouter.Register(new RuntimeWristOsApp(WristOsAppId.MiniMap, "Mini Map", ShowMiniMapPage));
         _osRouter.Register(new RuntimeWristOsApp(WristOsAppId.Compass, "Compass", ShowCompassPage));
         _osRouter.Register(new RuntimeWristOsApp(WristOsAppId.Portals, "Portals", ShowPortalsPage));

@@ -146,7 +146,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         // Status precedence is active downloads, then sharing that needs attention, then the app
         // count. Counting "active" as State < Completed relies on every in-progress state being
         // ordered before Completed in the enum.
-        if (_osStatusText != null && _hub?.activeSelf == true) { var active = _jobs.Values.Count(job => job.State < DownloadState.Completed); var mods = QuavaDorApi.RegisteredAppCount; _osStatusText.text = active > 0 ? $"{active} ACTIVE DOWNLOAD{(active == 1 ? "" : "S")}" : _sharingState == AvatarSharingState.ManualActionRequired ? "FUSION SHARING NEEDS ATTENTION" : mods <= 0 ? "SYSTEM READY" : $"{mods} MOD APP{(mods == 1 ? "" : "S")} READY"; _osStatusText.color = active > 0 ? Amber : _sharingState == AvatarSharingState.ManualActionRequired ? Red : Cyan; }
+        if (_osStatusText != null && _hub?.activeSelf == true) { var active = _jobs.Values.Count(job => job.State < DownloadState.Completed); var mods = QuavaDorApi.RegisteredAppCount; _osStatusText.text = active > 0 ? $"{active} ACTIVE DOWNLOAD{(active == 1 ? "" : "S")}" : _sharingState == AvatarSharingState.Failed ? "FUSION SHARING NEEDS ATTENTION" : mods <= 0 ? "SYSTEM READY" : $"{mods} MOD APP{(mods == 1 ? "" : "S")} READY"; _osStatusText.color = active > 0 ? Amber : _sharingState == AvatarSharingState.Failed ? Red : Cyan; }
         if (_codeModsPage?.activeSelf == true && Time.unscaledTime >= _nextCodeModRefresh) RefreshCodeMods(true);
         // The minimap capture camera is switched off whenever the minimap is hidden, so it does
         // not keep rendering in the background.
@@ -161,12 +161,12 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         // Active uses the same enum-order rule as the hub status, so a state ordered after
         // Completed is never counted as active.
         var active = _jobs.Values.Count(job => job.State < DownloadState.Completed); var completed = _jobs.Values.Count(job => job.State == DownloadState.Completed); var failed = _jobs.Values.Count(job => job.State == DownloadState.Failed);
-        var sharing = _sharingState switch { AvatarSharingState.Ready or AvatarSharingState.Waiting => "Fusion sharing ready", AvatarSharingState.ManualActionRequired => "Fusion sharing needs a rescan", _ => "Fusion sharing idle" };
+        var sharing = _sharingState switch { AvatarSharingState.Ready or AvatarSharingState.Announced => "Fusion sharing ready", AvatarSharingState.Failed => "Fusion sharing needs a rescan", _ => "Fusion sharing idle" };
         _notificationText.text = $"{active} active download{(active == 1 ? "" : "s")}\n{completed} completed • {failed} failed\n\n{sharing}";
         if (!string.IsNullOrWhiteSpace(_latestSdkNotification)) _notificationText.text += $"\n\n{_latestSdkNotification}";
         // Red wins over amber: any failed job turns the text red even while other downloads are
         // running.
-        _notificationText.color = failed > 0 || _sharingState == AvatarSharingState.ManualActionRequired ? Red : active > 0 ? Amber : Cyan;
+        _notificationText.color = failed > 0 || _sharingState == AvatarSharingState.Failed ? Red : active > 0 ? Amber : Cyan;
     }
     private void RefreshCodeMods(bool force)
     {

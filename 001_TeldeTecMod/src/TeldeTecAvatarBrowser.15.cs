@@ -181,7 +181,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             (int)_preferences.MiniMapRange * 0.3f)
             ResetMiniMapScan(Player.Head.position);
         TickMiniMapSceneCapture();
-        float rotation = _preferences.MiniMapOrientation == MiniMapOrientation.HeadUp ? heading : 0f;
+        float rotation = _preferences.MiniMapOrientation == MiniMapOrientation.HeadingUp ? heading : 0f;
         if (_miniMapGeometryRoot != null)
         {
             _miniMapGeometryRoot.localRotation = Quaternion.Euler(0f, 0f, rotation);
@@ -213,7 +213,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         TickMiniMapPeerVisuals(heading);
         GeometryScanBudget geometryBudget = GeometryScanBudget.Resolve(_constrainedRendering,
             _hologramProjection?.PerformanceTier ?? (_constrainedRendering ?
-                HoloPerformanceTier.Quest : HoloPerformanceTier.Full));
+                HoloPerformanceTier.Balanced : HoloPerformanceTier.Full));
         RefreshMiniMapGeometry(heading, geometryBudget);
     }
 
@@ -464,8 +464,8 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         float grid = (pixelX + pixelZ) % 2 == 0 ? 1f : .88f;
         _miniMapPixels[index] = MiniMapMath.AltitudeBand(heightDelta, .75f) switch
         {
-            MiniMapAltitudeBand.Lower => new Color(.04f, .24f * grid, .56f * grid, .28f),
-            MiniMapAltitudeBand.Upper => new Color(.56f * grid, .2f * grid, .92f * grid, .32f),
+            MiniMapAltitudeBand.Below => new Color(.04f, .24f * grid, .56f * grid, .28f),
+            MiniMapAltitudeBand.Above => new Color(.56f * grid, .2f * grid, .92f * grid, .32f),
             _ => new Color(.035f, .48f * grid, .5f * grid, .1f),
         };
     }
@@ -605,7 +605,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         int slot = 0;
         // In head-up mode the map already rotates, so the local arrow stays fixed. In north-up
         // mode the arrow turns by the heading instead.
-        float overlayRotation = _preferences.MiniMapOrientation == MiniMapOrientation.HeadUp ? 0f : -heading;
+        float overlayRotation = _preferences.MiniMapOrientation == MiniMapOrientation.HeadingUp ? 0f : -heading;
         // Slot 0 is always the local player's arrow at the centre. Remote markers take the slots
         // after it.
         _miniMapPeerOverlay.UpdatePose(slot++, System.Numerics.Vector2.Zero, overlayRotation,
@@ -621,7 +621,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             MiniMapOverlayColor color = MiniMapPeerColors.Resolve(visual.Role, altitude);
             float rotation = MiniMapMath.MarkerRotation(visual.HeadingDegrees, heading,
                 _preferences.MiniMapOrientation);
-            float scale = visual.Role == MiniMapPeerRole.Mod ? .7f :
+            float scale = visual.Role == MiniMapPeerRole.Operator ? .7f :
                 visual.Role == MiniMapPeerRole.Speaker ? .66f : .62f;
             bool markerCommitted = _miniMapPeerOverlay.UpdatePose(slot, position, rotation, color, scale);
             if (markerCommitted)

@@ -44,7 +44,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         visual.WorldPosition = Vector3.zero;
         visual.TargetHeadingDegrees = 0f;
         visual.HeadingDegrees = 0f;
-        visual.Role = MiniMapPeerRole.Friendly;
+        visual.Role = MiniMapPeerRole.Player;
     }
 
     private void RefreshMiniMapPortalMarkers(float heading)

@@ -577,7 +577,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
             _pendingPreviewAvatar = null;
             _previewReady = false;
             _previewInteractionReady = false;
-            _previewVisualSource = AvatarPreviewVisualSource.None;
+            _previewVisualSource = AvatarPreviewVisualSource.Unavailable;
         }
 
         // Fingertip probes and projection anchors are reset because reloading crates can change
@@ -663,7 +663,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
         _pendingPreviewAvatar = null;
         _previewReady = false;
         _previewInteractionReady = false;
-        _previewVisualSource = AvatarPreviewVisualSource.None;
+        _previewVisualSource = AvatarPreviewVisualSource.Unavailable;
         if (_detailPage?.activeSelf == true)
         {
             RefreshFocusedResult();

@@ -306,7 +306,7 @@ internal sealed partial class TeldeTecAvatarBrowser
         _pendingPreviewAvatar = null;
         _previewReady = false;
         _previewInteractionReady = false;
-        _previewVisualSource = AvatarPreviewVisualSource.FallbackArt;
+        _previewVisualSource = AvatarPreviewVisualSource.Unavailable;
         ClearPreviewModel();
         if (_previewShell != null) _previewShell.SetActive(false);
         if (_centralArtwork != null)
@@ -403,7 +403,7 @@ internal sealed partial class TeldeTecAvatarBrowser
                         new UnityEngine.Color(1f, 0.72f, 0.28f, 1f));
                 else SetStatus((platforms.HasWindows && platforms.HasAndroid
                     ? platforms.Badge + " - "
-                    : string.Empty) + (_previewVisualSource == AvatarPreviewVisualSource.ExactPackProp
+                    : string.Empty) + (_previewVisualSource == AvatarPreviewVisualSource.FullColor
                         ? "Ready - grip, pinch, or equip"
                         : "3D preview ready - grip, pinch, or equip"), Green);
             }
@@ -420,10 +420,10 @@ internal sealed partial class TeldeTecAvatarBrowser
         // installed pack needing a rescan offers RESCAN.
         _actionLabel.text = active ? "CANCEL" :
             entry.DownloadState == AvatarDownloadState.Failed ? "RETRY" :
-            ready && _installedFocus.State == InstalledPackFocusState.NeedsRescan ? "RESCAN" :
+            ready && _installedFocus.State == InstalledPackFocusState.TimedOut ? "RESCAN" :
             ready ? "PREPARING" : "DOWNLOAD";
         _actionPanel.color = entry.DownloadState == AvatarDownloadState.Failed ? Red : Amber;
-        SetStatus(ready ? _installedFocus.State == InstalledPackFocusState.NeedsRescan
+        SetStatus(ready ? _installedFocus.State == InstalledPackFocusState.TimedOut
             ? "Installed pack needs a pallet rescan"
             : "Preparing installed avatar pack" : active ? string.Empty : DownloadStatus(entry),
             entry.DownloadState == AvatarDownloadState.Failed ? Red : Cyan);
@@ -441,7 +441,7 @@ internal sealed partial class TeldeTecAvatarBrowser
         _pendingPreviewAvatar = null;
         _previewReady = false;
         _previewInteractionReady = false;
-        _previewVisualSource = AvatarPreviewVisualSource.FallbackArt;
+        _previewVisualSource = AvatarPreviewVisualSource.Unavailable;
         ClearPreviewModel();
         if (_previewShell != null) _previewShell.SetActive(false);
         if (_centralArtwork == null) return;

@@ -398,7 +398,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         _loadedPreviewBarcode = avatar.Barcode;
         _previewReady = false;
         _previewInteractionReady = false;
-        _previewVisualSource = AvatarPreviewVisualSource.None;
+        _previewVisualSource = AvatarPreviewVisualSource.Unavailable;
         ClearPreviewModel();
         if (_centralArtwork != null) _centralArtwork.gameObject.SetActive(false);
         if (_previewShell == null || _previewFallback == null) return;
@@ -412,8 +412,8 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             var crate = crateReference.Crate;
             if (crate == null)
             {
-                FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.None,
-                    AvatarPreviewHeightSource.None, false,
+                FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.Unavailable,
+                    AvatarPreviewHeightSource.Unavailable, false,
                     "The avatar crate is unavailable.");
                 return;
             }
@@ -452,7 +452,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                         var metrics = new AvatarPreviewMetrics(
                             avatar.Barcode,
                             preview.GameplayHeightMeters,
-                            preview.HeightSource == AvatarPreviewHeightSource.ModHeightParameter &&
+                            preview.HeightSource == AvatarPreviewHeightSource.AvatarMetadata &&
                             AvatarPreviewMath.IsDisplayableGameplayHeight(preview.GameplayHeightMeters));
                         _previewMetrics[avatar.Barcode] = metrics;
                         if (Selected()?.Barcode == avatar.Barcode)
@@ -493,8 +493,8 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                         if (Selected()?.Barcode == avatar.Barcode)
                             SetHeight("Height unavailable", Red);
                         FinishPreviewPreparation(avatar,
-                            AvatarPreviewVisualSource.None,
-                            AvatarPreviewHeightSource.None,
+                            AvatarPreviewVisualSource.Unavailable,
+                            AvatarPreviewHeightSource.Unavailable,
                             false,
                             exception.Message);
                         _log.Msg("Avatar preview fallback used: " + exception.Message);
@@ -507,8 +507,8 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             _previewMetrics[avatar.Barcode] = new AvatarPreviewMetrics(
                 avatar.Barcode, 0f, false);
             SetHeight("Height unavailable", Red);
-            FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.None,
-                AvatarPreviewHeightSource.None, false, exception.Message);
+            FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.Unavailable,
+                AvatarPreviewHeightSource.Unavailable, false, exception.Message);
             _log.Msg("Avatar preview could not load: " + exception.Message);
         }
     }
@@ -533,7 +533,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                     // since the full prefab may finish first.
                     if (_disposed || nativeMesh == null || generation != _previewGeneration ||
                         _previewShell == null || _previewVisualSource ==
-                        AvatarPreviewVisualSource.SdkColorSource || _previewModel != null)
+                        AvatarPreviewVisualSource.FullColor || _previewModel != null)
                         return;
                     var placeholder = TeldeTecRenderOnlyPreviewBuilder.BuildNativePreview(
                         nativeMesh,
@@ -572,7 +572,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                 ?.sharedMaterial;
             if (mesh == null || fallbackMaterial == null)
             {
-                FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.None,
+                FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.Unavailable,
                     fullColorResult.HeightSource, false,
                     fullColorResult.Error ?? "The native preview mesh is unavailable.");
                 return;
@@ -586,7 +586,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                         return;
                     if (nativeMesh == null)
                     {
-                        FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.None,
+                        FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.Unavailable,
                             fullColorResult.HeightSource, false,
                             "The native preview mesh did not load.");
                         return;
@@ -603,7 +603,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                         fullColorResult.DeclaredRendererCount,
                         fullColorResult.Error);
                     var preferredMetric = nativePreview.HeightSource ==
-                        AvatarPreviewHeightSource.ModHeightParameter &&
+                        AvatarPreviewHeightSource.AvatarMetadata &&
                         AvatarPreviewMath.IsDisplayableGameplayHeight(
                             nativePreview.GameplayHeightMeters);
                     var metrics = new AvatarPreviewMetrics(
@@ -616,7 +616,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                             metrics.Valid ? Green : Red);
                     if (!nativePreview.Valid || nativePreview.Root == null)
                     {
-                        FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.None,
+                        FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.Unavailable,
                             nativePreview.HeightSource, false, nativePreview.Error);
                         return;
                     }
@@ -631,7 +631,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         }
         catch (Exception exception)
         {
-            FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.None,
+            FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.Unavailable,
                 fullColorResult.HeightSource, false, exception.Message);
         }
     }
@@ -658,7 +658,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         _previewLoadAt = Time.unscaledTime + .2f;
         _previewReady = false;
         _previewInteractionReady = false;
-        _previewVisualSource = AvatarPreviewVisualSource.None;
+        _previewVisualSource = AvatarPreviewVisualSource.Unavailable;
         ClearPreviewModel();
         if (_centralArtwork != null) _centralArtwork.gameObject.SetActive(false);
 
@@ -717,7 +717,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             SetStatus("BROKEN AVATAR - CANNOT EQUIP", Red);
         }
         else if (interactionReady)
-            SetStatus(visualSource == AvatarPreviewVisualSource.SdkColorSource
+            SetStatus(visualSource == AvatarPreviewVisualSource.FullColor
                 ? "Ready - grip, pinch, or equip"
                 : "3D preview ready - grip, pinch, or equip", Green);
         else

@@ -280,7 +280,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         }
         if (!_sharing.Available)
         {
-            _sharingState = AvatarSharingState.Unavailable;
+            _sharingState = AvatarSharingState.Failed;
             _sharingRetryBarcode = avatar.Barcode;
             SetStatus("SHARING NOT READY - ModioModNetworker is missing", Red);
             RefreshSelection(avatar.ToEntry());
@@ -301,7 +301,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         // Otherwise equip waits for the pack to register. The timeout is 20 s from now and is
         // polled by TickSharingRegistration. A next-check time of 0 makes the first poll run on
         // the next tick.
-        _sharingState = AvatarSharingState.Checking;
+        _sharingState = AvatarSharingState.Registering;
         _sharingRetryBarcode = string.Empty;
         _pendingSharingAvatar = avatar;
         _pendingSharingMetadata = metadata;
@@ -359,7 +359,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         }
         if (Time.unscaledTime < _sharingDeadline) return;
         CancelPendingSharingRegistration();
-        _sharingState = AvatarSharingState.Unavailable;
+        _sharingState = AvatarSharingState.Failed;
         _sharingRetryBarcode = avatar.Barcode;
         SetStatus("SHARING NOT READY - touch RESCAN", Red);
         if (_actionLabel != null) _actionLabel.text = "RESCAN";

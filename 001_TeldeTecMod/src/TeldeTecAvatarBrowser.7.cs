@@ -103,7 +103,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             _carouselIdentity = selectedIdentity;
             _hologramProjection?.SetSelection(selectedIdentity);
             _hologramCarousel.SetSelection(null, null, _hologramProjection?.PerformanceTier
-                ?? HoloPerformanceTier.Normal, false, false);
+                ?? HoloPerformanceTier.Full, false, false);
             return;
         }
 
@@ -121,7 +121,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         var previousAvatar = string.IsNullOrWhiteSpace(previousEntry.Barcode) ? null : _runtime.FindAvatar(previousEntry.Barcode);
         var nextAvatar = string.IsNullOrWhiteSpace(nextEntry.Barcode) ? null : _runtime.FindAvatar(nextEntry.Barcode);
         _hologramCarousel.SetSelection(previousAvatar, nextAvatar,
-            _hologramProjection?.PerformanceTier ?? (_constrainedRendering ? HoloPerformanceTier.LowPower : HoloPerformanceTier.Normal),
+            _hologramProjection?.PerformanceTier ?? (_constrainedRendering ? HoloPerformanceTier.Balanced : HoloPerformanceTier.Full),
             true, true);
     }
     /// <summary>
@@ -214,7 +214,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         _pendingPreviewAvatar = null;
         _previewReady = false;
         _previewInteractionReady = false;
-        _previewVisualSource = AvatarPreviewVisualSource.None;
+        _previewVisualSource = AvatarPreviewVisualSource.Unavailable;
         ClearPreviewModel();
         if (_previewShell != null) _previewShell.SetActive(false);
     }

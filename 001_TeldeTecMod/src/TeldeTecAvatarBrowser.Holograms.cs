@@ -26,7 +26,7 @@ internal sealed partial class TeldeTecAvatarBrowser
         _hologramCarousel?.Tick(
             _hologramProjection?.SideAvatarProgress ?? 1.0f,
             _preferences.ReducedMotion,
-            _hologramProjection?.PerformanceTier ?? (_constrainedRendering ? HoloPerformanceTier.Conservative : HoloPerformanceTier.Full));
+            _hologramProjection?.PerformanceTier ?? (_constrainedRendering ? HoloPerformanceTier.Balanced : HoloPerformanceTier.Full));
         _chestEquipGuide?.Tick(_preferences.ReducedMotion);
         // Death is detected without reading BoneLib.Player properties here,
         // since they can be null during death/respawn teardown.

@@ -139,8 +139,8 @@ internal sealed class TeldeTecHologramCarousel : IDisposable
         _slots[0].DesiredVisible = showPrevious; _slots[1].DesiredVisible = showNext;
         // Emergency tier hides both side slots even when they are requested; Tick applies the same
         // rule each frame.
-        _slots[0].Root.SetActive(showPrevious && tier != TeldeTec.Interaction.HoloPerformanceTier.Emergency);
-        _slots[1].Root.SetActive(showNext && tier != TeldeTec.Interaction.HoloPerformanceTier.Emergency);
+        _slots[0].Root.SetActive(showPrevious && tier != TeldeTec.Interaction.HoloPerformanceTier.Minimal);
+        _slots[1].Root.SetActive(showNext && tier != TeldeTec.Interaction.HoloPerformanceTier.Minimal);
         Bind(_slots[0], previous, tier);
         Bind(_slots[1], next, tier);
     }
@@ -156,7 +156,7 @@ internal sealed class TeldeTecHologramCarousel : IDisposable
         {
             SideSlot? slot = _slots[index];
             if (slot == null || slot.Root == null) continue;
-            bool active = slot.DesiredVisible && tier != TeldeTec.Interaction.HoloPerformanceTier.Emergency;
+            bool active = slot.DesiredVisible && tier != TeldeTec.Interaction.HoloPerformanceTier.Minimal;
             if (slot.Root.activeSelf != active) slot.Root.SetActive(active);
             if (!active) continue;
             float direction = index == 0 ? -1f : 1f;
@@ -165,14 +165,14 @@ internal sealed class TeldeTecHologramCarousel : IDisposable
             Vector3 restPosition = new(direction * 0.105f, -0.018f, -0.018f);
             Vector3 position = new(restPosition.x * movement, restPosition.y, restPosition.z);
             float scale = 0.62f * reveal * movement;
-            if (!reducedMotion && tier != TeldeTec.Interaction.HoloPerformanceTier.Emergency)
+            if (!reducedMotion && tier != TeldeTec.Interaction.HoloPerformanceTier.Minimal)
                 scale *= 1f + (Mathf.Sin(Time.unscaledTime * 2.1f + index * 2.4f) * 0.012f);
             slot.Root.transform.localPosition = position;
             // Scale is kept at least 0.001 because a zero scale can make the transform degenerate.
             slot.Root.transform.localScale = Vector3.one * Mathf.Max(0.001f, scale);
             // Emergency tier keeps a fixed dim alpha; otherwise alpha fades in with the reveal up
             // to 0.38.
-            SetSlotAlpha(slot, tier == TeldeTec.Interaction.HoloPerformanceTier.Emergency ? 0.18f : 0.38f * reveal);
+            SetSlotAlpha(slot, tier == TeldeTec.Interaction.HoloPerformanceTier.Minimal ? 0.18f : 0.38f * reveal);
         }
     }
 
@@ -233,7 +233,7 @@ internal sealed class TeldeTecHologramCarousel : IDisposable
         ClearVisual(slot);
         slot.Barcode = barcode;
         slot.Fallback.SetActive(true);
-        if (avatar == null || tier == TeldeTec.Interaction.HoloPerformanceTier.Emergency || _material == null) return;
+        if (avatar == null || tier == TeldeTec.Interaction.HoloPerformanceTier.Minimal || _material == null) return;
         int generation = slot.Generation;
         try
         {
@@ -249,7 +249,7 @@ internal sealed class TeldeTecHologramCarousel : IDisposable
                     if (mesh == null || generation != slot.Generation || _material == null ||
                         !string.Equals(slot.Barcode, avatar.Barcode, StringComparison.OrdinalIgnoreCase)) return;
                     RenderOnlyPreviewResult result = TeldeTecRenderOnlyPreviewBuilder.BuildNativePreview(
-                        mesh, _material, slot.Root.transform, _constrained, 0f, TeldeTec.Interaction.AvatarPreviewHeightSource.Bounds, 0, null);
+                        mesh, _material, slot.Root.transform, _constrained, 0f, TeldeTec.Interaction.AvatarPreviewHeightSource.PreviewMeshBounds, 0, null);
                     if (!result.Valid || result.Root == null) return;
                     // Clears again because another model could have been attached to the slot
                     // since Bind ran.

@@ -978,7 +978,7 @@ internal sealed class TeldeTecMenu : IDisposable
                 _watch.WatchScale = 1.15f; _watch.DwellSeconds = 3f;
                 _service.Preferences.CarouselDistance = 0.54f; _service.Preferences.HologramScale = 1.12f;
                 _service.Preferences.EquipZoneScale = 1.35f; break;
-            case TeldeTecComfortPreset.LargeUi:
+            case TeldeTecComfortPreset.LargeTargets:
                 _watch.WatchScale = 1.28f; _watch.DwellSeconds = 3f;
                 _service.Preferences.CarouselDistance = 0.58f; _service.Preferences.HologramScale = 1.25f;
                 _service.Preferences.EquipZoneScale = 1.55f; _service.Preferences.HologramBrightness = 1.2f; break;

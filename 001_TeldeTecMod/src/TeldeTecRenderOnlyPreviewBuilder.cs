@@ -113,7 +113,7 @@ internal static class TeldeTecRenderOnlyPreviewBuilder
             foreach (Mesh mesh in temporaryMeshes)
                 if (mesh != null) UnityEngine.Object.Destroy(mesh);
             return new RenderOnlyPreviewResult(null, default, avatarHeightMeters,
-                AvatarPreviewVisualSource.None, avatarHeightSource, declaredRendererCount, rendererCount,
+                AvatarPreviewVisualSource.Unavailable, avatarHeightSource, declaredRendererCount, rendererCount,
                 vertexCount, Array.Empty<Mesh>(), exception.Message);
         }
     }
@@ -136,7 +136,7 @@ internal static class TeldeTecRenderOnlyPreviewBuilder
 
             // Height is trusted only when it came from the avatar definition; any other source
             // yields Unavailable.
-            AvatarResolvedHeight nativeHeight = preferredHeightSource == AvatarPreviewHeightSource.AvatarDefinition
+            AvatarResolvedHeight nativeHeight = preferredHeightSource == AvatarPreviewHeightSource.AvatarMetadata
                 ? AvatarPreviewMath.ResolveGameplayHeight(preferredHeightMeters, 0f)
                 : new AvatarResolvedHeight(0f, AvatarPreviewHeightSource.Unavailable);
 
@@ -155,7 +155,7 @@ internal static class TeldeTecRenderOnlyPreviewBuilder
 
             return new RenderOnlyPreviewResult(previewRoot, bounds, nativeHeight.Meters,
                 AvatarPreviewVisualSource.NativePreviewMesh, nativeHeight.Source, declaredRendererCount,
-                rendererCount: 1, vertexCount: mesh.vertexCount, Array.Empty<Mesh>(), null);
+                RendererCount: 1, VertexCount: mesh.vertexCount, Array.Empty<Mesh>(), null);
         }
         catch (Exception exception)
         {
@@ -166,8 +166,8 @@ internal static class TeldeTecRenderOnlyPreviewBuilder
                 ? exception.Message
                 : $"{fullColorError} Native fallback: {exception.Message}";
             return new RenderOnlyPreviewResult(null, default, preferredHeightMeters,
-                AvatarPreviewVisualSource.None, preferredHeightSource, declaredRendererCount,
-                rendererCount: 0, vertexCount: mesh == null ? 0 : mesh.vertexCount, Array.Empty<Mesh>(), message);
+                AvatarPreviewVisualSource.Unavailable, preferredHeightSource, declaredRendererCount,
+                RendererCount: 0, VertexCount: mesh == null ? 0 : mesh.vertexCount, Array.Empty<Mesh>(), message);
         }
     }
 

@@ -17,7 +17,8 @@ public enum MiniMapPeerRole
 {
     Player,
     Operator,
-    Owner
+    Owner,
+    Speaker
 }
 
 /// <summary>
