@@ -137,7 +137,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     /// </summary>
     private void OnWristOsSceneChanged()
     {
-        RemovePortal(IsFusionHost(), destroyOwnedObjects: true);
+        RemovePortal(IsFusionHost(), hideImmediately: true);
         _miniMapFusion.Invalidate();
         _miniMapPeers.Clear();
         foreach (var visual in _miniMapPeerVisuals)

@@ -34,7 +34,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
     private readonly FourRowPageCursor _packCursor = new();
     private readonly PresentationGeneration _artworkGeneration = new();
     private readonly ErrorLogThrottle _runtimeErrorThrottle = new();
-    private readonly SurfaceInputRearmGate _inputRearm = new(seconds: 0.1d);
+    private readonly SurfaceInputRearmGate _inputRearm = new(clearSeconds: 0.1d);
     private readonly InstalledPackFocus _installedFocus = new();
     private readonly TeldeTecForearmProjectionAnchorProvider _projectionAnchors = new();
     private readonly HashSet<long> _startingDownloads = new();
@@ -195,10 +195,10 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
             return;
         }
 
-        // The cached wrist pose is marked invalid before FollowWrist(resetLag: true) so the menu
+        // The cached wrist pose is marked invalid before FollowWrist(immediate: true) so the menu
         // snaps to the current wrist and doesn't ease in from an old pose.
         _wristLocalPoseValid = false;
-        FollowWrist(resetLag: true);
+        FollowWrist(immediate: true);
         _root.SetActive(true);
         if (_launcher != null)
         {
@@ -303,7 +303,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
         // when the menu closes.
         if (_previewHeld)
         {
-            EndPreviewDrag(release: false);
+            EndPreviewDrag(equipIfAtChest: false);
         }
 
         CancelSpawnPlacement();

@@ -79,7 +79,7 @@ internal sealed partial class TeldeTecAvatarBrowser
             _preferences.WatchScale + amount,
             0.65f,
             1.6f);
-        FollowWrist(resetSlot: true);
+        FollowWrist(immediate: true);
         RefreshOptionLabels();
         SavePreferences();
     }

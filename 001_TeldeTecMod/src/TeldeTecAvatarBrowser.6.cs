@@ -66,7 +66,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     {
         if (_previewShell == null || !_previewShell.activeSelf || _root == null)
         {
-            _chestEquipGuide?.Hide(restoreFadeIn: true);
+            _chestEquipGuide?.Hide(immediate: true);
             return;
         }
         UpdateDetachedPreviewScale();
@@ -246,7 +246,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         _dragUsesPinch = false;
         _dragTrackingLostAt = -1f;
         _dragWasInsideChest = false;
-        _chestEquipGuide?.Hide(restoreFadeIn: false);
+        _chestEquipGuide?.Hide(immediate: false);
         // Equip runs before the return starts, so the preview always flies back to its slot
         // whether or not equip happened.
         if (shouldEquip) EquipWithSharingReady(_previewAvatar);
@@ -347,7 +347,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         if (!_sharingRefreshRequested && !_sharing.RegistrationRefreshBusy)
         {
             _sharingRefreshRequested = true;
-            _sharing.RequestRefresh(allowDownload: true);
+            _sharing.RequestRefresh(immediate: true);
         }
         if (_sharing.RegistrationRefreshBusy)
         {

@@ -178,7 +178,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             RawImage playerImage = CreateRawImage(_fusionPlayersPage.transform,
                 $"Player {i + 1} Avatar",
                 new TabletRect(-119f, y * 1000f, 31f, 27f),
-                _placeholderTexture ?? Texture2D.whiteTexture);
+                _placeholderTexture ?? Texture2D.whiteTexture, Color.white);
             playerImage.raycastTarget = false;
             _fusionPlayerImages.Add(playerImage);
         }

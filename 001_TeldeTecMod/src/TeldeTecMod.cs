@@ -56,7 +56,7 @@ namespace TeldeTec.Mod
                     if (job.State == DownloadState.Completed && job.Result != null)
                     {
                         _runtime?.LoadInstallation(job.Result);
-                        _sharing?.RequestRefresh(forcePem: true);
+                        _sharing?.RequestRefresh(immediate: true);
                         if (!string.IsNullOrWhiteSpace(job.Result.Sharing?.Warning)) LoggerInstance.Msg($"Warning: {job.Result.Sharing.Warning}");
                     }
                 });
@@ -133,14 +133,14 @@ namespace TeldeTec.Mod
                 };
                 _runtime.StatusChanged += status =>
                 {
-                    _watch?.SetStatus(status, busy: false, error: false);
+                    _watch?.SetStatus(status, error: false);
                     _menu?.OnRuntimeStatusChanged(status);
                     _browser?.OnRuntimeStatusChanged(status);
                 };
                 _menu = new TeldeTecMenu(_service, _mainThread, _watch, _runtime, _browser, _thumbnails, options.PlatformDisplayName, LoggerInstance, _sharing);
                 _menu.Create();
                 HookFinalWristPose();
-                _sharing.RequestRefresh(forcePem: true);
+                _sharing.RequestRefresh(immediate: true);
                 // Sharing repair runs off the main thread. Registration is refreshed only if at
                 // least one record was repaired.
                 _ = Task.Run(async () =>
@@ -149,7 +149,7 @@ namespace TeldeTec.Mod
                     if (repaired <= 0) return;
                     _mainThread.Enqueue(() =>
                     {
-                        _sharing?.RequestRefresh(forcePem: true);
+                        _sharing?.RequestRefresh(immediate: true);
                         LoggerInstance.Msg($"Repaired Fusion sharing registration for {repaired} QuavaDor download{(repaired == 1 ? string.Empty : "s")}.");
                     });
                 });
@@ -382,7 +382,7 @@ namespace TeldeTec.Mod
             // A refresh is requested only if the pack is not yet registered and no refresh is
             // already running.
             if (!_sharing.IsRegistered(sharing.PalletBarcodes, sharing.ModId) && !_sharing.RegistrationRefreshBusy)
-                _sharing.RequestRefresh(forcePem: true);
+                _sharing.RequestRefresh(immediate: true);
             // Keep early feedback non-committal; the positive peer-load toast waits for Fusion to
             // actually accept the official registered send below.
             if (_runtime.FusionSessionActive)
@@ -429,7 +429,7 @@ namespace TeldeTec.Mod
                 // repairs races without forcing re-verification of every already-valid avatar.
                 if (now >= pending.NextRefreshAt && !_sharing.RegistrationRefreshBusy)
                 {
-                    _sharing.RequestRefresh(forcePem: true);
+                    _sharing.RequestRefresh(immediate: true);
                     // Forced registration refreshes are spaced at least 5 s apart and are never
                     // started while one is already running.
                     pending.NextRefreshAt = now + 5;
