@@ -103,6 +103,34 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         RefreshMiniMapLabels();
     }
 
+    /// <summary>
+    /// Writes the map's labels from the current state: squad size and how many peers are above or
+    /// below (1.5 m bands, as the markers use), floor-scan progress, range and orientation.
+    /// </summary>
+    private void RefreshMiniMapLabels()
+    {
+        int squad = 0, above = 0, below = 0;
+        foreach (MiniMapPeerVisual visual in _miniMapPeerVisuals)
+        {
+            if (!visual.Active || !visual.HasDisplayPose || Player.Head == null) continue;
+            squad++;
+            MiniMapAltitudeBand band = MiniMapMath.AltitudeBand(visual.WorldPosition.y - Player.Head.position.y, 1.5f);
+            if (band == MiniMapAltitudeBand.Above) above++;
+            else if (band == MiniMapAltitudeBand.Below) below++;
+        }
+        if (_miniMapRangeText != null)
+            _miniMapRangeText.text = $"{squad} SQUAD • " + (above + below == 0 ? "SAME LEVEL"
+                : above == 0 ? $"{below} BELOW" : below == 0 ? $"{above} ABOVE" : $"{above} ABOVE • {below} BELOW");
+        // A full scan is 1024 cells; while it runs the label shows how far it has got.
+        if (_miniMapScanText != null)
+            _miniMapScanText.text = _miniMapRasterSamplesRemaining > 0
+                ? $"FLOOR SCAN {(1024 - _miniMapRasterSamplesRemaining) * 100 / 1024}%"
+                : "LIVE FLOOR SCAN";
+        if (_miniMapRangeValue != null) _miniMapRangeValue.text = $"{(int)_preferences.MiniMapRange} M";
+        if (_miniMapModeButton != null)
+            _miniMapModeButton.Label.text = _preferences.MiniMapOrientation == MiniMapOrientation.HeadingUp ? "TRACK UP" : "NORTH UP";
+    }
+
     private void RefreshSpawnables(bool force)
     {
         if (_spawnablesPage?.activeSelf != true)

@@ -257,6 +257,12 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     /// </summary>
     private static bool _osWordmarkFontResolved;
     private const int MiniMapTextureSize = 32;
+    /// <summary>
+    /// Sizes of the square level-capture textures: the player overlay's 192 pixels over the same
+    /// 158-unit viewport, and half that on constrained rendering.
+    /// </summary>
+    private const int MiniMapCaptureSize = 192;
+    private const int MiniMapConstrainedCaptureSize = 96;
     private GameObject _codeModsPage;
     private GameObject _miniMapPage;
     private GameObject _spawnablesPage;

@@ -386,7 +386,7 @@ internal sealed class TeldeTecPortalVisual : IDisposable
         {
             float angle = i * Mathf.PI * 2f / count;
             Vector3 direction = new(Mathf.Cos(angle), Mathf.Sin(angle), 0f);
-            Vector3 side = new(-direction.y, direction.x, 0f) * halfWidth;
+            Vector3 side = new Vector3(-direction.y, direction.x, 0f) * halfWidth;
             int v = i * 4;
             vertices[v] = direction * innerRadius - side;
             vertices[v + 1] = direction * outerRadius - side;

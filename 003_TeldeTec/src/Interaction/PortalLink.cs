@@ -9,9 +9,7 @@ public sealed record PortalLinkState(
     string DestinationLevelBarcode,
     string DestinationLoadingScreenBarcode,
     string DestinationTitle,
-    float Diameter,
-    ulong Owner,
-    PortalLifecycle Lifecycle)
+    float Diameter)
 {
     public string DestinationServerCode { get; init; } = string.Empty;
 
