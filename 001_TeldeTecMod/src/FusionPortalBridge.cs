@@ -383,7 +383,7 @@ internal static class FusionPortalBridge
                 NetworkHelper.JoinServerByCode(normalized);
             }
 
-            ServerSwitch.Begin(Time.unscaledTime);
+            ServerSwitch.Begin(Time.unscaledTime, joinAlreadyStarted: true, disconnectAlreadyRequested: false);
             log.Msg(joinedExactLobby
                 ? "QuavaDor handed the portal directly to Fusion's active lobby connection."
                 : "QuavaDor asked Fusion to resolve and switch to the portal destination natively.");

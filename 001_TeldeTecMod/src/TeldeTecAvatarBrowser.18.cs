@@ -220,7 +220,8 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         _spawnableCrates.Clear();
         _codeModsPage = _miniMapPage = _spawnablesPage = _notificationsPage = null;
         _osStatusText = _codeModTitle = _codeModPosition = _miniMapHeading = _miniMapRangeText = _miniMapScanText = null;
-        _miniMapModeButton = _miniMapRangeValue = null;
+        _miniMapModeButton = null;
+        _miniMapRangeValue = null;
         _spawnableName = _spawnableDetails = _spawnablePosition = _spawnableStatus = _notificationText = null;
         _spawnablePreview = null;
         _spawnableNativePreview = _spawnPlacementPreview = null;

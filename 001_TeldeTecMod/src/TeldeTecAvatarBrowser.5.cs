@@ -70,7 +70,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         if (packDirectories.Count == 0)
             packDirectories = _service.Installed
                 .FirstOrDefault(item => item.ModId == entry.ModId)?.InstalledDirectories
-                ?? Array.Empty<string>();
+                ?? [];
         // With no known folder the delete stops here, before unsubscribing, so a pack is never
         // unsubscribed without its files being handled.
         if (packDirectories.Count == 0)

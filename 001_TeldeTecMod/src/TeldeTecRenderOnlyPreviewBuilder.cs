@@ -119,8 +119,8 @@ internal static class TeldeTecRenderOnlyPreviewBuilder
     }
 
     public static RenderOnlyPreviewResult BuildNativePreview(Mesh mesh, Material material, Transform parent,
-        bool constrained, float preferredHeightMeters, AvatarPreviewHeightSource preferredHeightSource,
-        int declaredRendererCount, string? fullColorError)
+        bool constrained, float preferredHeightMeters = 0f, AvatarPreviewHeightSource preferredHeightSource =
+        AvatarPreviewHeightSource.Unavailable, int declaredRendererCount = 0, string? fullColorError = null)
     {
         GameObject previewRoot = null;
         try
