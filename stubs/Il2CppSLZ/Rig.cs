@@ -32,6 +32,8 @@ namespace Il2CppSLZ.Marrow
             rig.controllerRig.transform.SetParent(root.transform, false);
             rig.controllerRig.m_head = new GameObject("Head").transform;
             rig.controllerRig.m_head.SetParent(rig.controllerRig.transform, false);
+            rig.controllerRig.m_head.gameObject.tag = "MainCamera";
+            rig.controllerRig.m_head.gameObject.AddComponent<Camera>();
             rig.physicsRig = new GameObject("PhysicsRig").AddComponent<PhysicsRig>();
             rig.physicsRig.transform.SetParent(root.transform, false);
             rig.controllerRig.leftController = rig.MakeSide(true, out rig.physicsRig.leftHand);

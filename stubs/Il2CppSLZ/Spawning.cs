@@ -55,15 +55,20 @@ namespace Il2CppSLZ.Marrow.SceneStreaming
     {
         public static LevelCrate CurrentLevel { get; private set; }
 
-        // Looks the level crate up and has the host load its scene (the host then raises the
-        // mods' scene-loaded call).
+        // Raised after the scene is loaded with its build index and name; the host answers with
+        // the mods' scene-loaded call.
+        public static event Action<int, string> LevelLoaded;
+
         public static void Load(Barcode levelBarcode, Barcode loadingBarcode = null)
         {
-            var warehouse = AssetWarehouse.Instance ?? throw new InvalidOperationException("The asset warehouse is not ready.");
+            var warehouse = AssetWarehouse.Instance;
             if (!warehouse.TryGetCrate(levelBarcode, out LevelCrate level))
                 throw new ArgumentException("No level crate has the barcode " + levelBarcode + ".");
             CurrentLevel = level;
-            EngineHost.LoadScene(level.Title.Length > 0 ? level.Title : level.Barcode.ID, warehouse.GetCrates<LevelCrate>().IndexOf(level));
+            string scene = level.Title.Length > 0 ? level.Title : level.Barcode.ID;
+            int buildIndex = warehouse.GetCrates<LevelCrate>().IndexOf(level);
+            EngineHost.LoadScene(scene, buildIndex);
+            LevelLoaded?.Invoke(buildIndex, scene);
         }
     }
 }

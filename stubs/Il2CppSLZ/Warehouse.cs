@@ -92,7 +92,7 @@ namespace Il2CppSLZ.Marrow.Warehouse
         public CrateReference(string barcode) : this(new Barcode(barcode)) { }
         public CrateReference(Barcode barcode) => Barcode = barcode;
         public Barcode Barcode { get; }
-        public Crate Crate => AssetWarehouse.Instance?.GetCrate(Barcode);
+        public Crate Crate => AssetWarehouse.Instance.GetCrate(Barcode);
     }
 
     public class CrateReferenceT<T> : CrateReference where T : Crate
@@ -126,17 +126,17 @@ namespace Il2CppSLZ.Marrow.Warehouse
         private readonly Dictionary<Barcode, Crate> _crates = new();
         private static readonly List<Action> PendingReady = new();
 
-        private AssetWarehouse(string modsDirectory) => ModsDirectory = modsDirectory;
+        private AssetWarehouse() { }
 
-        public static AssetWarehouse Instance { get; private set; }
+        public static AssetWarehouse Instance { get; } = new();
         public static bool ready { get; private set; }
-        public string ModsDirectory { get; }
+        public string ModsDirectory { get; private set; }
 
         // The host starts the warehouse once the mods are initialized: every pack folder under
         // the mods folder is read, then the ready callbacks run.
         public static AssetWarehouse Initialize(string modsDirectory = null)
         {
-            Instance = new AssetWarehouse(modsDirectory ?? Path.Combine(Application.persistentDataPath, "Mods"));
+            Instance.ModsDirectory = modsDirectory ?? Path.Combine(Application.persistentDataPath, "Mods");
             Instance.ReloadPallets();
             ready = true;
             foreach (var callback in PendingReady.ToArray()) callback();
@@ -172,7 +172,7 @@ namespace Il2CppSLZ.Marrow.Warehouse
         {
             foreach (var gone in _manifests.Where(manifest => !File.Exists(manifest.PalletPath)).ToArray())
                 UnloadPallet(gone.Pallet.Barcode);
-            if (!Directory.Exists(ModsDirectory)) return;
+            if (ModsDirectory == null || !Directory.Exists(ModsDirectory)) return;
             foreach (string folder in Directory.EnumerateDirectories(ModsDirectory).Where(folder => !Path.GetFileName(folder).StartsWith('.')))
                 LoadPalletsFromFolder(folder);
         }
