@@ -33,7 +33,8 @@ namespace MelonLoader
     {
         public static List<MelonBase> RegisteredMelons { get; } = new();
         public MelonInfoAttribute Info { get; private set; }
-        public MelonLogger.Instance LoggerInstance { get; private set; }
+        private MelonLogger.Instance _logger;
+        public MelonLogger.Instance LoggerInstance => _logger ??= new MelonLogger.Instance(Info?.Name ?? GetType().Name);
 
         // Finds the assembly's MelonInfo registration, creates its mod class and adds it to the
         // loaded list, as the loader does at start.
@@ -43,7 +44,6 @@ namespace MelonLoader
                 ?? throw new InvalidOperationException(assembly.GetName().Name + " has no MelonInfo registration.");
             var melon = (MelonBase)Activator.CreateInstance(info.SystemType, true);
             melon.Info = info;
-            melon.LoggerInstance = new MelonLogger.Instance(info.Name);
             RegisteredMelons.Add(melon);
             return melon;
         }
