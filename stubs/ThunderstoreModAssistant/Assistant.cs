@@ -1,8 +1,20 @@
 // Stands in for the mod-manager mod that lists code mods from a package index and installs them:
 // the host lists the code mods, each with a local package file; installing copies the file into
 // the code-mods folder and records the installed version beside it.
+using BoneLib.BoneMenu;
+using MelonLoader;
+using MelonLoader.Utils;
+
+[assembly: MelonInfo(typeof(ThunderstoreModAssistant.AssistantMod), "Thunderstore Mod Assistant", "1.0.0", "stand-in")]
+
 namespace ThunderstoreModAssistant
 {
+    public sealed class AssistantMod : MelonMod
+    {
+        public override void OnInitializeMelon() =>
+            Page.Root.CreatePage("Thunderstore Mod Assistant", new UnityEngine.Color(0.3f, 0.8f, 1f));
+    }
+
     public sealed class CodeModInfo
     {
         public string name;
@@ -33,8 +45,14 @@ namespace ThunderstoreModAssistant
 
     public static class ThunderstoreParser
     {
-        // The folder the loader reads code mods from; the host sets it.
-        public static string ModsDirectory { get; set; }
+        private static string _modsDirectory;
+
+        // The folder the loader reads code mods from: beside the user-data folder unless the host sets one.
+        public static string ModsDirectory
+        {
+            get => _modsDirectory ?? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(MelonEnvironment.UserDataDirectory)) ?? string.Empty, "Mods");
+            set => _modsDirectory = value;
+        }
         public static Dictionary<string, CodeModInfo> codeMods = new(StringComparer.OrdinalIgnoreCase);
     }
 }
