@@ -61,6 +61,8 @@ namespace LabFusion
         public static string CrateTitle(string barcode) =>
             string.IsNullOrWhiteSpace(barcode) ? null : AssetWarehouse.Instance.GetCrate(new Barcode(barcode))?.Title;
 
+        public static void OnLevelLoaded(Action loaded) => SceneStreamer.LevelLoaded += (_, _) => loaded();
+
         public static (string Barcode, string Title) CurrentLevel() => (SceneStreamer.CurrentLevel?.Barcode.ID, SceneStreamer.CurrentLevel?.Title);
 
         public static PanelView PreferencesPanel() => UIRig.Instance?.popUpMenu?.preferencesPanelView;

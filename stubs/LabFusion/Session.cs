@@ -26,6 +26,16 @@ namespace LabFusion
         internal static LobbyInfo Current;
         internal static bool Hosting;
 
+        // A host's level loads take its clients along, so the lobby shows the new level.
+        static FusionSession() => GameAccess.OnLevelLoaded(() =>
+        {
+            if (!NetworkInfo.IsHost)
+                return;
+            (Current.LevelBarcode, Current.LevelTitle) = GameAccess.CurrentLevel();
+            FusionLogger.Log($"level {Current.LevelTitle} sent to {NetworkPlayer.All.Count - 1} clients");
+            Raise();
+        });
+
         public static string LocalName { get; set; } = "Player";
 
         // Raised after any change of the session, its players or their avatars.
@@ -77,6 +87,8 @@ namespace LabFusion
             var player = NetworkPlayer.All.FirstOrDefault(candidate => candidate.PlayerID.SmallID == id);
             if (player == null)
             {
+                if (Current.PlayerCount >= Current.MaxPlayers)
+                    throw new InvalidOperationException($"The server is full ({Current.MaxPlayers} players).");
                 player = new NetworkPlayer(new PlayerID(id, _nextPlatformId++));
                 NetworkPlayer.All.Add(player);
                 FusionLogger.Log($"player {id} '{name}' joined");

@@ -9,10 +9,11 @@ namespace LabFusion.Menu
 {
     public static class MenuCreator
     {
+        // The preferences panel's pages up to 11 are the game's and BoneMenu's; this one follows them.
+        private const int PageIndex = 12;
         private static GameObject _menu;
-        private static int _pageIndex = -1;
 
-        public static int MenuPageIndex => Ensure() ? _pageIndex : -1;
+        public static int MenuPageIndex => Ensure() ? PageIndex : -1;
 
         public static GameObject MenuGameObject => Ensure() ? _menu : null;
 
@@ -27,7 +28,6 @@ namespace LabFusion.Menu
             _menu = new GameObject("Fusion Menu");
             _menu.transform.SetParent(panel.transform, false);
             _menu.SetActive(false);
-            _pageIndex = panel.transform.childCount - 1;
             return true;
         }
 
@@ -35,7 +35,7 @@ namespace LabFusion.Menu
         {
             if (!Ensure())
                 return;
-            GameAccess.PreferencesPanel().PAGESELECT(_pageIndex);
+            GameAccess.PreferencesPanel().PAGESELECT(PageIndex);
             _menu.SetActive(true);
             FusionLogger.Log("menu opened");
         }

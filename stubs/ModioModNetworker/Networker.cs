@@ -199,7 +199,7 @@ namespace ModioModNetworker
                 if (pack == null)
                     continue;
                 announced[player.PlayerID] = pack.ModInfo;
-                if (avatarMods.GetValueOrDefault(player.PlayerID) != pack.ModInfo)
+                if (avatarMods.GetValueOrDefault(player.PlayerID)?.numericalId != pack.ModInfo.numericalId)
                     Console.WriteLine($"[Networker] player {player.PlayerID} announces avatar pack {pack.ModInfo.modName} (mod.io #{pack.ModInfo.numericalId})");
             }
             avatarMods = announced;
