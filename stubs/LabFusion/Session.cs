@@ -147,8 +147,6 @@ namespace LabFusion
             return lobby;
         }
 
-        public static bool RemoveLobby(string code) => Lobbies.RemoveAll(lobby => lobby.LobbyCode.Equals(code?.Trim(), StringComparison.OrdinalIgnoreCase)) > 0;
-
         // Hands a module message from a peer to the handler registered under that type name.
         public static bool ReceiveFromPeer(byte sender, string handlerName, byte[] bytes) =>
             MessageSender.DeliverFromPeer(sender, handlerName, bytes);
