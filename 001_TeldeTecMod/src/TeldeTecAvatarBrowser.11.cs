@@ -1,11 +1,11 @@
 using TeldeTec.Interaction;
 using TeldeTec.Models;
-using TeldeTec.Mod.Networking;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using TeldeTec.Configuration;
 using TeldeTec.Downloads;
 using TeldeTec.Persistence;
 using BoneLib;
@@ -104,7 +104,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
 
     private void MovePortalLevel(int direction)
     {
-        if (_portalPlacementStage != PortalPlacementStage.Idle || _activePortal is not null)
+        if (_portalPlacementStage != PortalPlacementStage.None || _activePortal is not null)
         {
             return;
         }
@@ -237,17 +237,17 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                 }
                 _portalOnlineMods.Clear();
                 _portalLevels.Clear();
-                foreach (var mod in page.Items)
+                foreach (var mod in page.Data)
                 {
                     _portalOnlineMods[mod.Id] = mod;
                     // An online result the player already has reuses its installed entry, so it
                     // shows as installed and opens a portal instead of downloading again.
                     var installed = _installedPortalLevels.FirstOrDefault(level => level.ModId == mod.Id);
                     _portalLevels.Add(installed ?? new PortalDestinationEntry(
-                        mod.Id, string.Empty, mod.Name, "mod.io BONELAB level", mod.SubmittedBy,
-                        mod.LogoThumbnailUrl ?? string.Empty, mod.Downloads, false,
-                        mod.Platform is not ModPlatform.Android and not ModPlatform.Quest,
-                        mod.Platform is not ModPlatform.Windows and not ModPlatform.SteamDeck and not ModPlatform.Mac));
+                        mod.Id, string.Empty, mod.Name, "mod.io BONELAB level", mod.Author.DisplayName,
+                        mod.Logo.Thumbnail ?? string.Empty, mod.Stats.DownloadsTotal, false,
+                        mod.Modfile is { } pc && ModIoFileResolver.IsCompatible(pc, new TeldeTecOptions { CompatiblePlatforms = TeldeTecPlatformProfile.Pcvr.CompatibleModIoPlatforms }),
+                        mod.Modfile is { } quest && ModIoFileResolver.IsCompatible(quest, new TeldeTecOptions { CompatiblePlatforms = TeldeTecPlatformProfile.Quest.CompatibleModIoPlatforms })));
                 }
                 _portalLevelIndex = 0;
                 RefreshPortalLevelPage();
@@ -450,7 +450,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
 
     private void TickPortals()
     {
-        if (_portalPlacementStage != PortalPlacementStage.Idle)
+        if (_portalPlacementStage != PortalPlacementStage.None)
         {
             TickPortalPlacement();
         }
@@ -467,7 +467,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             _hasPreviousPortalHead = true;
             return;
         }
-        if (_activePortal.Kind == PortalLinkKind.BonelabWork &&
+        if (_activePortal.Kind == PortalLinkKind.LocalPair &&
             _activePortal.Exit is { } exit)
         {
             if (_portalEntranceGuard.TryCross(
@@ -487,7 +487,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                 TeleportThrough(exit, _activePortal.Entrance);
             }
         }
-        else if (_activePortal.Kind == PortalLinkKind.WorldTravel &&
+        else if (_activePortal.Kind == PortalLinkKind.WorldGate &&
             _portalEntranceGuard.TryCross(
                 _activePortal.Entrance,
                 _activePortal.Diameter,
@@ -497,7 +497,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         {
             BeginWorldTravel();
         }
-        else if (_activePortal.Kind == PortalLinkKind.FusionServer &&
+        else if (_activePortal.Kind == PortalLinkKind.FusionServerGate &&
                  _portalEntranceGuard.TryCross(
                      _activePortal.Entrance,
                      _activePortal.Diameter,

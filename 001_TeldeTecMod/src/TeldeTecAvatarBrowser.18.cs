@@ -137,7 +137,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     /// </summary>
     private void OnWristOsSceneChanged()
     {
-        RemovePortal(IsFusionHost(), destroyOwnedObjects: true);
+        RemovePortal(IsFusionHost(), hideImmediately: true);
         _miniMapFusion.Invalidate();
         _miniMapPeers.Clear();
         foreach (var visual in _miniMapPeerVisuals)
@@ -220,7 +220,8 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         _spawnableCrates.Clear();
         _codeModsPage = _miniMapPage = _spawnablesPage = _notificationsPage = null;
         _osStatusText = _codeModTitle = _codeModPosition = _miniMapHeading = _miniMapRangeText = _miniMapScanText = null;
-        _miniMapModeButton = _miniMapRangeValue = null;
+        _miniMapModeButton = null;
+        _miniMapRangeValue = null;
         _spawnableName = _spawnableDetails = _spawnablePosition = _spawnableStatus = _notificationText = null;
         _spawnablePreview = null;
         _spawnableNativePreview = _spawnPlacementPreview = null;

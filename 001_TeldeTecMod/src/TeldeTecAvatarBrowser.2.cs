@@ -34,7 +34,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
     private readonly FourRowPageCursor _packCursor = new();
     private readonly PresentationGeneration _artworkGeneration = new();
     private readonly ErrorLogThrottle _runtimeErrorThrottle = new();
-    private readonly SurfaceInputRearmGate _inputRearm = new(seconds: 0.1d);
+    private readonly SurfaceInputRearmGate _inputRearm = new(clearSeconds: 0.1d);
     private readonly InstalledPackFocus _installedFocus = new();
     private readonly TeldeTecForearmProjectionAnchorProvider _projectionAnchors = new();
     private readonly HashSet<long> _startingDownloads = new();
@@ -116,8 +116,8 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
     /// refreshes.
     /// </summary>
     private int _lastProgressPercent = -1;
-    private AvatarBrowserViewState _viewState = AvatarBrowserViewState.ScopePage;
-    private AvatarBrowserViewState _viewStateBeforeKeyboard = AvatarBrowserViewState.ScopePage;
+    private AvatarBrowserViewState _viewState = AvatarBrowserViewState.Library;
+    private AvatarBrowserViewState _viewStateBeforeKeyboard = AvatarBrowserViewState.Library;
     private string _sharingRetryBarcode = string.Empty;
     private string _carouselIdentity = string.Empty;
     /// <summary>
@@ -125,12 +125,13 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
     /// one.
     /// </summary>
     private HologramDashboardProgress _closeVisualStart = new(
-        HologramProjectionPhase.Disabled,
+        HologramProjectionPhase.Stable,
         1f,
         1f,
         1f,
         1f,
-        1f);
+        1f,
+        true);
     private string _compassSceneKey = "unknown-scene";
     private int _lastCompassDegree = -1;
     private int _spawnableManifestCount = -1;
@@ -194,10 +195,10 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
             return;
         }
 
-        // The cached wrist pose is marked invalid before FollowWrist(resetLag: true) so the menu
+        // The cached wrist pose is marked invalid before FollowWrist(immediate: true) so the menu
         // snaps to the current wrist and doesn't ease in from an old pose.
         _wristLocalPoseValid = false;
-        FollowWrist(resetLag: true);
+        FollowWrist(immediate: true);
         _root.SetActive(true);
         if (_launcher != null)
         {
@@ -207,7 +208,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
         _hub.SetActive(true);
         _browser.SetActive(false);
         _hologramCarousel?.SetVisible(false);
-        _viewState = AvatarBrowserViewState.ModHub;
+        _viewState = AvatarBrowserViewState.Hub;
         _osRouter.ShowHome();
         _promptDismissal.Reset();
         RefreshEntries();
@@ -249,7 +250,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
             _preferences.LastAvatarBrowseScope);
         // The scope is remembered before any search, so clearing a search can restore it.
         _scopeBeforeSearch = _scope;
-        _viewState = AvatarBrowserViewState.ScopePage;
+        _viewState = AvatarBrowserViewState.Library;
         RememberScope();
         RefreshEntries();
         ShowScopePage();
@@ -293,7 +294,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
     {
         // Closing is idempotent. A second Close while the fade is running, or after it has
         // finished, must not restart the fade or raise Closed again.
-        if (_lifecycle is HologramDashboardLifecycle.Closed or HologramDashboardLifecycle.Closing)
+        if (_lifecycle is HologramDashboardLifecycle.Hidden or HologramDashboardLifecycle.Closing)
         {
             return;
         }
@@ -302,7 +303,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
         // when the menu closes.
         if (_previewHeld)
         {
-            EndPreviewDrag(release: false);
+            EndPreviewDrag(equipIfAtChest: false);
         }
 
         CancelSpawnPlacement();
@@ -365,7 +366,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
         _loadedPreviewBarcode = string.Empty;
         _previewReady = false;
         _previewInteractionReady = false;
-        _lifecycle = HologramDashboardLifecycle.Closed;
+        _lifecycle = HologramDashboardLifecycle.Hidden;
         // Closed is raised only when a close was started through BeginClose, and only once.
         // Calling FinalizeClose directly just hides everything.
         if (!_closeNotificationPending)
@@ -412,12 +413,12 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
         // local results while the new search runs.
         _onlineEntries = System.Array.Empty<AvatarEntry>();
         _viewState = _query.Length == 0
-            ? AvatarBrowserViewState.ScopePage
-            : AvatarBrowserViewState.AvatarResults;
+            ? AvatarBrowserViewState.Library
+            : AvatarBrowserViewState.SearchResults;
         // Only the query length is logged, never the text the player typed.
         _log.Msg($"Avatar search submitted ({_query.Length} characters). Query text is not logged.");
         RefreshEntries();
-        // An empty query returns to the scope page. A non-empty one forces the Local scope and
+        // An empty query returns to the scope page. A non-empty one forces the AllInstalled scope and
         // clears the pack filter, then refreshes a second time so the results use that scope.
         if (_query.Length == 0)
         {
@@ -425,7 +426,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
         }
         else
         {
-            _scope = AvatarBrowseScope.Local;
+            _scope = AvatarBrowseScope.AllInstalled;
             _selectedPackId = null;
             RefreshEntries();
             ShowDetailPage();
@@ -447,31 +448,6 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
     {
         RefreshEntries();
         RefreshVisiblePage();
-    }
-
-    public void OpenKeyboard()
-    {
-        if (_root == null || _hub == null || _browser == null || _keyboardPage == null)
-        {
-            return;
-        }
-
-        _hub.SetActive(false);
-        _browser.SetActive(false);
-        _hologramCarousel?.SetVisible(false);
-        // The previous view is saved so that leaving the keyboard can return to the page that
-        // opened it.
-        _viewStateBeforeKeyboard = _viewState;
-        _viewState = AvatarBrowserViewState.Keyboard;
-        _keyboard.Load(_query);
-        RefreshKeyboard();
-        _keyboardPage.SetActive(true);
-        StartHologramProjection();
-        // Touches that are already in contact must lift first, so the finger that opened the
-        // keyboard can't press a key at once.
-        RequireInputRearm(releaseActiveFlicks: true);
-        _hubControlsReadyAt = Time.unscaledTime +
-            (_preferences.ReducedMotion ? 0f : OpeningSettleSeconds);
     }
 
     public void Select(string identity)
@@ -501,7 +477,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
         {
             _log.Warning($"QuavaDor download failed: {Readable(job.Error ?? "Unknown download failure.")}");
         }
-        else if (job.State == DownloadState.Installed)
+        else if (job.State == DownloadState.Completed)
         {
             _log.Msg("QuavaDor download and safe installation completed.");
         }
@@ -513,14 +489,14 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
 
         // Only terminal states release the starting guard. While a download is queued or in
         // progress, the mod id stays in _startingDownloads.
-        if (job.State is DownloadState.Installed or DownloadState.Failed or DownloadState.Cancelled)
+        if (job.State is DownloadState.Completed or DownloadState.Failed or DownloadState.Cancelled)
         {
             _startingDownloads.Remove(job.Mod.Id);
         }
 
         // A finished install only marks the focus as downloaded. The pack is selected later, in
         // OnAvatarsChanged, once the runtime reports the pack's avatar crates.
-        if (job.State == DownloadState.Installed && _installedFocus.Active && _installedFocus.ModId == job.Mod.Id)
+        if (job.State == DownloadState.Completed && _installedFocus.Active && _installedFocus.ModId == job.Mod.Id)
         {
             _installedFocus.MarkDownloaded(job.Mod.Id, Time.unscaledTime, job.Result?.InstalledDirectories);
             _log.Msg("Downloaded root pack completed; waiting for its runtime avatar crates.");
@@ -538,10 +514,10 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
         {
             _viewState = job.State switch
             {
-                DownloadState.Failed => AvatarBrowserViewState.DownloadError,
-                DownloadState.Installed => AvatarBrowserViewState.DownloadComplete,
-                DownloadState.Cancelled => AvatarBrowserViewState.DownloadCancelled,
-                _ => AvatarBrowserViewState.DownloadProgress,
+                DownloadState.Failed => AvatarBrowserViewState.Error,
+                DownloadState.Completed => AvatarBrowserViewState.PreparingPreview,
+                DownloadState.Cancelled => AvatarBrowserViewState.Result,
+                _ => AvatarBrowserViewState.Downloading,
             };
             RefreshVisiblePage();
         }
@@ -601,7 +577,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
             _pendingPreviewAvatar = null;
             _previewReady = false;
             _previewInteractionReady = false;
-            _previewVisualSource = AvatarPreviewVisualSource.None;
+            _previewVisualSource = AvatarPreviewVisualSource.Unavailable;
         }
 
         // Fingertip probes and projection anchors are reset because reloading crates can change
@@ -687,7 +663,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
         _pendingPreviewAvatar = null;
         _previewReady = false;
         _previewInteractionReady = false;
-        _previewVisualSource = AvatarPreviewVisualSource.None;
+        _previewVisualSource = AvatarPreviewVisualSource.Unavailable;
         if (_detailPage?.activeSelf == true)
         {
             RefreshFocusedResult();

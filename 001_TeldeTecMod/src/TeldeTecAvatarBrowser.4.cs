@@ -5,7 +5,6 @@ using TeldeTec.Avatars;
 using TeldeTec.Downloads;
 using TeldeTec.Models;
 using TeldeTec.Interaction;
-using TeldeTec.Monetization;
 using TeldeTec.Persistence;
 using Il2CppInterop.Runtime;
 using Il2CppSLZ.Marrow;
@@ -80,7 +79,7 @@ internal sealed partial class TeldeTecAvatarBrowser
             _preferences.WatchScale + amount,
             0.65f,
             1.6f);
-        FollowWrist(resetSlot: true);
+        FollowWrist(immediate: true);
         RefreshOptionLabels();
         SavePreferences();
     }
@@ -97,11 +96,11 @@ internal sealed partial class TeldeTecAvatarBrowser
         var oldTheme = _preferences.HologramTheme;
         _preferences.HologramTheme = oldTheme switch
         {
-            QuavaDorTheme.Cyan => QuavaDorTheme.Arkham,
-            QuavaDorTheme.Arkham => QuavaDorTheme.Cortana,
-            QuavaDorTheme.Cortana => QuavaDorTheme.Bone,
-            QuavaDorTheme.Bone => QuavaDorTheme.HalfLife,
-            QuavaDorTheme.HalfLife => QuavaDorTheme.Custom,
+            QuavaDorTheme.Cyan => QuavaDorTheme.Graphite,
+            QuavaDorTheme.Graphite => QuavaDorTheme.Crimson,
+            QuavaDorTheme.Crimson => QuavaDorTheme.Emerald,
+            QuavaDorTheme.Emerald => QuavaDorTheme.Violet,
+            QuavaDorTheme.Violet => QuavaDorTheme.Amber,
             _ => QuavaDorTheme.Cyan,
         };
         // Must run after the new theme is stored but before saving, and must receive the old
@@ -164,16 +163,16 @@ internal sealed partial class TeldeTecAvatarBrowser
         {
             _startingViewText.text = "Starting view: " + _preferences.AvatarBrowserStartupMode switch
             {
-                BrowserStartupMode.Remember => "Remember last",
+                BrowserStartupMode.RememberLast => "Remember last",
                 BrowserStartupMode.Groups => "Groups",
                 _ => "All avatars",
             };
         }
-        if (_sortText != null) _sortText.text = "Library order: " + (_packSort == AvatarPackSort.Recent ? "Recent" : _packSort.ToString());
+        if (_sortText != null) _sortText.text = "Library order: " + (_packSort == AvatarPackSort.RecentlyUsed ? "Recent" : _packSort.ToString());
         if (_wristText != null) _wristText.text = "Wrist: " + (_preferences.UseLeftWrist ? "Left" : "Right");
         if (_scaleText != null) _scaleText.text = $"UI scale: {_preferences.WatchScale:0.0}x";
         if (_motionText != null) _motionText.text = "Reduced motion: " + (_preferences.ReducedMotion ? "On" : "Off");
-        if (_themeText != null) _themeText.text = "Theme: " + (_preferences.HologramTheme == QuavaDorTheme.Arkham
+        if (_themeText != null) _themeText.text = "Theme: " + (_preferences.HologramTheme == QuavaDorTheme.Graphite
             ? "Graphite / Arkham"
             : _preferences.HologramTheme.ToString());
         if (_clockText != null) _clockText.text = "Clock: " + (_preferences.Use24HourClock ? "24 hour" : "12 hour");
@@ -284,7 +283,7 @@ internal sealed partial class TeldeTecAvatarBrowser
         if (_scopeText != null)
             _scopeText.text = _query.Length > 0
                 ? (_downloadsOnly ? "ALL RESULTS" : "DOWNLOADS")
-                : (_scope == AvatarBrowseScope.AllAvatars ? "ALL AVATARS" : "GROUPS");
+                : (_scope == AvatarBrowseScope.AllInstalled ? "ALL AVATARS" : "GROUPS");
         if (_positionText != null) _positionText.text = _cursor.PositionText;
 
         var selected = Selected();
@@ -307,7 +306,7 @@ internal sealed partial class TeldeTecAvatarBrowser
         _pendingPreviewAvatar = null;
         _previewReady = false;
         _previewInteractionReady = false;
-        _previewVisualSource = AvatarPreviewVisualSource.FallbackArt;
+        _previewVisualSource = AvatarPreviewVisualSource.Unavailable;
         ClearPreviewModel();
         if (_previewShell != null) _previewShell.SetActive(false);
         if (_centralArtwork != null)
@@ -316,7 +315,7 @@ internal sealed partial class TeldeTecAvatarBrowser
             _centralArtwork.texture = _placeholderTexture;
         }
         if (_selectedName != null)
-            _selectedName.text = _viewState == AvatarBrowserViewState.OnlineLoading
+            _selectedName.text = _viewState == AvatarBrowserViewState.Searching
                 ? "Searching..."
                 : _downloadsOnly ? "No downloads found" : "No avatars found";
         if (_creatorText != null) _creatorText.text = string.Empty;
@@ -325,7 +324,7 @@ internal sealed partial class TeldeTecAvatarBrowser
         if (_actionButton != null) _actionButton.Root.SetActive(false);
         if (_trashButton != null) _trashButton.Root.SetActive(false);
         ResetTrashConfirmation();
-        SetStatus(_viewState == AvatarBrowserViewState.OnlineLoading
+        SetStatus(_viewState == AvatarBrowserViewState.Searching
             ? "Searching BONELAB mod.io..."
             : _downloadsOnly ? "No downloadable matches" : "Try another search", Cyan);
         SetProgressVisible(false);
@@ -404,7 +403,7 @@ internal sealed partial class TeldeTecAvatarBrowser
                         new UnityEngine.Color(1f, 0.72f, 0.28f, 1f));
                 else SetStatus((platforms.HasWindows && platforms.HasAndroid
                     ? platforms.Badge + " - "
-                    : string.Empty) + (_previewVisualSource == AvatarPreviewVisualSource.ExactPackProp
+                    : string.Empty) + (_previewVisualSource == AvatarPreviewVisualSource.FullColor
                         ? "Ready - grip, pinch, or equip"
                         : "3D preview ready - grip, pinch, or equip"), Green);
             }
@@ -421,10 +420,10 @@ internal sealed partial class TeldeTecAvatarBrowser
         // installed pack needing a rescan offers RESCAN.
         _actionLabel.text = active ? "CANCEL" :
             entry.DownloadState == AvatarDownloadState.Failed ? "RETRY" :
-            ready && _installedFocus.State == InstalledPackFocusState.NeedsRescan ? "RESCAN" :
+            ready && _installedFocus.State == InstalledPackFocusState.TimedOut ? "RESCAN" :
             ready ? "PREPARING" : "DOWNLOAD";
         _actionPanel.color = entry.DownloadState == AvatarDownloadState.Failed ? Red : Amber;
-        SetStatus(ready ? _installedFocus.State == InstalledPackFocusState.NeedsRescan
+        SetStatus(ready ? _installedFocus.State == InstalledPackFocusState.TimedOut
             ? "Installed pack needs a pallet rescan"
             : "Preparing installed avatar pack" : active ? string.Empty : DownloadStatus(entry),
             entry.DownloadState == AvatarDownloadState.Failed ? Red : Cyan);
@@ -442,7 +441,7 @@ internal sealed partial class TeldeTecAvatarBrowser
         _pendingPreviewAvatar = null;
         _previewReady = false;
         _previewInteractionReady = false;
-        _previewVisualSource = AvatarPreviewVisualSource.FallbackArt;
+        _previewVisualSource = AvatarPreviewVisualSource.Unavailable;
         ClearPreviewModel();
         if (_previewShell != null) _previewShell.SetActive(false);
         if (_centralArtwork == null) return;
@@ -498,7 +497,7 @@ internal sealed partial class TeldeTecAvatarBrowser
             return;
         }
         _startingDownloads.Add(entry.ModId);
-        _viewState = AvatarBrowserViewState.DownloadPreparing;
+        _viewState = AvatarBrowserViewState.Downloading;
         SetStatus("", Cyan);
         ConfigureProgress(entry);
         _ = StartDownloadAsync(mod);

@@ -10,7 +10,6 @@ using TeldeTec.Configuration;
 using TeldeTec.Downloads;
 using TeldeTec.Models;
 using TeldeTec.Persistence;
-using TeldeTec.SDK.ModIoModNetworker;
 using BoneLib.BoneMenu;
 using Il2CppSLZ.Marrow.Warehouse;
 using MelonLoader;
@@ -19,11 +18,7 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using TeldeTec.Interaction;
-using InteractionAvatarEntry = TeldeTec.Interaction.AvatarEntry;
-using InteractionAvatarPage = TeldeTec.Interaction.AvatarPage;
-using InteractionAvatarSort = TeldeTec.Interaction.AvatarSort;
 using InteractionAvatarBrowserViewState = TeldeTec.Interaction.AvatarBrowserViewState;
-using BrowserUiColors = TeldeTec.Interaction.AvatarBrowserUiColors;
 
 namespace TeldeTec.Mod;
 
@@ -75,7 +70,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         if (packDirectories.Count == 0)
             packDirectories = _service.Installed
                 .FirstOrDefault(item => item.ModId == entry.ModId)?.InstalledDirectories
-                ?? Array.Empty<string>();
+                ?? [];
         // With no known folder the delete stops here, before unsubscribing, so a pack is never
         // unsubscribed without its files being handled.
         if (packDirectories.Count == 0)
@@ -221,7 +216,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         // UpdateTimeout reports true once, when the focus window for an installed pack ends
         // without an equip-ready crate.
         if (!_installedFocus.UpdateTimeout(Time.unscaledTime)) return;
-        _viewState = InteractionAvatarBrowserViewState.InstalledPackTimedOut;
+        _viewState = InteractionAvatarBrowserViewState.Error;
         RefreshEntries();
         RefreshFocusedResult();
         SetStatus("Installed pack was not loaded. Touch RESCAN.", Red);
@@ -301,39 +296,33 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         {
             var page = await _service
                 .SearchAsync(new ModSearchRequest(
-                    query: query,
-                    tag: "Avatar",
-                    portal: null,
-                    sort: ModSort.MostSubscribers,
-                    pageIndex: 0))
+                    Query: query,
+                    Tag: "Avatar",
+                    Sort: ModSort.MostDownloaded,
+                    Offset: 0))
                 .ConfigureAwait(false);
             _mainThread.Enqueue(() =>
             {
-                // Results from an older search, a changed query, or after leaving the online view
-                // are dropped so they cannot overwrite newer ones.
+                // Results from an older search, a changed query, or after leaving the search (which
+                // clears the query) are dropped so they cannot overwrite newer ones.
                 if (generation != _searchGeneration ||
-                    query != _lastExecutedQuery ||
-                    _viewState != InteractionAvatarBrowserViewState.OnlineResult)
+                    query != _query)
                     return;
-                CacheOnlineResults(page.Items);
-                _onlineResults.Clear();
-                _resultIndex = 0;
-                _onlineResults.AddRange(page.Items);
-                RefreshFocusedResult();
+                foreach (var mod in page.Data) _onlineMods[mod.Id] = mod;
+                _onlineEntries = page.Data
+                    .Select(mod => AvatarEntry.FromOnline(mod, _runtime.IsModInstalled(mod.Id))).ToArray();
+                Refresh();
             });
         }
         catch (Exception exception)
         {
             _mainThread.Enqueue(() =>
             {
-                // Same staleness check as the success path, so an old failure cannot clear newer
-                // results.
+                // Same staleness check as the success path, so an old failure cannot report over
+                // newer results.
                 if (generation != _searchGeneration ||
-                    query != _lastExecutedQuery ||
-                    _viewState != InteractionAvatarBrowserViewState.OnlineResult)
+                    query != _query)
                     return;
-                _onlineResults.Clear();
-                _resultIndex = 0;
                 SetStatus(Readable(exception.Message), Red);
             });
         }
@@ -409,7 +398,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         _loadedPreviewBarcode = avatar.Barcode;
         _previewReady = false;
         _previewInteractionReady = false;
-        _previewVisualSource = AvatarPreviewVisualSource.None;
+        _previewVisualSource = AvatarPreviewVisualSource.Unavailable;
         ClearPreviewModel();
         if (_centralArtwork != null) _centralArtwork.gameObject.SetActive(false);
         if (_previewShell == null || _previewFallback == null) return;
@@ -423,8 +412,8 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             var crate = crateReference.Crate;
             if (crate == null)
             {
-                FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.None,
-                    AvatarPreviewHeightSource.None, false,
+                FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.Unavailable,
+                    AvatarPreviewHeightSource.Unavailable, false,
                     "The avatar crate is unavailable.");
                 return;
             }
@@ -463,7 +452,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                         var metrics = new AvatarPreviewMetrics(
                             avatar.Barcode,
                             preview.GameplayHeightMeters,
-                            preview.HeightSource == AvatarPreviewHeightSource.ModHeightParameter &&
+                            preview.HeightSource == AvatarPreviewHeightSource.AvatarMetadata &&
                             AvatarPreviewMath.IsDisplayableGameplayHeight(preview.GameplayHeightMeters));
                         _previewMetrics[avatar.Barcode] = metrics;
                         if (Selected()?.Barcode == avatar.Barcode)
@@ -504,8 +493,8 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                         if (Selected()?.Barcode == avatar.Barcode)
                             SetHeight("Height unavailable", Red);
                         FinishPreviewPreparation(avatar,
-                            AvatarPreviewVisualSource.None,
-                            AvatarPreviewHeightSource.None,
+                            AvatarPreviewVisualSource.Unavailable,
+                            AvatarPreviewHeightSource.Unavailable,
                             false,
                             exception.Message);
                         _log.Msg("Avatar preview fallback used: " + exception.Message);
@@ -518,8 +507,8 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             _previewMetrics[avatar.Barcode] = new AvatarPreviewMetrics(
                 avatar.Barcode, 0f, false);
             SetHeight("Height unavailable", Red);
-            FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.None,
-                AvatarPreviewHeightSource.None, false, exception.Message);
+            FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.Unavailable,
+                AvatarPreviewHeightSource.Unavailable, false, exception.Message);
             _log.Msg("Avatar preview could not load: " + exception.Message);
         }
     }
@@ -544,7 +533,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                     // since the full prefab may finish first.
                     if (_disposed || nativeMesh == null || generation != _previewGeneration ||
                         _previewShell == null || _previewVisualSource ==
-                        AvatarPreviewVisualSource.SdkColorSource || _previewModel != null)
+                        AvatarPreviewVisualSource.FullColor || _previewModel != null)
                         return;
                     var placeholder = TeldeTecRenderOnlyPreviewBuilder.BuildNativePreview(
                         nativeMesh,
@@ -583,7 +572,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                 ?.sharedMaterial;
             if (mesh == null || fallbackMaterial == null)
             {
-                FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.None,
+                FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.Unavailable,
                     fullColorResult.HeightSource, false,
                     fullColorResult.Error ?? "The native preview mesh is unavailable.");
                 return;
@@ -597,7 +586,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                         return;
                     if (nativeMesh == null)
                     {
-                        FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.None,
+                        FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.Unavailable,
                             fullColorResult.HeightSource, false,
                             "The native preview mesh did not load.");
                         return;
@@ -614,7 +603,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                         fullColorResult.DeclaredRendererCount,
                         fullColorResult.Error);
                     var preferredMetric = nativePreview.HeightSource ==
-                        AvatarPreviewHeightSource.ModHeightParameter &&
+                        AvatarPreviewHeightSource.AvatarMetadata &&
                         AvatarPreviewMath.IsDisplayableGameplayHeight(
                             nativePreview.GameplayHeightMeters);
                     var metrics = new AvatarPreviewMetrics(
@@ -627,7 +616,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                             metrics.Valid ? Green : Red);
                     if (!nativePreview.Valid || nativePreview.Root == null)
                     {
-                        FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.None,
+                        FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.Unavailable,
                             nativePreview.HeightSource, false, nativePreview.Error);
                         return;
                     }
@@ -642,7 +631,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         }
         catch (Exception exception)
         {
-            FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.None,
+            FinishPreviewPreparation(avatar, AvatarPreviewVisualSource.Unavailable,
                 fullColorResult.HeightSource, false, exception.Message);
         }
     }
@@ -669,7 +658,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         _previewLoadAt = Time.unscaledTime + .2f;
         _previewReady = false;
         _previewInteractionReady = false;
-        _previewVisualSource = AvatarPreviewVisualSource.None;
+        _previewVisualSource = AvatarPreviewVisualSource.Unavailable;
         ClearPreviewModel();
         if (_centralArtwork != null) _centralArtwork.gameObject.SetActive(false);
 
@@ -716,7 +705,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         // live state.
         _previewRoutes[avatar.Barcode] = new AvatarPreviewRouteMetadata(
             visualSource, heightSource, interactionReady);
-        _viewState = InteractionAvatarBrowserViewState.ReadyToEquip;
+        _viewState = InteractionAvatarBrowserViewState.Result;
         SetProgressVisible(false);
         // State is always finished, but labels and status are only changed if this avatar is still
         // the selected one.
@@ -728,7 +717,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             SetStatus("BROKEN AVATAR - CANNOT EQUIP", Red);
         }
         else if (interactionReady)
-            SetStatus(visualSource == AvatarPreviewVisualSource.SdkColorSource
+            SetStatus(visualSource == AvatarPreviewVisualSource.FullColor
                 ? "Ready - grip, pinch, or equip"
                 : "3D preview ready - grip, pinch, or equip", Green);
         else

@@ -44,7 +44,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             AvatarDownloadState.Queued => "QUEUED",
             AvatarDownloadState.Downloading => $"DOWNLOADING   {percent}%",
             AvatarDownloadState.Installing => $"INSTALLING   {percent}%",
-            AvatarDownloadState.Preparing => "100%   PREPARING PREVIEW",
+            AvatarDownloadState.PreparingInstall => "100%   PREPARING PREVIEW",
             AvatarDownloadState.Failed => $"FAILED   {percent}%",
             AvatarDownloadState.Cancelled => $"CANCELLED   {percent}%",
             _ => _startingDownloads.Contains(entry.ModId) ? "PREPARING DOWNLOAD" : $"{percent}%"
@@ -66,7 +66,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     {
         if (_previewShell == null || !_previewShell.activeSelf || _root == null)
         {
-            _chestEquipGuide?.Hide(restoreFadeIn: true);
+            _chestEquipGuide?.Hide(immediate: true);
             return;
         }
         UpdateDetachedPreviewScale();
@@ -246,7 +246,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         _dragUsesPinch = false;
         _dragTrackingLostAt = -1f;
         _dragWasInsideChest = false;
-        _chestEquipGuide?.Hide(restoreFadeIn: false);
+        _chestEquipGuide?.Hide(immediate: false);
         // Equip runs before the return starts, so the preview always flies back to its slot
         // whether or not equip happened.
         if (shouldEquip) EquipWithSharingReady(_previewAvatar);
@@ -280,7 +280,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         }
         if (!_sharing.Available)
         {
-            _sharingState = AvatarSharingState.Unavailable;
+            _sharingState = AvatarSharingState.Failed;
             _sharingRetryBarcode = avatar.Barcode;
             SetStatus("SHARING NOT READY - ModioModNetworker is missing", Red);
             RefreshSelection(avatar.ToEntry());
@@ -301,7 +301,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         // Otherwise equip waits for the pack to register. The timeout is 20 s from now and is
         // polled by TickSharingRegistration. A next-check time of 0 makes the first poll run on
         // the next tick.
-        _sharingState = AvatarSharingState.Checking;
+        _sharingState = AvatarSharingState.Registering;
         _sharingRetryBarcode = string.Empty;
         _pendingSharingAvatar = avatar;
         _pendingSharingMetadata = metadata;
@@ -347,7 +347,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         if (!_sharingRefreshRequested && !_sharing.RegistrationRefreshBusy)
         {
             _sharingRefreshRequested = true;
-            _sharing.RequestRefresh(allowDownload: true);
+            _sharing.RequestRefresh(immediate: true);
         }
         if (_sharing.RegistrationRefreshBusy)
         {
@@ -359,7 +359,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         }
         if (Time.unscaledTime < _sharingDeadline) return;
         CancelPendingSharingRegistration();
-        _sharingState = AvatarSharingState.Unavailable;
+        _sharingState = AvatarSharingState.Failed;
         _sharingRetryBarcode = avatar.Barcode;
         SetStatus("SHARING NOT READY - touch RESCAN", Red);
         if (_actionLabel != null) _actionLabel.text = "RESCAN";
@@ -442,7 +442,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
 
     private void UpdatePushPromptVisibility()
     {
-        if (_viewState != AvatarBrowserViewState.Collapsed
+        if (_viewState != AvatarBrowserViewState.PushPrompt
             || _launcher == null
             || !_launcher.activeSelf
             || Player.Head == null)
@@ -469,7 +469,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     {
         // For a short time after the hub opens, presses are ignored so the touch that opened it
         // cannot trigger a button.
-        if (_lifecycle != HologramDashboardLifecycle.Visible
+        if (_lifecycle != HologramDashboardLifecycle.Stable
             || (_viewState == AvatarBrowserViewState.Hub
                 && Time.unscaledTime < _hubControlsReadyAt)) return;
         // The loop runs backwards so RemoveAt does not skip entries.

@@ -6,13 +6,8 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
 using TeldeTec.Avatars;
-using TeldeTec.Core;
-using TeldeTec.Deployment;
 using TeldeTec.Downloads;
-using TeldeTec.Events;
-using TeldeTec.Guard;
 using TeldeTec.Interaction;
-using TeldeTec.Localization;
 using TeldeTec.Models;
 using TeldeTec.Persistence;
 using Il2CppInterop.Runtime;
@@ -52,17 +47,17 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     {
         switch (state)
         {
-            case Downloads.DownloadState.Pending: case Downloads.DownloadState.Queued: return AvatarDownloadState.Queued;
+            case Downloads.DownloadState.Resolving: case Downloads.DownloadState.Queued: return AvatarDownloadState.Queued;
             case Downloads.DownloadState.Downloading: case Downloads.DownloadState.Verifying: return AvatarDownloadState.Downloading;
 
             case Downloads.DownloadState.Installing: return AvatarDownloadState.Installing;
             // A finished install still maps to PreparingInstall, since the pack has yet to be
             // loaded before the avatar counts as available.
-            case Downloads.DownloadState.Installed: return AvatarDownloadState.PreparingInstall;
+            case Downloads.DownloadState.Completed: return AvatarDownloadState.PreparingInstall;
             case Downloads.DownloadState.Failed: return AvatarDownloadState.Failed;
             case Downloads.DownloadState.Cancelled: return AvatarDownloadState.Cancelled;
-            // Unknown states fall back to Available.
-            default: return AvatarDownloadState.Available;
+            // Unknown states fall back to None.
+            default: return AvatarDownloadState.None;
         }
     }
 
@@ -183,7 +178,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             RawImage playerImage = CreateRawImage(_fusionPlayersPage.transform,
                 $"Player {i + 1} Avatar",
                 new TabletRect(-119f, y * 1000f, 31f, 27f),
-                _placeholderTexture ?? Texture2D.whiteTexture);
+                _placeholderTexture ?? Texture2D.whiteTexture, Color.white);
             playerImage.raycastTarget = false;
             _fusionPlayerImages.Add(playerImage);
         }

@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TeldeTec.Permissions;
 using MelonLoader;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Interaction;
@@ -17,11 +16,6 @@ using Il2CppTMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using TeldeTec.Interaction;
-using TeldeTec.Mod.Assets;
-using TeldeTec.Managers;
-using TeldeTec.MonkeyMap.Models;
-using TeldeTec.MonkeyMap.Portal;
-using TeldeTec.MonkeyMap.Search;
 namespace TeldeTec.Mod
 {
     internal sealed partial class TeldeTecAvatarBrowser : IDisposable
@@ -35,26 +29,26 @@ namespace TeldeTec.Mod
             // Unknown kinds get an empty array, which produces a blank icon rather than an error.
             return kind switch
             {
-                ButtonIconKind.Back => new[] { Line(0.45f, 0.52f, -0.35f, 0f), Line(-0.35f, 0f, 0.45f, -0.52f) },
-                ButtonIconKind.Forward => new[] { Line(-0.45f, 0.52f, 0.35f, 0f), Line(0.35f, 0f, -0.45f, -0.52f) },
-                ButtonIconKind.Close => new[] { Line(-0.48f, 0.48f, 0.48f, -0.48f), Line(0.48f, 0.48f, -0.48f, -0.48f) },
-                ButtonIconKind.Search => new[] { Ring(-0.12f, 0.12f, 0.44f, 0.095f), Line(0.2f, -0.2f, 0.58f, -0.58f, 0.12f) },
-                ButtonIconKind.Settings => new[] { Ring(0f, 0f, 0.30f, 0.11f), Ring(0f, 0f, 0.58f, 0.10f), Line(0f, 0.48f, 0f, 0.72f), Line(0f, -0.48f, 0f, -0.72f), Line(0.48f, 0f, 0.72f, 0f), Line(-0.48f, 0f, -0.72f, 0f), Line(0.34f, 0.34f, 0.51f, 0.51f), Line(-0.34f, 0.34f, -0.51f, 0.51f), Line(0.34f, -0.34f, 0.51f, -0.51f), Line(-0.34f, -0.34f, -0.51f, -0.51f) },
-                ButtonIconKind.Download => new[] { Line(0f, 0.62f, 0f, -0.24f), Line(-0.34f, 0.08f, 0f, -0.28f), Line(0f, -0.28f, 0.34f, 0.08f), Line(-0.54f, -0.58f, 0.54f, -0.58f) },
-                ButtonIconKind.Avatar => new[] { Disc(0f, 0.34f, 0.24f), Ring(0f, -0.42f, 0.48f, 0.16f), Box(0f, -0.68f, 1f, 0.35f) },
-                ButtonIconKind.Equip => new[] { Disc(-0.28f, 0.34f, 0.20f), Ring(-0.28f, -0.36f, 0.40f, 0.14f), Line(0.10f, -0.10f, 0.32f, -0.34f, 0.12f), Line(0.32f, -0.34f, 0.68f, 0.30f, 0.12f) },
+                ButtonIconKind.Back => new[] { IconLine(0.45f, 0.52f, -0.35f, 0f), IconLine(-0.35f, 0f, 0.45f, -0.52f) },
+                ButtonIconKind.Forward => new[] { IconLine(-0.45f, 0.52f, 0.35f, 0f), IconLine(0.35f, 0f, -0.45f, -0.52f) },
+                ButtonIconKind.Close => new[] { IconLine(-0.48f, 0.48f, 0.48f, -0.48f), IconLine(0.48f, 0.48f, -0.48f, -0.48f) },
+                ButtonIconKind.Search => new[] { IconRing(-0.12f, 0.12f, 0.44f, 0.095f), IconLine(0.2f, -0.2f, 0.58f, -0.58f, 0.12f) },
+                ButtonIconKind.Settings => new[] { IconRing(0f, 0f, 0.30f, 0.11f), IconRing(0f, 0f, 0.58f, 0.10f), IconLine(0f, 0.48f, 0f, 0.72f), IconLine(0f, -0.48f, 0f, -0.72f), IconLine(0.48f, 0f, 0.72f, 0f), IconLine(-0.48f, 0f, -0.72f, 0f), IconLine(0.34f, 0.34f, 0.51f, 0.51f), IconLine(-0.34f, 0.34f, -0.51f, 0.51f), IconLine(0.34f, -0.34f, 0.51f, -0.51f), IconLine(-0.34f, -0.34f, -0.51f, -0.51f) },
+                ButtonIconKind.Download => new[] { IconLine(0f, 0.62f, 0f, -0.24f), IconLine(-0.34f, 0.08f, 0f, -0.28f), IconLine(0f, -0.28f, 0.34f, 0.08f), IconLine(-0.54f, -0.58f, 0.54f, -0.58f) },
+                ButtonIconKind.Avatar => new[] { Disc(0f, 0.34f, 0.24f), IconRing(0f, -0.42f, 0.48f, 0.16f), Box(0f, -0.68f, 1f, 0.35f) },
+                ButtonIconKind.Equip => new[] { Disc(-0.28f, 0.34f, 0.20f), IconRing(-0.28f, -0.36f, 0.40f, 0.14f), IconLine(0.10f, -0.10f, 0.32f, -0.34f, 0.12f), IconLine(0.32f, -0.34f, 0.68f, 0.30f, 0.12f) },
                 ButtonIconKind.Apps => new[] { Box(-0.32f, 0.32f, 0.42f, 0.42f), Box(0.32f, 0.32f, 0.42f, 0.42f), Box(-0.32f, -0.32f, 0.42f, 0.42f), Box(0.32f, -0.32f, 0.42f, 0.42f) },
-                ButtonIconKind.Map => new[] { Line(-0.58f, 0.48f, -0.20f, 0.12f), Line(-0.20f, 0.12f, 0.18f, 0.34f), Line(0.18f, 0.34f, 0.58f, -0.48f), Disc(-0.58f, 0.48f, 0.14f), Disc(0.58f, -0.48f, 0.14f) },
-                ButtonIconKind.Compass => new[] { Ring(0f, 0f, 0.67f, 0.095f), Line(-0.20f, -0.44f, 0.20f, 0.44f, 0.15f), Disc(0.20f, 0.44f, 0.13f) },
-                ButtonIconKind.Portal => new[] { Ring(0f, 0f, 0.65f, 0.11f), Ring(0f, 0f, 0.42f, 0.065f), Line(-0.18f, -0.36f, ChestRadius, 0.38f, 0.07f) },
-                ButtonIconKind.Fusion => new[] { Ring(-0.18f, 0f, 0.42f, 0.12f), Ring(0.18f, 0f, 0.42f, 0.12f), Disc(0f, 0f, 0.12f) },
-                ButtonIconKind.Players => new[] { Disc(-0.28f, 0.28f, ChestRadius), Disc(0.30f, ChestRadius, 0.18f), Ring(-0.28f, -0.42f, 0.40f, 0.14f), Ring(0.30f, -0.42f, 0.32f, 0.13f) },
-                ButtonIconKind.Gamemode => new[] { Ring(0f, 0f, 0.64f, 0.09f), Disc(0f, 0f, 0.18f), Line(-0.56f, 0f, -0.25f, 0f), Line(0.25f, 0f, 0.56f, 0f), Line(0f, 0.25f, 0f, 0.56f), Line(0f, -0.25f, 0f, -0.56f) },
-                ButtonIconKind.QuickJoin => new[] { Line(-0.62f, 0.25f, 0.05f, 0.25f), Line(0.05f, 0.25f, 0.58f, -0.20f), Line(0.58f, -0.20f, 0.18f, -0.20f), Line(0.18f, -0.20f, 0.18f, -0.58f) },
-                ButtonIconKind.Home => new[] { Line(-0.62f, 0.02f, 0f, 0.6f), Line(0f, 0.6f, 0.62f, 0.02f), Line(-0.46f, 0.05f, -0.46f, -0.58f), Line(-0.46f, -0.58f, 0.46f, -0.58f), Line(0.46f, -0.58f, 0.46f, 0.05f) },
-                ButtonIconKind.Refresh => new[] { Ring(0f, 0f, 0.56f, 0.1f), Line(0.26f, 0.5f, 0.62f, 0.52f), Line(0.62f, 0.52f, 0.54f, 0.18f) },
-                ButtonIconKind.Delete => new[] { Line(-0.50f, 0.44f, 0.50f, 0.44f), Line(-0.25f, 0.62f, 0.25f, 0.62f), Line(-0.38f, 0.34f, -0.28f, -0.62f), Line(-0.28f, -0.62f, 0.28f, -0.62f), Line(0.28f, -0.62f, 0.38f, 0.34f) },
-                ButtonIconKind.Join => new[] { Line(-0.60f, 0f, 0.46f, 0f), Line(0.10f, 0.42f, 0.52f, 0f), Line(0.52f, 0f, 0.10f, -0.42f) },
+                ButtonIconKind.Map => new[] { IconLine(-0.58f, 0.48f, -0.20f, 0.12f), IconLine(-0.20f, 0.12f, 0.18f, 0.34f), IconLine(0.18f, 0.34f, 0.58f, -0.48f), Disc(-0.58f, 0.48f, 0.14f), Disc(0.58f, -0.48f, 0.14f) },
+                ButtonIconKind.Compass => new[] { IconRing(0f, 0f, 0.67f, 0.095f), IconLine(-0.20f, -0.44f, 0.20f, 0.44f, 0.15f), Disc(0.20f, 0.44f, 0.13f) },
+                ButtonIconKind.Portal => new[] { IconRing(0f, 0f, 0.65f, 0.11f), IconRing(0f, 0f, 0.42f, 0.065f), IconLine(-0.18f, -0.36f, ChestRadius, 0.38f, 0.07f) },
+                ButtonIconKind.Fusion => new[] { IconRing(-0.18f, 0f, 0.42f, 0.12f), IconRing(0.18f, 0f, 0.42f, 0.12f), Disc(0f, 0f, 0.12f) },
+                ButtonIconKind.Players => new[] { Disc(-0.28f, 0.28f, ChestRadius), Disc(0.30f, ChestRadius, 0.18f), IconRing(-0.28f, -0.42f, 0.40f, 0.14f), IconRing(0.30f, -0.42f, 0.32f, 0.13f) },
+                ButtonIconKind.Gamemode => new[] { IconRing(0f, 0f, 0.64f, 0.09f), Disc(0f, 0f, 0.18f), IconLine(-0.56f, 0f, -0.25f, 0f), IconLine(0.25f, 0f, 0.56f, 0f), IconLine(0f, 0.25f, 0f, 0.56f), IconLine(0f, -0.25f, 0f, -0.56f) },
+                ButtonIconKind.QuickJoin => new[] { IconLine(-0.62f, 0.25f, 0.05f, 0.25f), IconLine(0.05f, 0.25f, 0.58f, -0.20f), IconLine(0.58f, -0.20f, 0.18f, -0.20f), IconLine(0.18f, -0.20f, 0.18f, -0.58f) },
+                ButtonIconKind.Home => new[] { IconLine(-0.62f, 0.02f, 0f, 0.6f), IconLine(0f, 0.6f, 0.62f, 0.02f), IconLine(-0.46f, 0.05f, -0.46f, -0.58f), IconLine(-0.46f, -0.58f, 0.46f, -0.58f), IconLine(0.46f, -0.58f, 0.46f, 0.05f) },
+                ButtonIconKind.Refresh => new[] { IconRing(0f, 0f, 0.56f, 0.1f), IconLine(0.26f, 0.5f, 0.62f, 0.52f), IconLine(0.62f, 0.52f, 0.54f, 0.18f) },
+                ButtonIconKind.Delete => new[] { IconLine(-0.50f, 0.44f, 0.50f, 0.44f), IconLine(-0.25f, 0.62f, 0.25f, 0.62f), IconLine(-0.38f, 0.34f, -0.28f, -0.62f), IconLine(-0.28f, -0.62f, 0.28f, -0.62f), IconLine(0.28f, -0.62f, 0.38f, 0.34f) },
+                ButtonIconKind.Join => new[] { IconLine(-0.60f, 0f, 0.46f, 0f), IconLine(0.10f, 0.42f, 0.52f, 0f), IconLine(0.52f, 0f, 0.10f, -0.42f) },
                 _ => Array.Empty<IconPrimitive>()
             };
 

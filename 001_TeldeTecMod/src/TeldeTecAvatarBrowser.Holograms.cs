@@ -2,9 +2,7 @@
 
 using System;
 using System.Linq;
-using TeldeTec.Core;
 using TeldeTec.Interaction;
-using TeldeTec.ModIo;
 using BoneLib;
 using Il2CppTMPro;
 using MelonLoader;
@@ -28,7 +26,7 @@ internal sealed partial class TeldeTecAvatarBrowser
         _hologramCarousel?.Tick(
             _hologramProjection?.SideAvatarProgress ?? 1.0f,
             _preferences.ReducedMotion,
-            _hologramProjection?.PerformanceTier ?? (_constrainedRendering ? HoloPerformanceTier.Conservative : HoloPerformanceTier.Full));
+            _hologramProjection?.PerformanceTier ?? (_constrainedRendering ? HoloPerformanceTier.Balanced : HoloPerformanceTier.Full));
         _chestEquipGuide?.Tick(_preferences.ReducedMotion);
         // Death is detected without reading BoneLib.Player properties here,
         // since they can be null during death/respawn teardown.
@@ -391,7 +389,7 @@ internal sealed partial class TeldeTecAvatarBrowser
         _previewReturning = false;
         // After a reset the dashboard is always Closed, so a rebuilt UI never resumes a
         // half-finished open or close.
-        _lifecycle = HologramDashboardLifecycle.Closed;
+        _lifecycle = HologramDashboardLifecycle.Hidden;
         _closeNotificationPending = false;
         // A sharing registration that is still pending must not outlive the UI it was started
         // from.

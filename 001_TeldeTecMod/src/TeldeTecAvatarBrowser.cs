@@ -170,10 +170,10 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     private bool _sharingRefreshRequested;
     private float _hubControlsReadyAt;
     /// <summary>
-    /// The lifecycle starts explicitly as Closed, so a new browser begins with the dashboard shut,
+    /// The lifecycle starts explicitly as Hidden, so a new browser begins with the dashboard shut,
     /// before any open or close step has run.
     /// </summary>
-    private HologramDashboardLifecycle _lifecycle = HologramDashboardLifecycle.Closed;
+    private HologramDashboardLifecycle _lifecycle = HologramDashboardLifecycle.Hidden;
     private float _lifecycleStartedAt;
     private bool _closeNotificationPending;
     private float _compassSmoothedHeading;
@@ -221,7 +221,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     /// Portal placement starts explicitly as Closed, so no placement pointer or stage is active
     /// until one is begun.
     /// </summary>
-    private PortalPlacementStage _portalPlacementStage = PortalPlacementStage.Closed;
+    private PortalPlacementStage _portalPlacementStage = PortalPlacementStage.None;
     private PortalEndpoint? _pendingPortalEntrance;
     private PortalLinkState _activePortal;
     private bool _activePortalLocallyCreated;
@@ -257,6 +257,12 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     /// </summary>
     private static bool _osWordmarkFontResolved;
     private const int MiniMapTextureSize = 32;
+    /// <summary>
+    /// Sizes of the square level-capture textures: the player overlay's 192 pixels over the same
+    /// 158-unit viewport, and half that on constrained rendering.
+    /// </summary>
+    private const int MiniMapCaptureSize = 192;
+    private const int MiniMapConstrainedCaptureSize = 96;
     private GameObject _codeModsPage;
     private GameObject _miniMapPage;
     private GameObject _spawnablesPage;
