@@ -228,6 +228,7 @@ namespace UnityEngine
         private Color32[] _pixels;
         public TextureFormat format { get; }
 
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
             this.width = width; this.height = height; this.format = format;
