@@ -3,6 +3,7 @@ using System.Collections;
 
 namespace Il2CppInterop.Runtime.InteropTypes.Arrays
 {
+    // A managed array converted to one of these is wrapped, not copied, so a call that fills it is seen by the caller.
     public abstract class Il2CppArrayBase<T> : IEnumerable<T>
     {
         private readonly T[] _items;
@@ -11,20 +12,19 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)_items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
-        public static implicit operator T[](Il2CppArrayBase<T> array) => array is null ? null : (T[])array._items.Clone();
     }
 
     public sealed class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : struct
     {
         public Il2CppStructArray(long size) : base(new T[size]) { }
-        public Il2CppStructArray(T[] items) : base((T[])items.Clone()) { }
+        private Il2CppStructArray(T[] items) : base(items) { }
         public static implicit operator Il2CppStructArray<T>(T[] items) => items is null ? null : new(items);
     }
 
     public sealed class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : class
     {
         public Il2CppReferenceArray(long size) : base(new T[size]) { }
-        public Il2CppReferenceArray(T[] items) : base((T[])items.Clone()) { }
+        private Il2CppReferenceArray(T[] items) : base(items) { }
         public static implicit operator Il2CppReferenceArray<T>(T[] items) => items is null ? null : new(items);
     }
 }
