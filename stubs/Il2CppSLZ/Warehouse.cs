@@ -7,7 +7,8 @@
 //       "2": { "barcode": "...", "title": "...", "description": "...", "isa": { "type": "crate-avatar#0" },
 //              "height": 1.8 } } }
 // A crate's kind is read from its "isa" type (or its reference's "type"): one naming "avatar",
-// "level" or "spawnable". Loading a crate's asset builds its object from these data.
+// "level" or "spawnable". Loading a crate's asset builds its object from these data. The game's
+// own content is a built-in pallet with no manifest file, holding its blank avatar.
 using System.Text.Json.Nodes;
 using UnityEngine;
 
@@ -137,11 +138,28 @@ namespace Il2CppSLZ.Marrow.Warehouse
         public static AssetWarehouse Initialize(string modsDirectory = null)
         {
             Instance.ModsDirectory = modsDirectory ?? Path.Combine(Application.persistentDataPath, "Mods");
+            if (!Instance.TryGetPallet(new Barcode(BuiltInPallet), out _)) Instance.AddBuiltIn();
             Instance.ReloadPallets();
             ready = true;
             foreach (var callback in PendingReady.ToArray()) callback();
             PendingReady.Clear();
             return Instance;
+        }
+
+        private const string BuiltInPallet = "Game.Content";
+
+        private void AddBuiltIn()
+        {
+            var pallet = new Pallet { Barcode = new Barcode(BuiltInPallet), Title = "Game Content", Author = "Game", Version = "1.0.0", Description = string.Empty };
+            var blank = new AvatarCrate
+            {
+                Barcode = new Barcode("c3534c5a-94b2-40a4-912a-24a8506f6c79"), Title = "PolyBlank", Description = "The game's blank avatar.",
+                Pallet = pallet, Data = new JsonObject { ["height"] = 1.75 }
+            };
+            CrateAssets.Attach(blank);
+            pallet.Crates.Add(blank);
+            _manifests.Add(new PalletManifest { Pallet = pallet });
+            _crates[blank.Barcode] = blank;
         }
 
         public static void OnReady(Action callback)
@@ -170,7 +188,7 @@ namespace Il2CppSLZ.Marrow.Warehouse
         // Drops pallets whose manifest file is gone and (re)reads every pack folder's manifests.
         public void ReloadPallets()
         {
-            foreach (var gone in _manifests.Where(manifest => !File.Exists(manifest.PalletPath)).ToArray())
+            foreach (var gone in _manifests.Where(manifest => manifest.PalletPath != null && !File.Exists(manifest.PalletPath)).ToArray())
                 UnloadPallet(gone.Pallet.Barcode);
             if (ModsDirectory == null || !Directory.Exists(ModsDirectory)) return;
             foreach (string folder in Directory.EnumerateDirectories(ModsDirectory).Where(folder => !Path.GetFileName(folder).StartsWith('.')))
