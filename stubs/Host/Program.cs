@@ -238,7 +238,7 @@ static class Host
             var texts = root.GetComponentsInChildren<TMP_Text>().Where(t => t.enabled && Plain(t.text).Length > 0).ToList();
             if (texts.Count == 0) continue;
             Console.WriteLine($"  {root.name}");
-            foreach (var text in texts) Console.WriteLine($"    {text.name}: {Plain(text.text)}");
+            foreach (var text in texts) Console.WriteLine($"    {Plain(text.name)}: {Plain(text.text)}");
         }
     }
 
@@ -249,7 +249,7 @@ static class Host
     private static void FindAll(string needle)
     {
         foreach (var (go, text) in Active().Where(a => a.Go.name.Contains(needle, StringComparison.OrdinalIgnoreCase) || a.Text.Contains(needle, StringComparison.OrdinalIgnoreCase)))
-            Console.WriteLine($"  {go.name}{(text.Length > 0 ? $": {text}" : string.Empty)}  at {go.transform.position}");
+            Console.WriteLine($"  {Plain(go.name)}{(text.Length > 0 ? $": {text}" : string.Empty)}  at {go.transform.position}");
     }
 
     // A named active object, preferring the wrist UI: exact name, then a text that reads the name,
