@@ -88,7 +88,7 @@ static class Host
                 Console.WriteLine("> " + line);
                 if (line == "quit") return Quit();
                 try { Run(Words(line)); }
-                catch (Exception error) when (error is not OutOfMemoryException) { Console.WriteLine("! " + error.Message); }
+                catch (Exception error) { Console.WriteLine("! " + error.Message); }
             }
         return Quit();
     }
@@ -112,8 +112,8 @@ static class Host
         foreach (var melon in Melons) Guard(melon.Info.Name, () => melon.OnSceneWasLoaded(buildIndex, name));
     }
 
-    // One frame of the player loop: Update and coroutines, posted continuations, the mods'
-    // updates, LateUpdate, then the before-render callbacks.
+    // One frame of the player loop: the engine's frame (clocks, coroutines), posted
+    // continuations, the mods' updates, the late updates, then the before-render callbacks.
     private static void Frame()
     {
         if (_looking && Watch() is { } watch) Aim(Player.Head, watch.position);
