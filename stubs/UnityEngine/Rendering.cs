@@ -75,15 +75,9 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
 
         public Material(Shader shader) { this.shader = shader; name = shader?.name ?? string.Empty; }
-        public Material(Material source)
-        {
-            shader = source.shader; name = source.name; renderQueue = source.renderQueue;
-            foreach (var pair in source._values) _values[pair.Key] = pair.Value;
-        }
 
         public bool HasProperty(string name) => shader is not null && Array.IndexOf(shader.Properties, name) >= 0;
         public void SetColor(string name, Color value) => _values[name] = value;
-        public void SetColor(int id, Color value) => SetColor(Shader.PropertyName(id), value);
         public void SetInt(string name, int value) => _values[name] = value;
         public void SetTexture(string name, Texture value) => _values[name] = value;
     }
@@ -91,7 +85,7 @@ namespace UnityEngine
     public class Mesh : Object
     {
         private Vector3[] _vertices = Array.Empty<Vector3>();
-        public Bounds bounds { get; set; }
+        public Bounds bounds { get; private set; }
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set { _vertices = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); RecalculateBounds(); } }
         public int[] triangles { get; set; } = Array.Empty<int>();
         public Color[] colors { get; set; } = Array.Empty<Color>();
@@ -138,7 +132,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
 
         public Material sharedMaterial
         {
@@ -247,7 +240,7 @@ namespace UnityEngine
             get
             {
                 if (_white) return _white;
-                _white = new Texture2D(4, 4) { name = "UnityWhite", hideFlags = HideFlags.DontUnloadUnusedAsset };
+                _white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityWhite", hideFlags = HideFlags.DontUnloadUnusedAsset };
                 Array.Fill(_white._pixels, new Color32(255, 255, 255, 255));
                 _white._pixels = null;
                 return _white;
@@ -285,8 +278,6 @@ namespace UnityEngine
             }
         }
 
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             _ = Readable;
@@ -305,8 +296,7 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        public static bool LoadImage(this Texture2D tex, byte[] data) => tex.LoadEncoded(data, false);
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable) => tex.LoadEncoded(data, markNonReadable);
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable = false) => tex.LoadEncoded(data, markNonReadable);
     }
 
     internal static class ImageHeader
@@ -347,14 +337,13 @@ namespace UnityEngine
     public sealed class RenderTexture : Texture
     {
         public int depth { get; }
-        public RenderTextureFormat format { get; }
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
         public int antiAliasing { get; set; } = 1;
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
-            this.width = width; this.height = height; this.depth = depth; this.format = format;
+            this.width = width; this.height = height;
         }
         // There is no GPU: creating and releasing the texture have nothing to allocate.
         public bool Create() => true;
@@ -371,7 +360,7 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
             if (texture is null) throw new ArgumentNullException(nameof(texture));
-            if (rect.xMin < 0 || rect.yMin < 0 || rect.xMax > texture.width || rect.yMax > texture.height)
+            if (rect.x < 0 || rect.y < 0 || rect.x + rect.width > texture.width || rect.y + rect.height > texture.height)
                 throw new ArgumentException("The sprite rect lies outside the texture.");
             return new Sprite { texture = texture, rect = rect };
         }
