@@ -235,7 +235,7 @@ static class Host
     {
         foreach (var root in WristRoots())
         {
-            var texts = root.GetComponentsInChildren<TMP_Text>().Where(t => t.enabled && Plain(t.text).Length > 0).ToList();
+            var texts = root.GetComponentsInChildren<TMP_Text>(false).Where(t => t.enabled && Plain(t.text).Length > 0).ToList();
             if (texts.Count == 0) continue;
             Console.WriteLine($"  {root.name}");
             foreach (var text in texts) Console.WriteLine($"    {Plain(text.name)}: {Plain(text.text)}");
@@ -256,7 +256,7 @@ static class Host
     // then the shortest name that contains it.
     private static Transform Find(string name)
     {
-        var wrist = WristRoots().SelectMany(root => root.GetComponentsInChildren<Transform>()).Select(t => (t.gameObject, Plain(t.GetComponent<TMP_Text>()?.text))).ToList();
+        var wrist = WristRoots().SelectMany(root => root.GetComponentsInChildren<Transform>(false)).Select(t => (t.gameObject, Plain(t.GetComponent<TMP_Text>()?.text))).ToList();
         foreach (var pool in new[] { wrist, Active().ToList() })
         {
             var found = pool.FirstOrDefault(a => a.Item1.name.Equals(name, StringComparison.OrdinalIgnoreCase)).Item1
@@ -339,7 +339,7 @@ static class Host
     {
         var hand = Reach(target, 1);
         hand.Controller.Grip = 1f;
-        if (target.GetComponentInParent<Poolee>() != null || target.GetComponentInChildren<Grip>() != null) hand.AttachObject(target.gameObject);
+        if (target.GetComponentInParent<Poolee>(true) != null || target.gameObject.GetComponentInChildren<Grip>(true) != null) hand.AttachObject(target.gameObject);
         _held = target;
         Frames(2);
     }
