@@ -249,7 +249,7 @@ static class Host
     private static void FindAll(string needle)
     {
         foreach (var (go, text) in Active().Where(a => a.Go.name.Contains(needle, StringComparison.OrdinalIgnoreCase) || a.Text.Contains(needle, StringComparison.OrdinalIgnoreCase)))
-            Console.WriteLine($"  {Plain(go.name)}{(text.Length > 0 ? $": {text}" : string.Empty)}  at {go.transform.position}");
+            Console.WriteLine($"  {Plain(go.name)}{(text.Length > 0 ? $": {text}" : string.Empty)}  at ({go.transform.position.x:0.00}, {go.transform.position.y:0.00}, {go.transform.position.z:0.00})");
     }
 
     // A named active object, preferring the wrist UI: exact name, then a text that reads the name,
