@@ -4,20 +4,20 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum CullMode { Off, Front, Back }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, Transparent = 3000, Overlay = 4000 }
+    public enum CullMode { Off }
+    public enum ShadowCastingMode { Off, On }
+    public enum RenderQueue { Transparent = 3000 }
 }
 
 namespace UnityEngine
 {
     public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum SpriteMeshType { FullRect, Tight }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum StereoTargetEyeMask { None, Left, Right, Both }
+    public enum RenderTextureFormat { ARGB32 }
+    public enum FilterMode { Bilinear = 1 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum SpriteMeshType { Tight = 1 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
+    public enum StereoTargetEyeMask { None, Both = 3 }
 
     public sealed class Shader : Object
     {
@@ -390,14 +390,9 @@ namespace UnityEngine
     public enum HumanBodyBones
     {
         Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head,
-        LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand,
-        LeftToes, RightToes, LeftEye, RightEye, Jaw,
+        LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand,
         LeftThumbProximal, LeftThumbIntermediate, LeftThumbDistal, LeftIndexProximal, LeftIndexIntermediate, LeftIndexDistal,
-        LeftMiddleProximal, LeftMiddleIntermediate, LeftMiddleDistal, LeftRingProximal, LeftRingIntermediate, LeftRingDistal,
-        LeftLittleProximal, LeftLittleIntermediate, LeftLittleDistal,
-        RightThumbProximal, RightThumbIntermediate, RightThumbDistal, RightIndexProximal, RightIndexIntermediate, RightIndexDistal,
-        RightMiddleProximal, RightMiddleIntermediate, RightMiddleDistal, RightRingProximal, RightRingIntermediate, RightRingDistal,
-        RightLittleProximal, RightLittleIntermediate, RightLittleDistal, UpperChest, LastBone
+        RightThumbProximal, RightThumbIntermediate, RightThumbDistal, RightIndexProximal, RightIndexIntermediate, RightIndexDistal
     }
 
     public sealed class Animator : Behaviour

@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine: canvases and UI graphics (images, raw images, masks, outlines) that keep their data.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { WorldSpace = 2 }
 
     public sealed class Canvas : Behaviour
     {
@@ -32,7 +32,7 @@ namespace UnityEngine.UI
 
     public sealed class Image : MaskableGraphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
+        public enum Type { Simple, Sliced }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
