@@ -21,7 +21,7 @@ namespace Il2CppTMPro
         public static TMP_FontAsset defaultFontAsset => _default ? _default : _default = new TMP_FontAsset { name = "LiberationSans SDF", hideFlags = UnityEngine.HideFlags.DontUnloadUnusedAsset };
     }
 
-    public abstract class TMP_Text : UnityEngine.UI.MaskableGraphic
+    public abstract class TMP_Text : UnityEngine.UI.Graphic
     {
         private string _text = string.Empty;
         public string text { get => _text; set => _text = value ?? string.Empty; }

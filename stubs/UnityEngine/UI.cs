@@ -26,11 +26,7 @@ namespace UnityEngine.UI
             typeof(Graphic).IsAssignableFrom(type) || type == typeof(Canvas) || type == typeof(RectMask2D) || type == typeof(Mask);
     }
 
-    public class MaskableGraphic : Graphic
-    {
-    }
-
-    public sealed class Image : MaskableGraphic
+    public sealed class Image : Graphic
     {
         public enum Type { Simple, Sliced }
         public Sprite sprite { get; set; }
@@ -38,7 +34,7 @@ namespace UnityEngine.UI
         public bool preserveAspect { get; set; }
     }
 
-    public sealed class RawImage : MaskableGraphic
+    public sealed class RawImage : Graphic
     {
         public Texture texture { get; set; }
         public Rect uvRect { get; set; } = new(0, 0, 1, 1);
