@@ -7,10 +7,10 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public Collider collider { get; set; }
+        public Vector3 point { get; internal set; }
+        public Vector3 normal { get; internal set; }
+        public float distance { get; internal set; }
+        public Collider collider { get; internal set; }
         public Transform transform => collider ? collider.transform : null;
         public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
     }
@@ -22,7 +22,6 @@ namespace UnityEngine
     public abstract class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
 
         // Distance along a unit ray to the surface and the surface normal there, or null; rays starting inside hit nothing, as in Unity.
@@ -153,23 +152,21 @@ namespace UnityEngine
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, Il2CppStructArray<RaycastHit> results, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            var hits = Cast(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
+            // No collider is a trigger, so the trigger rule changes nothing.
+            var hits = Cast(origin, direction, maxDistance, layerMask);
             var count = Math.Min(hits.Count, results.Length);
             for (var i = 0; i < count; i++) results[i] = hits[i];
             return count;
         }
 
-        private static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q)
+        private static List<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
         {
             var hits = new List<RaycastHit>();
             var dir = direction.normalized;
             if (dir.sqrMagnitude == 0) return hits;
-            // Unity's global setting lets queries hit triggers by default.
-            var triggers = q != QueryTriggerInteraction.Ignore;
             foreach (var c in Object.LiveOfType<Collider>())
             {
                 if (!c.enabled || c.gameObject is not { activeInHierarchy: true } go || (layerMask & (1 << go.layer)) == 0) continue;
-                if (c.isTrigger && !triggers) continue;
                 if (c.Cast(origin, dir) is not { } hit || hit.t > maxDistance) continue;
                 hits.Add(new RaycastHit { point = origin + dir * hit.t, distance = hit.t, collider = c, normal = hit.normal });
             }
