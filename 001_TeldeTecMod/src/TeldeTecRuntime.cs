@@ -255,7 +255,7 @@ internal sealed class TeldeTecRuntime : IDisposable
             .SelectMany(pallet => pallet.Crates.OfType<AvatarCrate>().Select(crate => new TeldeTecAvatar(
                 modId, crate.Barcode.ID, crate.Title, pack.Name, pallet.Author, crate.Description, string.Empty)))
             .ToList();
-        if (pack.Avatars.Count == 0) _log.Warning($"{pack.Name} has no avatar crates the Asset Warehouse could read.");
+        if (pallets.All(pallet => pallet.Crates.Count == 0)) _log.Warning($"{pack.Name} has no crates the Asset Warehouse could read.");
         if (!_pendingDeletions.Contains(modId)) AvatarsChanged?.Invoke(modId, pack.Avatars.ToArray());
     }
 

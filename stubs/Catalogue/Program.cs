@@ -81,7 +81,7 @@ v1.MapGet("/logos/{modId:long}.png", (long modId) =>
     logos.TryGetValue(modId, out var png) ? Results.File(png, "image/png") : Error(404, $"Mod {modId} has no logo."));
 
 await app.StartAsync();
-Console.WriteLine($"catalogue listening on https://127.0.0.1:{port}/v1 (certificate: {pemPath})");
+Console.WriteLine($"catalogue listening on {app.Urls.First()}/v1 (certificate: {pemPath})");
 await app.WaitForShutdownAsync();
 
 JsonObject? FindMod(long id) => mods.FirstOrDefault(mod => Num(mod, "id") == id);

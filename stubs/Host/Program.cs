@@ -63,7 +63,9 @@ static class Host
         // The loader: every assembly in its folder that carries a MelonInfo registration.
         foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll").Order(StringComparer.OrdinalIgnoreCase))
         {
-            var assembly = Assembly.Load(AssemblyName.GetAssemblyName(file));
+            Assembly assembly;
+            try { assembly = Assembly.Load(AssemblyName.GetAssemblyName(file)); }
+            catch (Exception error) when (error is BadImageFormatException or FileNotFoundException or FileLoadException) { continue; }
             if (assembly.GetCustomAttribute<MelonInfoAttribute>() == null) continue;
             var melon = MelonBase.Load(assembly);
             Melons.Add(melon);

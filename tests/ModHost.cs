@@ -1,0 +1,61 @@
+using System.Diagnostics;
+
+namespace TeldeTec.Tests;
+
+/// <summary>
+/// Runs the mod the way a player does: the example host with a command script, beside the
+/// catalogue stand-in when a test needs it. Each run gets its own data folder unless one is given,
+/// so a second run on the same folder is a restart.
+/// </summary>
+public static class ModHost
+{
+    private static readonly string Root = FindRoot();
+    private static readonly Lazy<(string Url, string Pem)> Catalogue = new(StartCatalogue);
+
+    public static string NewData() => Directory.CreateTempSubdirectory("quavador-test-").FullName;
+
+    public static string Play(string script, string? data = null, bool catalogue = false, int timeoutSeconds = 120)
+    {
+        data ??= NewData();
+        var file = Path.Combine(data, "script.txt");
+        File.WriteAllText(file, script + "\nquit\n");
+        var start = Dotnet(Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--data", data, "--script", file, "--exit");
+        if (catalogue)
+        {
+            start.Environment["QUAVADOR_SERVICE_URL"] = Catalogue.Value.Url;
+            start.Environment["SSL_CERT_FILE"] = Catalogue.Value.Pem;
+        }
+        else start.Environment["QUAVADOR_SERVICE_URL"] = "https://127.0.0.1:9/v1";
+        using var host = Process.Start(start)!;
+        var error = host.StandardError.ReadToEndAsync();
+        var output = host.StandardOutput.ReadToEndAsync();
+        if (!host.WaitForExit(timeoutSeconds * 1000)) host.Kill(true);
+        return output.Result + error.Result;
+    }
+
+    private static (string, string) StartCatalogue()
+    {
+        var pem = Path.Combine(NewData(), "catalogue.pem");
+        var dll = Path.Combine(Root, "stubs", "Catalogue", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0", "Catalogue.dll");
+        var catalogue = Process.Start(Dotnet(dll, "--port", "0", "--cert-pem", pem))!;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => catalogue.Kill(true);
+        for (string? line; (line = catalogue.StandardOutput.ReadLine()) != null;)
+            if (line.StartsWith("catalogue listening on "))
+                return (line.Split(' ')[3], pem);
+        throw new InvalidOperationException("The catalogue stand-in did not start: " + catalogue.StandardError.ReadToEnd());
+    }
+
+    private static ProcessStartInfo Dotnet(params string[] arguments)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        foreach (var argument in arguments) start.ArgumentList.Add(argument);
+        return start;
+    }
+
+    private static string FindRoot()
+    {
+        var folder = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(folder.FullName, "TeldeTec.sln"))) folder = folder.Parent!;
+        return folder.FullName;
+    }
+}
