@@ -30,7 +30,7 @@ namespace TeldeTec.Mod;
 /// </summary>
 internal static class FusionPortalBridge
 {
-    private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
+    private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true, IncludeFields = true };
     private const byte StateCommand = 1;
     private const byte RemoveCommand = 2;
     private const byte SnapshotCommand = 3;

@@ -80,7 +80,9 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         // the ground plane. A rotation pointing almost straight up or down gives a near-zero
         // vector here, and normalized then yields zero.
         Vector3 forward = ToUnity(System.Numerics.Vector3.Transform(System.Numerics.Vector3.UnitZ, crossing.Rotation));
-        Player.RigManager.Teleport(ToUnity(crossing.Position), Vector3.ProjectOnPlane(forward, Vector3.up).normalized, true);
+        // The rig is teleported by its feet, so the mapped head position drops by the head's height.
+        Vector3 feet = ToUnity(crossing.Position) - Vector3.up * (Player.Head.position.y - Player.RigManager.transform.position.y);
+        Player.RigManager.Teleport(feet, Vector3.ProjectOnPlane(forward, Vector3.up).normalized, true);
         // The guards are reset after the teleport so that arriving at the exit is not read as a
         // new crossing straight back.
         _portalEntranceGuard.Reset();
@@ -143,9 +145,10 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     }
 
     /// <summary>
-    /// This default is for removal from the menu: it tells peers and lets the visual collapse.
+    /// This default is for removal from the menu: it tells peers and lets the visual collapse. The
+    /// buttons it reveals sit under the finger, so input is rearmed.
     /// </summary>
-    private void RemovePortal() => RemovePortal(broadcast: true, hideImmediately: false);
+    private void RemovePortal() { RemovePortal(broadcast: true, hideImmediately: false); RequireInputRearm(); }
 
     private void RemovePortal(bool broadcast, bool hideImmediately)
     {

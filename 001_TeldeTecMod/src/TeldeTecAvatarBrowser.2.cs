@@ -636,6 +636,7 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
         _compassSceneKey = NormalizeSceneKey(sceneName);
         _compassHeadingValid = false;
         _lastCompassDegree = -1;
+        RefreshCompassCalibrationLabel();
         _fingertips.Invalidate();
         _projectionAnchors.Invalidate();
         _wristLocalPoseValid = false;

@@ -111,6 +111,7 @@ static class Host
 
     private static void SceneLoaded(int buildIndex, string name)
     {
+        Console.WriteLine($"[Host] level '{name}' loaded");
         foreach (var melon in Melons) Guard(melon.Info.Name, () => melon.OnSceneWasLoaded(buildIndex, name));
     }
 
@@ -255,7 +256,7 @@ static class Host
     }
 
     // A named active object, preferring the wrist UI: exact name, then a text that reads the name,
-    // then the shortest name that contains it.
+    // then the shortest name that contains it, then a text that contains it.
     private static Transform Find(string name)
     {
         var wrist = WristRoots().SelectMany(root => root.GetComponentsInChildren<Transform>(false)).Select(t => (t.gameObject, Plain(t.GetComponent<TMP_Text>()?.text))).ToList();
@@ -263,7 +264,8 @@ static class Host
         {
             var found = pool.FirstOrDefault(a => a.Item1.name.Equals(name, StringComparison.OrdinalIgnoreCase)).Item1
                 ?? pool.FirstOrDefault(a => a.Item2.Equals(name, StringComparison.OrdinalIgnoreCase)).Item1
-                ?? pool.Where(a => a.Item1.name.Contains(name, StringComparison.OrdinalIgnoreCase)).OrderBy(a => a.Item1.name.Length).FirstOrDefault().Item1;
+                ?? pool.Where(a => a.Item1.name.Contains(name, StringComparison.OrdinalIgnoreCase)).OrderBy(a => a.Item1.name.Length).FirstOrDefault().Item1
+                ?? pool.FirstOrDefault(a => a.Item2.Contains(name, StringComparison.OrdinalIgnoreCase)).Item1;
             if (found != null) return found.transform;
         }
         throw new ArgumentException($"No active object named '{name}'.");
@@ -383,7 +385,8 @@ static class Host
             case "peer" when w[2] == "add": FusionSession.AddPeer(byte.Parse(w[3]), w[4], Vec(w, 5), w.ElementAtOrDefault(8)); break;
             case "peer" when w[2] == "remove": FusionSession.RemovePeer(byte.Parse(w[3])); break;
             case "end": FusionSession.End(); break;
-            default: Console.WriteLine("? fusion host [NAME] | join CODE | lobby CODE NAME [HOST] [LEVEL] [BARCODE] [PLAYERS...] | peer add ID NAME X Y Z [BARCODE] | peer remove ID | end"); break;
+            case "message": Console.WriteLine(FusionSession.ReceiveFromPeer(byte.Parse(w[2]), w[3], Convert.FromBase64String(w[4])) ? "  delivered" : "  not delivered"); break;
+            default: Console.WriteLine("? fusion host [NAME] | join CODE | lobby CODE NAME [HOST] [LEVEL] [BARCODE] [PLAYERS...] | peer add ID NAME X Y Z [BARCODE] | peer remove ID | message ID HANDLER BASE64 | end"); break;
         }
     }
 }
