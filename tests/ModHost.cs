@@ -9,7 +9,7 @@ namespace TeldeTec.Tests;
 /// </summary>
 public static class ModHost
 {
-    private static readonly string Root = FindRoot();
+    public static readonly string Root = FindRoot();
     private static readonly Lazy<(string Url, string Pem)> Catalogue = new(StartCatalogue);
 
     public static string NewData() => Directory.CreateTempSubdirectory("quavador-test-").FullName;
