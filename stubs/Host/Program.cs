@@ -64,7 +64,7 @@ static class Host
         foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll").Order(StringComparer.OrdinalIgnoreCase))
         {
             Assembly assembly;
-            try { assembly = Assembly.Load(AssemblyName.GetAssemblyName(file)); }
+            try { assembly = Assembly.LoadFrom(file); }
             catch (Exception error) when (error is BadImageFormatException or FileNotFoundException or FileLoadException) { continue; }
             if (assembly.GetCustomAttribute<MelonInfoAttribute>() == null) continue;
             var melon = MelonBase.Load(assembly);
