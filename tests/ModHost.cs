@@ -14,7 +14,7 @@ public static class ModHost
 
     public static string NewData() => Directory.CreateTempSubdirectory("quavador-test-").FullName;
 
-    public static string Play(string script, string? data = null, bool catalogue = false, int timeoutSeconds = 120)
+    public static string Play(string script, string? data = null, bool catalogue = false, int timeoutSeconds = 120, IDictionary<string, string>? environment = null)
     {
         data ??= NewData();
         var file = Path.Combine(data, "script.txt");
@@ -26,6 +26,7 @@ public static class ModHost
             start.Environment["SSL_CERT_FILE"] = Catalogue.Value.Pem;
         }
         else start.Environment["QUAVADOR_SERVICE_URL"] = "https://127.0.0.1:9/v1";
+        foreach (var (name, value) in environment ?? new Dictionary<string, string>()) start.Environment[name] = value;
         using var host = Process.Start(start)!;
         var error = host.StandardError.ReadToEndAsync();
         var output = host.StandardOutput.ReadToEndAsync();
