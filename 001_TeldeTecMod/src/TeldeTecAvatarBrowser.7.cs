@@ -240,7 +240,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     }
 
     private TouchButton CreateButton(Transform space, Transform visualParent, string label, Vector3 center,
-        Vector3 size, Color color, Action action, float fontSize)
+        Vector3 size, Color color, Action action, float fontSize, bool keyboardKey = false)
     {
         // The button sits in front of its parent, so the depth is forced negative whatever sign
         // the caller passes.
@@ -258,7 +258,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         CreateImage(root.transform, "Button Lower Depth", new TabletRect(0f, -bounds.Height * .39f, Mathf.Max(4f, bounds.Width - 8f), Mathf.Clamp(bounds.Height * .08f, 1f, 1.8f)), new Color(0f, .020f, .035f, .32f)).raycastTarget = false;
         var icon = ResolveButtonIcon(label);
         var normalized = label.Trim().ToUpperInvariant();
-        bool colorOnly = normalized is "DL" or "SET" or "âš™" or "<" or ">" or "X" or "⚙";
+        bool colorOnly = !keyboardKey && normalized is "DL" or "SET" or "âš™" or "<" or ">" or "X" or "⚙";
         // An icon is drawn only on buttons at least 18 units tall, and either 48 units wide or one
         // of the short labels that show the icon in place of text.
         bool showIcon = icon != ButtonIconKind.None && bounds.Height >= 18f && (bounds.Width >= 48f || colorOnly);

@@ -125,7 +125,7 @@ internal sealed partial class TeldeTecAvatarBrowser
             // than the final loop value.
             CreateButton(_browser.transform, _keyboardPage.transform, key.ToString(),
                 new Vector3(x / 1000f, y / 1000f, 0.007f), new Vector3(width / 1000f, 0.026f, 0.014f),
-                DimCyan, () => AppendKeyboardCharacter(key), 12f);
+                DimCyan, () => AppendKeyboardCharacter(key), 12f, keyboardKey: true);
         }
     }
 
