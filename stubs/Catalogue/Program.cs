@@ -73,9 +73,9 @@ v1.MapGet("/mods/{modId:long}/dependencies", (long modId) =>
 });
 
 v1.MapGet("/download/{fileId:long}", (long fileId) =>
-    files.TryGetValue(fileId, out var pair)
-        ? Results.File(zips[(string)pair.File["folder"]!].Bytes, "application/zip", FileName(pair.Mod, pair.File))
-        : Error(404, $"File {fileId} not found."));
+    !files.TryGetValue(fileId, out var pair) ? Error(404, $"File {fileId} not found.")
+    : pair.File["bytes_per_second"] is { } rate ? new Trickle(zips[(string)pair.File["folder"]!].Bytes, rate.GetValue<int>())
+    : Results.File(zips[(string)pair.File["folder"]!].Bytes, "application/zip", FileName(pair.Mod, pair.File)));
 
 v1.MapGet("/logos/{modId:long}.png", (long modId) =>
     logos.TryGetValue(modId, out var png) ? Results.File(png, "image/png") : Error(404, $"Mod {modId} has no logo."));
@@ -224,4 +224,22 @@ static X509Certificate2 CreateCertificate()
     request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, true));
     request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension([new Oid("1.3.6.1.5.5.7.3.1")], false));
     return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+}
+
+// A file whose catalogue entry sets "bytes_per_second" is sent at that rate, a tenth of a second
+// at a time, as over a slow connection.
+sealed record Trickle(byte[] Bytes, int BytesPerSecond) : IResult
+{
+    public async Task ExecuteAsync(HttpContext context)
+    {
+        context.Response.ContentType = "application/zip";
+        context.Response.ContentLength = Bytes.Length;
+        var slice = Math.Max(1, BytesPerSecond / 10);
+        for (var sent = 0; sent < Bytes.Length; sent += slice)
+        {
+            await context.Response.Body.WriteAsync(Bytes.AsMemory(sent, Math.Min(slice, Bytes.Length - sent)), context.RequestAborted);
+            await context.Response.Body.FlushAsync(context.RequestAborted);
+            await Task.Delay(100, context.RequestAborted);
+        }
+    }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the game's avatar definition (Il2CppSLZ.VRMK.Avatar) and the objects a crate's
 // asset load makes from its manifest data: an avatar body (a humanoid bone tree with its Animator
-// map, the art bone references and a skinned box mesh sized to the avatar's height), a
+// map, the art bone references and a skinned box mesh sized to the avatar's height; a crate with
+// "definition": false gets a body that lacks its avatar definition), a
 // spawnable item with a grip, and the crate's preview mesh.
 using Il2CppSLZ.Marrow.Warehouse;
 using UnityEngine;
@@ -47,12 +48,16 @@ namespace Il2CppSLZ.Marrow
 
     internal static class AvatarBodyBuilder
     {
-        internal static GameObject Build(string name, float height)
+        // Without a definition the body is built the same, but its avatar definition stays on a
+        // loose hidden object instead of the body.
+        internal static GameObject Build(string name, float height, bool definition = true)
         {
             float s = height / 1.75f;
             var root = new GameObject(name);
             root.SetActive(false);
-            var avatar = root.AddComponent<VRMK.Avatar>();
+            var holder = definition ? root : new GameObject(name + " Loose Definition");
+            holder.SetActive(false);
+            var avatar = holder.AddComponent<VRMK.Avatar>();
             var animator = root.AddComponent<Animator>();
             Transform Bone(string boneName, Transform parent, float x, float y, float z, HumanBodyBones humanBone)
             {
@@ -149,10 +154,11 @@ namespace Il2CppSLZ.Marrow
         {
             string name = crate.Title.Length > 0 ? crate.Title : crate.Barcode.ID;
             float height = crate.Data["height"] is System.Text.Json.Nodes.JsonValue value && value.TryGetValue(out double meters) && meters > 0.3 && meters < 5 ? (float)meters : 1.75f;
+            bool definition = !(crate.Data["definition"] is System.Text.Json.Nodes.JsonValue flag && flag.TryGetValue(out bool has) && !has);
             switch (crate)
             {
                 case AvatarCrate avatar:
-                    avatar.MainAsset = new MarrowAssetT<GameObject>(() => AvatarBodyBuilder.Build(name, height));
+                    avatar.MainAsset = new MarrowAssetT<GameObject>(() => AvatarBodyBuilder.Build(name, height, definition));
                     avatar.PreviewMesh = new MarrowAssetT<Mesh>(() => AvatarBodyBuilder.Box(name + " Preview", new Vector3(0.45f * height / 1.75f, height, 0.25f * height / 1.75f), new Vector3(0f, height / 2f, 0f)));
                     break;
                 case SpawnableCrate spawnable:
