@@ -255,15 +255,17 @@ static class Host
     }
 
     // A named active object, preferring the wrist UI: exact name, then a text that reads the name,
-    // then the shortest name that contains it.
+    // then the shortest name that contains it. "NAME #N" takes the Nth of several such matches.
     private static Transform Find(string name)
     {
+        int nth = 0;
+        if (Regex.Match(name, @"^(.+) #(\d+)$") is { Success: true } numbered) (name, nth) = (numbered.Groups[1].Value, int.Parse(numbered.Groups[2].Value) - 1);
         var wrist = WristRoots().SelectMany(root => root.GetComponentsInChildren<Transform>(false)).Select(t => (t.gameObject, Plain(t.GetComponent<TMP_Text>()?.text))).ToList();
         foreach (var pool in new[] { wrist, Active().ToList() })
         {
-            var found = pool.FirstOrDefault(a => a.Item1.name.Equals(name, StringComparison.OrdinalIgnoreCase)).Item1
-                ?? pool.FirstOrDefault(a => a.Item2.Equals(name, StringComparison.OrdinalIgnoreCase)).Item1
-                ?? pool.Where(a => a.Item1.name.Contains(name, StringComparison.OrdinalIgnoreCase)).OrderBy(a => a.Item1.name.Length).FirstOrDefault().Item1;
+            var found = pool.Where(a => a.Item1.name.Equals(name, StringComparison.OrdinalIgnoreCase)).ElementAtOrDefault(nth).Item1
+                ?? pool.Where(a => a.Item2.Equals(name, StringComparison.OrdinalIgnoreCase)).ElementAtOrDefault(nth).Item1
+                ?? pool.Where(a => a.Item1.name.Contains(name, StringComparison.OrdinalIgnoreCase)).OrderBy(a => a.Item1.name.Length).ElementAtOrDefault(nth).Item1;
             if (found != null) return found.transform;
         }
         throw new ArgumentException($"No active object named '{name}'.");
