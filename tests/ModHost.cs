@@ -14,7 +14,8 @@ public static class ModHost
 
     public static string NewData() => Directory.CreateTempSubdirectory("quavador-test-").FullName;
 
-    public static string Play(string script, string? data = null, bool catalogue = false, int timeoutSeconds = 120)
+    /// <param name="onLine">Sees each output line as the host prints it, while it runs.</param>
+    public static string Play(string script, string? data = null, bool catalogue = false, int timeoutSeconds = 120, Action<string>? onLine = null)
     {
         data ??= NewData();
         var file = Path.Combine(data, "script.txt");
@@ -28,7 +29,12 @@ public static class ModHost
         else start.Environment["QUAVADOR_SERVICE_URL"] = "https://127.0.0.1:9/v1";
         using var host = Process.Start(start)!;
         var error = host.StandardError.ReadToEndAsync();
-        var output = host.StandardOutput.ReadToEndAsync();
+        var output = Task.Run(() =>
+        {
+            var all = new System.Text.StringBuilder();
+            for (string? line; (line = host.StandardOutput.ReadLine()) != null;) { all.AppendLine(line); onLine?.Invoke(line); }
+            return all.ToString();
+        });
         if (!host.WaitForExit(timeoutSeconds * 1000)) host.Kill(true);
         return output.Result + error.Result;
     }

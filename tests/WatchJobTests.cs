@@ -1,0 +1,43 @@
+namespace TeldeTec.Tests;
+
+public class WatchJobTests
+{
+    [Fact]
+    public void The_clock_face_wakes_after_a_one_second_look_with_time_date_and_status()
+    {
+        var parts = ModHost.Play("look\nstep 60\nshow\nstep 20\nshow").Split("> show");
+
+        Assert.DoesNotContain("watch woke after a one-second wrist gaze", parts[0]);
+        Assert.Contains("watch woke after a one-second wrist gaze", parts[1]);
+        Assert.Contains(": " + DateTime.Now.ToString("ddd  MMM dd").ToUpperInvariant(), parts[2]);
+        Assert.Matches(@"Watch Text - 00:00: \d\d:\d\d", parts[2]);
+        Assert.Contains("Watch Text - READY: READY", parts[2]);
+    }
+
+    [Fact]
+    public void Touching_the_face_opens_and_closes_the_os_and_after_a_close_it_waits_for_a_look_away()
+    {
+        var output = ModHost.Play(TabletScript.Hub + """
+            touch Button - X
+            step 72
+            touch High Contrast Watch Glass
+            step 72
+            lookaway
+            step 2
+            look
+            touch High Contrast Watch Glass
+            step 72
+            touch High Contrast Watch Glass
+            step 72
+            touch High Contrast Watch Glass
+            step 72
+            show
+            """);
+
+        var beforeLookAway = output.Split("> lookaway")[0];
+        Assert.Single(beforeLookAway.Split("hub projection opened").Skip(1));
+        Assert.Equal(2, output.Split("hub projection opened").Length - 1);
+        Assert.Contains("watch touch started the reverse projection close", output);
+        Assert.DoesNotContain("Wrist Avatar Browser", output.Split("> show").Last());
+    }
+}
