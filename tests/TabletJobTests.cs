@@ -229,7 +229,7 @@ public class TabletDownloadJobTests
     {
         var pages = ModHost.Play(TabletScript.Avatars + TabletScript.Search("HUSK") + """
             touch DOWNLOAD
-            wait 0.7
+            wait 0.9
             show
             wait 2
             show
