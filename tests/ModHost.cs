@@ -14,7 +14,8 @@ public static class ModHost
 
     public static string NewData() => Directory.CreateTempSubdirectory("quavador-test-").FullName;
 
-    public static string Play(string script, string? data = null, bool catalogue = false, int timeoutSeconds = 120, IDictionary<string, string>? environment = null)
+    /// <param name="onLine">Sees each output line as the host prints it, while it runs.</param>
+    public static string Play(string script, string? data = null, bool catalogue = false, int timeoutSeconds = 120, IDictionary<string, string>? environment = null, Action<string>? onLine = null)
     {
         data ??= NewData();
         var file = Path.Combine(data, "script.txt");
@@ -29,7 +30,12 @@ public static class ModHost
         foreach (var (name, value) in environment ?? new Dictionary<string, string>()) start.Environment[name] = value;
         using var host = Process.Start(start)!;
         var error = host.StandardError.ReadToEndAsync();
-        var output = host.StandardOutput.ReadToEndAsync();
+        var output = Task.Run(() =>
+        {
+            var all = new System.Text.StringBuilder();
+            for (string? line; (line = host.StandardOutput.ReadLine()) != null;) { all.AppendLine(line); onLine?.Invoke(line); }
+            return all.ToString();
+        });
         if (!host.WaitForExit(timeoutSeconds * 1000)) host.Kill(true);
         return output.Result + error.Result;
     }

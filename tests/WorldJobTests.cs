@@ -8,7 +8,7 @@ namespace TeldeTec.Tests;
 /// <summary>The tablet's world jobs played through the host: map, compass, portals and Fusion.</summary>
 public class WorldJobTests
 {
-    private const string Hub = "look\nstep 80\ntouch High Contrast Watch Glass\nstep 72\n";
+    private const string Hub = "lookaway\nstep 2\nlook\nstep 80\ntouch High Contrast Watch Glass\nstep 72\n";
 
     // Aims the free hand (yaw in degrees) and pulls the trigger: nothing is hit, so the portal
     // floats ahead of the hand. Yaw 0 puts it near (0.22, 1.40, 4.24), yaw 90 near (4.19, 1.40, 0.27).
