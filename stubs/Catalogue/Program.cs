@@ -13,6 +13,8 @@ var config = builder.Configuration;
 var port = int.Parse(config["port"] ?? config["CATALOGUE_PORT"] ?? "5443");
 var pemPath = Path.GetFullPath(config["cert-pem"] ?? config["CATALOGUE_CERT_PEM"] ?? Path.Combine(Path.GetTempPath(), "catalogue-cert.pem"));
 var packsDir = config["packs"] ?? config["CATALOGUE_PACKS"] ?? Path.Combine(AppContext.BaseDirectory, "packs");
+// A slow link, when set: downloads go out at this many bytes a second.
+var rate = int.Parse(config["rate"] ?? config["CATALOGUE_RATE"] ?? "0");
 
 var mods = JsonNode.Parse(File.ReadAllText(Path.Combine(packsDir, "catalogue.json")))!["mods"]!.AsArray()
     .Select(node => node!.AsObject()).ToList();
@@ -72,10 +74,25 @@ v1.MapGet("/mods/{modId:long}/dependencies", (long modId) =>
     return Page(dependencies, 0, 100, dependencies.Count);
 });
 
-v1.MapGet("/download/{fileId:long}", (long fileId) =>
-    files.TryGetValue(fileId, out var pair)
-        ? Results.File(zips[(string)pair.File["folder"]!].Bytes, "application/zip", FileName(pair.Mod, pair.File))
-        : Error(404, $"File {fileId} not found."));
+v1.MapGet("/download/{fileId:long}", async (HttpContext context, long fileId) =>
+{
+    if (!files.TryGetValue(fileId, out var pair)) return Error(404, $"File {fileId} not found.");
+    var bytes = zips[(string)pair.File["folder"]!].Bytes;
+    if (rate <= 0) return Results.File(bytes, "application/zip", FileName(pair.Mod, pair.File));
+    context.Response.ContentType = "application/zip";
+    context.Response.ContentLength = bytes.Length;
+    try
+    {
+        for (int at = 0, chunk = Math.Max(1, rate / 4); at < bytes.Length; at += chunk)
+        {
+            await context.Response.Body.WriteAsync(bytes.AsMemory(at, Math.Min(chunk, bytes.Length - at)), context.RequestAborted);
+            await context.Response.Body.FlushAsync(context.RequestAborted);
+            await Task.Delay(250, context.RequestAborted);
+        }
+    }
+    catch (OperationCanceledException) { }
+    return Results.Empty;
+});
 
 v1.MapGet("/logos/{modId:long}.png", (long modId) =>
     logos.TryGetValue(modId, out var png) ? Results.File(png, "image/png") : Error(404, $"Mod {modId} has no logo."));

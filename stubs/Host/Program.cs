@@ -98,6 +98,10 @@ static class Host
     private static int Quit()
     {
         foreach (var melon in Melons) Guard(melon.Info.Name, melon.OnDeinitializeMelon);
+        // What the mods' teardown left in the world.
+        EngineHost.LateFrame();
+        foreach (var root in Resources.FindObjectsOfTypeAll<GameObject>().Where(go => go.transform.parent == null && go.name.StartsWith("[QuavaDor]")))
+            Console.WriteLine("[Host] left after exit: " + root.name);
         return 0;
     }
 

@@ -18,12 +18,14 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
     }
 
-    public enum RuntimePlatform { Android = 11 }
+    public enum RuntimePlatform { WindowsPlayer = 2, Android = 11 }
 
     public static class Application
     {
-        // The mod is the standalone headset build; the stand-in always reports that platform.
-        public static RuntimePlatform platform => RuntimePlatform.Android;
+        // The mod is the standalone headset build; the stand-in reports that platform unless the
+        // UNITY_PLATFORM variable names another.
+        public static RuntimePlatform platform { get; } =
+            Enum.TryParse(Environment.GetEnvironmentVariable("UNITY_PLATFORM"), out RuntimePlatform named) ? named : RuntimePlatform.Android;
         public static string persistentDataPath { get; internal set; } = Path.Combine(Path.GetTempPath(), "unity-persistent");
         public static event UnityAction onBeforeRender;
         internal static void RaiseBeforeRender() => onBeforeRender?.Invoke();
