@@ -9,23 +9,28 @@ namespace TeldeTec.Tests;
 /// </summary>
 public static class ModHost
 {
-    private static readonly string Root = FindRoot();
-    private static readonly Lazy<(string Url, string Pem)> Catalogue = new(StartCatalogue);
+    public static readonly string Root = FindRoot();
+    private static readonly Lazy<(string Url, string Pem)> Catalogue = new(() => StartCatalogue());
+    // The same catalogue behind a slow link: downloads take about ten seconds.
+    private static readonly Lazy<(string Url, string Pem)> SlowCatalogue = new(() => StartCatalogue("--rate", "64"));
 
     public static string NewData() => Directory.CreateTempSubdirectory("quavador-test-").FullName;
 
-    public static string Play(string script, string? data = null, bool catalogue = false, int timeoutSeconds = 120)
+    public static string Play(string script, string? data = null, bool catalogue = false, int timeoutSeconds = 120,
+        bool slowCatalogue = false, string? platform = null)
     {
         data ??= NewData();
         var file = Path.Combine(data, "script.txt");
         File.WriteAllText(file, script + "\nquit\n");
         var start = Dotnet(Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--data", data, "--script", file, "--exit");
-        if (catalogue)
+        if (catalogue || slowCatalogue)
         {
-            start.Environment["QUAVADOR_SERVICE_URL"] = Catalogue.Value.Url;
-            start.Environment["SSL_CERT_FILE"] = Catalogue.Value.Pem;
+            var (url, pem) = (slowCatalogue ? SlowCatalogue : Catalogue).Value;
+            start.Environment["QUAVADOR_SERVICE_URL"] = url;
+            start.Environment["SSL_CERT_FILE"] = pem;
         }
         else start.Environment["QUAVADOR_SERVICE_URL"] = "https://127.0.0.1:9/v1";
+        if (platform != null) start.Environment["UNITY_PLATFORM"] = platform;
         using var host = Process.Start(start)!;
         var error = host.StandardError.ReadToEndAsync();
         var output = host.StandardOutput.ReadToEndAsync();
@@ -33,11 +38,11 @@ public static class ModHost
         return output.Result + error.Result;
     }
 
-    private static (string, string) StartCatalogue()
+    private static (string, string) StartCatalogue(params string[] options)
     {
         var pem = Path.Combine(NewData(), "catalogue.pem");
         var dll = Path.Combine(Root, "stubs", "Catalogue", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0", "Catalogue.dll");
-        var catalogue = Process.Start(Dotnet(dll, "--port", "0", "--cert-pem", pem))!;
+        var catalogue = Process.Start(Dotnet([dll, "--port", "0", "--cert-pem", pem, .. options]))!;
         AppDomain.CurrentDomain.ProcessExit += (_, _) => catalogue.Kill(true);
         for (string? line; (line = catalogue.StandardOutput.ReadLine()) != null;)
             if (line.StartsWith("catalogue listening on "))
