@@ -24,10 +24,9 @@ public class StartJobTests
             File.Copy(Path.Combine(ModHost.Root, "stubs", "Catalogue", "packs", pack, "pallet.json"),
                 Path.Combine(Directory.CreateDirectory(Path.Combine(mods, Path.GetFileName(pack))).FullName, "pallet.json"));
         var tinKnights = Path.Combine(mods, "Ferrow.TinKnights");
-        var state = JsonNode.Parse(stateJson.Replace("\"PACK\"", JsonValue.Create(tinKnights).ToJsonString()))!.AsObject();
-        state["InstalledMods"] ??= JsonNode.Parse($$"""
-            { "101": { "ModId": 101, "FileId": 1011, "Name": "Tin Knights", "InstalledDirectories": [ {{JsonValue.Create(tinKnights).ToJsonString()}} ] } }
-            """);
+        JsonNode Json(string text) => JsonNode.Parse(text.Replace("\"PACK\"", JsonValue.Create(tinKnights).ToJsonString()))!;
+        var state = Json(stateJson).AsObject();
+        state["InstalledMods"] ??= Json("""{ "101": { "ModId": 101, "FileId": 1011, "Name": "Tin Knights", "InstalledDirectories": [ "PACK" ] } }""");
         File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(data, "UserData", folder)).FullName, "state.json"), state.ToJsonString());
         return (data, tinKnights);
     }
@@ -126,7 +125,7 @@ public class StartJobTests
     {
         var (data, _) = Installed($$"""{ "LastEquippedAvatarBarcode": "{{Paladin}}" }""");
 
-        var output = ModHost.Play("fusion host Test\nwait 4.5\nlook\nwait 1.2\nshow", data, catalogue: true);
+        var output = ModHost.Play("fusion host Test\nwait 1\nstep 220\nwait 1.2\nlook\nstep 90\nshow", data, catalogue: true);
 
         Assert.Contains("announced the registered avatar through Fusion's official sender", output);
         Assert.Contains("READY: EQUIPPED PALADIN - SHARE", output);
