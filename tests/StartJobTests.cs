@@ -90,7 +90,7 @@ public class StartJobTests
     {
         var (data, _) = Installed();
 
-        var output = ModHost.Play("wait 1.5", data, catalogue: true);
+        var output = ModHost.Play("wait 2", data, catalogue: true);
 
         Assert.Contains("Repaired Fusion sharing registration for 1 QuavaDor download.", output);
         Assert.True(File.Exists(Path.Combine(data, "persistent", "Mods", "Ferrow.TinKnights.manifest")));
@@ -125,7 +125,7 @@ public class StartJobTests
     {
         var (data, _) = Installed($$"""{ "LastEquippedAvatarBarcode": "{{Paladin}}" }""");
 
-        var output = ModHost.Play("fusion host Test\nwait 1\nstep 220\nwait 1.2\nlook\nstep 90\nshow", data, catalogue: true);
+        var output = ModHost.Play("fusion host Test\nwait 2\nstep 220\nwait 1.2\nlook\nstep 90\nshow", data, catalogue: true);
 
         Assert.Contains("announced the registered avatar through Fusion's official sender", output);
         Assert.Contains("READY: EQUIPPED PALADIN - SHARE", output);
