@@ -16,8 +16,8 @@ public static class ModHost
 
     public static string NewData() => Directory.CreateTempSubdirectory("quavador-test-").FullName;
 
-    public static string Play(string script, string? data = null, bool catalogue = false, int timeoutSeconds = 120,
-        bool slowCatalogue = false, string? platform = null)
+    public static string Play(string script, string? data = null, bool catalogue = false, int timeoutSeconds = 120, IDictionary<string, string>? environment = null,
+        bool slowCatalogue = false)
     {
         data ??= NewData();
         var file = Path.Combine(data, "script.txt");
@@ -30,7 +30,7 @@ public static class ModHost
             start.Environment["SSL_CERT_FILE"] = pem;
         }
         else start.Environment["QUAVADOR_SERVICE_URL"] = "https://127.0.0.1:9/v1";
-        if (platform != null) start.Environment["UNITY_PLATFORM"] = platform;
+        foreach (var (name, value) in environment ?? new Dictionary<string, string>()) start.Environment[name] = value;
         using var host = Process.Start(start)!;
         var error = host.StandardError.ReadToEndAsync();
         var output = host.StandardOutput.ReadToEndAsync();

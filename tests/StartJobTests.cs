@@ -56,7 +56,7 @@ public class StartJobTests
     {
         var data = ModHost.NewData();
 
-        var output = ModHost.Play("step 5\nmenu\nfind QuavaDor", data, platform: "WindowsPlayer");
+        var output = ModHost.Play("step 5\nmenu\nfind QuavaDor", data, environment: new Dictionary<string, string> { ["UNITY_PLATFORM"] = "WindowsPlayer" });
 
         Assert.Contains("This is the standalone Quest build of QuavaDor", output);
         Assert.DoesNotContain("now running on QuavaDorOS", output);
