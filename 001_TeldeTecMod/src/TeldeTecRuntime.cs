@@ -61,7 +61,9 @@ internal sealed class TeldeTecRuntime : IDisposable
     public IReadOnlyList<TeldeTecAvatar> GetAvatars(long modId) =>
         !_pendingDeletions.Contains(modId) && _packs.TryGetValue(modId, out var pack) ? pack.Avatars.ToArray() : Array.Empty<TeldeTecAvatar>();
 
-    public TeldeTecAvatar? FindAvatar(string barcode) => GetAllAvatars()
+    public TeldeTecAvatar? FindAvatar(string barcode) => _packs
+        .Where(pair => !_pendingDeletions.Contains(pair.Key))
+        .SelectMany(pair => pair.Value.Avatars)
         .FirstOrDefault(avatar => string.Equals(avatar.Barcode, barcode, StringComparison.OrdinalIgnoreCase));
 
     public bool IsModInstalled(long modId) => _packs.ContainsKey(modId) && !_pendingDeletions.Contains(modId);
@@ -85,9 +87,10 @@ internal sealed class TeldeTecRuntime : IDisposable
 
     public void SetPendingDeletions(IEnumerable<long> modIds)
     {
-        var previous = _pendingDeletions;
+        var changed = _pendingDeletions;
         _pendingDeletions = modIds.ToHashSet();
-        foreach (var modId in previous.Union(_pendingDeletions).Where(id => previous.Contains(id) != _pendingDeletions.Contains(id)))
+        changed.SymmetricExceptWith(_pendingDeletions);
+        foreach (var modId in changed)
             AvatarsChanged?.Invoke(modId, GetAvatars(modId));
     }
 
