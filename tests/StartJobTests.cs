@@ -191,13 +191,13 @@ public class StartJobTests
         var data = ModHost.NewData();
 
         var output = ModHost.Play("step 5\nmenu\npick 2\npick 3\nset 3 false\nstep 5\nfind Circular Watch\n" +
-                                  "set 1 false\nset 2 false\nset 4 1.2\nset 5 0.04\nset 6 0.01\nset 7 -0.02\nset 8 true\nset 9 false\nset 10 1.3\n" +
+                                  "set 1 false\nset 2 false\nset 4 1.2\nset 5 0.05\nset 6 0.01\nset 7 -0.02\nset 8 true\nset 9 false\nset 10 1.3\n" +
                                   "set 1 true\nstep 5\npick 11\nstep 5\nwait 0.3", data);
 
         Assert.Contains("[QuavaDor] Right Circular Watch", output);
         Assert.Contains("watch surface anchored", After(output, "pick 11"));
         var saved = State(data)["Preferences"]!;
-        Assert.Equal("true,false,false,1.2,0.04,0.01,-0.02,true,false,1.3", string.Join(",",
+        Assert.Equal("true,false,false,1.2,0.05,0.01,-0.02,true,false,1.3", string.Join(",",
             new[] { "WatchEnabled", "RaiseToOpen", "UseLeftWrist", "WatchScale", "OutwardOffset", "FingerOffset", "WatchForearmOffset",
                     "ReducedMotion", "HapticsEnabled", "EquipZoneScale" }.Select(name => saved[name]!.ToJsonString())));
     }

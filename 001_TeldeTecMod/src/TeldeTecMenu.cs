@@ -274,7 +274,7 @@ internal sealed class TeldeTecMenu : IDisposable
         _setup.CreateFunction(TeldeTecTheme.Hint("File · " + Truncate(_service.ApiKeyFilePath, 52)), TeldeTecTheme.Muted, () => { });
         if (!string.IsNullOrWhiteSpace(status)) _setup.CreateFunction(TeldeTecTheme.Status(status, error ? TeldeTecTheme.BadHex : TeldeTecTheme.GoodHex), error ? TeldeTecTheme.Danger : TeldeTecTheme.Green, () => { });
         if (_service.ModIoReady && _discover is not null)
-            _setup.CreateFunction(TeldeTecTheme.PrimaryAction("Continue to Discover"), TeldeTecTheme.Cyan, () => Menu.OpenPage(_discover));
+            _setup.CreateFunction(TeldeTecTheme.PrimaryAction("Continue to Discover"), TeldeTecTheme.Cyan, OpenDiscover);
     }
 
     /// <summary>

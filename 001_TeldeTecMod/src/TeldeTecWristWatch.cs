@@ -56,7 +56,7 @@ internal sealed class TeldeTecWristWatch : IDisposable
     public bool UseLeftWrist {get=>_preferences.UseLeftWrist;set{_preferences.UseLeftWrist=value;Recenter();}}
     public float WatchScale {get=>_preferences.WatchScale;set=>_preferences.WatchScale=Mathf.Clamp(value,.65f,1.6f);}
     public float DwellSeconds {get=>1;set=>_preferences.DwellSeconds=1;}
-    public float OutwardOffset {get=>_preferences.OutwardOffset;set=>_preferences.OutwardOffset=Mathf.Clamp(value,.008f,.045f);}
+    public float OutwardOffset {get=>_preferences.OutwardOffset;set=>_preferences.OutwardOffset=Mathf.Clamp(value,.015f,.06f);}
     public float FingerOffset {get=>_preferences.FingerOffset;set=>_preferences.FingerOffset=Mathf.Clamp(value,-.055f,.025f);}
     public float ForearmOffset {get=>_preferences.WatchForearmOffset;set=>_preferences.WatchForearmOffset=Mathf.Clamp(value,-.08f,.03f);}
     public bool ReducedMotion {get=>_preferences.ReducedMotion;set=>_preferences.ReducedMotion=value;}
