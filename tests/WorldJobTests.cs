@@ -149,12 +149,31 @@ public class WorldJobTests
     }
 
     [Fact]
-    public void The_fusion_app_quick_joins_lists_players_opens_the_full_menu_disconnects_and_joins_by_code()
+    public void The_fusion_app_joins_by_code_first_quick_joins_lists_players_opens_the_full_menu_and_disconnects()
     {
         var output = ModHost.Play($"""
             fusion lobby ABC123 "Quarry Crew" Mira "Quarry Yard" Mossgrave.QuarryYard.Level.QuarryYard Ann Ben
             fusion lobby EMPTY1 "Empty Room" Kai
             {Hub}touch FUSION
+            step 72
+            touch JOIN CODE
+            step 72
+            {Type("EMPTY1")}touch SEARCH
+            step 10
+            {Hub}touch FUSION
+            step 72
+            touch DISCONNECT
+            step 72
+            touch JOIN CODE
+            step 72
+            touch CLEAR
+            touch K
+            touch SPACE
+            touch 1
+            touch SEARCH
+            step 144
+            show
+            touch BACK
             step 72
             touch QUICK JOIN
             step 10
@@ -171,20 +190,15 @@ public class WorldJobTests
             step 72
             touch DISCONNECT
             step 72
-            touch BROWSE
-            step 72
-            touch JOIN CODE
-            step 72
-            {Type("EMPTY1")}touch SEARCH
-            step 10
             """, WithQuarryYard());
 
+        Assert.Contains("joined 'Empty Room' (code EMPTY1)", output);
+        Assert.Contains("Searching public Fusion lobbies…: Enter a valid Fusion code", output);
         Assert.Contains("joined 'Quarry Crew' (code ABC123)", output);
         Assert.Contains(": Quarry Crew  •  4 players", output);
         Assert.Contains(": Ann / DEFAULT", output);
         Assert.Contains("opened Fusion's native full menu", output);
         Assert.Contains("left 'Quarry Crew': Disconnected from QuavaDorOS", output);
-        Assert.Contains("joined 'Empty Room' (code EMPTY1)", output);
     }
 
     [Fact]

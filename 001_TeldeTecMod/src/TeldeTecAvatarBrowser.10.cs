@@ -78,6 +78,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         {
             _fusionServerCodeInput = value.Trim();
             ShowFusionServersPage();
+            ++_fusionServerRequestGeneration;
             if (_fusionServerListStatus != null)
             {
                 _fusionServerListStatus.text = "Enter a valid Fusion code (letters, numbers, - or _)";
@@ -97,6 +98,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         }
 
         ShowFusionServersPage();
+        ++_fusionServerRequestGeneration;
         if (_fusionServerListStatus != null)
         {
             _fusionServerListStatus.text = "Fusion could not join that code - check the code and connection";

@@ -45,7 +45,6 @@ namespace LabFusion
 
         public static LobbyInfo StartHost(string lobbyName = null, int maxPlayers = 8, ServerPrivacy privacy = ServerPrivacy.PUBLIC)
         {
-            EnsureLayer();
             if (Current != null)
                 NetworkHelper.Disconnect("Starting a new server");
             var (levelBarcode, levelTitle) = GameAccess.CurrentLevel();
@@ -69,7 +68,6 @@ namespace LabFusion
 
         public static bool Join(string code)
         {
-            EnsureLayer();
             NetworkHelper.JoinServerByCode(code);
             return Current != null && Current.LobbyCode.Equals(code?.Trim(), StringComparison.OrdinalIgnoreCase);
         }
@@ -208,12 +206,6 @@ namespace LabFusion
             NetworkPlayer.All.Add(local);
         }
 
-        private static void EnsureLayer()
-        {
-            if (!NetworkInfo.HasLayer)
-                NetworkLayerManager.LogIn(NetworkLayerManager.GetTargetLayer());
-        }
-
         private static string NewCode()
         {
             const string letters = "ABCDEFGHJKLMNPQRSTUVWXYZ23456789";
@@ -228,7 +220,8 @@ namespace LabFusion.Network
 
     public static class NetworkInfo
     {
-        public static NetworkLayer Layer { get; internal set; }
+        // Fusion has its target layer logged in once it has started.
+        public static NetworkLayer Layer { get; internal set; } = NetworkLayerManager.GetTargetLayer();
         public static bool HasLayer => Layer != null;
         public static bool HasServer => FusionSession.Current != null;
         public static bool IsHost => FusionSession.Current != null && FusionSession.Hosting;
@@ -238,7 +231,7 @@ namespace LabFusion.Network
     {
         private static readonly NetworkLayer Target = new();
 
-        public static bool LoggedIn { get; private set; }
+        public static bool LoggedIn { get; private set; } = true;
 
         public static NetworkLayer GetTargetLayer() => Target;
 
