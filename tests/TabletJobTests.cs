@@ -227,16 +227,18 @@ public class TabletDownloadJobTests
     [Fact]
     public void An_online_result_downloads_with_progress_and_is_focused_for_equip()
     {
-        var pages = ModHost.Play(TabletScript.Avatars + TabletScript.Search("HUSK") + """
+        var output = ModHost.Play(TabletScript.Avatars + TabletScript.Search("HUSK") + """
             touch DOWNLOAD
             wait 0.9
             show
             wait 2
             show
-            """, catalogue: true).Split("> show");
+            """, catalogue: true);
+        var pages = output.Split("> show");
 
         Assert.Contains("DOWNLOADING", pages[1]);
-        Assert.Matches(@"READY: DOWNLOAD \d+%", pages[1]);
+        Assert.Matches(@"READY: DOWNLOAD \d+%\r?\n", pages[1]);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(output, "download and safe installation completed"));
         Assert.Contains("bound to 2 runtime crates", pages[1]);
         Assert.Contains("Select an avatar: Husk", pages[2]);
         Assert.Contains("EQUIP: EQUIP", pages[2]);

@@ -285,6 +285,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                 if (_installedFocus.ModId == mod.Id)
                     _installedFocus.Clear();
                 _startingDownloads.Remove(mod.Id);
+                SetProgressVisible(false);
                 SetStatus(Readable(exception.Message), Red);
             });
         }

@@ -47,9 +47,11 @@ namespace TeldeTec.Mod
                 var downloads = new DownloadManager(client, new SafeModInstaller(options), options);
                 _service = new TeldeTecService(client, downloads, options);
                 // Service events may come from background threads. Every handler is queued and
-                // then run on the Unity main thread in OnUpdate.
-                _service.DownloadChanged += job => _mainThread.Enqueue(() =>
+                // then run on the Unity main thread in OnUpdate, unless the job has left the state
+                // it was raised in (a later event carries the newer state).
+                _service.DownloadChanged += job => { var state = job.State; _mainThread.Enqueue(() =>
                 {
+                    if (job.State != state) return;
                     _menu?.OnDownloadChanged(job);
                     _watch?.OnDownloadChanged(job);
                     _browser?.OnDownloadChanged(job);
@@ -59,7 +61,7 @@ namespace TeldeTec.Mod
                         _sharing?.RequestRefresh(immediate: true);
                         if (!string.IsNullOrWhiteSpace(job.Result.Sharing?.Warning)) LoggerInstance.Msg($"Warning: {job.Result.Sharing.Warning}");
                     }
-                });
+                }); };
                 _service.InstalledChanged += () => _mainThread.Enqueue(() => { _runtime?.SetPendingDeletions(_service.PendingDeletionModIds); _runtime?.RegisterInstalled(_service.Installed); _browser?.Refresh(); _menu?.OnInstalledChanged(); });
                 // Initialization and queued deletions finish synchronously before the runtime and
                 // menus exist. This way, packs being deleted are never registered.

@@ -207,8 +207,8 @@ internal sealed class TeldeTecRuntime : IDisposable
         }
     }
 
-    /// <summary>A new level may bring packs with it, so the library is read again.</summary>
-    public void OnSceneChanged() => RefreshLocalLibrary();
+    /// <summary>Packs not loaded yet are tried again; packs that stay loaded are not read again.</summary>
+    public void OnSceneChanged() => _refresh.Request(Time.unscaledTime);
 
     public void Dispose()
     {

@@ -284,7 +284,7 @@ internal sealed class TeldeTecWristWatch : IDisposable
         }
         if(_statusText!=null)
         {
-            _statusText.text=_tone==WatchStatusTone.Downloading?$"{_status}  {Mathf.RoundToInt(_downloadProgress*100)}%":_status;
+            _statusText.text=_status;
             _statusText.color=ToneColor();
         }
         if(_face!=null)_face.transform.localPosition=new Vector3(0,.005f+(_state==SmartWatchState.Pressed?-.0014f:0),0);
