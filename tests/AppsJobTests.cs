@@ -94,7 +94,7 @@ public class AppsJobTests
     }
 
     [Fact]
-    public void Mod_managers_are_listed_and_open_in_their_native_page()
+    public void Mod_managers_are_listed_and_their_controls_work_from_the_wrist()
     {
         var output = Play("""
             touch COMMUNITY
@@ -102,13 +102,30 @@ public class AppsJobTests
             step 3
             show
             touch Thunderstore Mod Assistant
+            step 72
+            touch Ledge Grabber
+            touch Rope Bridges
             step 3
-            menu
+            show
+            touch BACK
+            step 72
+            touch ModIo Mod Networker
+            step 72
+            touch REFRESH MOD.IO
+            touch Mods listed
+            touch +
+            step 3
+            show
             """, client: false);
 
         Assert.Contains("MOD MANAGERS", output);
         Assert.Contains("Text -: ModIo Mod Networker", output);
-        Assert.Contains("> menu\n  [Thunderstore Mod Assistant]", output);
+        Assert.Contains("[Thunderstore] installed Ledge Grabber 1.2.0 by Pell", output);
+        Assert.Contains("ERROR: QuavaDorOS codemods-control recovered", output);
+        Assert.Contains("Text -: Ledge Grabber\n    Text -: Installed 1.2.0\n    Text -: Quiet Footsteps\n    Text -: By Mossgrave", output);
+        Assert.Contains("[Networker] trending request for 100 mods (en) queued", output);
+        Assert.Contains("> touch +\n[Networker] 0 subscriptions, 0 mods listed", output);
+        Assert.Contains("Text -: Mods listed\n    Text -: 110", LastShow(output));
     }
 
     [Fact]

@@ -49,9 +49,9 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             }
             if (snapshot.Page != null)
             {
-                // Manager mods and pages with no elements are opened natively, since there is
-                // nothing to list in the hub.
-                if (snapshot.Page is Page boneMenuPage &&
+                // A page with no wrist controls of its own opens natively when it is a manager mod
+                // or has no elements, since there is nothing to list in the hub.
+                if (snapshot.Page is Page boneMenuPage && SnapshotCustomManagerControls(boneMenuPage).Count == 0 &&
                     (IsManagerMod(GetStringMember(boneMenuPage, "Name", string.Empty)) ||
                      SnapshotBoneMenuElements(boneMenuPage).Count == 0))
                 {

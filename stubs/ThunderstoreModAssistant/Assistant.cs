@@ -1,6 +1,8 @@
 // Stands in for the mod-manager mod that lists code mods from a package index and installs them:
-// the host lists the code mods, each with a local package file; installing copies the file into
-// the code-mods folder and records the installed version beside it.
+// a small index beside it (packages/index.json) lists the sample code mods, each with its package
+// file there; installing copies the file into the code-mods folder and records the installed
+// version beside it.
+using System.Text.Json.Nodes;
 using BoneLib.BoneMenu;
 using MelonLoader;
 using MelonLoader.Utils;
@@ -11,8 +13,14 @@ namespace ThunderstoreModAssistant
 {
     public sealed class AssistantMod : MelonMod
     {
-        public override void OnInitializeMelon() =>
+        public override void OnInitializeMelon()
+        {
             Page.Root.CreatePage("Thunderstore Mod Assistant", new UnityEngine.Color(0.3f, 0.8f, 1f));
+            var packages = Path.Combine(AppContext.BaseDirectory, "packages");
+            foreach (var mod in JsonNode.Parse(File.ReadAllText(Path.Combine(packages, "index.json")))["mods"].AsArray())
+                ThunderstoreParser.codeMods[(string)mod["name"]] = new CodeModInfo(
+                    (string)mod["name"], (string)mod["author"], (string)mod["version"], Path.Combine(packages, (string)mod["package"]));
+        }
     }
 
     public sealed class CodeModInfo
@@ -53,7 +61,8 @@ namespace ThunderstoreModAssistant
             get => _modsDirectory ?? Path.Combine(Path.GetDirectoryName(Path.GetFullPath(MelonEnvironment.UserDataDirectory)) ?? string.Empty, "Mods");
             set => _modsDirectory = value;
         }
-        public static Dictionary<string, CodeModInfo> codeMods = new(StringComparer.OrdinalIgnoreCase);
+        // Keyed by name; its entries enumerate as DictionaryEntry, as the caller reads them.
+        public static System.Collections.Specialized.OrderedDictionary codeMods = new(StringComparer.OrdinalIgnoreCase);
     }
 }
 
