@@ -15,16 +15,9 @@ public class WatchJobTests
     }
 
     [Fact]
-    public void Touching_the_face_opens_and_closes_the_os_and_after_a_close_it_waits_for_a_look_away()
+    public void Touching_the_face_opens_and_closes_the_os()
     {
         var output = ModHost.Play(TabletScript.Hub + """
-            touch Button - X
-            step 72
-            touch High Contrast Watch Glass
-            step 72
-            lookaway
-            step 2
-            look
             touch High Contrast Watch Glass
             step 72
             touch High Contrast Watch Glass
@@ -34,8 +27,6 @@ public class WatchJobTests
             show
             """);
 
-        var beforeLookAway = output.Split("> lookaway")[0];
-        Assert.Single(beforeLookAway.Split("hub projection opened").Skip(1));
         Assert.Equal(2, output.Split("hub projection opened").Length - 1);
         Assert.Contains("watch touch started the reverse projection close", output);
         Assert.DoesNotContain("Wrist Avatar Browser", output.Split("> show").Last());

@@ -34,7 +34,7 @@ internal sealed class TeldeTecWristWatch : IDisposable
     private string _status="READY";
     private float _downloadProgress;
     private float _observedFor,_awakeUntil,_pressedUntil,_projectingUntil;
-    private bool _touchLatched,_attachErrorLogged,_awaitingLookAway;
+    private bool _touchLatched,_attachErrorLogged;
     private int _lastClockSecond=-1,_lastRimLit=-1;
     private WatchClearanceSource? _lastClearanceSource;
     private Quaternion _smoothedFaceRotation=Quaternion.identity;
@@ -111,9 +111,9 @@ internal sealed class TeldeTecWristWatch : IDisposable
 
     /// <summary>
     /// Latching the touch and clearing the gaze means the finger must lift and the wearer must look
-    /// away and back again before another toggle or wake.
+    /// again before another toggle or wake.
     /// </summary>
-    public void RequireLookAway(){_touchLatched=_awaitingLookAway=true;_observedFor=0;}
+    public void RequireLookAway(){_touchLatched=true;_observedFor=0;}
 
     public void OnDownloadChanged(DownloadJob job)
     {
@@ -185,9 +185,7 @@ internal sealed class TeldeTecWristWatch : IDisposable
         var displayOpen=_displayOpen();
         // Opening and closing are click-only. This avoids a look-away or eye-target deferral in which the panel
         // briefly returns from its embedded watch pose and then appears to enlarge in front of the wrist.
-        var looking=IsObserved(head);
-        if(!looking)_awaitingLookAway=false;
-        var observed=!displayOpen && RaiseToOpen && !_awaitingLookAway && looking;
+        var observed=!displayOpen && RaiseToOpen && IsObserved(head);
         if(observed)
         {
             // Clamping guards against a negative delta shrinking the accumulated gaze.
@@ -226,7 +224,7 @@ internal sealed class TeldeTecWristWatch : IDisposable
             if(CircularWatchTouchMath.Contains(local.x,local.y-FaceNormal,local.z,1f)){contact=probe;hasContact=true;break;}
         }
         if(!hasContact){_touchLatched=false;return;}
-        if(_touchLatched || _awaitingLookAway)return;
+        if(_touchLatched)return;
         var displayOpen=_displayOpen();
         // Returning before latching means a finger held over the face during a close fires nothing
         // now and can act once the close finishes.
@@ -399,7 +397,7 @@ internal sealed class TeldeTecWristWatch : IDisposable
     private static string CompactStatus(string? value){if(string.IsNullOrWhiteSpace(value))return"READY";value=value!.Trim().ToUpperInvariant();return value.Length<=24?value:value[..24];}
     private void ResetInteraction()
     {
-        _state=SmartWatchState.Sleeping;_observedFor=0;_awakeUntil=0;_pressedUntil=0;_projectingUntil=0;_touchLatched=_awaitingLookAway=false;
+        _state=SmartWatchState.Sleeping;_observedFor=0;_awakeUntil=0;_pressedUntil=0;_projectingUntil=0;_touchLatched=false;
     }
     private void Detach()
     {
