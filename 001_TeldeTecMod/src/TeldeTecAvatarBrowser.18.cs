@@ -282,9 +282,9 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     private static readonly Color Amber = new(1f, .67f, .22f, 1f);
     private static readonly Color Red = new(1f, .38f, .46f, 1f);
 
-    private static IconPrimitive IconLine(float ax, float ay, float bx, float by, float stroke = .105f) => new(IconPrimitiveType.Line, new(ax, ay), new(bx, by), 0, stroke);
+    private static IconPrimitive Line(float ax, float ay, float bx, float by, float stroke = .105f) => new(IconPrimitiveType.Line, new(ax, ay), new(bx, by), 0, stroke);
 
-    private static IconPrimitive IconRing(float x, float y, float radius, float stroke = .095f) => new(IconPrimitiveType.Ring, new(x, y), default, radius, stroke);
+    private static IconPrimitive Ring(float x, float y, float radius, float stroke = .095f) => new(IconPrimitiveType.Ring, new(x, y), default, radius, stroke);
 
     private bool IsSelectedPortalLevel(TeldeTec.Interaction.PortalDestinationEntry level) =>
         level.LevelBarcode.Equals(_selectedPortalLevelBarcode, StringComparison.OrdinalIgnoreCase);

@@ -530,7 +530,7 @@ internal sealed class TeldeTecMenu : IDisposable
         if (!_jobs.ContainsKey(job.Id)) _jobOrder.Add(job.Id);
         _jobs[job.Id] = job;
         RebuildDownloads();
-        // The installed page is rebuilt only when a job reaches Installed, not on every progress
+        // The installed page is rebuilt only when a job reaches Completed, not on every progress
         // tick.
         if (job.State == DownloadState.Completed) RebuildInstalled();
     }

@@ -21,7 +21,6 @@ internal sealed class TeldeTecThumbnailCache : IDisposable
     private readonly ConcurrentQueue<Action> _mainThread;
     private readonly MelonLogger.Instance _log;
     private readonly Dictionary<string, Texture2D> _loaded = new();
-    private readonly Dictionary<string, List<Action<Texture2D?>>> _pending = new();
     private bool _disposed;
 
     public TeldeTecThumbnailCache(string cacheDirectory, ConcurrentQueue<Action> mainThread, MelonLogger.Instance log)
@@ -43,17 +42,10 @@ internal sealed class TeldeTecThumbnailCache : IDisposable
             onLoaded(texture);
             return;
         }
-        // Requests for a URL already on its way wait for the same download.
-        if (_pending.TryGetValue(url, out var waiting))
-        {
-            waiting.Add(onLoaded);
-            return;
-        }
-        _pending[url] = [onLoaded];
-        _ = Task.Run(() => FetchAsync(url));
+        _ = Task.Run(() => FetchAsync(url, onLoaded));
     }
 
-    private async Task FetchAsync(string url)
+    private async Task FetchAsync(string url, Action<Texture2D?> onLoaded)
     {
         byte[]? bytes = null;
         try
@@ -67,28 +59,26 @@ internal sealed class TeldeTecThumbnailCache : IDisposable
             {
                 bytes = await ModIoTextureLoader.DownloadAsync(url).ConfigureAwait(false);
                 Directory.CreateDirectory(_directory);
-                // Written aside and moved into place, so an interrupted write never leaves a
-                // truncated image to be read back later.
-                var partial = path + ".part";
-                await File.WriteAllBytesAsync(partial, bytes).ConfigureAwait(false);
-                File.Move(partial, path, true);
+                await File.WriteAllBytesAsync(path, bytes).ConfigureAwait(false);
             }
         }
         catch (Exception ex)
         {
             _log.Warning("Thumbnail could not be loaded: " + ex.Message);
         }
-        _mainThread.Enqueue(() => Finish(url, bytes));
+        _mainThread.Enqueue(() => Finish(url, bytes, onLoaded));
     }
 
-    private void Finish(string url, byte[]? bytes)
+    private void Finish(string url, byte[]? bytes, Action<Texture2D?> onLoaded)
     {
-        if (_disposed || !_pending.Remove(url, out var callbacks)) return;
-        var texture = bytes == null ? null : ModIoTextureLoader.Decode(bytes);
-        if (texture != null) _loaded[url] = texture;
-        // A file that does not decode is dropped so the next load downloads it again.
-        else try { File.Delete(PathFor(url)); } catch { }
-        foreach (var callback in callbacks) callback(texture);
+        if (_disposed) return;
+        // A texture already kept for the URL is handed out again, so the cache holds one per URL.
+        if (!_loaded.TryGetValue(url, out var texture) && bytes != null)
+        {
+            texture = ModIoTextureLoader.Decode(bytes);
+            if (texture != null) _loaded[url] = texture;
+        }
+        onLoaded(texture);
     }
 
     private string PathFor(string url) =>
@@ -98,7 +88,6 @@ internal sealed class TeldeTecThumbnailCache : IDisposable
     {
         if (_disposed) return;
         _disposed = true;
-        _pending.Clear();
         foreach (var texture in _loaded.Values)
             if (texture != null) UnityEngine.Object.Destroy(texture);
         _loaded.Clear();
