@@ -1,5 +1,5 @@
-// Stand-in for BoneLib's helpers: the local player's rig parts read from the game stand-in,
-// spawning a crate by barcode, and notifications printed to the console and kept for the host.
+// Stand-in for BoneLib's helpers: the local player's rig parts read from the game stand-in and
+// spawning a crate by barcode.
 using Il2CppSLZ.Bonelab;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Data;
@@ -36,31 +36,7 @@ namespace BoneLib
     }
 }
 
-namespace BoneLib.Notifications
-{
-    public enum NotificationType { Information, Warning, Error, Success }
-
-    public class Notification
-    {
-        public string Title { get; set; } = string.Empty;
-        public string Message { get; set; } = string.Empty;
-        public NotificationType Type { get; set; }
-        public float PopupLength { get; set; } = 2f;
-        public bool ShowTitleOnPopup { get; set; }
-    }
-
-    public static class Notifier
-    {
-        public static List<Notification> Sent { get; } = new();
-
-        public static void Send(Notification notification)
-        {
-            Sent.Add(notification);
-            Console.WriteLine($"[Notification:{notification.Type}] {notification.Title}: {notification.Message}");
-        }
-    }
-}
-
 // Namespaces the mod names in usings without taking a type from them.
+namespace BoneLib.Notifications { internal static class Namespace { } }
 namespace BoneLib.BoneMenu.UI { internal static class Namespace { } }
 namespace BoneLib.Marrow { internal static class Namespace { } }

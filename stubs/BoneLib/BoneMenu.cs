@@ -115,7 +115,6 @@ namespace BoneLib.BoneMenu
         public Enum Value { get; private set; }
 
         public void GetNext() => Step(1);
-        public void GetPrevious() => Step(-1);
         public override void OnElementSelected() => GetNext();
 
         private void Step(int direction)

@@ -13,7 +13,6 @@ var config = builder.Configuration;
 var port = int.Parse(config["port"] ?? config["CATALOGUE_PORT"] ?? "5443");
 var pemPath = Path.GetFullPath(config["cert-pem"] ?? config["CATALOGUE_CERT_PEM"] ?? Path.Combine(Path.GetTempPath(), "catalogue-cert.pem"));
 var packsDir = config["packs"] ?? config["CATALOGUE_PACKS"] ?? Path.Combine(AppContext.BaseDirectory, "packs");
-// A slow link, when set: downloads go out at this many bytes a second.
 
 var mods = JsonNode.Parse(File.ReadAllText(Path.Combine(packsDir, "catalogue.json")))!["mods"]!.AsArray()
     .Select(node => node!.AsObject()).ToList();

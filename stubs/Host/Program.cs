@@ -8,7 +8,6 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using BoneLib;
 using BoneLib.BoneMenu;
-using BoneLib.Notifications;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Pool;
 using Il2CppSLZ.Marrow.SceneStreaming;
@@ -171,8 +170,7 @@ static class Host
             case "wait": Wait(double.Parse(w[1])); break;
             case "show": Show(); break;
             case "find": FindAll(rest); break;
-            case "notes": foreach (var n in Notifier.Sent) Console.WriteLine($"  [{n.Type}] {n.Title}: {n.Message}"); break;
-            default: Console.WriteLine("? commands: menu pick back set type look lookaway touch pinch grab release chest point trigger head hand level fusion step wait show find notes quit"); break;
+            default: Console.WriteLine("? commands: menu pick back set type look lookaway touch pinch grab release chest point trigger head hand level fusion step wait show find quit"); break;
         }
     }
 

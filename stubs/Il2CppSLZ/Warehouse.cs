@@ -125,7 +125,6 @@ namespace Il2CppSLZ.Marrow.Warehouse
     {
         private readonly List<PalletManifest> _manifests = new();
         private readonly Dictionary<Barcode, Crate> _crates = new();
-        private static readonly List<Action> PendingReady = new();
 
         private AssetWarehouse() { }
 
@@ -134,15 +133,13 @@ namespace Il2CppSLZ.Marrow.Warehouse
         public string ModsDirectory { get; private set; }
 
         // The host starts the warehouse once the mods are initialized: every pack folder under
-        // the mods folder is read, then the ready callbacks run.
+        // the mods folder is read.
         public static AssetWarehouse Initialize(string modsDirectory = null)
         {
             Instance.ModsDirectory = modsDirectory ?? Path.Combine(Application.persistentDataPath, "Mods");
             if (!Instance.TryGetPallet(new Barcode(BuiltInPallet), out _)) Instance.AddBuiltIn();
             Instance.ReloadPallets();
             ready = true;
-            foreach (var callback in PendingReady.ToArray()) callback();
-            PendingReady.Clear();
             return Instance;
         }
 
@@ -162,14 +159,7 @@ namespace Il2CppSLZ.Marrow.Warehouse
             _crates[blank.Barcode] = blank;
         }
 
-        public static void OnReady(Action callback)
-        {
-            if (ready) callback();
-            else PendingReady.Add(callback);
-        }
-
         public List<PalletManifest> GetPalletManifests() => new(_manifests);
-        public List<Pallet> GetPallets() => _manifests.Select(manifest => manifest.Pallet).ToList();
         public List<T> GetCrates<T>() where T : Crate => _crates.Values.OfType<T>().ToList();
         public Crate GetCrate(Barcode barcode) => barcode != null && _crates.TryGetValue(barcode, out var crate) ? crate : null;
 

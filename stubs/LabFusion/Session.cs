@@ -41,8 +41,6 @@ namespace LabFusion
         // Raised after any change of the session, its players or their avatars.
         public static event Action Changed;
 
-        public static IReadOnlyList<LobbyInfo> ListedLobbies => Lobbies;
-
         public static LobbyInfo StartHost(string lobbyName = null, int maxPlayers = 8, ServerPrivacy privacy = ServerPrivacy.PUBLIC)
         {
             EnsureLayer();
@@ -400,11 +398,10 @@ namespace LabFusion.SDK.Lobbies
 {
     public static class LobbyFilterManager
     {
-        public static bool HideFullLobbies { get; set; }
-
         public static MatchmakerFilters CreateMatchmakerFilters() => new(FusionVersion.Current);
 
-        public static bool CheckOptionalFilters(LobbyInfo lobby, LobbyMetadataInfo metadata) => !HideFullLobbies || !metadata.Full;
+        // No optional filter (such as hiding full lobbies) is ever set here, so every lobby passes.
+        public static bool CheckOptionalFilters(LobbyInfo lobby, LobbyMetadataInfo metadata) => true;
 
         // A lobby must run the same major and minor version as this player.
         public static bool CheckPersistentFilters(LobbyInfo lobby, LobbyMetadataInfo metadata) =>

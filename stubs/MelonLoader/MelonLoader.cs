@@ -85,11 +85,6 @@ namespace MelonLoader
     public static class MelonCoroutines
     {
         public static object Start(IEnumerator routine) => EngineHost.StartCoroutine(routine);
-
-        public static void Stop(object coroutineToken)
-        {
-            if (coroutineToken is Coroutine coroutine) EngineHost.StopCoroutine(coroutine);
-        }
     }
 }
 

@@ -26,7 +26,6 @@ namespace UnityEngine
         }
 
         public static Coroutine StartCoroutine(System.Collections.IEnumerator routine) => Coroutine.Start(routine);
-        public static void StopCoroutine(Coroutine routine) => Coroutine.Stop(routine);
 
         public static void LoadScene(string name, int buildIndex)
         {

@@ -55,8 +55,6 @@ namespace UnityEngine
             return c;
         }
 
-        internal static void Stop(Coroutine c) { if (c is not null) c._done = true; }
-
         // Once a frame: every routine resumes unless it waits for another coroutine still running.
         internal static void Step()
         {
