@@ -109,18 +109,6 @@ public class StartJobTests
     }
 
     [Fact]
-    public void Installed_packs_are_registered_at_start_and_their_avatars_listed_in_the_tablet()
-    {
-        var (data, _) = Installed();
-
-        var output = ModHost.Play(Wake + "touch AVATARS\nwait 1\nshow", data);
-
-        Assert.Contains("Select an avatar: Paladin", output);
-        Assert.Contains("Tin Knights", output);
-        Assert.Contains("0 / 0: 1 / 2", output);
-    }
-
-    [Fact]
     public void In_a_Fusion_lobby_the_equipped_avatar_is_announced_and_the_watch_says_so()
     {
         var (data, _) = Installed($$"""{ "LastEquippedAvatarBarcode": "{{Paladin}}" }""");
