@@ -21,6 +21,7 @@ fi
 
 pem="$data/catalogue-cert.pem"
 log="$data/catalogue.log"
+: >"$log"
 dotnet stubs/Catalogue/bin/Debug/net10.0/Catalogue.dll --port "${CATALOGUE_PORT:-5443}" --cert-pem "$pem" >"$log" 2>&1 &
 catalogue=$!
 trap 'kill $catalogue 2>/dev/null || true; wait $catalogue 2>/dev/null || true' EXIT
