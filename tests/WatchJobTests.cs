@@ -5,11 +5,12 @@ public class WatchJobTests
     [Fact]
     public void The_clock_face_wakes_after_a_one_second_look_with_time_date_and_status()
     {
+        var start = DateTime.Now;
         var parts = ModHost.Play("look\nstep 60\nshow\nstep 20\nshow").Split("> show");
 
         Assert.DoesNotContain("watch woke after a one-second wrist gaze", parts[0]);
         Assert.Contains("watch woke after a one-second wrist gaze", parts[1]);
-        Assert.Contains(": " + DateTime.Now.ToString("ddd  MMM dd").ToUpperInvariant(), parts[2]);
+        Assert.Contains(new[] { start, DateTime.Now }, time => parts[2].Contains(": " + time.ToString("ddd  MMM dd").ToUpperInvariant()));
         Assert.Matches(@"Watch Text - 00:00: \d\d:\d\d", parts[2]);
         Assert.Contains("Watch Text - READY: READY", parts[2]);
     }
