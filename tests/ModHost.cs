@@ -20,7 +20,7 @@ public static class ModHost
         data ??= NewData();
         var file = Path.Combine(data, "script.txt");
         File.WriteAllText(file, script + "\nquit\n");
-        var start = Dotnet(Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--data", data, "--script", file, "--exit");
+        var start = Dotnet(Path.Combine(Root, "stubs", "Host", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0", "Host.dll"), "--data", data, "--script", file, "--exit");
         if (catalogue)
         {
             start.Environment["QUAVADOR_SERVICE_URL"] = Catalogue.Value.Url;
