@@ -47,6 +47,21 @@ public sealed class RuleTests
         Assert.Empty(Directory.EnumerateFileSystemEntries(h.Mods));
     }
 
+    [Fact]
+    public async Task An_update_whose_manifests_are_unchanged_but_whose_content_differs_replaces_the_package()
+    {
+        using var h = new Harness();
+        var (first, update) = (Path.Combine(h.Root, "first.zip"), Path.Combine(h.Root, "update.zip"));
+        File.WriteAllBytes(first, TestCatalogue.PackZip("Maker.Pack"));
+        File.WriteAllBytes(update, TestCatalogue.PackZip("Maker.Pack", bundleBytes: 80));
+        var installer = new SafeModInstaller(h.Options);
+
+        await installer.InstallAsync(first, 5);
+        await installer.InstallAsync(update, 5);
+
+        Assert.Equal(80, new FileInfo(Path.Combine(h.Mods, "Maker.Pack", "avatars.bundle")).Length);
+    }
+
     [Theory]
     [InlineData("declared")]   // the catalogue declares a file over the limit: nothing is fetched
     [InlineData("streamed")]   // the catalogue understates it and the host sends it without a length

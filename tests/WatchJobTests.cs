@@ -1,3 +1,5 @@
+using TeldeTec.Interaction;
+
 namespace TeldeTec.Tests;
 
 public class WatchJobTests
@@ -13,6 +15,13 @@ public class WatchJobTests
         Assert.Contains(new[] { start, DateTime.Now }, time => parts[2].Contains(": " + time.ToString("ddd  MMM dd").ToUpperInvariant()));
         Assert.Matches(@"Watch Text - 00:00: \d\d:\d\d", parts[2]);
         Assert.Contains("Watch Text - READY: READY", parts[2]);
+    }
+
+    [Fact]
+    public void A_face_awake_before_its_deadline_stays_awake_when_a_new_look_begins()
+    {
+        Assert.Equal(SmartWatchState.GazeWaking, SmartWatchWakeMath.Resolve(false, false, false, true, 0.2, 3, 0));
+        Assert.Equal(SmartWatchState.Awake, SmartWatchWakeMath.Resolve(false, false, false, true, 0.2, 3, 6));
     }
 
     [Fact]

@@ -142,7 +142,7 @@ public sealed class DownloadManager : IDisposable
                             file.FileSize,
                             file.UncompressedSize))
                     {
-                        throw new IOException("There is not enough free storage to download, verify, and install this mod safely.");
+                        throw new InvalidOperationException("There is not enough free storage to download, verify, and install this mod safely.");
                     }
                     if (!Uri.TryCreate(file.Download.BinaryUrl, UriKind.Absolute, out var downloadUri))
                     {

@@ -44,6 +44,7 @@ public sealed class SafeModInstaller
         var stagingRoot = Path.Combine(stagingBase, transactionId);
         var backupRoot = Path.Combine(backupBase, transactionId);
         Directory.CreateDirectory(stagingRoot);
+        var rollingBack = false;
 
         try
         {
@@ -109,6 +110,7 @@ public sealed class SafeModInstaller
             {
                 // Undoes the packages already swapped in, newest first, restoring each backup over
                 // the new copy.
+                rollingBack = true;
                 for (var index = committed.Count - 1; index >= 0; index--)
                 {
                     var (destination, backup) = committed[index];
@@ -117,15 +119,16 @@ public sealed class SafeModInstaller
                     if (backup is not null && Directory.Exists(backup))
                         Directory.Move(backup, destination);
                 }
+                rollingBack = false;
                 throw;
             }
         }
         finally
         {
             TryDeleteDirectory(stagingRoot);
-            // Reached only after a commit or a full rollback, so the backups it holds are no
-            // longer needed.
-            TryDeleteDirectory(backupRoot);
+            // After a commit or a full rollback the backups are no longer needed; a rollback that
+            // threw leaves them for RecoverInterruptedTransactions at the next install.
+            if (!rollingBack) TryDeleteDirectory(backupRoot);
         }
     }
 
@@ -230,23 +233,23 @@ public sealed class SafeModInstaller
     }
 
     /// <summary>
-    /// Compares only the manifest files found by PalletManifestLocator, not every file in the
-    /// package; any I/O or access error counts as different, so the package gets replaced.
+    /// Compares every file in the package; any I/O or access error counts as different, so the
+    /// package gets replaced.
     /// </summary>
     private static bool PackagesAreEquivalent(string candidateRoot, string installedRoot)
     {
         try
         {
-            var candidateFiles = PalletManifestLocator.FindAll(candidateRoot, SearchOption.AllDirectories)
+            var candidateFiles = Directory.EnumerateFiles(candidateRoot, "*", SearchOption.AllDirectories)
                 .Select(path => (Relative: Path.GetRelativePath(candidateRoot, path), Path: path))
                 .OrderBy(item => item.Relative, StringComparer.OrdinalIgnoreCase)
                 .ToArray();
-            var installedFiles = PalletManifestLocator.FindAll(installedRoot, SearchOption.AllDirectories)
+            var installedFiles = Directory.EnumerateFiles(installedRoot, "*", SearchOption.AllDirectories)
                 .Select(path => (Relative: Path.GetRelativePath(installedRoot, path), Path: path))
                 .OrderBy(item => item.Relative, StringComparer.OrdinalIgnoreCase)
                 .ToArray();
 
-            // No manifests in the candidate never counts as a match.
+            // An empty candidate never counts as a match.
             if (candidateFiles.Length == 0 || candidateFiles.Length != installedFiles.Length)
                 return false;
 

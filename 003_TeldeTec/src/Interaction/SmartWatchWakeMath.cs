@@ -25,8 +25,9 @@ public static class SmartWatchWakeMath
         if (projecting) return SmartWatchState.Projecting;
         if (pressed) return SmartWatchState.Pressed;
 
-        // A newly observed wrist paints a visible charge before the face wakes.
-        if (observedFor > 0 && observedFor < GazeSeconds)
+        // A newly observed wrist paints a visible charge before the face wakes; a face still
+        // awake before its deadline stays awake.
+        if (observedFor > 0 && observedFor < GazeSeconds && now >= awakeDeadline)
             return SmartWatchState.GazeWaking;
         // Stays awake while observed or before the deadline, even after the gaze ends.
         if (observed || now < awakeDeadline || observedFor >= GazeSeconds)
