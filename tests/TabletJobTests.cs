@@ -102,7 +102,9 @@ public class TabletJobTests
         Assert.Contains("Type an avatar name: knight", pages[1]);
         Assert.Contains("Select an avatar: Squire", pages[2]);
         Assert.Matches(@"0 / 0: \d / 3", pages[2]);
+        Assert.Contains("Text - ALL: ALL RESULTS", pages[2]);
         Assert.Contains("Select an avatar: Copper Riders", pages[3]);
+        Assert.Contains("Text - ALL: DOWNLOADS", pages[3]);
         Assert.Contains("Available on mod.io", pages[3]);
     }
 

@@ -1,4 +1,6 @@
 using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -20,6 +22,9 @@ public class WorldJobTests
     private const string WalkIn = "head 0.2 1.4 3.9 0 0\nstep 3\nhead 0.2 1.4 4.5 0 0\nstep 3\n";
 
     private static string Type(string text) => string.Concat(text.Select(c => $"touch {c}\n"));
+
+    // From the hub to a search for "QUARRY" in the Portals app's map library.
+    private static readonly string LevelSearch = Hub + "touch PORTALS\nstep 72\ntouch MAPS\nstep 72\ntouch SEARCH MAPS\nstep 72\n" + Type("QUARRY") + "touch SEARCH\n";
 
     // A data folder with the Quarry Yard level pack installed.
     private static string WithQuarryYard()
@@ -107,14 +112,7 @@ public class WorldJobTests
     public void A_world_gate_to_a_downloaded_level_loads_it_when_walked_through()
     {
         var output = ModHost.Play($"""
-            {Hub}touch PORTALS
-            step 72
-            touch MAPS
-            step 72
-            touch SEARCH MAPS
-            step 72
-            {Type("QUARRY")}touch SEARCH
-            wait 2
+            {LevelSearch}wait 2
             touch DOWNLOAD MAP
             wait 3
             touch OPEN PORTAL
@@ -124,6 +122,29 @@ public class WorldJobTests
 
         Assert.Contains("QuavaDor World Gate opened", output);
         Assert.Contains("[Host] level 'Quarry Yard' loaded", output);
+    }
+
+    [Fact]
+    public void Clearing_the_level_search_before_its_reply_keeps_the_installed_levels()
+    {
+        // A catalogue that takes the connection and never answers, until it is stopped.
+        var slow = new TcpListener(IPAddress.Loopback, 0);
+        slow.Start();
+        var output = ModHost.Play($"""
+            {LevelSearch}step 72
+            touch SEARCH MAPS
+            step 72
+            touch CLEAR
+            touch SEARCH
+            step 10
+            wait 1
+            show
+            """, WithQuarryYard(), environment: new Dictionary<string, string> { ["QUAVADOR_SERVICE_URL"] = $"https://127.0.0.1:{((IPEndPoint)slow.LocalEndpoint).Port}/v1" },
+            onLine: line => { if (line == "> wait 1") slow.Stop(); });
+
+        var shown = output.Split("> show")[1];
+        Assert.DoesNotContain("Level search failed", shown);
+        Assert.Contains(": Quarry Yard", shown);
     }
 
     [Fact]

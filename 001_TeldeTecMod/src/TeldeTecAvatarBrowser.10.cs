@@ -129,6 +129,9 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                     return;
                 _fusionServers.Clear();
                 _fusionServers.AddRange(servers.Where(server => server.IsValid));
+                // The selected lobby stays selected wherever the new list puts it.
+                var kept = _fusionServers.FindIndex(server => server.Code == _selectedFusionServerCode);
+                if (kept >= 0) _fusionServerIndex = kept;
                 // This keeps the selection and page inside the new list. With 0 servers both clamp
                 // to 0. With 9 servers the page count is ceil(9/4) = 3, so the page index is
                 // capped at 2.

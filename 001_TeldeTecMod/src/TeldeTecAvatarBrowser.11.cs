@@ -203,6 +203,8 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         _portalLevelIndex = 0;
         if (_portalLevelQuery.Length == 0)
         {
+            // A reply still in flight for an earlier query is dropped.
+            _portalLevelSearchGeneration++;
             _portalOnlineMods.Clear();
             RefreshInstalledPortalLevels(true);
             ShowPortalLevelsPage();
@@ -307,8 +309,8 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             return;
         }
         _pendingPortalLevelModId = mod.Id;
-        // The player gets 60 seconds to see a new LevelCrate. After that the pending state is
-        // dropped with an error. This only applies while no download job is tracked for the mod.
+        // The player gets 60 seconds to see a new LevelCrate, counted from the download's
+        // completion when a job is tracked. After that the pending state is dropped with an error.
         _pendingPortalLevelDeadline = Time.unscaledTime + 60f;
         _nextPortalInstallScan = 0f;
         // Records every barcode present before the download, so a crate that appears afterwards
@@ -399,9 +401,18 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         }
         if (job.State != DownloadState.Completed)
         {
+            _pendingPortalLevelDeadline = Time.unscaledTime + 60f;
             return;
         }
-        TryBindDownloadedPortalLevel();
+        if (!TryBindDownloadedPortalLevel() && Time.unscaledTime >= _pendingPortalLevelDeadline)
+        {
+            _pendingPortalLevelModId = 0;
+            if (_portalLevelStatus != null)
+            {
+                _portalLevelStatus.text = "Level installed, but no LevelCrate was found";
+                _portalLevelStatus.color = Red;
+            }
+        }
     }
 
     private bool TryBindDownloadedPortalLevel()

@@ -361,7 +361,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         // and Apply are costly.
         if (_miniMapTextureDirty && Time.unscaledTime >= _nextMiniMapTextureUpload)
         {
-            _nextMiniMapTextureUpload = Time.unscaledTime + (_constrainedRendering ? ChestRadius : .12f);
+            _nextMiniMapTextureUpload = Time.unscaledTime + (_constrainedRendering ? .22f : .12f);
             _miniMapLayoutTexture.SetPixels(_miniMapPixels);
             _miniMapLayoutTexture.Apply(false, false);
             _miniMapTextureDirty = false;
@@ -421,15 +421,15 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         if (index < 0 || index >= _miniMapPixels.Length) return;
         _miniMapCellState[index] = state;
         _miniMapHeights[index] = heightDelta;
+        _miniMapNormals[index] = normal;
         RefreshMiniMapRasterColor(index, normal);
         int px = index % MiniMapTextureSize, pz = index / MiniMapTextureSize;
         // Neighbours are recoloured because a floor cell's boundary tint depends on whether an
-        // adjacent cell is empty. Neighbours lose their own normal and take an up normal, so a
-        // neighbour's wall tint is lost on recolour.
-        if (px > 0) RefreshMiniMapRasterColor(index - 1, Vector3.up);
-        if (px + 1 < MiniMapTextureSize) RefreshMiniMapRasterColor(index + 1, Vector3.up);
-        if (pz > 0) RefreshMiniMapRasterColor(index - MiniMapTextureSize, Vector3.up);
-        if (pz + 1 < MiniMapTextureSize) RefreshMiniMapRasterColor(index + MiniMapTextureSize, Vector3.up);
+        // adjacent cell is empty. Each keeps the normal it was sampled with, so its slope tint stays.
+        if (px > 0) RefreshMiniMapRasterColor(index - 1, _miniMapNormals[index - 1]);
+        if (px + 1 < MiniMapTextureSize) RefreshMiniMapRasterColor(index + 1, _miniMapNormals[index + 1]);
+        if (pz > 0) RefreshMiniMapRasterColor(index - MiniMapTextureSize, _miniMapNormals[index - MiniMapTextureSize]);
+        if (pz + 1 < MiniMapTextureSize) RefreshMiniMapRasterColor(index + MiniMapTextureSize, _miniMapNormals[index + MiniMapTextureSize]);
         _miniMapTextureDirty = true;
     }
 

@@ -201,6 +201,9 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                     .ThenBy(item => item.Name, StringComparer.OrdinalIgnoreCase)
                     .ToList();
 
+            // A throttled refresh that finds the same list leaves the selection, its status and its
+            // preview as they are.
+            var unchanged = !force && _spawnableEntries.SequenceEqual(filtered);
             _spawnableEntries.Clear();
             _spawnableEntries.AddRange(filtered);
             // The index is clamped rather than reset so a refresh keeps the current item selected
@@ -208,7 +211,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             _spawnableIndex = _spawnableEntries.Count == 0
                 ? 0
                 : Math.Clamp(_spawnableIndex, 0, _spawnableEntries.Count - 1);
-            RefreshSpawnableSelection();
+            if (!unchanged) RefreshSpawnableSelection();
         }
         catch (Exception exception)
         {

@@ -30,7 +30,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             QuavaDorLabel label => label.Value,
             _ => control.Description
         };
-        return string.IsNullOrWhiteSpace(control.Description) ? value : value + " • " + control.Description;
+        return string.IsNullOrWhiteSpace(control.Description) || value == control.Description ? value : value + " • " + control.Description;
     }
 
     private Color SdkControlColor(QuavaDorControl control)

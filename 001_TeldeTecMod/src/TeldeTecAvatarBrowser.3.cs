@@ -24,7 +24,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         // The 32 in the angle formula spaces the ticks over a full turn, so 32 iterations cover
         // the circle. Every fourth tick, 8 of them, is a major tick, and each tick is rotated to
         // point outward along its bearing.
-        for (var i=0;i<MiniMapTextureSize;i++){float a=i/32f*Mathf.PI*2f;float r=51f;bool major=i%4==0;CreateImage(_compassPage.transform,major?"Major Bearing Tick":"Bearing Tick",new TabletRect(Mathf.Sin(a)*r,7f+Mathf.Cos(a)*r,major?2.2f:1.2f,major?8f:5f),major?Cyan:new Color(Cyan.r,Cyan.g,Cyan.b,.46f)).rectTransform.localRotation=Quaternion.Euler(0f,0f,-a*Mathf.Rad2Deg);}
+        for (var i=0;i<32;i++){float a=i/32f*Mathf.PI*2f;float r=51f;bool major=i%4==0;CreateImage(_compassPage.transform,major?"Major Bearing Tick":"Bearing Tick",new TabletRect(Mathf.Sin(a)*r,7f+Mathf.Cos(a)*r,major?2.2f:1.2f,major?8f:5f),major?Cyan:new Color(Cyan.r,Cyan.g,Cyan.b,.46f)).rectTransform.localRotation=Quaternion.Euler(0f,0f,-a*Mathf.Rad2Deg);}
         CreateText(_compassPage.transform,"N",new TabletRect(0f,48f,18f,16f),12f,Cyan,TextAlignmentOptions.Center,FontStyles.Bold);
         CreateText(_compassPage.transform,"E",new TabletRect(44f,7f,18f,16f),10f,Color.white,TextAlignmentOptions.Center,FontStyles.Bold);
         CreateText(_compassPage.transform,"S",new TabletRect(0f,-34f,18f,16f),10f,Color.white,TextAlignmentOptions.Center,FontStyles.Bold);

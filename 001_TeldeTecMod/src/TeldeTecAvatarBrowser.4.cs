@@ -282,7 +282,7 @@ internal sealed partial class TeldeTecAvatarBrowser
         if (_searchText != null) _searchText.text = "SEARCH";
         if (_scopeText != null)
             _scopeText.text = _query.Length > 0
-                ? (_downloadsOnly ? "ALL RESULTS" : "DOWNLOADS")
+                ? (_downloadsOnly ? "DOWNLOADS" : "ALL RESULTS")
                 : (_scope == AvatarBrowseScope.AllInstalled ? "ALL AVATARS" : "GROUPS");
         if (_positionText != null) _positionText.text = _cursor.PositionText;
 

@@ -469,7 +469,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                                 && _previewModel != null)
                             {
                                 FinishPreviewPreparation(avatar, _previewVisualSource,
-                                    preview.HeightSource, true, null);
+                                    preview.HeightSource, _previewInteractionReady, null);
                             }
                             else
                             {

@@ -96,7 +96,6 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             }
             else
             {
-                _dragTrackingLostAt = -1f;
                 // Passing alreadyDragging = true selects the release thresholds of the hysteresis
                 // pair. A hold started at grip 0.62 or pinch 0.03 only ends past grip 0.28 or
                 // pinch 0.045, so the hold does not flicker near a single threshold.
@@ -116,6 +115,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                     if (Time.unscaledTime - _dragTrackingLostAt > 0.18f) EndPreviewDrag(false);
                     return;
                 }
+                _dragTrackingLostAt = -1f;
                 // The shell keeps the offset and rotation it had relative to the hand when it was
                 // grabbed. It therefore moves rigidly with the anchor and does not snap to the
                 // fingertip.

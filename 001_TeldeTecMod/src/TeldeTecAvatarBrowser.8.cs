@@ -402,6 +402,9 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         // Bumping the slot's generation invalidates any load still in flight for this slot; the
         // placeholder shows until the new texture arrives.
         int generation = ++_fusionPlayerImageGenerations[slot];
+        // The slot's earlier thumbnail is its own, so it is destroyed when replaced.
+        if (_fusionPlayerImages[slot].texture is { } previous && previous != _placeholderTexture)
+            UnityEngine.Object.Destroy(previous);
         _fusionPlayerImages[slot].texture = _placeholderTexture;
         // A mod id of zero or below has no catalogue entry, so the slot keeps the placeholder.
         if (player.AvatarModId <= 0)

@@ -549,7 +549,7 @@ internal sealed partial class TeldeTecAvatarBrowser
 
     private void BuildModuleStage(Transform parent)
     {
-        for (var i = 0; i < MiniMapTextureSize; i++)
+        for (var i = 0; i < 32; i++)
         {
             // The angle advances by 2π/32 per index, which is 11.25° per step.
             var angle = i / 32f * MathF.PI * 2.0f;

@@ -559,9 +559,11 @@ internal sealed partial class TeldeTecAvatarBrowser
             _ => AvatarPackSort.Name
         };
         // SetPackSort shows the pack page, so the options page is reopened right after to keep the
-        // user in settings.
+        // user in settings, with BACK still leading where it led before.
+        var returnToHub = _optionsReturnToHub;
         SetPackSort(next);
         ShowOptionsPage();
+        _optionsReturnToHub = returnToHub;
     }
 
     private void CycleStartingView()

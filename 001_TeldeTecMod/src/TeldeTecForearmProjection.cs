@@ -93,11 +93,6 @@ internal sealed class TeldeTecForearmProjection : IDisposable
         // While collapsing, pose updates are ignored, so the fade-out is not overridden by a fresh
         // Show.
         if (State == TeldeTecProjectionState.Collapsing) return;
-        // Show resets _shownAt, so returning from Hidden replays the whole emergence timeline from
-        // zero.
-        if (!_root.activeSelf || State == TeldeTecProjectionState.Hidden) Show();
-
-        _trackingLostAt = -1f;
         // Brightness is kept in 0.25..2 and remembered so that later fades and collapses scale
         // from the last shown level.
         _lastBrightness = Mathf.Clamp(brightness, 0.25f, 2f);
@@ -126,6 +121,10 @@ internal sealed class TeldeTecForearmProjection : IDisposable
             UpdateTrackingLost();
             return;
         }
+        _trackingLostAt = -1f;
+        // Show resets _shownAt, so returning from Hidden replays the whole emergence timeline from
+        // zero; a projection hidden while out of range stays hidden until it is back in range.
+        if (!_root.activeSelf || State == TeldeTecProjectionState.Hidden) Show();
 
         float elapsed = Mathf.Max(0f, Time.unscaledTime - _shownAt);
         var timeline = CinematicProjectionTimeline.Resolve(elapsed, reducedMotion);

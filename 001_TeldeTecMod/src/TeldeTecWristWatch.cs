@@ -151,7 +151,7 @@ internal sealed class TeldeTecWristWatch : IDisposable
         {
             var angle=i/36f*Mathf.PI*2f;
             var marker=CreatePart("Segmented Rim",new Vector3(Mathf.Sin(angle)*.0328f,FaceNormal,Mathf.Cos(angle)*.0328f),new Vector3(.0042f,.00075f,.00125f),DimCyan,PrimitiveType.Cube);
-            marker.transform.localRotation=Quaternion.Euler(0,-angle*Mathf.Rad2Deg,0);
+            marker.transform.localRotation=Quaternion.Euler(0,angle*Mathf.Rad2Deg,0);
             _rim.Add(marker);
         }
         BuildClockCanvas();
