@@ -21,10 +21,8 @@ public class WorldJobTests
     // The head walks through the portal placed at yaw 0, from its front.
     private const string WalkIn = "head 0.2 1.4 3.9 0 0\nstep 3\nhead 0.2 1.4 4.5 0 0\nstep 3\n";
 
-    private static string Type(string text) => string.Concat(text.Select(c => $"touch {c}\n"));
-
     // From the hub to a search for "QUARRY" in the Portals app's map library.
-    private static readonly string LevelSearch = Hub + "touch PORTALS\nstep 72\ntouch MAPS\nstep 72\ntouch SEARCH MAPS\nstep 72\n" + Type("QUARRY") + "touch SEARCH\n";
+    private static readonly string LevelSearch = Hub + "touch PORTALS\nstep 72\ntouch MAPS\nstep 72\ntouch SEARCH MAPS\nstep 72\n" + TabletScript.Type("QUARRY") + "touch SEARCH\n";
 
     // A data folder with the Quarry Yard level pack installed.
     private static string WithQuarryYard()
@@ -179,7 +177,7 @@ public class WorldJobTests
             step 72
             touch JOIN CODE
             step 72
-            {Type("EMPTY1")}touch SEARCH
+            {TabletScript.Type("EMPTY1")}touch SEARCH
             step 10
             {Hub}touch FUSION
             step 72
