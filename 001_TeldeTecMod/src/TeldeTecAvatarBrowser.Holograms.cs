@@ -429,10 +429,10 @@ internal sealed partial class TeldeTecAvatarBrowser
         // 30×19 cm named in the object.
         _browser.transform.localScale = Vector3.one * 0.88f;
 
-        // Glass chrome behind the compact pack/avatar grid.
+        // Glass chrome behind the compact pack/avatar grid. The shadow is 1 cm larger than the glass each way.
         _denseGlassChrome = new GameObject("Dense Glass Panel Chrome");
         _denseGlassChrome.transform.SetParent(_browser.transform, false);
-        CreatePanel(_denseGlassChrome.transform, "Glass Panel Shadow", new Vector3(0.006f, -0.007f, -0.006f), new Vector3(0.35f, ChestRadius, 0.009f), new Color(0f, 0f, 0f, 0.62f), PrimitiveType.Cube);
+        CreatePanel(_denseGlassChrome.transform, "Glass Panel Shadow", new Vector3(0.006f, -0.007f, -0.006f), new Vector3(0.35f, 0.22f, 0.009f), new Color(0f, 0f, 0f, 0.62f), PrimitiveType.Cube);
         CreatePanel(_denseGlassChrome.transform, "Curved Glass Panel", Vector3.zero, new Vector3(0.34f, 0.21f, 0.007f), new Color(Glass.r, Glass.g, Glass.b, 0.94f), PrimitiveType.Cube);
         _canvasRoot = CreateCanvas(_browser.transform, "QuavaDor Tablet Canvas", 340f, 210f, 0.006f);
         _canvasGroup = _canvasRoot.AddComponent<CanvasGroup>();
