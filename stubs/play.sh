@@ -11,7 +11,7 @@ mkdir -p "$data"
 data="$(cd "$data" && pwd)"
 out=stubs/Host/bin/Debug/net10.0
 if [[ ! -f $out/Host.dll || ! -f stubs/Catalogue/bin/Debug/net10.0/Catalogue.dll ||
-      -n "$(find 001_TeldeTecMod 002_QuavaDorSDK 003_TeldeTec stubs -newer $out/Host.dll \( -name '*.cs' -o -name '*.csproj' -o -name '*.json' \) -not -path '*/obj/*' -not -path '*/bin/*' -print -quit)" ]]; then
+      -n "$(find TeldeTec.Mod QuavaDor.SDK TeldeTec stubs -newer $out/Host.dll \( -name '*.cs' -o -name '*.csproj' -o -name '*.json' \) -not -path '*/obj/*' -not -path '*/bin/*' -print -quit)" ]]; then
   echo "building the host and the catalogue..." >&2
   for project in stubs/Host/Host.csproj stubs/Catalogue/Catalogue.csproj; do
     dotnet build -nologo -v q "$project" >"$data/build.log" 2>&1 || { grep -E " error " "$data/build.log" >&2 || cat "$data/build.log" >&2; exit 1; }
