@@ -6,7 +6,6 @@ using Il2CppSLZ.Bonelab;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.Utilities;
 using UnityEngine;
-using NativeHierarchyTransform = Il2CppSLZ.Marrow.Utilities.SimpleTransform;
 using UnityTransform = UnityEngine.Transform;
 
 namespace TeldeTec.Mod;
@@ -100,9 +99,9 @@ internal static class NativeMenuHostBridge
             }
 
             var popup = uiRig?.popUpMenu;
-            var menuTransform = ResolveViewTransform();
+            var viewTransform = ResolveViewTransform();
             var bodyTransform = Player.ControllerRig?.transform;
-            if (popup == null || menuTransform == null || bodyTransform == null || !popup.m_IsActivated)
+            if (popup == null || viewTransform == null || bodyTransform == null || !popup.m_IsActivated)
             {
                 error = "BONELAB's native menu is not active";
                 return false;
@@ -112,25 +111,25 @@ internal static class NativeMenuHostBridge
             try
             {
                 // 1.75 is used when the avatar or its height is missing or reading it throws.
-                avatarHeight = Player.RigManager?.avatar?.height ?? 1.75f;
+                avatarHeight = Player.RigManager?.avatar?.height ?? AvatarUiScaleMath.ReferencePlayerHeightMeters;
             }
             catch
             {
-                avatarHeight = 1.75f;
+                avatarHeight = AvatarUiScaleMath.ReferencePlayerHeightMeters;
             }
 
             var playerForward = new System.Numerics.Vector3(
-                menuTransform.forward.x,
-                menuTransform.forward.y,
-                menuTransform.forward.z);
+                viewTransform.forward.x,
+                viewTransform.forward.y,
+                viewTransform.forward.z);
             // Squared length of the view forward on the ground plane; below 0.04 (under about 11.5
             // degrees from vertical) the facing is too steep to trust.
-            var projectedForward = menuTransform.forward.x * menuTransform.forward.x +
-                                   menuTransform.forward.z * menuTransform.forward.z;
+            var projectedForward = viewTransform.forward.x * viewTransform.forward.x +
+                                   viewTransform.forward.z * viewTransform.forward.z;
             if (projectedForward >= 0.04f)
             {
                 _lastStableForward = Vector3.ProjectOnPlane(
-                    menuTransform.forward,
+                    viewTransform.forward,
                     Vector3.up).normalized;
                 _hasStableForward = true;
             }
@@ -145,20 +144,20 @@ internal static class NativeMenuHostBridge
             var forward = NativeMenuPlacementMath.ResolveForward(playerForward, preferredForward);
             var placement = NativeMenuPlacementMath.Resolve(
                 new System.Numerics.Vector3(
-                    menuTransform.position.x,
-                    menuTransform.position.y,
-                    menuTransform.position.z),
+                    viewTransform.position.x,
+                    viewTransform.position.y,
+                    viewTransform.position.z),
                 forward,
                 avatarHeight);
             var position = new Vector3(placement.Position.X, placement.Position.Y, placement.Position.Z);
             var direction = new Vector3(placement.Forward.X, placement.Forward.Y, placement.Forward.Z);
             var rotation = Quaternion.LookRotation(direction, Vector3.up);
-            var uiTransform = new NativeHierarchyTransform(position, rotation);
+            var uiTransform = new SimpleTransform(position, rotation);
 
             // The UI pose is stored relative to the rig body, so the popup follows the body rather
             // than staying fixed in the world.
             popup.m_RootTransform = bodyTransform;
-            popup.m_UITransform = NativeHierarchyTransform.InverseTransform(
+            popup.m_UITransform = SimpleTransform.InverseTransform(
                 bodyTransform,
                 uiTransform);
             popup.m_StartUIDirection = direction;
