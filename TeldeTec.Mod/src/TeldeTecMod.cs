@@ -9,7 +9,6 @@ using MelonLoader.Utils;
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
-using System.Net.Http;
 using System.Threading.Tasks;
 using UnityEngine;
 
@@ -43,7 +42,7 @@ namespace TeldeTec.Mod
                 }
 
                 TeldeTecOptions options = CreateOptions();
-                var client = new ModIoClient(options, (HttpClient)null);
+                var client = new ModIoClient(options, null);
                 var downloads = new DownloadManager(client, new SafeModInstaller(options), options);
                 _service = new TeldeTecService(client, downloads, options);
                 // Service events may come from background threads. Every handler is queued and
@@ -70,7 +69,7 @@ namespace TeldeTec.Mod
                 if (pendingDeletions.Completed > 0)
                     LoggerInstance.Msg($"Finished {pendingDeletions.Completed} queued avatar-pack deletion{(pendingDeletions.Completed == 1 ? string.Empty : "s")} before Asset Warehouse startup.");
                 if (pendingDeletions.Remaining > 0)
-                    LoggerInstance.Warning($"{pendingDeletions.Remaining} queued avatar-pack deletion{(pendingDeletions.Remaining == 1 ? string.Empty : "s")} could not finish yet: {string.Join("; ", System.Linq.Enumerable.Take(pendingDeletions.Problems, 3))}");
+                    LoggerInstance.Warning($"{pendingDeletions.Remaining} queued avatar-pack deletion{(pendingDeletions.Remaining == 1 ? string.Empty : "s")} could not finish yet: {string.Join("; ", pendingDeletions.Problems.Take(3))}");
                 TeldeTecTheme.Initialize(LoggerInstance);
                 _sharing = new LobbyAvatarSharingBridge(LoggerInstance);
                 _runtime = new TeldeTecRuntime(_mainThread, options.ModsDirectory, LoggerInstance);
@@ -122,8 +121,8 @@ namespace TeldeTec.Mod
                         return;
                     }
 
-                    ModIoSharingMetadata sharing = System.Linq.Enumerable
-                        .FirstOrDefault(_service.Installed, record => record.ModId == avatar.ModId)?.Sharing;
+                    ModIoSharingMetadata sharing = _service.Installed
+                        .FirstOrDefault(record => record.ModId == avatar.ModId)?.Sharing;
                     BeginFusionAnnouncement(avatar, sharing);
                     // The equip is persisted in the background. The browser refresh is queued back
                     // to the main thread after the write finishes.
