@@ -507,7 +507,7 @@ namespace TeldeTec.Mod
         /// reused every frame and must match the texture size and format passed to
         /// LoadRawTextureData.
         /// </summary>
-        private readonly byte[] _pixels = new byte[192 * 192 * 4];
+        private readonly byte[] _pixels = new byte[MiniMapPeerOverlayRaster.DefaultTextureSize * MiniMapPeerOverlayRaster.DefaultTextureSize * 4];
         private readonly MiniMapOverlayMarker[] _markers = new MiniMapOverlayMarker[MaximumMarkers];
         private GameObject _root;
         private UnityEngine.Texture2D _texture;
@@ -532,7 +532,7 @@ namespace TeldeTec.Mod
             // This drops any partial state before allocating, so a half-built overlay is never
             // left holding a stale texture.
             Dispose();
-            _texture = new UnityEngine.Texture2D(192, 192, UnityEngine.TextureFormat.RGBA32, false)
+            _texture = new UnityEngine.Texture2D(MiniMapPeerOverlayRaster.DefaultTextureSize, MiniMapPeerOverlayRaster.DefaultTextureSize, UnityEngine.TextureFormat.RGBA32, false)
             {
                 name = "QuavaDor Guaranteed Fusion Player Overlay",
                 filterMode = UnityEngine.FilterMode.Bilinear,
@@ -586,7 +586,7 @@ namespace TeldeTec.Mod
             // Only the first markerCount slots are drawn. Later slots keep their data but are
             // ignored; a count of 0 renders an empty overlay.
             markerCount = Math.Clamp(markerCount, 0, _markers.Length);
-            LastOpaquePixels = MiniMapPeerOverlayRaster.Render(_pixels, 192, 192, _markers.AsSpan(0, markerCount));
+            LastOpaquePixels = MiniMapPeerOverlayRaster.Render(_pixels, MiniMapPeerOverlayRaster.DefaultTextureSize, MiniMapPeerOverlayRaster.DefaultTextureSize, _markers.AsSpan(0, markerCount));
             LastMarkerCount = markerCount;
             _texture.LoadRawTextureData(_pixels);
             _texture.Apply(updateMipmaps: false, makeNoLongerReadable: false);

@@ -716,7 +716,7 @@ internal sealed class TeldeTecMenu : IDisposable
                 : job.State == DownloadState.Failed ? TeldeTecTheme.BadHex
                 : job.State == DownloadState.Cancelled ? TeldeTecTheme.BodyHex : TeldeTecTheme.AccentHex;
             _downloads.CreateFunction("<color=#" + hex + ">●</color>  <b>" + TeldeTecTheme.Escape(Truncate(job.Mod.Name, 26)) + "</b>   <color=#" + TeldeTecTheme.BodyHex + ">" + job.State + " · " + progress + "%</color>", color, () => { });
-            _downloads.CreateFunction(TeldeTecTheme.ProgressBar(job.Progress) + "   <color=#A7BDCC>" + progress + "%</color>", color, () => { });
+            _downloads.CreateFunction(TeldeTecTheme.ProgressBar(job.Progress) + "   <color=#" + TeldeTecTheme.BodyHex + ">" + progress + "%</color>", color, () => { });
             if (job.State is not (DownloadState.Completed or DownloadState.Failed or DownloadState.Cancelled))
             {
                 // The id is copied so the cancel lambda does not capture the loop variable.

@@ -247,7 +247,7 @@ internal static class TeldeTecRenderOnlyPreviewBuilder
     private static Bounds ApplyNormalizedLayout(Transform previewRoot, IReadOnlyList<Renderer> renderers, Transform previewSpace)
     {
         previewRoot.localPosition = Vector3.zero;
-        previewRoot.localRotation = Quaternion.Euler(0, 180, 0);
+        previewRoot.localRotation = Quaternion.Euler(0, AvatarPreviewMath.FrontFacingYawDegrees, 0);
         previewRoot.localScale = Vector3.one;
 
         Bounds initialBounds = MeasureRenderedBounds(renderers, previewSpace);
@@ -270,7 +270,7 @@ internal static class TeldeTecRenderOnlyPreviewBuilder
                 throw new InvalidOperationException("The normalized avatar bounds became invalid.");
             // Worked example: a measured height of 0.32 gives a factor of 0.5, which halves the
             // scale. A factor above 1000 is rejected as an unsafe correction.
-            float verticalScale = 0.16f / corrected.size.y;
+            float verticalScale = AvatarPreviewMath.DisplayHeightMeters / corrected.size.y;
             if (!float.IsFinite(verticalScale) || verticalScale <= 0 || verticalScale > 1000)
                 throw new InvalidOperationException("The avatar required an unsafe preview correction.");
             previewRoot.localScale *= verticalScale;
