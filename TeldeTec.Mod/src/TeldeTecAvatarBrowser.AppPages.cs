@@ -59,7 +59,7 @@ namespace TeldeTec.Mod
             var y = 48f - index * 32f;
             var main = CreateButton(_browser, _codeModsPage.transform, string.Empty,
                 new Vector3(-0.022f, y / 1000f, 0.008f),
-                new Vector3(ChestRadius, 0.027f, 0.014f), Surface, () => ActivateCodeModRow(index), 8f);
+                new Vector3(0.22f, 0.027f, 0.014f), Surface, () => ActivateCodeModRow(index), 8f);
             var minus = CreateButton(_browser, _codeModsPage.transform, "-",
                 new Vector3(0.106f, y / 1000f, 0.009f), new Vector3(0.032f, 0.022f, 0.014f), DimCyan,
                 () => AdjustCodeModRow(index, -1), 15f);
@@ -413,7 +413,7 @@ namespace TeldeTec.Mod
             CreateButton(_browser, _notificationsPage.transform, "HOME", new Vector3(-0.087f, 0.061f, 0.008f),
                 new Vector3(0.044f, 0.023f, 0.014f), DimCyan, ShowHub, 8f);
             CreateButton(_browser, _notificationsPage.transform, "DOWNLOADS", new Vector3(0f, -0.060f, 0.008f),
-                new Vector3(0.082f, 0.026f, 0.014f), new Color(0.35f, ChestRadius, 0.04f), ShowDownloadsPage, 8f);
+                new Vector3(0.082f, 0.026f, 0.014f), new Color(0.35f, 0.22f, 0.04f), ShowDownloadsPage, 8f);
             CreateButton(_browser, _notificationsPage.transform, "X", new Vector3(0.087f, 0.061f, 0.008f),
                 new Vector3(0.026f, 0.023f, 0.014f), Red, Close, 14f);
             _notificationsPage.SetActive(false);
