@@ -216,10 +216,9 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             _portalLevelStatus.text = "Searching BONELAB mod.io…";
             _portalLevelStatus.color = Cyan;
         }
-        int generation;
         // Each search takes a new generation number, so a late reply from an earlier query sees a
         // newer generation and drops its results instead of overwriting the current list.
-        generation = ++_portalLevelSearchGeneration;
+        var generation = ++_portalLevelSearchGeneration;
         _ = SearchPortalLevelsAsync(_portalLevelQuery, generation);
     }
 
@@ -330,11 +329,9 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
 
     private async Task DownloadPortalLevelAsync(ModIoMod mod)
     {
-        IReadOnlyList<DownloadJob> jobs;
         try
         {
-            jobs = await _service.InstallWithDependenciesAsync(mod).ConfigureAwait(false);
-            var downloaded = jobs;
+            var downloaded = await _service.InstallWithDependenciesAsync(mod).ConfigureAwait(false);
             _mainThread.Enqueue(() =>
             {
                 foreach (var job in downloaded)
