@@ -23,12 +23,12 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             // also set the exit.
             _portalTriggerHeld = true;
             if (_portalVisual == null) _portalVisual = new TeldeTecPortalVisual(_constrainedRendering);
-            _portalVisual.ShowPreview(endpoint, TeldeTec.Interaction.PortalMath.ResolveDiameter(CurrentPlayerHeight()), _preferences.ReducedMotion, Cyan);
+            _portalVisual.ShowPreview(endpoint, PortalMath.ResolveDiameter(CurrentPlayerHeight()), _preferences.ReducedMotion, Cyan);
             SetPortalStatus("Entrance set  •  point and trigger to set EXIT", Amber);
             _log.Msg("QuavaDor Local Link entrance placed; waiting for the exit endpoint.");
             return;
         }
-        float diameter = TeldeTec.Interaction.PortalMath.ResolveDiameter(CurrentPlayerHeight());
+        float diameter = PortalMath.ResolveDiameter(CurrentPlayerHeight());
         // Each committed portal takes a new generation so peers can order it against earlier
         // states and removals. The increment happens before the kind checks, so a placement that
         // falls through to the bare return still uses up a number.
@@ -96,15 +96,15 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         _portalVisual?.BeginCollapse();
         // This is read before the portal is removed. A host is not treated as leaving, since the
         // level load is meant to carry the lobby along.
-        bool wasInFusion = IsFusionConnected() && !IsFusionHost();
-        SetPortalStatus(wasInFusion ? "Leaving lobby and opening world…" : "Opening world for the lobby…", Amber);
+        bool leaveLobby = IsFusionConnected() && !IsFusionHost();
+        SetPortalStatus(leaveLobby ? "Leaving lobby and opening world…" : "Opening world for the lobby…", Amber);
         // The destination is copied out before RemovePortal clears _activePortal.
         string barcode = _activePortal.DestinationLevelBarcode;
         string loadingScreen = _activePortal.DestinationLoadingScreenBarcode;
         // The removal is not broadcast, and the visual collapses instead of vanishing while the
         // level loads.
         RemovePortal(broadcast: false, hideImmediately: false);
-        TryFusionLevelLoad(barcode, loadingScreen, wasInFusion);
+        TryFusionLevelLoad(barcode, loadingScreen, leaveLobby);
     }
 
     private void BeginFusionServerJoin()
