@@ -268,7 +268,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                         var loadedName = NormalizeCodeModName(loaded.Name);
                         // A loaded mod is listed only if no native or BoneMenu entry matches its
                         // normalized name. This keeps a mod from appearing twice.
-                        if (represented.Any(represented => CodeModNamesMatch(represented, loadedName)))
+                        if (represented.Any(representedName => CodeModNamesMatch(representedName, loadedName)))
                             continue;
                         if (_codeModQuery.Length <= 0 || loaded.Name.Contains(_codeModQuery, StringComparison.OrdinalIgnoreCase) || loaded.Author.Contains(_codeModQuery, StringComparison.OrdinalIgnoreCase))
                         {
