@@ -589,7 +589,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         // Composite the overlay at a bounded cadence rather than every frame.
         if (Time.unscaledTime < _nextMiniMapOverlayRender) return;
         _nextMiniMapOverlayRender = Time.unscaledTime +
-            (_constrainedRendering ? .066666667f : .033333335f);
+            (_constrainedRendering ? 1f / 15f : 1f / 30f);
         RenderMiniMapPeerOverlay(heading);
     }
 
