@@ -114,7 +114,7 @@ internal sealed class TeldeTecForearmProjection : IDisposable
         // The allowed emitter-to-tablet distance scales with the tablet but never drops below
         // 0.24. At scale 1 the limit is 0.82. Distances under 2.5 cm or non-finite values also
         // count as lost tracking.
-        float maxDistance = Mathf.Max(TrackingFadeSeconds, 0.82f * scale);
+        float maxDistance = Mathf.Max(0.24f, 0.82f * scale);
         if (!float.IsFinite(distance) || distance < 0.025f || distance > maxDistance)
         {
             BeginTrackingGrace();
@@ -286,11 +286,11 @@ internal sealed class TeldeTecForearmProjection : IDisposable
         SetAlpha(_emitterGlow, (stable ? 0.16f : 0.32f) * emitterReveal * brightness);
         _emitterCore.transform.SetPositionAndRotation(origin + surfaceNormal * (0.0004f * tabletScale), rotation);
         _emitterCore.transform.localScale = Vector3.one * deviceScale *
-                                            (0.5f + emitterReveal * TrackingFadeSeconds + pulse);
+                                            (0.5f + emitterReveal * 0.24f + pulse);
         SetAlpha(_emitterCore, (stable ? 0.48f : 0.82f) * emitterReveal * brightness);
         _emitterLens.transform.SetPositionAndRotation(origin + surfaceNormal * (0.0009f * tabletScale), rotation);
         _emitterLens.transform.localScale = Vector3.one * deviceScale *
-                                            (0.18f + emitterReveal * 0.13f + pulse * CollapseSeconds);
+                                            (0.18f + emitterReveal * 0.13f + pulse * 0.35f);
         SetTint(_emitterLens, Color.Lerp(_accent, Color.white, 0.76f),
             (stable ? 0.82f : 1f) * emitterReveal * brightness);
 
@@ -317,14 +317,14 @@ internal sealed class TeldeTecForearmProjection : IDisposable
         }
         _ticks.transform.SetPositionAndRotation(origin + surfaceNormal * (0.001f * tabletScale), rotation);
         _ticks.transform.localScale = Vector3.one * deviceScale * 2f * (0.75f + ringReveal * 0.25f);
-        SetAlpha(_ticks, (stable ? 0.10f : TrackingFadeSeconds) * ringReveal * brightness);
+        SetAlpha(_ticks, (stable ? 0.10f : 0.24f) * ringReveal * brightness);
 
         Vector3 deviceCenter = tablet.position - tablet.forward * (0.009f * tabletScale);
         float displayWidth = 0.30f * tabletScale;
         float displayHeight = 0.19f * tabletScale;
         Vector3 displayTarget = deviceCenter - tablet.up * (0.46f * displayHeight);
         PlaceProjectorCone(_projectorCone, origin, displayTarget, tablet, tabletScale,
-            sideReveal, (stable ? 0.038f : 0.13f) * brightness, TrackingFadeSeconds);
+            sideReveal, (stable ? 0.038f : 0.13f) * brightness, 0.24f);
         bool showPulse = !reducedMotion && !stable && sideReveal > 0.05f && _performance.EffectsAllowed;
         _projectorPulse.gameObject.SetActive(showPulse);
         if (showPulse)
@@ -400,7 +400,7 @@ internal sealed class TeldeTecForearmProjection : IDisposable
         // A detached selection pins the halo at a fixed size. Otherwise it grows from 0.52 with
         // centre progress.
         _centerHalo.transform.localScale = Vector3.one * stageDiameter *
-            (_selectedDetached ? 0.72f : 0.52f + CenterAvatarProgress * TrackingHoldSeconds);
+            (_selectedDetached ? 0.72f : 0.52f + CenterAvatarProgress * 0.20f);
         SetAlpha(_centerHalo, (_selectedDetached ? 0.42f : (stable ? 0.16f : 0.34f)) *
                               CenterAvatarProgress * brightness);
     }
