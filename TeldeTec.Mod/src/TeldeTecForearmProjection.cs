@@ -176,9 +176,9 @@ internal sealed class TeldeTecForearmProjection : IDisposable
         // This stamps the loss time if no earlier call did, so the timer counts from the first
         // lost frame.
         BeginTrackingGrace();
-        float explicitLoss = Time.unscaledTime - _trackingLostAt;
-        if (explicitLoss <= TrackingHoldSeconds) return;
-        float multiplier = 1f - Mathf.Clamp01((explicitLoss - TrackingHoldSeconds) / TrackingFadeSeconds);
+        float lostSeconds = Time.unscaledTime - _trackingLostAt;
+        if (lostSeconds <= TrackingHoldSeconds) return;
+        float multiplier = 1f - Mathf.Clamp01((lostSeconds - TrackingHoldSeconds) / TrackingFadeSeconds);
         SetAllAlpha(multiplier * _lastBrightness);
         if (multiplier <= 0f) Hide(immediate: true);
     }
@@ -431,11 +431,11 @@ internal sealed class TeldeTecForearmProjection : IDisposable
         cone.transform.SetPositionAndRotation(start, Quaternion.LookRotation(side, forward));
         // Width starts at 18% and eases to full as reveal goes 0 to 1, while length grows
         // linearly. The beam reads as shooting out before it widens.
-        float scaleAtStart = 0.18f + 0.82f * Mathf.SmoothStep(0f, 1f, reveal);
+        float widthScale = 0.18f + 0.82f * Mathf.SmoothStep(0f, 1f, reveal);
         cone.transform.localScale = new Vector3(
-            width * tabletScale * scaleAtStart,
+            width * tabletScale * widthScale,
             length * reveal,
-            width * tabletScale * scaleAtStart);
+            width * tabletScale * widthScale);
         SetAlpha(cone, alpha * reveal);
     }
 
