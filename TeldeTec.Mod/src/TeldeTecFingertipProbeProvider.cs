@@ -261,7 +261,7 @@ internal sealed class TeldeTecFingertipProbeProvider
             return;
         }
 
-        var position2 = Extrapolate(
+        var tipPosition = Extrapolate(
             intermediate,
             distal,
             hand.transform.forward);
@@ -270,12 +270,12 @@ internal sealed class TeldeTecFingertipProbeProvider
         // axis from the index tip, so ThumbPosition is always set.
         var thumbPosition = thumbDistal != null && thumbDistal.gameObject.activeInHierarchy
             ? Extrapolate(thumbIntermediate, thumbDistal, hand.transform.forward)
-            : thumbDistal?.position ?? position2 + hand.transform.right * 0.05f;
+            : thumbDistal?.position ?? tipPosition + hand.transform.right * 0.05f;
         // Pinch point is the midpoint of the index and thumb tips.
-        var drag = Vector3.Lerp(position2, thumbPosition, 0.5f);
+        var drag = Vector3.Lerp(tipPosition, thumbPosition, 0.5f);
         probes.Add(new TeldeTecFingertipProbe(
             hand,
-            position2,
+            tipPosition,
             thumbPosition,
             thumbDistal != null,
             isLeft,
