@@ -88,31 +88,29 @@ internal sealed class WatchSurfaceAnchorProvider
         var safeHeight = float.IsFinite(heightRatio) && heightRatio > 0f
             ? heightRatio
             : 1f;
-        var forearmUp = forearm.transform;
-        var handUp = hand.transform;
-        var rawDir = handUp.position - forearmUp.position;
+        var rawDir = hand.position - forearm.position;
         var dir = rawDir.sqrMagnitude > 0.0001f
             ? rawDir.normalized
-            : forearmUp.forward;
+            : forearm.forward;
         if (dir.sqrMagnitude < 0.01f)
         {
             dir = Vector3.forward;
         }
 
         // Anchors 90% of the way from elbow to wrist, close to where a watch is worn.
-        var root = Vector3.Lerp(forearmUp.position, handUp.position, 0.9f);
+        var root = Vector3.Lerp(forearm.position, hand.position, 0.9f);
         var head = Player.Head;
-        var headDirection = head == null ? forearmUp.up : head.position - root;
+        var headDirection = head == null ? forearm.up : head.position - root;
         // Outward is the direction toward the head, at right angles to the forearm. The bone's up
         // and then a cross product serve when it is nearly parallel.
         var outward = Vector3.ProjectOnPlane(headDirection, dir).normalized;
         if (outward.sqrMagnitude < 0.01f)
         {
-            outward = Vector3.ProjectOnPlane(forearmUp.up, dir).normalized;
+            outward = Vector3.ProjectOnPlane(forearm.up, dir).normalized;
         }
         if (outward.sqrMagnitude < 0.01f)
         {
-            outward = Vector3.Cross(dir, forearmUp.right).normalized;
+            outward = Vector3.Cross(dir, forearm.right).normalized;
         }
         if (Vector3.Dot(outward, headDirection) < 0f)
         {
