@@ -15,7 +15,7 @@ namespace TeldeTec.Mod;
 internal sealed class TeldeTecWristWatch : IDisposable
 {
     private const float MaximumViewDistance = .8f;
-    private const float FaceNormal = .0064f;
+    private const float FaceHeight = .0064f;
 
     private readonly Action _openLauncher, _closeLauncher;
     private readonly Func<bool> _displayOpen, _displayClosing;
@@ -150,7 +150,7 @@ internal sealed class TeldeTecWristWatch : IDisposable
         for(var i=0;i<36;i++)
         {
             var angle=i/36f*Mathf.PI*2f;
-            var marker=CreatePart("Segmented Rim",new Vector3(Mathf.Sin(angle)*.0328f,FaceNormal,Mathf.Cos(angle)*.0328f),new Vector3(.0042f,.00075f,.00125f),DimCyan,PrimitiveType.Cube);
+            var marker=CreatePart("Segmented Rim",new Vector3(Mathf.Sin(angle)*.0328f,FaceHeight,Mathf.Cos(angle)*.0328f),new Vector3(.0042f,.00075f,.00125f),DimCyan,PrimitiveType.Cube);
             marker.transform.localRotation=Quaternion.Euler(0,angle*Mathf.Rad2Deg,0);
             _rim.Add(marker);
         }
@@ -219,9 +219,9 @@ internal sealed class TeldeTecWristWatch : IDisposable
         {
             var probe=probes[i];if(probe.Hand==null)continue;
             var local=_root.transform.InverseTransformPoint(probe.Position);
-            // Subtracting FaceNormal measures the probe against the face height, not the body
+            // Subtracting FaceHeight measures the probe against the face height, not the body
             // center.
-            if(CircularWatchTouchMath.Contains(local.x,local.y-FaceNormal,local.z,1f)){contact=probe;hasContact=true;break;}
+            if(CircularWatchTouchMath.Contains(local.x,local.y-FaceHeight,local.z,1f)){contact=probe;hasContact=true;break;}
         }
         if(!hasContact){_touchLatched=false;return;}
         if(_touchLatched)return;
@@ -322,8 +322,7 @@ internal sealed class TeldeTecWristWatch : IDisposable
 
         if(!positionOnly)
         {
-            var face=Quaternion.LookRotation(forward,outward);
-            _smoothedFaceRotation=face;
+            _smoothedFaceRotation=Quaternion.LookRotation(forward,outward);
             _hasSmoothedFaceRotation=true;
         }
         else if(!_hasSmoothedFaceRotation)
@@ -367,8 +366,8 @@ internal sealed class TeldeTecWristWatch : IDisposable
     }
     private TMP_Text CreateWatchText(Transform parent,string value,Vector2 center,Vector2 size,float fontSize,TextAlignmentOptions alignment,FontStyles style=FontStyles.Normal)
     {
-        var object_=new GameObject("Watch Text - "+value);object_.transform.SetParent(parent,false);
-        var text=object_.AddComponent<TextMeshProUGUI>();
+        var textObject=new GameObject("Watch Text - "+value);textObject.transform.SetParent(parent,false);
+        var text=textObject.AddComponent<TextMeshProUGUI>();
         // The panel font affords the same physical-layout and fallback behavior as the module buttons. Auto sizing bounds the
         // short watch labels inside their boxes while choosing the largest size that fits the constrained wrist face.
         if(TMP_Settings.defaultFontAsset!=null)text.font=TMP_Settings.defaultFontAsset;
