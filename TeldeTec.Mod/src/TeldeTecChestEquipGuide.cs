@@ -207,7 +207,7 @@ internal sealed class TeldeTecChestEquipGuide : System.IDisposable
             // local Y, so the tangent serves as up.
             dash.transform.SetPositionAndRotation(point, Quaternion.LookRotation(toViewer, tangent));
             float width = Mathf.Clamp(distance / DashCount * 0.56f, 0.005f * scale, 0.022f * scale);
-            dash.transform.localScale = new Vector3((insideOrNear(proximity)
+            dash.transform.localScale = new Vector3((IsInsideOrNear(proximity)
                 ? 0.0022f
                 : 0.0017f) * scale, width, 1f);
             float travel = reducedMotion ? 1f : 0.72f + 0.28f * Mathf.Sin((elapsed * 9f) - t * 13f);
@@ -236,7 +236,7 @@ internal sealed class TeldeTecChestEquipGuide : System.IDisposable
         }
     }
 
-    private static bool insideOrNear(float proximity) => proximity >= 0.82f;
+    private static bool IsInsideOrNear(float proximity) => proximity >= 0.82f;
 
     private void EnsureBuilt()
     {
