@@ -352,14 +352,14 @@ internal sealed class TeldeTecPortalVisual : IDisposable
         int[] triangles = new int[segments * 6];
         for (int i = 0; i < segments; i++)
         {
-            float outer = i * Mathf.PI * 2f / segments;
-            float inner = (i + 0.72f) * Mathf.PI * 2f / segments;
+            float startAngle = i * Mathf.PI * 2f / segments;
+            float endAngle = (i + 0.72f) * Mathf.PI * 2f / segments;
             float innerRadius = radius - width;
             int vertex = i * 4;
-            vertices[vertex] = new Vector3(Mathf.Cos(outer) * innerRadius, Mathf.Sin(outer) * innerRadius, 0f);
-            vertices[vertex + 1] = new Vector3(Mathf.Cos(outer) * radius, Mathf.Sin(outer) * radius, 0f);
-            vertices[vertex + 2] = new Vector3(Mathf.Cos(inner) * radius, Mathf.Sin(inner) * radius, 0f);
-            vertices[vertex + 3] = new Vector3(Mathf.Cos(inner) * innerRadius, Mathf.Sin(inner) * innerRadius, 0f);
+            vertices[vertex] = new Vector3(Mathf.Cos(startAngle) * innerRadius, Mathf.Sin(startAngle) * innerRadius, 0f);
+            vertices[vertex + 1] = new Vector3(Mathf.Cos(startAngle) * radius, Mathf.Sin(startAngle) * radius, 0f);
+            vertices[vertex + 2] = new Vector3(Mathf.Cos(endAngle) * radius, Mathf.Sin(endAngle) * radius, 0f);
+            vertices[vertex + 3] = new Vector3(Mathf.Cos(endAngle) * innerRadius, Mathf.Sin(endAngle) * innerRadius, 0f);
             int index = i * 6;
             triangles[index] = vertex;
             triangles[index + 1] = vertex + 1;
@@ -418,10 +418,10 @@ internal sealed class TeldeTecPortalVisual : IDisposable
             Vector3 center = new(Mathf.Cos(angle), Mathf.Sin(angle), 0f);
             for (int side = 0; side <= sides; side++)
             {
-                float tubeProgress = side / (float)sides * Mathf.PI * 2f;
+                float tubeAngle = side / (float)sides * Mathf.PI * 2f;
                 int vertex = segment * ringVertexCount + side;
-                vertices[vertex] = center * (radius + Mathf.Cos(tubeProgress) * tubeRadius)
-                    + Vector3.forward * (Mathf.Sin(tubeProgress) * tubeRadius);
+                vertices[vertex] = center * (radius + Mathf.Cos(tubeAngle) * tubeRadius)
+                    + Vector3.forward * (Mathf.Sin(tubeAngle) * tubeRadius);
                 uv[vertex] = new Vector2(ringProgress * 2f, side / (float)sides);
             }
         }
