@@ -722,12 +722,12 @@ internal static class FusionPortalBridge
             {
                 // A blank loading barcode passes null, leaving the choice of loading scene to the
                 // streamer.
-                var loadingBarrier = string.IsNullOrWhiteSpace(loadingBarcode)
+                var loadingSceneBarcode = string.IsNullOrWhiteSpace(loadingBarcode)
                     ? null
                     : new Il2CppSLZ.Marrow.Warehouse.Barcode(loadingBarcode);
                 Il2CppSLZ.Marrow.SceneStreaming.SceneStreamer.Load(
                     new Il2CppSLZ.Marrow.Warehouse.Barcode(barcode),
-                    loadingBarrier);
+                    loadingSceneBarcode);
             }
             finally
             {
