@@ -325,7 +325,7 @@ public sealed class TeldeTecService : IDisposable
             // range.
             foreach (var record in _state.Preferences.CompassCalibrations) record.NorthYawDegrees = Interaction.CompassHeadingMath.Normalize(record.NorthYawDegrees);
             // Keeps at most 64 calibrations by dropping the least recently used one each pass.
-            while (_state.Preferences.CompassCalibrations.Count > 64)
+            while (_state.Preferences.CompassCalibrations.Count > Interaction.CompassCalibrationStore.MaximumRecords)
             {
                 var stalest = _state.Preferences.CompassCalibrations.OrderBy(record => record.LastUsedUtc).First();
                 _state.Preferences.CompassCalibrations.Remove(stalest);

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using TeldeTec.Configuration;
 using TeldeTec.Downloads;
 using TeldeTec.Models;
 
@@ -10,7 +11,7 @@ namespace TeldeTec.Installation;
 /// <summary>Writes the Fusion/Networker streaming sidecars that must travel with a File ID.</summary>
 public static class NetworkerRegistrationWriter
 {
-    private const long GameId = 3809;
+    private const long GameId = TeldeTecOptions.BonelabGameId;
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     /// <summary>Rewrites each pack's modinfo and writes one pallet manifest per pallet into the Mods directory.</summary>

@@ -12,7 +12,7 @@ public static class CinematicProjectionTimeline
         // Each channel ramps over its own window, e.g. rings run from 0.0825 s to 0.35 s and the
         // center avatar from 0.35 s to 0.55 s, so channels overlap rather than run strictly in
         // phase order.
-        return new(phase, Smooth(value / ChargeEnd), Smooth((value - 0.0825f) / 0.26749998f), Smooth((value - 0.22749999f) / 0.2225f), Smooth((value - 0.35f) / 0.20000002f), Smooth((value - 0.35099998f) / 0.19900003f));
+        return new(phase, Smooth(value / ChargeEnd), Smooth((value - 0.0825f) / (RingEnd - 0.0825f)), Smooth((value - (SideEnd - 0.2225f)) / 0.2225f), Smooth((value - RingEnd) / (CenterEnd - RingEnd)), Smooth((value - (RingEnd + 0.001f)) / (CenterEnd - (RingEnd + 0.001f))));
     }
     private static float Smooth(float value) { var c = Math.Clamp(value, 0, 1); return c * c * (3 - 2 * c); }
 }

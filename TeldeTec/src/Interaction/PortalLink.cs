@@ -29,7 +29,7 @@ public sealed record PortalLinkState(
                 ? FusionServerEntry.IsValidCode(DestinationServerCode)
                 : Exit is { IsValid: true }) &&
         float.IsFinite(Diameter) &&
-        Diameter is >= 2.2f and <= 5f;
+        Diameter is >= PortalMath.MinimumDiameter and <= PortalMath.MaximumDiameter;
 }
 
 public sealed record FusionServerPlayer(string Name, string Role, string AvatarTitle, long AvatarModId, ulong PlatformId = 0UL);
