@@ -53,7 +53,7 @@ public sealed class TeldeTecService : IDisposable
         if (_state.Preferences.MiniMapRange == Interaction.MiniMapRange.TwentyFiveMeters) _state.Preferences.MiniMapRange = Interaction.MiniMapRange.ThirtyMeters;
     }
 
-    public TeldeTec.Downloads.DownloadJob Install(
+    public DownloadJob Install(
         ModIoMod mod,
         CancellationToken cancellationToken = default)
     {
@@ -825,9 +825,9 @@ public sealed class TeldeTecService : IDisposable
                 // original spot is taken again.
                 for (var index = moved.Count - 1; index >= 0; index--)
                 {
-                    var moved_item = moved[index];
-                    if (Directory.Exists(moved_item.TrashPath) && !Directory.Exists(moved_item.OriginalPath))
-                        Directory.Move(moved_item.TrashPath, moved_item.OriginalPath);
+                    var movedDirectory = moved[index];
+                    if (Directory.Exists(movedDirectory.TrashPath) && !Directory.Exists(movedDirectory.OriginalPath))
+                        Directory.Move(movedDirectory.TrashPath, movedDirectory.OriginalPath);
                 }
                 for (var index = movedFiles.Count - 1; index >= 0; index--)
                 {

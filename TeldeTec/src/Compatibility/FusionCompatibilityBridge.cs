@@ -82,8 +82,8 @@ public sealed class FusionCompatibilityBridge
         Refresh();
         if (!SessionActive || _localAvatarType is null)
             return true;
-        var oldAvatar = ReadStaticProperty(_localAvatarType, "AvatarBarcode")?.ToString();
-        return string.Equals(oldAvatar, barcode, StringComparison.OrdinalIgnoreCase);
+        var fusionBarcode = ReadStaticProperty(_localAvatarType, "AvatarBarcode")?.ToString();
+        return string.Equals(fusionBarcode, barcode, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>

@@ -44,9 +44,9 @@ public sealed class InstalledPackFocus
     {
         if (modId != ModId || State == InstalledPackFocusState.None) return false;
         // Takes the first non-blank barcode in enumeration order; later ones are ignored.
-        var value = barcodes.FirstOrDefault(value => !string.IsNullOrWhiteSpace(value))?.Trim();
-        if (string.IsNullOrWhiteSpace(value)) return false;
-        SelectedBarcode = value;
+        var barcode = barcodes.FirstOrDefault(value => !string.IsNullOrWhiteSpace(value))?.Trim();
+        if (string.IsNullOrWhiteSpace(barcode)) return false;
+        SelectedBarcode = barcode;
         State = InstalledPackFocusState.Ready;
         return true;
     }

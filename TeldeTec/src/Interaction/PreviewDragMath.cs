@@ -41,12 +41,12 @@ public static class PreviewDragMath
 
         float maximum = Math.Clamp(maximumDistance, 0.01f, 0.2f);
         // Compares squared lengths, which avoids a square root except when scaling.
-        var distance = offset.LengthSquared();
-        if (!float.IsFinite(distance) || distance <= 0)
+        var lengthSquared = offset.LengthSquared();
+        if (!float.IsFinite(lengthSquared) || lengthSquared <= 0)
             return Vector3.Zero;
         // Longer offsets keep their direction: 0.3 with a maximum of 0.1 becomes 0.1 along the
         // same axis.
-        return distance <= maximum * maximum ? offset : Vector3.Normalize(offset) * maximum;
+        return lengthSquared <= maximum * maximum ? offset : Vector3.Normalize(offset) * maximum;
     }
 }
 
