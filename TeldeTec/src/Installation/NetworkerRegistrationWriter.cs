@@ -60,8 +60,8 @@ public static class NetworkerRegistrationWriter
         int id = 3;
         string? pc = null, android = null;
         var objects = new JsonObject();
-        if (files.Windows != null) { int index = id++; pc = index.ToString(CultureInfo.InvariantCulture); targets["pc"] = Ref(pc, "mod-target-modio#0"); }
-        if (files.Android != null) { int index = id++; android = index.ToString(CultureInfo.InvariantCulture); targets["android"] = Ref(android, "mod-target-modio#0"); }
+        if (files.Windows != null) { pc = (id++).ToString(CultureInfo.InvariantCulture); targets["pc"] = Ref(pc, "mod-target-modio#0"); }
+        if (files.Android != null) { android = (id++).ToString(CultureInfo.InvariantCulture); targets["android"] = Ref(android, "mod-target-modio#0"); }
         string? primaryTarget = pc ?? android;
         // The networker entry reuses the PC target when one exists, otherwise the Android one;
         // with neither platform it is left out entirely.
