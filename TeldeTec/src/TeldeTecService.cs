@@ -53,7 +53,7 @@ public sealed class TeldeTecService : IDisposable
         if (_state.Preferences.MiniMapRange == Interaction.MiniMapRange.TwentyFiveMeters) _state.Preferences.MiniMapRange = Interaction.MiniMapRange.ThirtyMeters;
     }
 
-    public TeldeTec.Downloads.DownloadJob Install(
+    public DownloadJob Install(
         ModIoMod mod,
         CancellationToken cancellationToken = default)
     {
@@ -325,7 +325,7 @@ public sealed class TeldeTecService : IDisposable
             // range.
             foreach (var record in _state.Preferences.CompassCalibrations) record.NorthYawDegrees = Interaction.CompassHeadingMath.Normalize(record.NorthYawDegrees);
             // Keeps at most 64 calibrations by dropping the least recently used one each pass.
-            while (_state.Preferences.CompassCalibrations.Count > 64)
+            while (_state.Preferences.CompassCalibrations.Count > Interaction.CompassCalibrationStore.MaximumRecords)
             {
                 var stalest = _state.Preferences.CompassCalibrations.OrderBy(record => record.LastUsedUtc).First();
                 _state.Preferences.CompassCalibrations.Remove(stalest);
@@ -825,9 +825,9 @@ public sealed class TeldeTecService : IDisposable
                 // original spot is taken again.
                 for (var index = moved.Count - 1; index >= 0; index--)
                 {
-                    var moved_item = moved[index];
-                    if (Directory.Exists(moved_item.TrashPath) && !Directory.Exists(moved_item.OriginalPath))
-                        Directory.Move(moved_item.TrashPath, moved_item.OriginalPath);
+                    var movedDirectory = moved[index];
+                    if (Directory.Exists(movedDirectory.TrashPath) && !Directory.Exists(movedDirectory.OriginalPath))
+                        Directory.Move(movedDirectory.TrashPath, movedDirectory.OriginalPath);
                 }
                 for (var index = movedFiles.Count - 1; index >= 0; index--)
                 {

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using TeldeTec.Configuration;
 using TeldeTec.Downloads;
 using TeldeTec.Models;
 
@@ -10,7 +11,7 @@ namespace TeldeTec.Installation;
 /// <summary>Writes the Fusion/Networker streaming sidecars that must travel with a File ID.</summary>
 public static class NetworkerRegistrationWriter
 {
-    private const long GameId = 3809;
+    private const long GameId = TeldeTecOptions.BonelabGameId;
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
 
     /// <summary>Rewrites each pack's modinfo and writes one pallet manifest per pallet into the Mods directory.</summary>
@@ -59,8 +60,8 @@ public static class NetworkerRegistrationWriter
         int id = 3;
         string? pc = null, android = null;
         var objects = new JsonObject();
-        if (files.Windows != null) { int index = id++; pc = index.ToString(CultureInfo.InvariantCulture); targets["pc"] = Ref(pc, "mod-target-modio#0"); }
-        if (files.Android != null) { int index = id++; android = index.ToString(CultureInfo.InvariantCulture); targets["android"] = Ref(android, "mod-target-modio#0"); }
+        if (files.Windows != null) { pc = (id++).ToString(CultureInfo.InvariantCulture); targets["pc"] = Ref(pc, "mod-target-modio#0"); }
+        if (files.Android != null) { android = (id++).ToString(CultureInfo.InvariantCulture); targets["android"] = Ref(android, "mod-target-modio#0"); }
         string? primaryTarget = pc ?? android;
         // The networker entry reuses the PC target when one exists, otherwise the Android one;
         // with neither platform it is left out entirely.
