@@ -40,9 +40,9 @@ namespace TeldeTec.Mod
                 ButtonIconKind.Apps => new[] { Box(-0.32f, 0.32f, 0.42f, 0.42f), Box(0.32f, 0.32f, 0.42f, 0.42f), Box(-0.32f, -0.32f, 0.42f, 0.42f), Box(0.32f, -0.32f, 0.42f, 0.42f) },
                 ButtonIconKind.Map => new[] { Line(-0.58f, 0.48f, -0.20f, 0.12f), Line(-0.20f, 0.12f, 0.18f, 0.34f), Line(0.18f, 0.34f, 0.58f, -0.48f), Disc(-0.58f, 0.48f, 0.14f), Disc(0.58f, -0.48f, 0.14f) },
                 ButtonIconKind.Compass => new[] { Ring(0f, 0f, 0.67f, 0.095f), Line(-0.20f, -0.44f, 0.20f, 0.44f, 0.15f), Disc(0.20f, 0.44f, 0.13f) },
-                ButtonIconKind.Portal => new[] { Ring(0f, 0f, 0.65f, 0.11f), Ring(0f, 0f, 0.42f, 0.065f), Line(-0.18f, -0.36f, ChestRadius, 0.38f, 0.07f) },
+                ButtonIconKind.Portal => new[] { Ring(0f, 0f, 0.65f, 0.11f), Ring(0f, 0f, 0.42f, 0.065f), Line(-0.18f, -0.36f, 0.22f, 0.38f, 0.07f) },
                 ButtonIconKind.Fusion => new[] { Ring(-0.18f, 0f, 0.42f, 0.12f), Ring(0.18f, 0f, 0.42f, 0.12f), Disc(0f, 0f, 0.12f) },
-                ButtonIconKind.Players => new[] { Disc(-0.28f, 0.28f, ChestRadius), Disc(0.30f, ChestRadius, 0.18f), Ring(-0.28f, -0.42f, 0.40f, 0.14f), Ring(0.30f, -0.42f, 0.32f, 0.13f) },
+                ButtonIconKind.Players => new[] { Disc(-0.28f, 0.28f, 0.22f), Disc(0.30f, 0.22f, 0.18f), Ring(-0.28f, -0.42f, 0.40f, 0.14f), Ring(0.30f, -0.42f, 0.32f, 0.13f) },
                 ButtonIconKind.Gamemode => new[] { Ring(0f, 0f, 0.64f, 0.09f), Disc(0f, 0f, 0.18f), Line(-0.56f, 0f, -0.25f, 0f), Line(0.25f, 0f, 0.56f, 0f), Line(0f, 0.25f, 0f, 0.56f), Line(0f, -0.25f, 0f, -0.56f) },
                 ButtonIconKind.QuickJoin => new[] { Line(-0.62f, 0.25f, 0.05f, 0.25f), Line(0.05f, 0.25f, 0.58f, -0.20f), Line(0.58f, -0.20f, 0.18f, -0.20f), Line(0.18f, -0.20f, 0.18f, -0.58f) },
                 ButtonIconKind.Home => new[] { Line(-0.62f, 0.02f, 0f, 0.6f), Line(0f, 0.6f, 0.62f, 0.02f), Line(-0.46f, 0.05f, -0.46f, -0.58f), Line(-0.46f, -0.58f, 0.46f, -0.58f), Line(0.46f, -0.58f, 0.46f, 0.05f) },
@@ -258,7 +258,7 @@ namespace TeldeTec.Mod
                 // Rows sit at y = 0.052, 0.015, -0.022 and -0.059, spaced 0.037 apart from the top
                 // row down.
                 float slotOffset = 0.052f - slot * 0.037f;
-                TouchButton row = CreateButton(_browser, _fusionServersPage.transform, string.Empty, new Vector3(0f, slotOffset, 0.008f), new Vector3(0.276f, 0.032f, 0.014f), new Color(0.025f, .16f, ChestRadius, .96f), () => SelectFusionServerRow(capturedSlot), 7.5f);
+                TouchButton row = CreateButton(_browser, _fusionServersPage.transform, string.Empty, new Vector3(0f, slotOffset, 0.008f), new Vector3(0.276f, 0.032f, 0.014f), new Color(0.025f, .16f, .22f, .96f), () => SelectFusionServerRow(capturedSlot), 7.5f);
                 row.Label.alignment = TextAlignmentOptions.MidlineLeft;
                 // The label is moved 22 units right so its text starts clear of the cover image
                 // placed at x = -119.
