@@ -264,7 +264,7 @@ internal sealed partial class TeldeTecAvatarBrowser
         // Precedence: installed avatars of the selected pack, then the grouped pack's avatars,
         // then the general list.
         _entries = packAvatars.Length > 0
-            ? (IReadOnlyList<AvatarEntry>)packAvatars
+            ? packAvatars
             : selectedPack?.Avatars ?? baseEntries;
         // Keeps the current selection if it survives the refresh, otherwise falls back to the
         // first entry, or to no selection when the list is empty. The cursor is then synchronised
