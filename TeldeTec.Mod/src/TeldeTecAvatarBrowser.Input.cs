@@ -488,9 +488,9 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             {
                 var probe = probes[index];
                 if (probe.Hand == null) continue;
-                for (int button = 0; button < _buttons.Count; button++)
+                for (int buttonIndex = 0; buttonIndex < _buttons.Count; buttonIndex++)
                 {
-                    if (_buttons[button].Contains(probe.Position)) { overButton = true; break; }
+                    if (_buttons[buttonIndex].Contains(probe.Position)) { overButton = true; break; }
                 }
             }
             if (!_inputRearm.CanInteract(overButton, Time.unscaledTime)) return;

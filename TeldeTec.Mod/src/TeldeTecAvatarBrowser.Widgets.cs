@@ -258,18 +258,18 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         CreateImage(root.transform, "Button Lower Depth", new TabletRect(0f, -bounds.Height * .39f, Mathf.Max(4f, bounds.Width - 8f), Mathf.Clamp(bounds.Height * .08f, 1f, 1.8f)), new Color(0f, .020f, .035f, .32f)).raycastTarget = false;
         var icon = ResolveButtonIcon(label);
         var normalized = label.Trim().ToUpperInvariant();
-        bool colorOnly = !keyboardKey && normalized is "DL" or "SET" or "âš™" or "<" or ">" or "X" or "⚙";
+        bool iconOnly = !keyboardKey && normalized is "DL" or "SET" or "âš™" or "<" or ">" or "X" or "⚙";
         // An icon is drawn only on buttons at least 18 units tall, and either 48 units wide or one
         // of the short labels that show the icon in place of text.
-        bool showIcon = icon != ButtonIconKind.None && bounds.Height >= 18f && (bounds.Width >= 48f || colorOnly);
+        bool showIcon = icon != ButtonIconKind.None && bounds.Height >= 18f && (bounds.Width >= 48f || iconOnly);
         // With an icon beside a label, the text box shifts right and narrows to leave room for it;
         // a 100-wide button gets X 10 and width 72.
-        var textBounds = showIcon && !colorOnly
+        var textBounds = showIcon && !iconOnly
             ? new TabletRect(Mathf.Min(10f, bounds.Width * .10f), 0f, bounds.Width - Mathf.Min(28f, bounds.Width * .30f), bounds.Height - 5f)
             : new TabletRect(0f, 0f, bounds.Width - 9f, bounds.Height - 5f);
         // Icon-only labels get empty text whenever their icon is drawn, so the label never
         // overlaps the glyph.
-        var text = CreateText(root.transform, colorOnly && showIcon ? string.Empty : label, textBounds, fontSize,
+        var text = CreateText(root.transform, iconOnly && showIcon ? string.Empty : label, textBounds, fontSize,
             new Color(.96f, .985f, 1f, 1f), TextAlignmentOptions.Center,
             FontStyles.Bold);
         text.outlineWidth = .08f; text.outlineColor = new Color32(0, 10, 18, 185);
@@ -277,7 +277,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         {
             // An icon-only button centres its icon; otherwise it sits near the left edge, inset by
             // 56% of the height, clamped to 9 to 14 units.
-            var iconX = colorOnly ? 0f : -bounds.Width * .5f + Mathf.Clamp(bounds.Height * .56f, 9f, 14f);
+            var iconX = iconOnly ? 0f : -bounds.Width * .5f + Mathf.Clamp(bounds.Height * .56f, 9f, 14f);
             CreateButtonIcon(root.transform, icon, iconX, 0f, Mathf.Clamp(bounds.Height * .42f, 6.5f, 11f),
                 new Color(Mathf.Lerp(color.r, 1f, .62f), Mathf.Lerp(color.g, 1f, .62f), Mathf.Lerp(color.b, 1f, .62f), .96f));
         }
