@@ -80,10 +80,10 @@ internal sealed partial class TeldeTecAvatarBrowser : System.IDisposable
     /// </summary>
     private readonly ConcurrentQueue<string> _sdkOpenRequests = new();
     private readonly ConcurrentQueue<SdkNotification> _sdkNotifications = new();
-    private readonly UnityEngine.Color[] _miniMapPixels = new UnityEngine.Color[1024];
-    private readonly float[] _miniMapHeights = new float[1024];
-    private readonly Vector3[] _miniMapNormals = new Vector3[1024];
-    private readonly byte[] _miniMapCellState = new byte[1024];
+    private readonly UnityEngine.Color[] _miniMapPixels = new UnityEngine.Color[MiniMapTextureSize * MiniMapTextureSize];
+    private readonly float[] _miniMapHeights = new float[MiniMapTextureSize * MiniMapTextureSize];
+    private readonly Vector3[] _miniMapNormals = new Vector3[MiniMapTextureSize * MiniMapTextureSize];
+    private readonly byte[] _miniMapCellState = new byte[MiniMapTextureSize * MiniMapTextureSize];
     private readonly List<MiniMapPeerVisual> _miniMapPeerVisuals = new(16);
     private readonly List<UnityEngine.GameObject> _miniMapPortalDots = new(2);
     private readonly List<SpawnableEntry> _spawnableEntries = new();
