@@ -371,5 +371,5 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     }
 
     private sealed record CodeModSnapshot(string Name, string Detail, object Page, object? Element = null);
-    private sealed partial record LoadedCodeModSnapshot(string Name, string Author, string Version);
+    private sealed record LoadedCodeModSnapshot(string Name, string Author, string Version);
 }

@@ -149,7 +149,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         /// </summary>
         public QuavaDorRuntimeInfo Runtime => new(
             true, _owner._constrainedRendering, IsFusionConnected(),
-            _owner._preferences.HologramTheme.ToString(), 2);
+            _owner._preferences.HologramTheme.ToString(), QuavaDorApi.ApiVersion);
 
         public void Notify(string appId, string message, QuavaDorNotificationKind kind)
         {
