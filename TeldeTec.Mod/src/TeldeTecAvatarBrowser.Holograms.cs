@@ -490,8 +490,8 @@ internal sealed partial class TeldeTecAvatarBrowser
         CreateImage(_metadataArc.transform, "Lower Metadata Glass", new TabletRect(0f, -53f, 206f, 24f), new Color(0.006f, 0.026f, 0.038f, 0.82f));
         CreateImage(_detailPage.transform, "Circular Hologram Stage", ArcDashboardLayout.Stage, new Color(0.01f, 0.18f, 0.24f, 0.10f));
         CreateButton(_browser.transform, _detailPage.transform, "BACK", PixelCenter(ArcDashboardLayout.Back), PixelSize(ArcDashboardLayout.Back), DimCyan, () => BackFromDetailPage(), 8f);
-        var searchButton2 = CreateButton(_browser.transform, _detailPage.transform, "SEARCH", PixelCenter(ArcDashboardLayout.Search), PixelSize(ArcDashboardLayout.Search), DimCyan, OpenKeyboard, 9f);
-        _searchText = searchButton2.Label;
+        var detailSearchButton = CreateButton(_browser.transform, _detailPage.transform, "SEARCH", PixelCenter(ArcDashboardLayout.Search), PixelSize(ArcDashboardLayout.Search), DimCyan, OpenKeyboard, 9f);
+        _searchText = detailSearchButton.Label;
         CreateButton(_browser.transform, _detailPage.transform, "PACK", PixelCenter(ArcDashboardLayout.Pack), PixelSize(ArcDashboardLayout.Pack), DimCyan, () => ShowPackOptionsPage(), 9f);
         var scopeButton = CreateButton(_browser.transform, _detailPage.transform, "ALL", PixelCenter(ArcDashboardLayout.Scope), PixelSize(ArcDashboardLayout.Scope), Cyan, () => ToggleScopeOrDownloads(), 10f);
         _scopeText = scopeButton.Label;

@@ -44,9 +44,9 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable {
                 // Pooled items are returned to their pool instead of destroyed, so the pool's
                 // bookkeeping stays consistent. Any Poolee on a parent or child, including an
                 // inactive one, counts.
-                var pool = target.GetComponentInParent<Poolee>() ?? target.GetComponentInChildren<Poolee>(true);
-                if (pool != null) {
-                    pool.Despawn();
+                var poolee = target.GetComponentInParent<Poolee>() ?? target.GetComponentInChildren<Poolee>(true);
+                if (poolee != null) {
+                    poolee.Despawn();
                 } else {
                     UnityEngine.Object.Destroy(target);
                 }
@@ -546,13 +546,13 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable {
                             var name = GetStringMember(info, "name", item.Key?.ToString() ?? "Thunderstore mod");
                             var author = GetStringMember(info, "author", "Unknown author");
                             var version = GetStringMember(info, "version", string.Empty);
-                            var installed = info.GetType().GetMethod("IsInstalled", BindingFlags.Public | BindingFlags.Instance);
+                            var installedMethod = info.GetType().GetMethod("IsInstalled", BindingFlags.Public | BindingFlags.Instance);
                             var updateMethod = info.GetType().GetMethod("HasUpdate", BindingFlags.Public | BindingFlags.Instance);
                             result.Add(new ReflectedManagerControl(
                                 name,
                                 () => {
                                     var update = updateMethod?.Invoke(info, null) is true ? " • UPDATE" : string.Empty;
-                                    return installed?.Invoke(info, null) is true ? $"Installed {version}{update}" : $"By {author}{update}";
+                                    return installedMethod?.Invoke(info, null) is true ? $"Installed {version}{update}" : $"By {author}{update}";
                                 },
                                 () => installMethod.Invoke(null, [info, true]),
                                 null));

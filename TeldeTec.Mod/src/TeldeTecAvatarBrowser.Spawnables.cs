@@ -584,12 +584,12 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         // with no hit the end stays at full 12 m range.
         for (int i = 0; i < hitCount; i++)
         {
-            RaycastHit value = _spawnPointerHits[i];
-            if (value.collider == null || value.distance >= bestDistance || IsSpawnPointerIgnored(value.collider))
+            RaycastHit hit = _spawnPointerHits[i];
+            if (hit.collider == null || hit.distance >= bestDistance || IsSpawnPointerIgnored(hit.collider))
                 continue;
-            bestDistance = value.distance;
-            end = value.point;
-            hitCollider = value.collider;
+            bestDistance = hit.distance;
+            end = hit.point;
+            hitCollider = hit.collider;
         }
 
         if (_spawnPointerLine != null)
