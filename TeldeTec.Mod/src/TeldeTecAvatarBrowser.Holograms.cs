@@ -387,7 +387,7 @@ internal sealed partial class TeldeTecAvatarBrowser
         _dragHand = null;
         _dragWasInsideChest = false;
         _previewReturning = false;
-        // After a reset the dashboard is always Closed, so a rebuilt UI never resumes a
+        // After a reset the dashboard is always Hidden, so a rebuilt UI never resumes a
         // half-finished open or close.
         _lifecycle = HologramDashboardLifecycle.Hidden;
         _closeNotificationPending = false;

@@ -218,7 +218,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
     private TMP_Text _fusionServerDescription;
     private TMP_Text _fusionServerMembers;
     /// <summary>
-    /// Portal placement starts explicitly as Closed, so no placement pointer or stage is active
+    /// Portal placement starts explicitly as None, so no placement pointer or stage is active
     /// until one is begun.
     /// </summary>
     private PortalPlacementStage _portalPlacementStage = PortalPlacementStage.None;

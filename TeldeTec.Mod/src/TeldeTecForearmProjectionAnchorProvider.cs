@@ -137,7 +137,7 @@ internal sealed class TeldeTecHologramCarousel : IDisposable
         if (_slots[0] == null || _slots[1] == null) return;
         _transitionStartedAt = Time.unscaledTime;
         _slots[0].DesiredVisible = showPrevious; _slots[1].DesiredVisible = showNext;
-        // Emergency tier hides both side slots even when they are requested; Tick applies the same
+        // Minimal tier hides both side slots even when they are requested; Tick applies the same
         // rule each frame.
         _slots[0].Root.SetActive(showPrevious && tier != TeldeTec.Interaction.HoloPerformanceTier.Minimal);
         _slots[1].Root.SetActive(showNext && tier != TeldeTec.Interaction.HoloPerformanceTier.Minimal);
@@ -170,7 +170,7 @@ internal sealed class TeldeTecHologramCarousel : IDisposable
             slot.Root.transform.localPosition = position;
             // Scale is kept at least 0.001 because a zero scale can make the transform degenerate.
             slot.Root.transform.localScale = Vector3.one * Mathf.Max(0.001f, scale);
-            // Emergency tier keeps a fixed dim alpha; otherwise alpha fades in with the reveal up
+            // Minimal tier keeps a fixed dim alpha; otherwise alpha fades in with the reveal up
             // to 0.38.
             SetSlotAlpha(slot, tier == TeldeTec.Interaction.HoloPerformanceTier.Minimal ? 0.18f : 0.38f * reveal);
         }
