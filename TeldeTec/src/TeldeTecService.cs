@@ -535,7 +535,7 @@ public sealed class TeldeTecService : IDisposable
                 .ToList();
             if (directories.Count == 0)
                 throw new DirectoryNotFoundException("No installed avatar-pack folders were found to queue.");
-            // A pack the service never installed gets a stand-up record, so it can still be
+            // A pack the service never installed gets a placeholder record, so it can still be
             // trashed and restored by undo.
             installed ??= new InstalledModRecord
             {
@@ -814,7 +814,7 @@ public sealed class TeldeTecService : IDisposable
             }
             catch
             {
-                // Puts the record back only if it was tracked before; a stand-up record for a
+                // Puts the record back only if it was tracked before; a placeholder record for a
                 // local pack is never added to state.
                 if (wasTracked)
                     _state.InstalledMods[modId] = installed!;
