@@ -32,8 +32,8 @@ internal sealed class TeldeTecForearmProjection : IDisposable
     private float _panelChangedAt = -1f;
     private float _trackingLostAt = -1f;
     private float _lastBrightness = 1f;
-    private Vector3 _smoothedEmitter, _smoothedNormal = Vector3.up;
-    private bool _hasSmoothedAnchor;
+    private Vector3 _emitterPosition, _surfaceNormal = Vector3.up;
+    private bool _hasAnchor;
     private readonly List<Mesh> _ownedMeshes = new(10);
     private bool _loggedFailure, _disposing, _panelVisible, _selectedDetached;
 
@@ -96,21 +96,21 @@ internal sealed class TeldeTecForearmProjection : IDisposable
         // Brightness is kept in 0.25..2 and remembered so that later fades and collapses scale
         // from the last shown level.
         _lastBrightness = Mathf.Clamp(brightness, 0.25f, 2f);
-        if (!_hasSmoothedAnchor)
+        if (!_hasAnchor)
         {
-            _smoothedEmitter = anchor.EmitterPosition;
-            _smoothedNormal = SafeNormal(anchor.SurfaceNormal, Vector3.up);
-            _hasSmoothedAnchor = true;
+            _emitterPosition = anchor.EmitterPosition;
+            _surfaceNormal = SafeNormal(anchor.SurfaceNormal, Vector3.up);
+            _hasAnchor = true;
         }
         else
         {
-            _smoothedEmitter = anchor.EmitterPosition;
-            _smoothedNormal = SafeNormal(anchor.SurfaceNormal, _smoothedNormal);
+            _emitterPosition = anchor.EmitterPosition;
+            _surfaceNormal = SafeNormal(anchor.SurfaceNormal, _surfaceNormal);
         }
 
         float scale = MaxAxis(tablet.lossyScale);
         Vector3 panelCenter = tablet.position - tablet.forward * (0.008f * scale);
-        float distance = Vector3.Distance(panelCenter, _smoothedEmitter);
+        float distance = Vector3.Distance(panelCenter, _emitterPosition);
         // The allowed emitter-to-tablet distance scales with the tablet but never drops below
         // 0.24. At scale 1 the limit is 0.82. Distances under 2.5 cm or non-finite values also
         // count as lost tracking.
@@ -153,7 +153,7 @@ internal sealed class TeldeTecForearmProjection : IDisposable
                 Mathf.Clamp01((Time.unscaledTime - _selectionChangedAt) / 0.32f)) : 1f;
             CenterAvatarProgress = timeline.CenterAvatar * centerEase;
         }
-        ApplyGeometry(_smoothedEmitter, _smoothedNormal, tablet, scale, elapsed, reducedMotion, _lastBrightness, timeline);
+        ApplyGeometry(_emitterPosition, _surfaceNormal, tablet, scale, elapsed, reducedMotion, _lastBrightness, timeline);
     }
 
     public void BeginTrackingGrace()
@@ -193,7 +193,7 @@ internal sealed class TeldeTecForearmProjection : IDisposable
         if (immediate || !_root.activeSelf)
         {
             _root.SetActive(false);
-            _hasSmoothedAnchor = false;
+            _hasAnchor = false;
             _trackingLostAt = -1f;
             State = TeldeTecProjectionState.Hidden;
             RevealProgress = 1f;

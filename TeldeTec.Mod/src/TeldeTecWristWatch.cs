@@ -37,8 +37,8 @@ internal sealed class TeldeTecWristWatch : IDisposable
     private bool _touchLatched,_attachErrorLogged;
     private int _lastClockSecond=-1,_lastRimLit=-1;
     private WatchClearanceSource? _lastClearanceSource;
-    private Quaternion _smoothedFaceRotation=Quaternion.identity;
-    private bool _hasSmoothedFaceRotation;
+    private Quaternion _faceRotation=Quaternion.identity;
+    private bool _hasFaceRotation;
     private QuavaDorTheme _lastTheme=(QuavaDorTheme)(-1);
     private bool? _lastClockFormat;
     private Color Cyan=>QuavaDorThemePalette.Accent(_preferences.HologramTheme);
@@ -322,17 +322,17 @@ internal sealed class TeldeTecWristWatch : IDisposable
 
         if(!positionOnly)
         {
-            _smoothedFaceRotation=Quaternion.LookRotation(forward,outward);
-            _hasSmoothedFaceRotation=true;
+            _faceRotation=Quaternion.LookRotation(forward,outward);
+            _hasFaceRotation=true;
         }
-        else if(!_hasSmoothedFaceRotation)
+        else if(!_hasFaceRotation)
         {
-            _smoothedFaceRotation=Quaternion.LookRotation(forward,outward);
-            _hasSmoothedFaceRotation=true;
+            _faceRotation=Quaternion.LookRotation(forward,outward);
+            _hasFaceRotation=true;
         }
         // The forearm offset scales with avatar height like the watch scale below.
         var position=anchor.SurfacePosition+anchor.ForearmDirection*(ForearmOffset*heightRatio);
-        _root.transform.SetPositionAndRotation(position,_smoothedFaceRotation);
+        _root.transform.SetPositionAndRotation(position,_faceRotation);
         _root.transform.localScale=Vector3.one*(WatchScale*heightRatio);
         if(_lastClearanceSource!=anchor.ClearanceSource)
         {
@@ -402,6 +402,6 @@ internal sealed class TeldeTecWristWatch : IDisposable
     {
         // Detach also resets interaction and cached paint state so a rebuilt watch starts dormant
         // and redraws fully.
-        if(_root!=null)UnityEngine.Object.Destroy(_root);_root=null;_attachedHand=null;_face=null;_timeText=_secondsText=_dateText=_statusText=null;_rim.Clear();_lastClearanceSource=null;_smoothedFaceRotation=Quaternion.identity;_hasSmoothedFaceRotation=false;_lastRimLit=-1;_lastClockSecond=-1;ResetInteraction();
+        if(_root!=null)UnityEngine.Object.Destroy(_root);_root=null;_attachedHand=null;_face=null;_timeText=_secondsText=_dateText=_statusText=null;_rim.Clear();_lastClearanceSource=null;_faceRotation=Quaternion.identity;_hasFaceRotation=false;_lastRimLit=-1;_lastClockSecond=-1;ResetInteraction();
     }
 }
