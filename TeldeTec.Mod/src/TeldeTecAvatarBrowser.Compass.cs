@@ -311,7 +311,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         var name=CreateText(button.Root.transform,string.Empty,new TabletRect(-28,5,104,13),12f,Color.white,TextAlignmentOptions.MidlineLeft,FontStyles.Bold);
         var creator=CreateText(button.Root.transform,string.Empty,new TabletRect(-24,-7,112,10),9f,new Color(.65f,.8f,.86f,1f),TextAlignmentOptions.MidlineLeft,FontStyles.Normal);
         var state=CreateText(button.Root.transform,string.Empty,new TabletRect(78,0,54,18),9f,Cyan,TextAlignmentOptions.MidlineRight,FontStyles.Bold);
-        var delete=CreateButton(_browser.transform,_packPage.transform,"PACK",new Vector3(.125f,y/1000f,.007f),new Vector3(.052f,.030f,.014f),DimCyan,() => ShowPackOptionsForPack(index),8f);
-        _packRows.Add(new PackRow{Button=button,DeleteButton=delete,Artwork=image,Name=name,Creator=creator,State=state});
+        var options=CreateButton(_browser.transform,_packPage.transform,"PACK",new Vector3(.125f,y/1000f,.007f),new Vector3(.052f,.030f,.014f),DimCyan,() => ShowPackOptionsForPack(index),8f);
+        _packRows.Add(new PackRow{Button=button,OptionsButton=options,Artwork=image,Name=name,Creator=creator,State=state});
     }
 }

@@ -185,11 +185,11 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         {
             // The return lasts 0.28 s and is eased with smoothstep, 3t² − 2t³. For example, at
             // 0.14 s t = 0.5 and eased = 0.5, while at 0.07 s t = 0.25 and eased ≈ 0.156.
-            float normal = Mathf.Clamp01((Time.unscaledTime - _returnStarted) / 0.28f);
-            float eased = normal * normal * (3f - 2f * normal);
+            float progress = Mathf.Clamp01((Time.unscaledTime - _returnStarted) / 0.28f);
+            float eased = progress * progress * (3f - 2f * progress);
             _previewShell.transform.position = Vector3.Lerp(_returnFrom, slot, eased);
             _previewShell.transform.rotation = Quaternion.Slerp(_returnRotation, rotation, eased);
-            if (normal >= 1f) _previewReturning = false;
+            if (progress >= 1f) _previewReturning = false;
         }
         else
         {

@@ -450,7 +450,7 @@ internal sealed partial class TeldeTecAvatarBrowser
             {
                 row.Identity = string.Empty;
                 row.Button.Root.SetActive(false);
-                row.DeleteButton.Root.SetActive(false);
+                row.OptionsButton.Root.SetActive(false);
                 continue;
             }
 
@@ -459,7 +459,7 @@ internal sealed partial class TeldeTecAvatarBrowser
             row.Button.Root.SetActive(true);
             // Delete is offered only for installed packs with at least one avatar, which matches
             // the installed-entry lookup in ShowDeleteConfirmationForPack.
-            row.DeleteButton.Root.SetActive(pack.Installed && pack.AvatarCount > 0);
+            row.OptionsButton.Root.SetActive(pack.Installed && pack.AvatarCount > 0);
             row.Name.text = pack.Name;
             row.Creator.text = "By " + pack.Creator;
             row.State.text = pack.Installed

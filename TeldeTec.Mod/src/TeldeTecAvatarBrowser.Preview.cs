@@ -441,12 +441,12 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
                         if (!interactionValidation.CanEquip)
                             _log.Msg("A malformed avatar was blocked before BONELAB ArtRig: "
                                      + Readable(interactionValidation.Reason));
-                        var fullPreviewTimer = Time.realtimeSinceStartup;
+                        var fullPreviewStarted = Time.realtimeSinceStartup;
                         var preview = TeldeTecRenderOnlyPreviewBuilder.Build(
                             prefab,
                             _previewShell.transform,
                             _constrainedRendering);
-                        var fullPreviewSeconds = Time.realtimeSinceStartup - fullPreviewTimer;
+                        var fullPreviewSeconds = Time.realtimeSinceStartup - fullPreviewStarted;
                         if (fullPreviewSeconds > .5f)
                             _log.Msg($"A full-color preview took {fullPreviewSeconds:0.00}s " +
                                      "to prepare; the native placeholder remained available.");

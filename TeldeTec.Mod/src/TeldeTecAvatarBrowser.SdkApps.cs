@@ -332,7 +332,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         public int Generation { get; set; }
 
         public TouchButton Button { get; init; } = null!;
-        public TouchButton DeleteButton { get; init; } = null!;
+        public TouchButton OptionsButton { get; init; } = null!;
         public RawImage Artwork { get; init; } = null!;
         public Il2CppTMPro.TMP_Text Name { get; init; } = null!;
         public Il2CppTMPro.TMP_Text Creator { get; init; } = null!;
@@ -340,7 +340,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         public string Identity { get; set; } = string.Empty;
 
         public bool IsAlive =>
-            Button.IsAlive && DeleteButton.IsAlive && Artwork != null &&
+            Button.IsAlive && OptionsButton.IsAlive && Artwork != null &&
             Name != null && Creator != null && State != null;
     }
 
