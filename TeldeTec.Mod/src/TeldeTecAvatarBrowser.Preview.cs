@@ -18,7 +18,6 @@ using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;
 using TeldeTec.Interaction;
-using InteractionAvatarBrowserViewState = TeldeTec.Interaction.AvatarBrowserViewState;
 
 namespace TeldeTec.Mod;
 
@@ -216,7 +215,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         // UpdateTimeout reports true once, when the focus window for an installed pack ends
         // without an equip-ready crate.
         if (!_installedFocus.UpdateTimeout(Time.unscaledTime)) return;
-        _viewState = InteractionAvatarBrowserViewState.Error;
+        _viewState = AvatarBrowserViewState.Error;
         RefreshEntries();
         RefreshFocusedResult();
         SetStatus("Installed pack was not loaded. Touch RESCAN.", Red);
@@ -242,7 +241,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
             _installedFocus.Begin(modId, Time.unscaledTime);
         else _installedFocus.Retry(Time.unscaledTime);
         _selectedPackId = modId;
-        _viewState = InteractionAvatarBrowserViewState.PreparingPreview;
+        _viewState = AvatarBrowserViewState.PreparingPreview;
         var pending = _runtime.RetryInstallation(modId);
         // When no targeted retry could be queued for this mod, a full library refresh is the
         // fallback.
@@ -395,7 +394,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         // Each load takes a new generation; callbacks carrying an older one are ignored so a slow
         // asset cannot replace a newer selection.
         var generation = ++_previewGeneration;
-        _viewState = InteractionAvatarBrowserViewState.PreparingPreview;
+        _viewState = AvatarBrowserViewState.PreparingPreview;
         _loadedPreviewBarcode = avatar.Barcode;
         _previewReady = false;
         _previewInteractionReady = false;
@@ -706,7 +705,7 @@ internal sealed partial class TeldeTecAvatarBrowser : IDisposable
         // live state.
         _previewRoutes[avatar.Barcode] = new AvatarPreviewRouteMetadata(
             visualSource, heightSource, interactionReady);
-        _viewState = InteractionAvatarBrowserViewState.Result;
+        _viewState = AvatarBrowserViewState.Result;
         SetProgressVisible(false);
         // State is always finished, but labels and status are only changed if this avatar is still
         // the selected one.
