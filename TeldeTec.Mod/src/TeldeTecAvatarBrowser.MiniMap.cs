@@ -9,7 +9,7 @@ using Il2CppSLZ.Marrow.Pool;
 using Il2CppSLZ.Bonelab;
 using Il2CppSLZ.Marrow.Input;
 using MelonLoader;
-using TMPro;
+using Il2CppTMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using QuavaDor.SDK;

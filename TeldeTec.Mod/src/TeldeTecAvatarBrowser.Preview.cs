@@ -13,7 +13,7 @@ using TeldeTec.Persistence;
 using BoneLib.BoneMenu;
 using Il2CppSLZ.Marrow.Warehouse;
 using MelonLoader;
-using TMPro;
+using Il2CppTMPro;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.UI;

@@ -2,7 +2,6 @@ using TeldeTec.Downloads;
 using TeldeTec.Interaction;
 using BoneLib.BoneMenu;
 using LabFusion;
-using TMPro;
 using Il2CppTMPro;
 using UnityEngine.EventSystems;
 using System.Text.Json;

@@ -44,9 +44,3 @@ namespace Il2CppTMPro
     {
     }
 }
-
-// The mono build's namespace: the code names it in usings but takes its types from the IL2CPP one.
-namespace TMPro
-{
-    internal static class Namespace { }
-}
